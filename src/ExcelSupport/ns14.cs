@@ -1,0 +1,110 @@
+using System;
+using System.Diagnostics;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace ExcelSupport
+{
+    internal sealed class ClipboardHelper
+    {
+        [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern bool OpenClipboard(IntPtr windowHandle);
+
+        [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern bool EmptyClipboard();
+
+        [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern bool CloseClipboard();
+
+        [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern IntPtr GetClipboardData(int format);
+
+        [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern short IsClipboardFormatAvailable(int format);
+
+        public static Metafile GetClipboardMetafile(IntPtr windowHandle)
+        {
+            // Tries to open the clipboard about 21 times, 10 ms apart, because another window may
+            // be holding it.
+            for (int index = 0; !OpenClipboard(windowHandle); ++index)
+            {
+                if (index >= 20)
+                    break;
+                Thread.Sleep(10);
+            }
+            // Opens once more after the loop. Null means the clipboard stayed busy or had no data
+            // in the requested format. Every path that opens it also closes it.
+            if (OpenClipboard(windowHandle))
+            {
+                if (IsClipboardFormatAvailable(14) != 0)
+                {
+                    Metafile metafile = new Metafile(GetClipboardData(14), true);
+                    CloseClipboard();
+                    return metafile;
+                }
+
+                CloseClipboard();
+                return null;
+            }
+
+            return null;
+        }
+    }
+
+    internal static class ClipboardHelper2
+    {
+        /// <summary>
+        /// Waits up to timeoutMs for no window to hold the clipboard open. On true the clipboard is
+        /// left open for windowHandle and the caller must close it. On timeout it returns false and
+        /// opens nothing.
+        /// </summary>
+        public static bool WaitForClipboardRelease(int timeoutMs, IntPtr windowHandle)
+        {
+            Stopwatch stopwatch = new Stopwatch();
+            stopwatch.Start();
+            IntPtr openClipboardWindow = Class74.GetOpenClipboardWindow();
+            int num = 0;
+            while (true)
+            {
+                if (!(openClipboardWindow != IntPtr.Zero) || stopwatch.ElapsedMilliseconds >= timeoutMs)
+                {
+                    break;
+                }
+
+                // The first pass tries once to close the clipboard and ignores failures. Later
+                // passes only poll every 10 ms.
+                if (num == 0)
+                {
+                    try
+                    {
+                        Class74.CloseClipboard();
+                    }
+                    catch
+                    {
+                    }
+                }
+                else
+                    Thread.Sleep(10);
+                ++num;
+                openClipboardWindow = Class74.GetOpenClipboardWindow();
+            }
+            stopwatch.Stop();
+            if (openClipboardWindow == IntPtr.Zero)
+            {
+                Class74.OpenClipboard(windowHandle);
+                return true;
+            }
+            return false;
+        }
+
+        public static void SetTextWithRetries(string text)
+        {
+            // Closes the clipboard first so SetDataObject can open it. That call retries 5 times,
+            // 50 ms apart, and copy false means the text is not kept after the process exits.
+            NativeWindowMethods.CloseClipboard();
+            Clipboard.SetDataObject(text, false, 5, 50);
+        }
+    }
+}

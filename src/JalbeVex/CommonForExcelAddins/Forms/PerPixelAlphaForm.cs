@@ -1,0 +1,504 @@
+using JalbeVex.Common;
+using JalbeVex.Common.Utilities;
+using FormulaEvaluation;
+using Native;
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace JalbeVex.CommonForExcelAddins.Forms
+{
+	/// <summary>
+	/// Debugger windows show the form's Name instead of its type.
+	/// </summary>
+	[DebuggerDisplay("{Name}")]
+	public sealed class PerPixelAlphaForm : Form, IDisposable, IDisposableEx
+    {
+		/// <summary>
+		/// Handlers get the Graphics by ref; whatever the variable holds after the call is what
+		/// RefreshLayeredWindow disposes.
+		/// </summary>
+		public delegate void LayerDrawHandler(IntPtr targetHandle, ref Graphics graphics, bool isPrimaryMonitor, double scale, IntPtr monitorHandle);
+
+		public IntPtr GetTargetHandle()
+		{
+			return this.targetHandle;
+		}
+
+		private void SetTargetHandle(IntPtr handle)
+		{
+			this.targetHandle = handle;
+		}
+
+		private LayerDrawHandler drawHandler;
+		private Button button1;
+		private string name;
+		public static int GwlExStyle;
+		public static int WsChild;
+		private bool isAttached;
+		private bool isPositioned;
+
+		public string Name
+		{
+			set
+			{
+				this.name = value;
+			}
+		}
+
+		/// <summary>
+		/// Handlers are combined into one multicast delegate and run in the order they were added.
+		/// </summary>
+		public void AddDrawHandler(PerPixelAlphaForm.LayerDrawHandler handler)
+		{
+			this.drawHandler = (PerPixelAlphaForm.LayerDrawHandler)Delegate.Combine(this.drawHandler, handler);
+		}
+
+		static PerPixelAlphaForm()
+		{
+			// In the Win32 headers -16 is GWL_STYLE and 0x40000000 is WS_CHILD; AttachToParent ORs
+			// them to make the form a child window.
+			PerPixelAlphaForm.GwlExStyle = -16;
+			PerPixelAlphaForm.WsChild = 1073741824;
+		}
+		private void AttachToParent(IntPtr parentHandle)
+		{
+			// Attaching happens at most once per instance. The flag is set before the native
+			// calls, so a failed attach is not retried.
+			if (this.isAttached)
+			{
+				return;
+			}
+			if (Utility.smethod_31())
+			{
+				return;
+			}
+			this.isAttached = true;
+			base.SetBounds(0, 0, 0, 0, BoundsSpecified.Location);
+			IntPtr handle = base.Handle;
+			PerPixelAlphaForm.SetWindowLong(handle, PerPixelAlphaForm.GwlExStyle, PerPixelAlphaForm.GetWindowLong(handle, PerPixelAlphaForm.GwlExStyle) | PerPixelAlphaForm.WsChild);
+			PerPixelAlphaForm.SetParent(handle, parentHandle);
+		}
+
+		IntPtr targetHandle = IntPtr.Zero;
+		bool isFullyClickThrough = true;
+		IntPtr attachedWindowHandle = IntPtr.Zero;
+
+		/// <summary>
+		/// TopMost and the border style are set after the window handle position is known; the
+		/// instance is registered with LiveChecker here and removed again in Dispose.
+		/// </summary>
+		public PerPixelAlphaForm(IntPtr handleOfWindowToAttachTo, string name, bool isFullyClickThrough = true)
+		{
+			if (Utility.smethod_31())
+			{
+				InitializeComponent();
+			}
+			LiveCheckerQueuePush();
+
+			this.SetTargetHandle(handleOfWindowToAttachTo);
+			this.isFullyClickThrough = isFullyClickThrough;
+			this.attachedWindowHandle = handleOfWindowToAttachTo;
+			this.TopMost = true;
+			this.FormBorderStyle = FormBorderStyle.None;
+		}
+		[DllImport("user32.dll", EntryPoint = "SetWindowLong")]
+		public static extern int SetWindowLong(IntPtr hWnd, int index, int newValue);
+
+		[DllImport("user32.dll", EntryPoint = "GetWindowLong")]
+		public static extern int GetWindowLong(IntPtr hWnd, int index);
+
+		[DllImport("user32.dll", EntryPoint = "SetParent", SetLastError = true)]
+		private static extern IntPtr SetParent(IntPtr hWndChild, IntPtr hWndNewParent);
+
+		protected override void Dispose(bool disposing)
+		{
+			// Repeated Dispose calls are no-ops once IsDisposed is true.
+			if (IsDisposed)
+			{
+				return;
+			}
+			DisposeManagedResources();
+			DisposeNativeResources();
+			GC.SuppressFinalize(this);
+			LiveCheckerQueuePop();
+		}
+		public void DisposeNativeResources()
+		{
+			if (IsDisposed) return;
+			base.Dispose(false);
+		}
+		public void DisposeManagedResources()
+		{
+			if (button1 != null && !button1.IsDisposed)
+            button1.Dispose();
+            base.Dispose(true);
+		}
+
+		public void LiveCheckerQueuePush()
+		{
+			ns1.LiveChecker.smethod_0(this);
+		}
+
+		public void LiveCheckerQueuePop()
+		{
+			ns1.LiveChecker.smethod_1(this);
+		}
+
+		protected override void OnFormClosing(FormClosingEventArgs e)
+		{
+			base.OnFormClosing(e);
+		}
+
+		/// <summary>
+		/// Never throws: every failure ends in the empty catch, and the finally still shows the
+		/// host window again if it was moved.
+		/// </summary>
+		public void RefreshLayeredWindow(bool isStartup = false)
+		{
+			bool hostMoved = false;
+			try
+			{
+				int num = 255;
+				// Nothing is drawn while the host has ScreenUpdating or EnableEvents turned off.
+				if (!ServiceLocator.GetHost().ScreenUpdating)
+				{
+					return;
+				}
+				if (!ServiceLocator.GetHost().EnableEvents)
+				{
+					return;
+				}
+				NativeWindowMethods.WindowRect hostRect = default(NativeWindowMethods.WindowRect);
+				IntPtr monitorHandle = IntPtr.Zero;
+				float num2 = ScreenUtility.smethod_3(attachedWindowHandle, ScreenUtility.GClass3.GEnum0.const_2, out monitorHandle);
+				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.list_0
+										   where info.intptr_0 == monitorHandle
+										   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
+				// On a miss, ScreenUtility.smethod_0 runs and the lookup is tried once more. A
+				// second miss leaves monitorInfo null, and the next dereference ends the refresh
+				// through the catch.
+				if (monitorInfo == null)
+				{
+					ScreenUtility.smethod_0();
+					monitorInfo = (from info in ScreenUtility.list_0
+								   where info.intptr_0 == monitorHandle
+								   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
+				}
+				// Single throws unless exactly one entry in list_0 has bool_0 set.
+				ScreenUtility.MonitorInfo monitorInfo2 = (from info in ScreenUtility.list_0
+																  where info.bool_0
+																  select info).Single<ScreenUtility.MonitorInfo>();
+				bool isPrimary = monitorInfo.intptr_0 == ScreenUtility.intptr_0;
+				// Runs only on the first refresh. On a non-primary monitor the host is hidden and
+				// moved to 0,0 at its own size without repainting.
+				if (!this.isPositioned)
+				{
+					if (!isPrimary)
+					{
+						// Set before the native calls so the finally restores visibility even if
+						// one of them throws.
+						hostMoved = true;
+
+						NativeWindowMethods.smethod_3(ServiceLocator.GetHost().imethod_24());
+						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().imethod_24(), 0);
+
+						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().imethod_24(), ref hostRect);
+						int num5 = hostRect.int_2 - hostRect.int_0;
+						int num6 = hostRect.int_3 - hostRect.int_1;
+
+						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().imethod_24(), 0, 0, num5, num6, false);
+
+					}
+					this.isPositioned = true;
+				}
+				NativeWindowMethods.WindowRect targetRect;
+				NativeWindowMethods.smethod_1(this.attachedWindowHandle, out targetRect);
+				int num4 = targetRect.int_2 - targetRect.int_0;
+				int num7 = targetRect.int_3 - targetRect.int_1;
+
+				NativeWindowMethods.WindowRect struct9 = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().imethod_33(out struct9);
+				NativeWindowMethods.WindowRect struct10 = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().imethod_34(out struct10);
+
+				// Example: a 1000x600 target with a 17 px-wide first rect and a 17 px-high second
+				// rect gives a 983x583 layer. A non-positive result skips drawing.
+				long num8 = Math.Abs(struct9.int_2 - struct9.int_0);
+				long num9 = Math.Abs(struct10.int_3 - struct10.int_1);
+
+				num4 = (int)(num4 - num8);
+				num7 = (int)(num7 - num9);
+				if ((num4) > 0 && (num7 ) > 0)
+				{
+					// Only the height is scaled off the primary monitor: 583 * 1.25 = 728.75,
+					// truncated to 728.
+					if (!isPrimary) num7 = (int)(num7 * num2);
+					this.Width = num4;
+					this.Height = num7;
+					using (Bitmap bitmap = new Bitmap(num4, num7))
+					{
+						Graphics graphics = Graphics.FromImage(bitmap);
+						try
+						{
+							graphics.CompositingQuality = CompositingQuality.HighQuality;
+							graphics.SmoothingMode = SmoothingMode.HighQuality;
+							// The drawing must finish and the Graphics must be disposed before
+							// GetHbitmap copies the bitmap.
+							if (this.drawHandler != null)
+							{
+								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, num2, monitorInfo.intptr_0);
+							}
+						}
+						finally
+						{
+							if (graphics != null)
+							{
+								graphics.Dispose();
+							}
+						}
+						IntPtr dc = LayeredWindowNative.GetDC(IntPtr.Zero);
+						IntPtr intptr2 = LayeredWindowNative.CreateCompatibleDC(dc);
+						IntPtr hbitmap = IntPtr.Zero;
+						IntPtr zero = IntPtr.Zero;
+						try
+						{
+							// A 32bpp HBITMAP keeps the per-pixel alpha that UpdateLayeredWindow
+							// blends with.
+							hbitmap = bitmap.GetHbitmap(Color.FromArgb(0));
+							zero = LayeredWindowNative.SelectObject(intptr2, hbitmap);
+							LayeredWindowNative.NativeSize size = new LayeredWindowNative.NativeSize(bitmap.Width, bitmap.Height);
+							LayeredWindowNative.NativePoint position = new LayeredWindowNative.NativePoint(0, 0);
+
+							if (!isPrimary)
+							{
+								// When the primary's factor is 1, the current monitor's factor is
+								// used. Example: top 200 with factor 1.5 gives Y = 200 * (1 - 1.5)
+								// = -100.
+								double optimalWidth = Math.Min((double)monitorInfo.method_2(), (double)monitorInfo2.method_2());
+								if (monitorInfo2.method_2() == 1) optimalWidth = monitorInfo.method_2();
+								position.Y = (int)(targetRect.int_1 * (1 - optimalWidth));
+
+								double optimalHeight = Math.Min((double)monitorInfo.method_0(), (double)monitorInfo2.method_0());
+								if (monitorInfo2.method_0() == 1) optimalHeight = monitorInfo.method_0();
+								position.X = (int)(targetRect.int_0 * (1 - optimalHeight));
+
+								// For factors above 1, X is taken from the offset inside the
+								// monitor. Example: left 2100, monitor X 1920, factor 1.25 gives
+								// 180 * -0.25 = -45.
+								if (optimalHeight > 1)
+								{
+									int s = targetRect.int_0 - monitorInfo.rectangle_0.X;
+									s = (int)(s * (1 - (double)monitorInfo.method_0()));
+									position.X = s;
+								}
+							}
+
+							LayeredWindowNative.BlendFunction blend = default(LayeredWindowNative.BlendFunction);
+							// 255 applies the bitmap's own alpha unchanged. AlphaFormat 1 is
+							// AC_SRC_ALPHA, and the final argument 2 is ULW_ALPHA.
+							blend.SourceConstantAlpha = (byte)num;
+							blend.AlphaFormat = 1;
+
+							// Called on every refresh but acts only once, before the first
+							// UpdateLayeredWindow.
+							AttachToParent(attachedWindowHandle);
+
+							LayeredWindowNative.NativePoint sourcePoint = new LayeredWindowNative.NativePoint(0,0);
+
+							LayeredWindowNative.UpdateLayeredWindow(Handle, dc, ref position, ref size, intptr2, ref sourcePoint, 0, ref blend, 2);
+						}
+						finally
+						{
+							LayeredWindowNative.ReleaseDC(IntPtr.Zero, dc);
+							if (hbitmap != IntPtr.Zero)
+							{
+								// The previous object is selected back first, because GDI does not
+								// delete a bitmap that is still selected into a DC.
+								LayeredWindowNative.SelectObject(intptr2, zero);
+								LayeredWindowNative.DeleteObject(hbitmap);
+							}
+							LayeredWindowNative.DeleteDC(intptr2);
+							LayeredWindowNative.DeleteDC(dc);
+							LayeredWindowNative.DeleteDC(hbitmap);
+							LayeredWindowNative.DeleteDC(zero);
+						}
+						// Puts the host back at its saved rectangle, this time with a repaint.
+						if (hostMoved)
+						{
+							int num10 = hostRect.int_2 - hostRect.int_0;
+							int num11 = hostRect.int_3 - hostRect.int_1;
+							NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().imethod_24(), hostRect.int_0, hostRect.int_1, num10, num11, true);
+						}
+					}
+				}
+			}
+			catch
+			{
+			}
+			finally
+			{
+				if (hostMoved)
+				{
+					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
+					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().imethod_24(), 1);
+					NativeWindowMethods.smethod_4(ServiceLocator.GetHost().imethod_24());
+				}
+			}
+		}
+
+		protected override CreateParams CreateParams
+		{
+			get
+			{
+				// Read when the handle is created, so isFullyClickThrough must be set before
+				// Handle is first used. WS_EX_TRANSPARENT lets mouse input fall through to the
+				// windows below.
+				CreateParams createParams = base.CreateParams;
+				if (isFullyClickThrough)
+				{
+					createParams.ExStyle |= 524320; // WS_EX_LAYERED | WS_EX_TRANSPARENT
+				}
+				else
+				{
+					createParams.ExStyle |= 524288; // WS_EX_LAYERED
+				}
+				return createParams;
+			}
+		}
+
+		private void InitializeComponent()
+		{
+            this.button1 = new System.Windows.Forms.Button();
+            this.SuspendLayout();
+            // 
+            // button1
+            // 
+            this.button1.Location = new System.Drawing.Point(0, 0);
+            this.button1.Name = "button1";
+            this.button1.Size = new System.Drawing.Size(75, 23);
+            this.button1.TabIndex = 0;
+            this.button1.Text = "button1";
+            this.button1.UseVisualStyleBackColor = true;
+            this.BackColor = System.Drawing.Color.Magenta;
+            // 
+            // PerPixelAlphaForm
+            // 
+            this.ClientSize = new System.Drawing.Size(284, 261);
+            this.Controls.Add(this.button1);
+            this.Name = "PerPixelAlphaForm";
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.TransparencyKey = System.Drawing.Color.Magenta;
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.PerPixelAlphaForm_FormClosing);
+            this.Shown += new System.EventHandler(this.PerPixelAlphaForm_Shown);
+            this.LocationChanged += new System.EventHandler(this.PerPixelAlphaForm_LocationChanged);
+            this.ResumeLayout(false);
+        }
+
+		private void PerPixelAlphaForm_FormClosing(object sender, FormClosingEventArgs e)
+		{
+		}
+
+		private void PerPixelAlphaForm_LocationChanged(object sender, EventArgs e)
+		{
+		}
+
+		private void PerPixelAlphaForm_Shown(object sender, EventArgs e)
+		{
+			// Sizes the form like RefreshLayeredWindow does, minus the same two rects, and places
+			// it at the attached window's top-left corner.
+			if (Utility.smethod_31())
+			{
+				NativeWindowMethods.WindowRect relativeToRectangle;
+				NativeWindowMethods.smethod_1(ServiceLocator.GetHost().imethod_25(), out relativeToRectangle);
+
+				NativeWindowMethods.WindowRect fixedWindowRectangle;
+				NativeWindowMethods.smethod_1(attachedWindowHandle, out fixedWindowRectangle);
+
+				int width = fixedWindowRectangle.int_2 - fixedWindowRectangle.int_0;
+				int height = fixedWindowRectangle.int_3 - fixedWindowRectangle.int_1;
+
+				NativeWindowMethods.WindowRect tracker;
+				ServiceLocator.GetHost().imethod_33(out tracker);
+				NativeWindowMethods.WindowRect struct10;
+				ServiceLocator.GetHost().imethod_34(out struct10);
+
+				width -= (tracker.int_2 - tracker.int_0);
+				height -= (struct10.int_3 - struct10.int_1);
+
+				Width = width;
+				Height = height;
+
+				Left = fixedWindowRectangle.int_0;
+				Top = fixedWindowRectangle.int_1;
+			}
+		}
+
+		private sealed class LayeredWindowNative
+		{
+			[DllImport("user32.dll", EntryPoint = "UpdateLayeredWindow", ExactSpelling = true, SetLastError = true)]
+			public static extern NativeResult UpdateLayeredWindow(IntPtr hwnd, IntPtr hdcDst, ref NativePoint pptDst, ref NativeSize psize, IntPtr hdcSrc, ref NativePoint pptSrc, int crKey, ref BlendFunction pblend, int dwFlags);
+
+			[DllImport("user32.dll", EntryPoint = "GetDC", ExactSpelling = true, SetLastError = true)]
+			public static extern IntPtr GetDC(IntPtr hWnd);
+
+			[DllImport("user32.dll", EntryPoint = "ReleaseDC", ExactSpelling = true)]
+			public static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
+
+			[DllImport("gdi32.dll", EntryPoint = "CreateCompatibleDC", ExactSpelling = true, SetLastError = true)]
+			public static extern IntPtr CreateCompatibleDC(IntPtr hDC);
+
+			[DllImport("gdi32.dll", EntryPoint = "DeleteDC", ExactSpelling = true, SetLastError = true)]
+			public static extern NativeResult DeleteDC(IntPtr hdc);
+
+			[DllImport("gdi32.dll", EntryPoint = "SelectObject", ExactSpelling = true)]
+			public static extern IntPtr SelectObject(IntPtr hDC, IntPtr hObject);
+
+			[DllImport("gdi32.dll", EntryPoint = "DeleteObject", ExactSpelling = true, SetLastError = true)]
+			public static extern NativeResult DeleteObject(IntPtr hObject);
+
+			public struct NativePoint
+			{
+				public int X;
+				public int Y;
+
+				public NativePoint(int x, int y)
+				{
+					X = x;
+					Y = y;
+				}
+			}
+
+			public struct NativeSize
+			{
+				public int Width;
+				public int Height;
+
+				public NativeSize(int width, int height)
+				{
+					Width = width;
+					Height = height;
+				}
+			}
+
+			public enum NativeResult
+			{
+				False = 0,
+				True = 1
+			}
+
+			[StructLayout(LayoutKind.Sequential, Pack = 1)]
+			public struct BlendFunction
+			{
+				public byte BlendOp;
+				public byte BlendFlags;
+				public byte SourceConstantAlpha;
+				public byte AlphaFormat;
+			}
+		}
+	}
+}
