@@ -1,4 +1,3 @@
-using JalbeVex.CommonForExcelAddins.Utilities.Log;
 using JalbeVex.Common.Services;
 using JalbeVex.CommonForExcelAddins.Services;
 
@@ -8,7 +7,7 @@ namespace Clipboard
 	{
 		public void SetTextWithRetries(string text)
 		{
-            Native.ClipboardHelper2.SetTextWithRetries(text);
+            ExcelSupport.ClipboardHelper2.SetTextWithRetries(text);
 		}
 	}
 }

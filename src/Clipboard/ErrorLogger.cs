@@ -5,6 +5,7 @@ using JalbeVex.Common.Services;
 using FormulaEvaluation;
 using FormulaMath;
 using Native;
+using ExcelSupport;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -64,10 +65,15 @@ internal sealed class ErrorLogger : ILoggerService
 		}
 	}
 
+	public void WriteError(string message, Exception ex)
+	{
+		WriteLogEntry("ERROR: " + message + " - " + ex?.Message + ". Stacktrace: " + ex?.StackTrace);
+	}
+
 	private static void LogExceptionToFile(Exception exception)
 	{
 		Version version = Assembly.GetExecutingAssembly().GetName().Version;
-		string entry = $"{Environment.NewLine} [version {version}]{DateTime.Now:yyyy-MM-dd mm:ss fff} - {exception.Message}. Stacktrace: {exception.StackTrace}{Environment.NewLine}{Environment.NewLine}";
+		string entry = $"{Environment.NewLine} [version {version}]{DateTime.Now:yyyy-MM-dd HH:mm:ss fff} - {exception.Message}. Stacktrace: {exception.StackTrace}{Environment.NewLine}{Environment.NewLine}";
 		WriteLogEntry("ERROR: " + entry);
 	}
 

@@ -1,6 +1,7 @@
 namespace ClipboardTools;
 
 using Native;
+using ExcelSupport;
 using FormulaEvaluation;
 using JalbeVex.CommonForExcelAddins.Utilities;
 

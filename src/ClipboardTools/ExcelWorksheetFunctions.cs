@@ -110,7 +110,7 @@ namespace ClipboardTools
 				{
 					throw new Exception("[multiple cells]");
 				}
-				string text3 = ServiceLocator.GetHost().imethod_28();
+				string text3 = ServiceLocator.GetHost().GetActiveWorkbookName();
 				if (text.Contains("!"))
 				{
 					string[] array2 = text.Split(new char[]

@@ -4,13 +4,13 @@ using System.Globalization;
 using System.Linq;
 using JalbeVex;
 using JalbeVex.Common;
-using JalbeVex.Common.Parsers.FormulaParser;
+using static JalbeVex.Common.Parsers.FormulaParser;
 using JalbeVex.Common.Services.Enums;
 using Microsoft.Office.Interop.Excel;
 using FormulaEvaluation;
 using FormulaResults;
 using Extensions;
-using ns24;
+using MathViewInterop;
 using ExcelAddinHelpers;
 using MathViewRangeStyles = JalbeVex.Common.Services.Enums.SettingsEnums.MathViewRangeStyles;
 using DecimalPlaceRules = JalbeVex.Common.Utility.DecimalPlaceRules;
@@ -112,10 +112,10 @@ namespace ClipboardTools
 			// is fetched and read.
 			if (token.class4_0.bool_1)
 			{
-				ReferenceParser.ParsedReference reference = new ReferenceParser.ParsedReference(input);
-				rangeSheetName = reference.string_4;
-				r1c1Address = reference.string_2;
-				fullAddress = reference.string_3;
+				ExcelWorksheetFunctions.ExcelRangeReference reference = new ExcelWorksheetFunctions.ExcelRangeReference(input);
+				rangeSheetName = reference.SheetName;
+				r1c1Address = reference.ResolvedAddress;
+				fullAddress = reference.DisplayAddress;
 				cellText = reference.Text.Trim();
 				column = reference.Column;
 				row = reference.Row;
@@ -133,7 +133,7 @@ namespace ClipboardTools
 				fullAddress = RangeExtensions.GetFullAddress(range).Replace("$", "");
 				cellText = range.Text.ToString().Trim();
 				column = range.Column;
-				row = range.Column;
+				row = range.Row;
 			}
 			string result = string.Empty;
 			switch (rangeStyle)
@@ -157,7 +157,7 @@ namespace ClipboardTools
 				{
 					// Case follows the first letter. "Alpha" becomes "ALPHA" and maps to the
 					// capital glyph, while "alpha" or "aLPHA" maps to the lower-case one.
-					string letterKey = GroupingCharacterRules.smethod_11(name, '\\');
+					string letterKey = GroupingCharacterRules.TrimBack(name, '\\');
 					if (!string.IsNullOrWhiteSpace(letterKey) && char.IsUpper(letterKey[0]))
 					{
 						letterKey = letterKey.ToUpperInvariant();
@@ -173,7 +173,7 @@ namespace ClipboardTools
 			}
 			case MathViewRangeStyles.FormattedValue:
 			{
-				CellOutcomes.CellResult cellResult = ServiceLocator.GetHost().imethod_50(sourceRange, input, false, activeSheetName, out _);
+				CellOutcomes.CellResult cellResult = ServiceLocator.GetHost().ResolveRange(sourceRange, input, false, activeSheetName, out _);
 				if (cellResult.method_0() && !cellResult.method_2())
 				{
 					// Here the address is shown instead of the cell text. It is the short R1C1
@@ -194,15 +194,15 @@ namespace ClipboardTools
 					result = cellText;
 					break;
 				}
-				CellOutcomes.CellResult valueResult = ServiceLocator.GetHost().imethod_50(sourceRange, input, false, activeSheetName, out _);
+				CellOutcomes.CellResult valueResult = ServiceLocator.GetHost().ResolveRange(sourceRange, input, false, activeSheetName, out _);
 				if (valueResult.method_0() && !valueResult.method_2())
 				{
 					result = ((string.Compare(rangeSheetName, activeSheetName, StringComparison.OrdinalIgnoreCase) == 0) ? r1c1Address : fullAddress);
 				}
-				else if (GroupingCharacterRules.smethod_6(valueResult.string_0))
+				else if (GroupingCharacterRules.IsNumeric(valueResult.string_0))
 				{
 					result = valueResult.string_0;
-					result = Utility.smethod_33(result, decimalPlaceRules);
+					result = Utility.FormatValue(result, decimalPlaceRules);
 				}
 				else
 				{
@@ -241,9 +241,9 @@ namespace ClipboardTools
 					throw new NotImplementedException("RangeStyle not handled yet: " + rangeStyle);
 				}
 				string neighbourText = "";
-				// No neighbour text is looked up when column is 1. The result then comes from the
-				// fallback or the address.
-				if (column > 1)
+				// No neighbour text is looked up in column 1 (left) or row 1 (above). The result then
+				// comes from the fallback or the address.
+				if ((rangeStyle == MathViewRangeStyles.CellToLeft || rangeStyle == MathViewRangeStyles.CellToLeftAllowFormulas) ? column > 1 : row > 1)
 				{
 					if (token.class4_0.bool_1)
 					{
@@ -252,7 +252,7 @@ namespace ClipboardTools
 						// example, Sheet1!R5C3 gives Sheet1!R5C2 to the left and Sheet1!R4C3
 						// above.
 						neighbourAddress = ((rangeStyle != MathViewRangeStyles.CellToLeft && rangeStyle != MathViewRangeStyles.CellToLeftAllowFormulas) ? ((rangeStyle == MathViewRangeStyles.CellAbove || rangeStyle == MathViewRangeStyles.CellAboveAllowFormulas) ? $"{input.Substring(0, input.IndexOf("!"))}!R{row - 1}C{column}" : throw new NotImplementedException($"Unexpected rangeStyle: {rangeStyle}")) : $"{input.Substring(0, input.IndexOf("!"))}!R{row}C{column - 1}");
-						neighbourText = ReferenceParser.smethod_0(neighbourAddress);
+						neighbourText = ExcelWorksheetFunctions.EvaluateMacro(neighbourAddress);
 					}
 					else
 					{
@@ -288,7 +288,7 @@ namespace ClipboardTools
 					// Trailing separators are stripped from labels, so "x =" gives "x" and "Rate:"
 					// gives "Rate".
 					neighbourText = neighbourText.TrimEnd(' ', '=', ':').Trim();
-					string letterKey = GroupingCharacterRules.smethod_11(neighbourText, '\\');
+					string letterKey = GroupingCharacterRules.TrimBack(neighbourText, '\\');
 					if (!string.IsNullOrWhiteSpace(letterKey) && char.IsUpper(letterKey[0]))
 					{
 						letterKey = letterKey.ToUpperInvariant();
@@ -330,7 +330,7 @@ namespace ClipboardTools
 			{
 				string sheetPrefix = ((!reference.Contains("!")) ? "" : (reference.Split('!')[0] + "!"));
 				string input = (reference.Contains("!") ? reference.Split('!')[1] : reference);
-				result = EquationConverter.smethod_8(input, sheetPrefix);
+				result = EquationConverter.FormatAddressWithPrefix(input, sheetPrefix);
 			}
 			else
 			{
@@ -372,8 +372,8 @@ namespace ClipboardTools
 			{
 				string sheetPrefix = ((!reference.Contains("!")) ? "" : (reference.Split('!')[0] + "!"));
 				string input = (reference.Contains("!") ? reference.Split('!')[1] : reference);
-				GroupingCharacterRules.smethod_10(input, out List<string> _, out List<string> _);
-				return EquationConverter.smethod_8(input, sheetPrefix);
+				GroupingCharacterRules.SplitAddress(input, out List<string> _, out List<string> _);
+				return EquationConverter.FormatAddressWithPrefix(input, sheetPrefix);
 			}
 			return reference;
 		}

@@ -337,9 +337,9 @@ namespace DocumentExport
                 {
                     ScriptFormat currentFormatting;
 
-                    if (textTransformItem.GetFlags().IsSubscript())
+                    if (textTransformItem.GetFlags().GetSubscript())
                         currentFormatting = isSubscriptFormatting;
-                    else if (textTransformItem.GetFlags().IsSuperscript())
+                    else if (textTransformItem.GetFlags().GetSuperscript())
                         currentFormatting = isSuperscriptFormatting;
                     else
                         currentFormatting = isPlainFormatting;

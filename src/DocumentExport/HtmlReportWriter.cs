@@ -125,15 +125,15 @@ namespace DocumentExport
         private void AppendInputRow(ParameterItem item)
         {
             builder.Append("<tr>");
-            builder.Append("<td class=\"equation line-left\">`" + GroupingCharacterRules.smethod_13(item.Name, "\\") + "`</td>");
-            builder.Append("<td class=\"right\">`" + GroupingCharacterRules.smethod_13(item.Value, "\\") + "`</td>");
+            builder.Append("<td class=\"equation line-left\">`" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(item.Name, "\\") + "`</td>");
+            builder.Append("<td class=\"right\">`" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(item.Value, "\\") + "`</td>");
             if (string.IsNullOrWhiteSpace(item.Unit))
             {
                 builder.Append("<td>-</td>");
             }
             else
             {
-                builder.Append("<td>`" + GroupingCharacterRules.smethod_13(item.Unit, "\\") + "`</td>");
+                builder.Append("<td>`" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(item.Unit, "\\") + "`</td>");
             }
             builder.Append("<td>" + WebUtility.HtmlEncode(item.Comment) + "</td>");
             if (Settings.Instance.WordWriter_ShowCellAddresses)
@@ -152,7 +152,7 @@ namespace DocumentExport
             builder.Append("<td class=\"line-left line-right\">&nbsp;</td>");
             builder.Append("</tr>");
             builder.Append("<tr>");
-            builder.Append("<td class=\"line-left\">`" + GroupingCharacterRules.smethod_13(cell.Name, "\\") + "`</td>");
+            builder.Append("<td class=\"line-left\">`" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.Name, "\\") + "`</td>");
             if (Settings.Instance.WordWriter_ShowCellAddresses)
             {
                 builder.Append(string.Format("<td colspan=\"{0}\">`{1}`</td>", GetColumnCount() - 3, cell.GetSourceSheet()));
@@ -169,7 +169,7 @@ namespace DocumentExport
                 builder.Append("<tr>");
                 builder.Append("<td class=\"line-left\"></td>");
                 builder.Append(string.Format("<td colspan=\"{0}\" class=\"faded value-function\">`{1}`</td>", GetColumnCount() - 2, cell.GetSourceRange()));
-                builder.Append("<td class=\"line-left line-right\">= `" + GroupingCharacterRules.smethod_13(cell.GetSourceFile(), "\\") + "&nbsp;" + GroupingCharacterRules.smethod_13(cell.Unit, "\\") + "`</td>");
+                builder.Append("<td class=\"line-left line-right\">= `" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.GetSourceFile(), "\\") + "&nbsp;" + GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.Unit, "\\") + "`</td>");
                 builder.Append("</tr>");
             }
             builder.Append("<tr class=\"blank-row\">");

@@ -17,7 +17,7 @@ namespace ExcelAddinHelpers
         {
             // Disposed controls are skipped, since reading Handle on them is not possible.
             if (!control.IsDisposed)
-                NativeWindowMethods.DisableRedraw(control.Handle);
+                MathViewInterop.EquationConverter.SuspendRedraw(control.Handle);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace ExcelAddinHelpers
             {
                 // Redrawing is enabled before Refresh so the refresh actually paints the changes
                 // made while suspended.
-                NativeWindowMethods.EnableRedraw(control.Handle);
+                MathViewInterop.EquationConverter.ResumeRedraw(control.Handle);
                 control.Refresh();
             }
         }

@@ -67,7 +67,7 @@ namespace ExcelAddinHelpers
             {
                 // Matches on the full name as returned by FullName(), not the short workbook name;
                 // returns null when no open workbook matches.
-                if (wb.FullName() == name)
+                if (wb.FullName == name)
                 {
                     return wb;
                 }

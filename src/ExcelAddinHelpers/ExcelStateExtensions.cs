@@ -15,35 +15,35 @@ namespace ExcelAddinHelpers
         {
             // Both host event flags are saved first so the finally block can put them back even if
             // reading DisplayAlerts throws.
-            bool bEvtEnabled = ServiceLocator.GetHost().EventsEnabled();
-            bool bEnableEvts = ServiceLocator.GetHost().EnableEvents();
+            bool bEvtEnabled = ServiceLocator.GetHost().IsTrackingEnabled();
+            bool bEnableEvts = ServiceLocator.GetHost().EnableEvents;
             var havealert = false;
             try
             {
                 //Set these properties in one go
-                ServiceLocator.GetHost().SetEventsEnabled(true);
-                ServiceLocator.GetHost().SetEnableEvents(true);
+                ServiceLocator.GetHost().SetTrackingEnabled(true);
+                ServiceLocator.GetHost().EnableEvents = true;
                 havealert = application.DisplayAlerts;
             }
             finally
             {
-                ServiceLocator.GetHost().SetEventsEnabled(bEvtEnabled); ServiceLocator.GetHost().SetEnableEvents(bEnableEvts);
+                ServiceLocator.GetHost().SetTrackingEnabled(bEvtEnabled); ServiceLocator.GetHost().EnableEvents = bEnableEvts;
             }
             return havealert;
         }
 
         public static void SetDisplayAlerts(this Excel.Application application, bool value)
         {
-            bool bEvtEnabled = ServiceLocator.GetHost().EventsEnabled();
-            bool bEnableEvts = ServiceLocator.GetHost().EnableEvents();
+            bool bEvtEnabled = ServiceLocator.GetHost().IsTrackingEnabled();
+            bool bEnableEvts = ServiceLocator.GetHost().EnableEvents;
             try
             {
                 // Nothing is changed while a cell is being edited; errors are swallowed, so the
                 // call may silently leave DisplayAlerts as it was.
                 if (!ServiceLocator.GetHost().IsExcelInEditMode)
                 {
-                    ServiceLocator.GetHost().SetEventsEnabled(true);
-                    ServiceLocator.GetHost().SetEnableEvents(true);
+                    ServiceLocator.GetHost().SetTrackingEnabled(true);
+                    ServiceLocator.GetHost().EnableEvents = true;
                     if (application.DisplayAlerts != value)
                         application.DisplayAlerts = value;
                 }
@@ -54,7 +54,7 @@ namespace ExcelAddinHelpers
             finally
             {
                 // Restores both flags to their saved values whether or not the change succeeded.
-                ServiceLocator.GetHost().SetEventsEnabled(bEvtEnabled); ServiceLocator.GetHost().SetEnableEvents(bEnableEvts);
+                ServiceLocator.GetHost().SetTrackingEnabled(bEvtEnabled); ServiceLocator.GetHost().EnableEvents = bEnableEvts;
             }
         }
         #endregion

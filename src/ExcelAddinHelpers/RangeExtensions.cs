@@ -134,7 +134,7 @@ namespace ExcelAddinHelpers
 			try
 			{
 				Range cells = range.SpecialCells(cellType);
-				return ServiceLocator.GetHost().imethod_48(range, cells);
+				return ServiceLocator.GetHost().IntersectRanges(range, cells);
 			}
 			catch (Exception)
 			{

@@ -1,5 +1,5 @@
 using ExcelDna.Integration;
-using ns24;
+using MathViewInterop;
 using System;
 
 namespace ExcelAddinHelpers;
@@ -17,11 +17,11 @@ internal static class SheetReferenceFormatter
 		int num3 = reference.ColumnLast + 1;
 		int num4 = reference.RowFirst + 1;
 		int num5 = reference.RowLast + 1;
-		str = "!" + EquationConverter.smethod_1(num2) + num4;
+		str = "!" + EquationConverter.ToColumnLetters(num2) + num4;
 		// A single cell gets no range suffix; otherwise the last cell is appended, as in !A1:C4.
 		if (num == 0)
 		{
-			str = str + ":" + EquationConverter.smethod_1(num3) + num5;
+			str = str + ":" + EquationConverter.ToColumnLetters(num3) + num5;
 		}
 		// Embedded quotes are doubled so the quoted sheet name stays valid.
 		return "'" + value.ToString().Replace("'", "''") + "'" + str;

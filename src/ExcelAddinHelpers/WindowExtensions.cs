@@ -34,21 +34,21 @@ namespace ExcelAddinHelpers
 
         public static double GetZoom(this Window window)
         {
-            bool previousFirst = FormulaEvaluation.ServiceLocator.GetHost().imethod_37();
-            bool previousSecond = FormulaEvaluation.ServiceLocator.GetHost().imethod_35();
+            bool previousFirst = FormulaEvaluation.ServiceLocator.GetHost().IsTrackingEnabled();
+            bool previousSecond = FormulaEvaluation.ServiceLocator.GetHost().EnableEvents;
             double result;
             try
             {
-                FormulaEvaluation.ServiceLocator.GetHost().imethod_38(true);
-                FormulaEvaluation.ServiceLocator.GetHost().imethod_36(true);
+                FormulaEvaluation.ServiceLocator.GetHost().SetTrackingEnabled(true);
+                FormulaEvaluation.ServiceLocator.GetHost().EnableEvents = true;
                 result = (double)window.Zoom;
             }
             finally
             {
                 // Restored in finally so both host settings get their earlier values back even
                 // when reading Zoom throws.
-                FormulaEvaluation.ServiceLocator.GetHost().imethod_38(previousFirst);
-                FormulaEvaluation.ServiceLocator.GetHost().imethod_36(previousSecond);
+                FormulaEvaluation.ServiceLocator.GetHost().SetTrackingEnabled(previousFirst);
+                FormulaEvaluation.ServiceLocator.GetHost().EnableEvents = previousSecond;
             }
             return result;
         }

@@ -15,7 +15,7 @@ namespace ExcelDialogAutomation
 			var process = Process.GetProcessesByName("excel").FirstOrDefault();
 			if (process != null)
 			{
-				NativeWindowMethods.smethod_0(process.MainWindowHandle, false);
+				NativeWindowMethods.BringWindowToTop(process.MainWindowHandle, false);
 				HookObjectCreate();
 				// Ctrl+1 opens the cell-format dialog the hook waits for.
 				SendKeys.SendWait("^(1)");

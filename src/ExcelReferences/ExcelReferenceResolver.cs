@@ -230,7 +230,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			tokens.Clear();
 			// The root must be set before BuildIndex, because the index is built by walking down
 			// from it.
-			rootToken = graphProcessor.method_3(false, true);
+			rootToken = graphProcessor.Parse(false, true);
 			BuildIndex();
 		}
 
@@ -290,9 +290,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			// Keys must be unique across the whole tree. Dictionary.Add throws on a duplicate key,
 			// which would abort construction.
 			tokens.Add(token.string_1, token);
-			for (int i = 0; i < token.list_0.Count; i++)
+			for (int i = 0; i < token.ListOfToken.Count; i++)
 			{
-				AddToken(token.list_0[i]);
+				AddToken(token.ListOfToken[i]);
 			}
 		}
 
@@ -311,7 +311,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			// excluded.
 			if (pair.Value.class4_0 != null && pair.Value.class4_0.Type == JalbeVex.Common.Parsers.FormulaParser.ExcelFormulaTokenType.Operand)
 			{
-				return pair.Value.class4_0.method_2() == FormulaTokenKind.const_7;
+				return pair.Value.class4_0.method_2() == FormulaTokenKind.Range;
 			}
 			return false;
 		}
@@ -437,7 +437,7 @@ namespace JalbeVex.CommonForExcelAddins.Globalization
 		private void LoadEntries()
 		{
 			entries = new Dictionary<string, TranslationEntry>();
-			string xml = ns24.EquationConverter.smethod_0(resourceAssembly, resourceName);
+			string xml = MathViewInterop.EquationConverter.ReadManifestResource(resourceAssembly, resourceName);
 			XmlDocument document = new XmlDocument();
 			// External entities and DTD resources are not resolved while parsing the embedded XML.
 			document.XmlResolver = null;

@@ -5,6 +5,10 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
+using FormulaEvaluation;
+using JalbeVex.Common.Services;
+using Native;
+
 namespace ExcelSupport
 {
     internal sealed class ClipboardHelper
@@ -99,12 +103,21 @@ namespace ExcelSupport
             return false;
         }
 
+        /// <summary>
+        /// WaitForClipboardRelease for Excel's window: the workbook window in Excel 2013 and later, the application window before.
+        /// </summary>
+        public static bool WaitForClipboard(int timeoutMs, bool isNewExcelVersion)
+        {
+            IExcelHost host = ServiceLocator.GetHost();
+            return WaitForClipboardRelease(timeoutMs, isNewExcelVersion ? host.GetActiveWindowHandle() : host.GetMainWindowHandle());
+        }
+
         public static void SetTextWithRetries(string text)
         {
             // Closes the clipboard first so SetDataObject can open it. That call retries 5 times,
             // 50 ms apart, and copy false means the text is not kept after the process exits.
             NativeWindowMethods.CloseClipboard();
-            Clipboard.SetDataObject(text, false, 5, 50);
+            System.Windows.Forms.Clipboard.SetDataObject(text, false, 5, 50);
         }
     }
 }

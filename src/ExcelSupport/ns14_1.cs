@@ -6,7 +6,7 @@ using System.IO;
 using System.Security.AccessControl;
 using System.Threading;
 using System.Windows.Forms;
-using JalbeVex.Common.Utility;
+using static JalbeVex.Common.Utility;
 using Microsoft.Win32;
 using ns1;
 

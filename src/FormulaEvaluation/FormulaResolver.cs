@@ -152,7 +152,7 @@ namespace FormulaEvaluation
 				TimeSpan elapsed = TimeSpan.Zero;
 				try
 				{
-					ServiceLocator.GetHost().imethod_32(true);
+					ServiceLocator.GetHost().SetSuspended(true);
 					if (formula == null)
 					{
 						formula = "";
@@ -169,7 +169,7 @@ namespace FormulaEvaluation
 					}
 					if (ServiceLocator.GetHost().ActiveWorkbook == null)
 					{
-						RangeAddressHelper.smethod_14(targetCell.Worksheet).Activate();
+						RangeAddressHelper.GetParentWorkbook(targetCell.Worksheet).Activate();
 					}
 					foreach (object item in ExcelApplicationExtensions.GetWorksheets(ServiceLocator.GetHost().App))
 					{
@@ -240,7 +240,7 @@ namespace FormulaEvaluation
 									string sheetPrefix = "";
 									if (ServiceLocator.GetHost().App.ActiveSheet == null)
 									{
-										RangeAddressHelper.smethod_14(targetCell.Worksheet).Activate();
+										RangeAddressHelper.GetParentWorkbook(targetCell.Worksheet).Activate();
 										targetCell.Worksheet.Activate();
 									}
 									if (resultRange.Worksheet != ServiceLocator.GetHost().App.ActiveSheet)
@@ -533,7 +533,7 @@ namespace FormulaEvaluation
 				{
 					// Always paired with the imethod_32(true) call at the start, even when
 					// evaluation throws.
-					ServiceLocator.GetHost().imethod_32(false);
+					ServiceLocator.GetHost().SetSuspended(false);
 				}
 			}
 			finally

@@ -100,7 +100,7 @@ namespace Licensing
 		{
 			string addinLicenseXml = "";
 			string studioLicenseXml = "";
-			RegistryKey addinKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.smethod_0(), RegistryKeyPermissionCheck.ReadSubTree);
+			RegistryKey addinKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.GetRegistryProductName(), RegistryKeyPermissionCheck.ReadSubTree);
 			RegistryKey studioKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadSubTree);
 			LicenseResult result;
 			// The files are a fallback that is read only when neither registry key exists. Their
@@ -121,12 +121,12 @@ namespace Licensing
 				studioLicenseXml = this.ReadStudioLicenseFile().Trim();
 				if (!string.IsNullOrWhiteSpace(addinLicenseXml))
 				{
-					addinKey = RegistryHelper.smethod_1(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.smethod_0(), RegistryKeyPermissionCheck.ReadWriteSubTree);
+					addinKey = RegistryHelper.OpenOrCreateSubKey(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.GetRegistryProductName(), RegistryKeyPermissionCheck.ReadWriteSubTree);
 					addinKey.SetValue("License", addinLicenseXml);
 				}
 				if (!string.IsNullOrWhiteSpace(studioLicenseXml))
 				{
-					studioKey = RegistryHelper.smethod_1(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadWriteSubTree);
+					studioKey = RegistryHelper.OpenOrCreateSubKey(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadWriteSubTree);
 					studioKey.SetValue("License", studioLicenseXml);
 				}
 			}
@@ -227,9 +227,9 @@ namespace Licensing
 			string url = "https://api.jalbevex.example".TrimEnd(new char[]
 			{
 				'/'
-			}) + "/license/trial/" + UpdateHelper.string_0 + "/" + Uri.EscapeDataString(email) + "/" + Uri.EscapeDataString(this.machineId);
+			}) + "/license/trial/" + UpdateHelper.ProductCode + "/" + Uri.EscapeDataString(email) + "/" + Uri.EscapeDataString(this.machineId);
 			string value = this.DownloadWithRetry(url, 3);
-			RegistryHelper.smethod_1(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.smethod_0(), RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", value);
+			RegistryHelper.OpenOrCreateSubKey(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.GetRegistryProductName(), RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", value);
 		}
 
 		private string ReadAddinLicenseFile()
@@ -268,12 +268,12 @@ namespace Licensing
 			{
 				return true;
 			}
-			if (product == UpdateHelper.string_0)
+			if (product == UpdateHelper.ProductCode)
 			{
 				return true;
 			}
 			string currentProduct;
-			if ((currentProduct = UpdateHelper.string_0) != null)
+			if ((currentProduct = UpdateHelper.ProductCode) != null)
 			{
 				if (currentProduct == "FD_NAV" && product == "GoToSheet")
 				{
@@ -576,7 +576,7 @@ namespace Licensing
 			else if (!string.IsNullOrWhiteSpace(Utility.smethod_36()))
 			{
 				byInstallId = true;
-				requestUriString = this.BuildFullLicenseByInstallIdUrl(Utility.smethod_36(), UpdateHelper.string_0);
+				requestUriString = this.BuildFullLicenseByInstallIdUrl(Utility.smethod_36(), UpdateHelper.ProductCode);
 			}
 			try
 			{
@@ -593,11 +593,11 @@ namespace Licensing
 				}
 				if (isStudio)
 				{
-					RegistryHelper.smethod_1(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", licenseXml);
+					RegistryHelper.OpenOrCreateSubKey(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", licenseXml);
 				}
 				else
 				{
-					RegistryHelper.smethod_1(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.smethod_0(), RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", licenseXml);
+					RegistryHelper.OpenOrCreateSubKey(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.GetRegistryProductName(), RegistryKeyPermissionCheck.ReadWriteSubTree).SetValue("License", licenseXml);
 				}
 			}
 			catch
@@ -637,7 +637,7 @@ namespace Licensing
 		{
 			try
 			{
-				RegistryKey addinKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.smethod_0(), RegistryKeyPermissionCheck.ReadWriteSubTree);
+				RegistryKey addinKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\" + UpdateHelper.GetRegistryProductName(), RegistryKeyPermissionCheck.ReadWriteSubTree);
 				RegistryKey studioKey = RegistryHelper.smethod_0(Registry.CurrentUser, "Software\\JalbeVex\\JalbeVex Studio", RegistryKeyPermissionCheck.ReadWriteSubTree);
 				try
 				{

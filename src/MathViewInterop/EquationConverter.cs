@@ -9,7 +9,7 @@ using System.Text;
 using Microsoft.Office.Interop.Excel;
 
 using JalbeVex.Common;
-using JalbeVex.Common.Parsers.FormulaParser;
+using static JalbeVex.Common.Parsers.FormulaParser;
 using JalbeVex.Common.Services.Enums;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using JalbeVex.CommonForExcelAddins.Models.Math.Enums;
@@ -113,7 +113,7 @@ namespace MathViewInterop
             Workbook workbook = (Workbook)worksheet.Parent;
             try
             {
-                IDictionary<Worksheet, IList<Shape>> dictionary = workbook.FindShapesByName(shapeName);
+                IDictionary<Worksheet, IList<Shape>> dictionary = workbook.GetShapes(shapeName);
                 if (dictionary.Keys.Count != 0)
                 {
                     foreach (Worksheet shapeSheet in dictionary.Keys)
@@ -222,7 +222,7 @@ namespace MathViewInterop
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellAboveLeft)
                 {
-                    Range aboveLeftCell = (range.Row > 1) ? range.Offset[-1, -1] : range;
+                    Range aboveLeftCell = (range.Row > 1 && range.Column > 1) ? range.Offset[-1, -1] : range;
                     targetCell = aboveLeftCell;
                     top = (float)(double)aboveLeftCell.Top + (float)num;
                     left = (float)(double)aboveLeftCell.Left + (float)num;
@@ -242,7 +242,7 @@ namespace MathViewInterop
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellBelowLeft)
                 {
-                    Range belowLeftCell = range.Offset[1, -1];
+                    Range belowLeftCell = (range.Column > 1) ? range.Offset[1, -1] : range;
                     targetCell = belowLeftCell;
                     top = (float)(double)belowLeftCell.Top + (float)num;
                     left = (float)(double)belowLeftCell.Left + (float)num;
@@ -411,8 +411,8 @@ namespace MathViewInterop
             }
             int position = 0;
             string formulaText = formula;
-            HashSet<string> defaults = ServiceLocator.GetHost().GetDefaults();
-            HashSet<string> functions = ServiceLocator.GetHost().GetFunctions();
+            HashSet<string> defaults = ServiceLocator.GetHost().GetNameSet();
+            HashSet<string> functions = ServiceLocator.GetHost().GetWorkbookNameSet();
             GraphProcessor graphProcessor = new GraphProcessor(excelStatus, ref formulaText, ref position, ServiceLocator.GetHost().GetSheetNames(), range, defaults, functions, false, null);
             Token token = graphProcessor.Parse(false, true);
             string text = null;
@@ -509,7 +509,7 @@ namespace MathViewInterop
         public static string GetRangeText(Range range, SettingsEnums.MathViewRangeStyles rangeStyle, SettingsEnums.MathViewRangeStyles? fallbackStyle, bool useSafeIds, UnicodeMathEquationProcessor.Modes mode)
         {
             string str = string.Empty;
-            if (rangeStyle == SettingsEnums.MathViewRangeStyles.AddressOnly)
+            if (rangeStyle == SettingsEnums.MathViewRangeStyles.AddressOnly || rangeStyle == SettingsEnums.MathViewRangeStyles.Address)
             {
                 str = ((!useSafeIds) ? range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "") : EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), ""));
             }
@@ -730,11 +730,11 @@ namespace MathViewInterop
                     // Any part that is not Result is written back as Formula.
                     if (partStyle.Type == PartType.Result)
                     {
-                        stringBuilder.Append(string.Format("{{Result:{0}}}", partStyle.RangeStyle()));
+                        stringBuilder.Append(string.Format("{{Result:{0}}}", partStyle.RangeStyle));
                     }
                     else
                     {
-                        stringBuilder.Append(string.Format("{{Formula:{0}}}", partStyle.RangeStyle()));
+                        stringBuilder.Append(string.Format("{{Formula:{0}}}", partStyle.RangeStyle));
                     }
                 }
             }
@@ -845,10 +845,10 @@ namespace MathViewInterop
                             bool useSafeIds = true;
                             if (partStyle.Type == PartType.Result)
                             {
-                                string text = EquationConverter.GetRangeText(range, partStyle.RangeStyle(), new SettingsEnums.MathViewRangeStyles?(rangeStyle), useSafeIds, mode);
+                                string text = EquationConverter.GetRangeText(range, partStyle.RangeStyle, new SettingsEnums.MathViewRangeStyles?(rangeStyle), useSafeIds, mode);
                                 // Numeric values are rounded through the decimal rules, except
                                 // FormattedValue, which keeps the text Excel displays.
-                                if (partStyle.RangeStyle() != SettingsEnums.MathViewRangeStyles.FormattedValue && GroupingCharacterRules.IsNumeric(text))
+                                if (partStyle.RangeStyle != SettingsEnums.MathViewRangeStyles.FormattedValue && GroupingCharacterRules.IsNumeric(text))
                                 {
                                     text = Utility.FormatValue(text, decimalRules);
                                 }
@@ -862,7 +862,7 @@ namespace MathViewInterop
                                 int length = stringBuilder.Length;
                                 List<EquationPart> list;
                                 List<string> referencedAddresses;
-                                string str = EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, range, partStyle.RangeStyle(), new SettingsEnums.MathViewRangeStyles?(rangeStyle), out list, false, decimalRules, multiplySymbol, out referencedAddresses);
+                                string str = EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, range, partStyle.RangeStyle, new SettingsEnums.MathViewRangeStyles?(rangeStyle), out list, false, decimalRules, multiplySymbol, out referencedAddresses);
                                 stringBuilder.Append(str);
                                 foreach (EquationPart part in list)
                                 {

@@ -40,6 +40,26 @@ namespace OfficeDocuments
             }
         }
 
+        /// <summary>
+        /// The equations that sit in content controls in the range, by the control's tag. The controls are removed
+        /// (their contents stay), so that rows can be inserted and equations built up; AddContentControlsForMath puts
+        /// them back.
+        /// </summary>
+        public static Dictionary<string, Microsoft.Office.Interop.Word.OMath> CollectMathInContentControls(Microsoft.Office.Interop.Word.Range range)
+        {
+            var equations = new Dictionary<string, Microsoft.Office.Interop.Word.OMath>();
+            foreach (Microsoft.Office.Interop.Word.ContentControl contentControl in range.ContentControls.Cast<Microsoft.Office.Interop.Word.ContentControl>().ToList())
+            {
+                if (contentControl.Range.OMaths.Count == 0 || equations.ContainsKey(contentControl.Tag))
+                    continue;
+                equations.Add(contentControl.Tag, contentControl.Range.OMaths[1]);
+                contentControl.LockContentControl = false;
+                contentControl.LockContents = false;
+                contentControl.Delete(false);
+            }
+            return equations;
+        }
+
         internal static List<string> ConvertXpsToBitmaps(string xpsPath)
         {
             List<string> strs;

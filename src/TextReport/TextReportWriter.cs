@@ -29,7 +29,7 @@ namespace TextReport
             {
                 return;
             }
-            WriteLine(heading);
+            WriteLine(heading.Text);
             // The underline matches the text length for level 1 only.
             if (heading.Level == 1)
             {

@@ -64,7 +64,7 @@ namespace ns27
 
         private void btnState_Click(object sender, EventArgs e)
         {
-            ServiceLocator.GetHost().imethod_14();
+            ServiceLocator.GetHost().ActivateMainWindow();
             // With Type 8 the input box returns a Range, or the boolean False when cancelled. 2000
             // and 1000 are its left and top positions.
             object obj = ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).InputBox(Text, "Select cells", Address, 2000, 1000, Type.Missing, Type.Missing, 8);
@@ -74,14 +74,14 @@ namespace ns27
             {
                 // On cancel the host is told with a null address, and AddressChanged is not
                 // raised.
-                ServiceLocator.GetHost().imethod_15(null, this.Tag);
+                ServiceLocator.GetHost().RaiseValueChanged(null, this.Tag);
             }
             else
             {
                 this.selectedRange = (obj as global::Microsoft.Office.Interop.Excel.Range);
                 // Without compact mode the $ signs are stripped, e.g. "$A$1:$B$3" becomes "A1:B3".
                 this.txtAddress.Text = UseCompactAddress ? RangeExtensions.GetExternalAddress(selectedRange, true, false) : this.selectedRange.get_Address(Type.Missing, Type.Missing, global::Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing).ToString().Replace("$", "");
-                ServiceLocator.GetHost().imethod_15(this.txtAddress.Text, this.Tag);
+                ServiceLocator.GetHost().RaiseValueChanged(this.txtAddress.Text, this.Tag);
 
                 // Raised only after a successful pick, with null EventArgs.
                 if (AddressChanged != null)

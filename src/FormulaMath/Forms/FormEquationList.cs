@@ -14,7 +14,6 @@ using FormulaMath.Math;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 using Microsoft.Vbe.Interop;
-using FormulaMath.Utils;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using Native;
 using Extensions;
@@ -248,7 +247,7 @@ namespace FormulaMath.Forms
 
             // The shape is looked up by name across the workbook of the equation's target cell. If
             // it no longer exists, the method does nothing.
-            var shape = RangeAddressHelper.GetWorkbook(eqrange.Worksheet)
+            var shape = RangeAddressHelper.GetParentWorkbook(eqrange.Worksheet)
                                               .GetShapes(eqAddress)
                                               .SelectMany(i => i.Value)
                                               .FirstOrDefault();
@@ -340,10 +339,10 @@ namespace FormulaMath.Forms
                         // clipboard stays closed for other code after this.
                         shape.CopyPicture(Excel.XlPictureAppearance.xlPrinter, Excel.XlCopyPictureFormat.xlPicture);
 
-                        var img = ClipboardHelper.PasteMetafileFromClipboard(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
+                        var img = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
 
-                        ClipboardHelper.EmptyClipboard();
-                        ClipboardHelper.CloseClipboard();
+                        ExcelSupport.ClipboardHelper.EmptyClipboard();
+                        ExcelSupport.ClipboardHelper.CloseClipboard();
 
 
                         pictureBox1.Image = img;

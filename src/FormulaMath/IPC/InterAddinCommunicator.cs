@@ -14,7 +14,7 @@ namespace FormulaMath.IPC
     public static class InterAddinCommunicator
     {
         [ExcelCommand]
-        public static string GetName() => UpdateHelper.AddinName();
+        public static string GetName() => UpdateHelper.GetAddinName();
 
         /// <summary>
         /// The build date is read from the running assembly, so it follows the loaded build.

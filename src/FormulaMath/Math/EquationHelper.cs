@@ -1,8 +1,8 @@
 using JalbeVex.CommonForExcelAddins;
 using JalbeVex.Common.Services;
 using JalbeVex.Common.Services.Enums;
-using JalbeVex.Common.Utility;
-using JalbeVex.LibraryExceptions;
+using static JalbeVex.Common.Utility;
+// using JalbeVex.LibraryExceptions; (no such namespace, and nothing from it is used)
 using FormulaMath.Services;
 using Microsoft.Office.Core;
 using System;
@@ -35,7 +35,7 @@ namespace FormulaMath.Math
                 ExcelDnaHelper.Instance.ScreenUpdating_And_NoSetCursor = false;
                 ExcelDnaHelper.Instance.EnableEvents = false;
 
-                string ConvertedText = ns24.EquationConverter.ExcelConverter(JalbeVex.CommonForExcelAddins.Parsers.UnicodeMathEquationProcessor.Modes.LinearFormat,
+                string ConvertedText = MathViewInterop.EquationConverter.BuildEquationText(JalbeVex.CommonForExcelAddins.Parsers.UnicodeMathEquationProcessor.Modes.LinearFormat,
                     FormulaEvaluation.ServiceLocator.GetHost(), FormulaText, ContextCell, RangeStyle, null, out RangesToDispose,
                     true, decimalPlaceRules, multiplicattionChar, out Warnings);
 
@@ -72,7 +72,8 @@ namespace FormulaMath.Math
 
                 actionCell.ShapeRange.TextFrame2.AutoSize = MsoAutoSize.msoAutoSizeShapeToFitText;
                 actionCell.Border.LineStyle = 0;
-                actionCell.Font.Size = Settings.Instance.MathViewerFontSize;
+                if (Settings.Instance.MathViewerFontSize > 0)
+                    actionCell.Font.Size = Settings.Instance.MathViewerFontSize;
 
                 bool retry = true;
                 int retryLimit = 10;
@@ -87,9 +88,9 @@ namespace FormulaMath.Math
                     {
                         actionCell.CopyPicture(Microsoft.Office.Interop.Excel.XlPictureAppearance.xlPrinter,
                             Microsoft.Office.Interop.Excel.XlCopyPictureFormat.xlPicture);
-                        Metafile Image = Native.ClipboardHelper.CopyExcelRangeAsImage(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
-                        Native.ClipboardHelper.EmptyClipboard();
-                        Native.ClipboardHelper.CloseClipboard();
+                        Metafile Image = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
+                        ExcelSupport.ClipboardHelper.EmptyClipboard();
+                        ExcelSupport.ClipboardHelper.CloseClipboard();
                         img = Image;
                     }
                     catch
@@ -99,6 +100,7 @@ namespace FormulaMath.Math
                     }
                 }
 
+                actionCell.Delete();
                 return (Image)img.Clone();
             }
             finally

@@ -22,7 +22,7 @@ using FormulaMath.UDF;
 using Microsoft.Office.Interop.Excel;
 using ns17;
 using ns2;
-using ns24;
+using MathViewInterop;
 using Timer = System.Timers.Timer;
 
 namespace FormulaMath.Math
@@ -195,12 +195,12 @@ namespace FormulaMath.Math
 		{
 			workbookWindowIdentifier = identifier;
 			updateTimer.Elapsed += UpdateTimer_Elapsed;
-			ServiceLocator.GetHost().imethod_2(OnEditModeChanged);
+			ServiceLocator.GetHost().AddVisibilityChanged(OnEditModeChanged);
 			if (!ServiceLocator.GetHost().IsExcelInEditMode)
 			{
 				SubscribeWorkbookEvents();
 			}
-			ServiceLocator.GetHost().imethod_0(OnHostClosing);
+			ServiceLocator.GetHost().AddShutdownStarted(OnHostClosing);
 			Load();
 		}
 
@@ -214,7 +214,7 @@ namespace FormulaMath.Math
 			{
 				isDisposing = true;
 				liveSheet = null;
-				ServiceLocator.GetHost().imethod_3(OnEditModeChanged);
+				ServiceLocator.GetHost().RemoveVisibilityChanged(OnEditModeChanged);
 				UnsubscribeWorkbookEvents();
 				updateTimer.Elapsed -= UpdateTimer_Elapsed;
 				if (mathViewer != null)
@@ -261,7 +261,7 @@ namespace FormulaMath.Math
 			workbookEventSubscriber?.Dispose();
 			workbookEventSubscriber = null;
 			workbookEventSubscriber = new WorkbookEventSubscriber();
-			ServiceLocator.GetHost().imethod_51(workbookEventSubscriber);
+			ServiceLocator.GetHost().AddWorkbookSubscriber(workbookEventSubscriber);
 			workbookEventSubscriber.method_21(OnWorkbookSaving);
 			workbookEventSubscriber.method_23(OnWorkbookSaved);
 		}
@@ -273,8 +273,8 @@ namespace FormulaMath.Math
 				isSubscribed = false;
 				workbookEventSubscriber.method_22(OnWorkbookSaving);
 				workbookEventSubscriber.method_24(OnWorkbookSaved);
-				ServiceLocator.GetHost().imethod_52(workbookEventSubscriber);
-				ServiceLocator.GetHost().imethod_1(OnHostClosing);
+				ServiceLocator.GetHost().RemoveWorkbookSubscriber(workbookEventSubscriber);
+				ServiceLocator.GetHost().RemoveShutdownStarted(OnHostClosing);
 				workbookEventSubscriber.Dispose();
 			}
 		}
@@ -494,7 +494,7 @@ namespace FormulaMath.Math
 
 		private void RemoveMissingNames(Workbook workbook)
 		{
-			IEnumerable<string> enumerable = workbook.smethod_1()
+			IEnumerable<string> enumerable = workbook.GetShapesStatesByWorksheet()
 				.SelectMany((KeyValuePair<Worksheet, IList<Shape>> ws) => ws.Value)
 				.Select((Shape shape) => shape.Name);
 			for (int num = GetEquationNames().Count - 1; num >= 0; num--)
@@ -545,7 +545,7 @@ namespace FormulaMath.Math
 				{
 					UpdateEquationWithReferences(entry);
 				}
-				else if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.smethod_1(cellRef)))
+				else if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.IsValidReference(cellRef)))
 				{
 					DeleteEquation(range, null);
 				}
@@ -568,7 +568,7 @@ namespace FormulaMath.Math
 					Worksheet worksheet = ((range2 != null) ? range2.Worksheet : null);
 					if (range2 != null && worksheet != null && !string.IsNullOrWhiteSpace(((object)range2.Formula).ToString()))
 					{
-						if (GetEquationNames().Contains(text) && RangeAddressHelper.smethod_14(worksheet).smethod_2(text).Count == 0)
+						if (GetEquationNames().Contains(text) && RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(text).Count == 0)
 						{
 							DeleteEquation(range, text);
 						}
@@ -576,8 +576,8 @@ namespace FormulaMath.Math
 						{
 							List<EquationPart> list = new List<EquationPart>();
 							string contentJD = string.Empty;
-							contentJD = EquationConverter.smethod_13(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list, new List<Range> { range2 }, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
-							if (RangeAddressHelper.smethod_14(worksheet).smethod_2(text).Count == 0)
+							contentJD = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list, new List<Range> { range2 }, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
+							if (RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(text).Count == 0)
 							{
 								if (!entry.GetCanRecalculate())
 								{
@@ -588,9 +588,9 @@ namespace FormulaMath.Math
 									}
 									return;
 								}
-								EquationConverter.smethod_4("", range2, text, true, out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
+								EquationConverter.InsertEquationIntoRange("", range2, text, true, out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
 							}
-							EquationConverter.smethod_4(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
+							EquationConverter.InsertEquationIntoRange(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
 							GetEquationNames().Add(text);
 						}
 					}
@@ -612,7 +612,7 @@ namespace FormulaMath.Math
 			{
 				Range range = ((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetAddress(), Type.Missing);
 				string text = entry.GetShapeName();
-				if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.smethod_1(cellRef) || string.IsNullOrWhiteSpace(((object)((_Application)ServiceLocator.GetHost().App).get_Range(cellRef, Type.Missing).Formula).ToString())))
+				if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.IsValidReference(cellRef) || string.IsNullOrWhiteSpace(((object)((_Application)ServiceLocator.GetHost().App).get_Range(cellRef, Type.Missing).Formula).ToString())))
 				{
 					DeleteEquation(range, text);
 				}
@@ -625,8 +625,8 @@ namespace FormulaMath.Math
 					}
 					else
 					{
-						Workbook workbook = RangeAddressHelper.smethod_14(((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetCellRefs()[0], Type.Missing).Worksheet);
-						bool flag = workbook.smethod_2(text).Count > 0;
+						Workbook workbook = RangeAddressHelper.GetParentWorkbook(((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetCellRefs()[0], Type.Missing).Worksheet);
+						bool flag = workbook.GetShapes(text).Count > 0;
 						if (GetEquationNames().Contains(text) && !flag)
 						{
 							DeleteEquation(range, text);
@@ -644,10 +644,10 @@ namespace FormulaMath.Math
 							Range range2 = list[0];
 							List<EquationPart> list2 = new List<EquationPart>();
 							string contentJD = string.Empty;
-							contentJD = EquationConverter.smethod_13(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list2, list, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
+							contentJD = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list2, list, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
 							if (!string.IsNullOrWhiteSpace(contentJD))
 							{
-								EquationConverter.smethod_4(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> names, null, false, entry.GetInsertLocation());
+								EquationConverter.InsertEquationIntoRange(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> names, null, false, entry.GetInsertLocation());
 								insertedNames = names;
 								GetEquationNames().Add(text);
 							}
@@ -663,14 +663,14 @@ namespace FormulaMath.Math
 
 		private bool TryRenameExistingShape(EquationEntry entry, Range range, string shapeName, Worksheet worksheet)
 		{
-			IDictionary<Worksheet, IList<Shape>> wsToShapes = RangeAddressHelper.smethod_14(worksheet).smethod_2(shapeName);
+			IDictionary<Worksheet, IList<Shape>> wsToShapes = RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(shapeName);
 			Worksheet firstWorksheet = wsToShapes.Keys.FirstOrDefault();
 			if (firstWorksheet != null)
 			{
 				Shape shape = wsToShapes[firstWorksheet].FirstOrDefault();
 				if (shape != null)
 				{
-					string text = GetNextShapeName(RangeAddressHelper.smethod_14(firstWorksheet), entry.GetInsertAsPicture());
+					string text = GetNextShapeName(RangeAddressHelper.GetParentWorkbook(firstWorksheet), entry.GetInsertAsPicture());
 					shape.Name = text;
 					string text2 = (range.Formula as string).TrimEnd(')') + string.Format("{0} \"{1}\")",
 						ServiceLocator.GetHost().ListSeparator, text);
@@ -685,7 +685,7 @@ namespace FormulaMath.Math
 		private string GetNextShapeName(Workbook workbook, bool asPicture)
 		{
 			string text = (asPicture ? "EqFDl_" : "EqFDs_");
-			IDictionary<Worksheet, IList<Shape>> dictionary = workbook.smethod_1();
+			IDictionary<Worksheet, IList<Shape>> dictionary = workbook.GetShapesStatesByWorksheet();
 			int num = 0;
 			foreach (Worksheet key in dictionary.Keys)
 			{
@@ -728,7 +728,7 @@ namespace FormulaMath.Math
 			{
 				return;
 			}
-			foreach (Shape item in RangeAddressHelper.smethod_14(range.Worksheet).smethod_2(shapeName)
+			foreach (Shape item in RangeAddressHelper.GetParentWorkbook(range.Worksheet).GetShapes(shapeName)
 				.SelectMany((KeyValuePair<Worksheet, IList<Shape>> ws) => ws.Value)
 				.ToList())
 			{
@@ -753,7 +753,7 @@ namespace FormulaMath.Math
 			try
 			{
 				((_Worksheet)liveSheet).Visible = XlSheetVisibility.xlSheetVisible;
-				((_Workbook)RangeAddressHelper.smethod_14(liveSheet)).Activate();
+				((_Workbook)RangeAddressHelper.GetParentWorkbook(liveSheet)).Activate();
 				((_Worksheet)liveSheet).Activate();
 				((_Worksheet)liveSheet).Delete();
 				liveSheet = null;

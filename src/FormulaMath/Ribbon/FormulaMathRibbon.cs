@@ -12,7 +12,7 @@ using JalbeVex.Common;
 using JalbeVex.Common.Services;
 using JalbeVex.Common.Services.Events;
 using JalbeVex.CommonForExcelAddins;
-using JalbeVex.CommonForExcelAddins.BaseRibbon;
+using static JalbeVex.CommonForExcelAddins.BaseRibbon;
 using JalbeVex.CommonForExcelAddins.Globalization;
 using JalbeVex.CommonForExcelAddins.Services;
 using JalbeVex.CommonForExcelAddins.Utilities;
@@ -359,6 +359,7 @@ namespace FormulaMath.Ribbon
 
 		public void ContextMenu_AddToMmodel_Click(IRibbonControl control)
 		{
+			((FormWordWriter)Global.GetModellerForm()).WordWriter.AddExcelSelection();
 		}
 
 		public void ContextMenuCell_ConvertCellText_Click(IRibbonControl control)
@@ -699,11 +700,11 @@ namespace FormulaMath.Ribbon
 				}
 				else if (pressed)
 				{
-					Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).ShowBulkEquationWriter();
+					Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).ShowBulkWriter();
 				}
 				else
 				{
-					Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).HideBulkEquationWriter();
+					Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).HideBulkWriter();
 				}
 			}
 			catch (Exception exception)
@@ -823,7 +824,7 @@ namespace FormulaMath.Ribbon
 			{
 				// As with the math viewer, the controller is only looked up when a workbook is
 				// active.
-				result = ServiceLocator.GetHost().ActiveWorkbook != null && Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).IsBulkEquationWriterVisible();
+				result = ServiceLocator.GetHost().ActiveWorkbook != null && Global.GetWorkbookController(ServiceLocator.GetHost().GetActiveWorkbookName()).IsBulkWriterVisible();
 			}
 			catch
 			{

@@ -7,7 +7,6 @@ using JalbeVex.Common.Services.Enums;
 using JalbeVex.Common.Services.Events;
 using JalbeVex.CommonForExcelAddins;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
-using JalbeVex.CommonForExcelAddins.ExtensionMethods.ExtensionMethodsForWorkbookWindow;
 using JalbeVex.CommonForExcelAddins.Services.Events;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaEvaluation;
@@ -15,7 +14,6 @@ using FormulaResults;
 using Microsoft.Office.Interop.Excel;
 using Models2;
 using Native;
-using Options;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -105,6 +103,51 @@ namespace FormulaMath.Services
         public void AddValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged += handler;
 
         public void RemoveValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged -= handler;
+
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1? ExcelInfoChanged;
+
+        public void AddExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged += handler;
+
+        public void RemoveExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged -= handler;
+
+        /// <summary>
+        /// Passes on Excel's events that change what the ribbon offers, and the saving of workbooks.
+        /// </summary>
+        public void SubscribeApplicationEvents()
+        {
+            App.WorkbookActivate += OnWorkbookActivate;
+            App.SheetActivate += OnSheetActivate;
+            App.SheetSelectionChange += OnSheetSelectionChange;
+            App.WorkbookBeforeSave += OnWorkbookBeforeSave;
+            App.WorkbookAfterSave += OnWorkbookAfterSave;
+        }
+
+        public void UnsubscribeApplicationEvents()
+        {
+            App.WorkbookActivate -= OnWorkbookActivate;
+            App.SheetActivate -= OnSheetActivate;
+            App.SheetSelectionChange -= OnSheetSelectionChange;
+            App.WorkbookBeforeSave -= OnWorkbookBeforeSave;
+            App.WorkbookAfterSave -= OnWorkbookAfterSave;
+        }
+
+        private void OnWorkbookActivate(Workbook workbook) => ExcelInfoChanged?.Invoke(true);
+
+        private void OnSheetActivate(object sheet) => ExcelInfoChanged?.Invoke(true);
+
+        private void OnSheetSelectionChange(object sheet, Range target) => ExcelInfoChanged?.Invoke(true);
+
+        private void OnWorkbookBeforeSave(Workbook workbook, bool saveAsUI, ref bool cancel)
+        {
+            foreach (WorkbookEventSubscriber subscriber in _workbookEventSubscribers.ToList())
+                subscriber.RaiseSaving(WorkbookExtensions.GetWorkbookId(workbook), WorkbookExtensions.GetConservedWindowId(workbook));
+        }
+
+        private void OnWorkbookAfterSave(Workbook workbook, bool success)
+        {
+            foreach (WorkbookEventSubscriber subscriber in _workbookEventSubscribers.ToList())
+                subscriber.RaiseSaved(WorkbookExtensions.GetWorkbookId(workbook), WorkbookExtensions.GetConservedWindowId(workbook));
+        }
 
         public void RaiseVisibilityChanged(bool value)
         {
@@ -226,7 +269,23 @@ namespace FormulaMath.Services
             return new(activeChart.Name, ChartNameCache.RegisterChart(activeChart), SheetKind.Chart);
         }
 
-        public string GetActiveWorkbookName() => WorkbookExtensions.smethod_8(ActiveWorkbook);
+        public Worksheet GetActiveWorksheet() => App.ActiveSheet as Worksheet;
+
+        public string GetAppCaption() => App.Caption;
+
+        public IntPtr GetMainWindowHandle() => new IntPtr(AppHwnd);
+
+        /// <summary>
+        /// Brings Excel's main window to the front, so that an input box Excel shows next can be used.
+        /// </summary>
+        public void ActivateMainWindow() => NativeWindowMethods.BringWindowToTop(GetMainWindowHandle(), false);
+
+        /// <summary>
+        /// Excel 2013 and later show each workbook in a window of its own.
+        /// </summary>
+        public bool IsNewExcelVersion() => ExcelVersion >= ExcelVersions.Excel_2013;
+
+        public string GetActiveWorkbookName() => WorkbookExtensions.GetWorkbookId(ActiveWorkbook);
 
         public string ActiveSheetName
         {
@@ -590,7 +649,7 @@ namespace FormulaMath.Services
 
         public void SetGlobalShutdownFlag(bool value)
         {
-            Global.smethod_0().bool_1 = value;
+            Global.GetInstance().bool_1 = value;
         }
 
         /// <summary>
@@ -602,7 +661,7 @@ namespace FormulaMath.Services
             // With no active workbook, the method returns null despite the null-forgiving
             // operator.
             if (workbook == null) return null!;
-            return new(WorkbookExtensions.smethod_8(workbook), WorkbookExtensions.smethod_11(workbook));
+            return new(WorkbookExtensions.GetWorkbookId(workbook), WorkbookExtensions.GetConservedWindowId(workbook));
         }
 
         public bool IsTrackingEnabled() => _isTrackingEnabled;
@@ -673,14 +732,33 @@ namespace FormulaMath.Services
 
         public Range IntersectRanges(Range range1, Range range2) => ExcelDnaHelper.Instance.App.Intersect(range1, range2);
 
+        /// <summary>
+        /// Whether the value is one of Excel's error values, and its text.
+        /// </summary>
+        public bool imethod_49(object value, out string errorText)
+        {
+            errorText = value is int code ? code switch
+            {
+                -2146826288 => "#NULL!",
+                -2146826281 => "#DIV/0!",
+                -2146826273 => "#VALUE!",
+                -2146826265 => "#REF!",
+                -2146826259 => "#NAME?",
+                -2146826252 => "#NUM!",
+                -2146826246 => "#N/A",
+                _ => null,
+            } : null;
+            return errorText != null;
+        }
+
         public bool HasNameInSet(string str1, HashSet<string> hashSet)
         {
-            return ReferenceValidator.smethod_0(str1, hashSet);
+            return ReferenceValidator.IsContainedIn(str1, hashSet);
         }
 
         public bool IsValidName(string str1)
         {
-            return ReferenceValidator.smethod_1(str1);
+            return ReferenceValidator.IsValidReference(str1);
         }
 
         #region Names

@@ -78,6 +78,7 @@ namespace FormulaMath.Services
 			ShortcutKeys_ConvertCellText = DefaultValues.ShortcutKeys_ConvertCellText;
 			IsNewSheetButtonFirst = DefaultValues.IsNewSheetButtonFirst;
 			LastUpdateCheck = DefaultValues.LastUpdateCheck;
+			UpdateCheckUrl = DefaultValues.UpdateCheckUrl;
 			LastExpiredLicenseAlert = DefaultValues.LastExpiredLicenseAlert;
 			LicenseAcceptVersion = DefaultValues.LicenseAcceptVersion;
 			EnableLogging = DefaultValues.EnableLogging;
@@ -831,6 +832,19 @@ namespace FormulaMath.Services
 			}
 		}
 
+		/// <summary>
+		/// Where UpdateHelper reads the latest version (plain text); http(s) or file://.
+		/// </summary>
+		public string UpdateCheckUrl
+		{
+			get { return _UpdateCheckUrl; }
+			set
+			{
+				_UpdateCheckUrl = value;
+				Save();
+			}
+		}
+
 
 		public DateTime LastExpiredLicenseAlert
 		{
@@ -843,7 +857,7 @@ namespace FormulaMath.Services
 		}
 
 
-		internal bool EnableLogging
+		public bool EnableLogging
 		{
 			get { return _EnableLogging; }
 			set
@@ -995,8 +1009,8 @@ namespace FormulaMath.Services
 
 				// Math.Min is redundant after the check above but keeps the size within the
 				// working area if the condition is changed.
-				form.Width = Math.Min(formSettings.Size.Width, screen.WorkingArea.Width);
-				form.Height = Math.Min(formSettings.Size.Height, screen.WorkingArea.Height);
+				form.Width = System.Math.Min(formSettings.Size.Width, screen.WorkingArea.Width);
+				form.Height = System.Math.Min(formSettings.Size.Height, screen.WorkingArea.Height);
 				FormPlacement.CenterOnScreen(form);
 			}
 			else
@@ -1083,6 +1097,7 @@ namespace FormulaMath.Services
 		private string _ShortcutKeys_ConvertCellText = DefaultValues.ShortcutKeys_ConvertCellText;
 		private bool _IsNewSheetButtonFirst = DefaultValues.IsNewSheetButtonFirst;
 		private DateTime _LastUpdateCheck = DefaultValues.LastUpdateCheck;
+		private string _UpdateCheckUrl = DefaultValues.UpdateCheckUrl;
 		private DateTime _LastExpiredLicenseAlert = DefaultValues.LastExpiredLicenseAlert;
 		private bool _IsFirstRun = true;
 		private string _LicenseAcceptVersion = DefaultValues.LicenseAcceptVersion;
@@ -1138,6 +1153,7 @@ namespace FormulaMath.Services
 			internal static string ShortcutKeys_ConvertCellText = "^+2";
 			internal static bool IsNewSheetButtonFirst = true;
 			internal static DateTime LastUpdateCheck = DateTime.MinValue;
+			internal static string UpdateCheckUrl = "https://api.jalbevex.example/update/FD_MATH";
 			internal static DateTime LastExpiredLicenseAlert = DateTime.MinValue;
 			internal static string LicenseAcceptVersion = string.Empty;
 			internal static bool EnableLogging = false;
@@ -1298,6 +1314,8 @@ namespace FormulaMath.Services
 				}
 
 			}
+			else
+				LoadSettings("<settings />");	// first run: the default unit formats and templates are seeded there
 		}
 		private void LoadSettings(string xml)
 		{
@@ -1326,6 +1344,7 @@ namespace FormulaMath.Services
 				// without that element marks the add-in as already run.
 				IsFirstRun = node.GetBoolSetting("IsFirstRun", false);			// FormulaMath has been run before
 				LastUpdateCheck = node.GetDateTimeSetting("LastUpdateCheck", DefaultValues.LastUpdateCheck);
+				UpdateCheckUrl = node.GetStringSetting("UpdateCheckUrl", DefaultValues.UpdateCheckUrl);
 				LastExpiredLicenseAlert = node.GetDateTimeSetting("LastExpiredLicenseAlert", DefaultValues.LastExpiredLicenseAlert);
 				LicenseAcceptVersion = node.GetStringSetting("LicenseAcceptVersion", DefaultValues.LicenseAcceptVersion);
 
@@ -1477,10 +1496,12 @@ namespace FormulaMath.Services
 
 
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "LastUpdateCheck", LastUpdateCheck));
+			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "UpdateCheckUrl", UpdateCheckUrl));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "LastExpiredLicenseAlert", LastExpiredLicenseAlert));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "LicenseAcceptVersion", LicenseAcceptVersion));
 
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "EnableQuickNavigator", EnableQuickNavigatorX));
+			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "EnableLogging", EnableLogging));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "MathViewerFontSize", MathViewerFontSize));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "CopyMathEquationAsImage", CopyMathEquationAsImage));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "TextTransformGroupingCharacters", TextTransformGroupingCharacters));
@@ -1517,9 +1538,7 @@ namespace FormulaMath.Services
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "Track_CellBorderWidth", Track_CellBorderWidth));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "Track_RowsColumnsColor", Track_RowsColumnsColor));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "Track_RowsColumnsEnabled", Track_RowsColumnsEnabled));
-			// This element is written as InsertLiveEquations while LoadSettings reads
-			// MathViewer_InsertLiveEquations, so the loaded value comes from the default.
-			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "InsertLiveEquations", MathViewer_InsertLiveEquations));
+			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "MathViewer_InsertLiveEquations", MathViewer_InsertLiveEquations));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "MathViewer_MaxFormulas", MathViewer_MaxFormulas));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "MathViewer_TrackActiveCell", MathViewer_TrackActiveCell));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "LiveEquations_PauseAutoUpdates", LiveEquations_PauseAutoUpdates));

@@ -1,4 +1,3 @@
-using JalbeVex.CommonForExcelAddins.Utilities.Log;
 using ExcelDna.Integration;
 using System;
 using System.Collections.Generic;

@@ -1,14 +1,14 @@
-using FormulaMath.Math.UnitsUtility;
+using static FormulaMath.Math.UnitsUtility;
 using FormulaMath.Models.MathView;
-using JalbeVex.CommonForExcel;
+using JalbeVex.CommonForExcelAddins;
 using JalbeVex.CommonForExcelAddins.Parsers;
-using JalbeVex.Common.Utility;
+using static JalbeVex.Common.Utility;
 using ExcelAddinHelpers;
 using ExcelReferences;
 using FormulaEvaluation;
 using FormulaResults;
 using ns2;
-using ns24;
+using MathViewInterop;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
 using System;
@@ -56,7 +56,7 @@ namespace FormulaMath.Utilities
                 for (int i = formulaLink.GetReferenceTokens().Count - 1; i >= 0; i--)
                 {
                     EquationPart item = formulaLink.GetReferenceTokens()[i];
-                    if (item.token_0.class4_0.method_2() == FormulaTokenKind.const_7)
+                    if (item.token_0.class4_0.method_2() == FormulaTokenKind.Range)
                     {
                         // The token value is used as an address on the selection's own sheet, so a
                         // reference that names another sheet is looked up on this sheet.
@@ -73,7 +73,7 @@ namespace FormulaMath.Utilities
                         // Each reference is replaced by the referenced cell's value followed
                         // directly by its unit and a space. For example, with "=A1*B1" where A1
                         // holds 5 with unit "m", the A1 token becomes "5m ".
-                        str = string.Format("{0}{1}{2} {3}", new object[] { str.Substring(0, item.int_3), item1.Value ?? "", itemVal, str.Substring(item.method_3()) });
+                        str = string.Format("{0}{1}{2} {3}", new object[] { str.Substring(0, item.StartIndex), item1.Value ?? "", itemVal, str.Substring(item.EndIndex) });
                     }
                 }
             }
@@ -157,23 +157,23 @@ namespace FormulaMath.Utilities
             {
                 // Each cell gets two renderings of its formula: one that names references by the
                 // label in the cell to their left, and one that shows their values.
-                links.Add(str, new FormulaLink(cell, "= " + EquationConverter.PreprocessEquation(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.CellToLeft, null, out var list, false, GetDecimalPlaceRules(), multiplicationChar, out var list1), "= " + EquationConverter.PreprocessEquation(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.Value, null, out var list2, false, GetDecimalPlaceRules(), multiplicationChar, out var list3), sheetName, list));
+                links.Add(str, new FormulaLink(cell, "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.CellToLeft, null, out var list, false, GetDecimalPlaceRules(), multiplicationChar, out var list1), "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.Value, null, out var list2, false, GetDecimalPlaceRules(), multiplicationChar, out var list3), sheetName, list));
             }
             FormulaLink formulaLink0 = links[str];
-            System.Collections.Generic.HashSet<string> date0 = ServiceLocator.GetHost().imethod_39();
-            System.Collections.Generic.HashSet<string> date1 = ServiceLocator.GetHost().imethod_40();
+            System.Collections.Generic.HashSet<string> date0 = ServiceLocator.GetHost().GetNameSet();
+            System.Collections.Generic.HashSet<string> date1 = ServiceLocator.GetHost().GetWorkbookNameSet();
             int num = 0;
             string str2 = (string)(object)cell.Formula;
             GraphProcessor graphProcessor = new GraphProcessor(ServiceLocator.GetHost(), ref str2, ref num, ServiceLocator.GetHost().GetSheetNames(), cell, date0, date1, false, null);
-            graphProcessor.method_3(false, true);
-            List<EquationPart> generalTokens = graphProcessor.list_0;
+            graphProcessor.Parse(false, true);
+            List<EquationPart> generalTokens = graphProcessor.Parts;
             formulaLink0.SetFunctionTokens(graphProcessor.list_1);
             foreach (EquationPart part in generalTokens)
             {
                 bool flag;
                 long num1;
                 CellOutcomes.CellResult cellResult = null;
-                string formulaVal = part.string_0;
+                string formulaVal = part.Address;
                 // A single reference can resolve to several addresses, for example a range or a
                 // defined name; each one becomes a separate precedent.
                 foreach (string address in ExcelReferenceResolver.ResolveReference(RangeExtensions.GetSheetName(cell), formulaVal, worksheets, names, out flag, out num1, out cellResult))

@@ -1,4 +1,5 @@
 using System;
+using ObjectTracking;
 
 namespace JalbeVex.Common
 {
@@ -33,7 +34,7 @@ namespace JalbeVex.Common
 		/// </summary>
 		public void LiveCheckerQueuePush()
 		{
-			LiveChecker.Add(this);
+			LiveChecker.Push(this);
 		}
 
 		/// <summary>
@@ -42,7 +43,7 @@ namespace JalbeVex.Common
 		/// </summary>
 		public void LiveCheckerQueuePop()
 		{
-			LiveChecker.Remove(this);
+			LiveChecker.Pop(this);
 		}
 
 		/// <summary>

@@ -15,6 +15,7 @@ using FormulaMath.Services;
 using FormulaMath.StaticExternal;
 using FormulaMath.UDF;
 using Native;
+using ObjectTracking;
 using OfficeDocuments;
 using UiHelpers;
 using System;
@@ -759,7 +760,7 @@ namespace FormulaMath.Forms.UserControls
                                 editF.Init(cell, documentationProject);
                                 editF.OnClicked += foo;
                                 editF.Dock = DockStyle.Fill;
-                                editF.OnColumnOffsetSchemeChanged += new FormulaMath.Events.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
+                                editF.OnColumnOffsetSchemeChanged += new ExcelInfoServiceEvents.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
                                 panelEditor.Controls.Add(editF);
                             }
                             else if (obj is DocValueCell)
@@ -769,7 +770,7 @@ namespace FormulaMath.Forms.UserControls
                                 editF.Init(cell, documentationProject);
                                 editF.OnClicked += foo;
                                 editF.Dock = DockStyle.Fill;
-                                editF.OnColumnOffsetSchemeChanged += new FormulaMath.Events.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
+                                editF.OnColumnOffsetSchemeChanged += new ExcelInfoServiceEvents.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
                                 panelEditor.Controls.Add(editF);
                             }
                         }
@@ -997,11 +998,11 @@ namespace FormulaMath.Forms.UserControls
 
         private void pasteToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            if (Clipboard.ContainsImage())
+            if (System.Windows.Forms.Clipboard.ContainsImage())
             {
                 var str = "Enter name for image...";
                 UserTextPrompt.MessageBoxGetUserText(ref str, "Enter name", 200);
-                var image = Clipboard.GetImage();
+                var image = System.Windows.Forms.Clipboard.GetImage();
                 var imgSrc = new DocImageImported(0, null, DocImageImported.SourceTypes.Clipboard, str, documentationProject);
                 imgSrc.ImageBase64 = OfficeHelper.ImageToBase64(image); // to base64
             }
@@ -1174,7 +1175,7 @@ namespace FormulaMath.Forms.UserControls
                     {
                         // Math content controls in the current row are collected before new rows
                         // are inserted and added back to the document afterwards.
-                        var mathObjectsByTag = OfficeHelper.CollectMathContentControls(curWordRow.Range);
+                        var mathObjectsByTag = OfficeHelper.CollectMathInContentControls(curWordRow.Range);
                         // An empty current row is reused, so one fewer row is inserted. Three
                         // items in an empty row insert 2 rows below it.
                         var rowsToInsert = isEmptyRow ? numItemsToAdd - 1 : numItemsToAdd;

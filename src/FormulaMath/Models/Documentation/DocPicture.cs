@@ -43,9 +43,9 @@ namespace FormulaMath.Models.Documentation
         public Image ToImage()
         {
             UnderlyingPicture.Copy();
-            if (Clipboard.GetDataObject() != null)
+            if (System.Windows.Forms.Clipboard.GetDataObject() != null)
             {
-                var data = Clipboard.GetDataObject();
+                var data = System.Windows.Forms.Clipboard.GetDataObject();
 
                 if (data != null && data.GetDataPresent(DataFormats.Bitmap))
                     return (Image)data.GetData(DataFormats.Bitmap, true);

@@ -141,12 +141,12 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 
 		public void LiveCheckerQueuePush()
 		{
-			ns1.LiveChecker.smethod_0(this);
+			ObjectTracking.LiveChecker.Push(this);
 		}
 
 		public void LiveCheckerQueuePop()
 		{
-			ns1.LiveChecker.smethod_1(this);
+			ObjectTracking.LiveChecker.Pop(this);
 		}
 
 		protected override void OnFormClosing(FormClosingEventArgs e)
@@ -204,14 +204,14 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 						// one of them throws.
 						hostMoved = true;
 
-						NativeWindowMethods.smethod_3(ServiceLocator.GetHost().imethod_24());
-						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().imethod_24(), 0);
+						MathViewInterop.EquationConverter.SuspendRedraw(ServiceLocator.GetHost().GetHwndSafe());
+						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 0);
 
-						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().imethod_24(), ref hostRect);
+						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().GetHwndSafe(), ref hostRect);
 						int num5 = hostRect.int_2 - hostRect.int_0;
 						int num6 = hostRect.int_3 - hostRect.int_1;
 
-						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().imethod_24(), 0, 0, num5, num6, false);
+						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, num5, num6, false);
 
 					}
 					this.isPositioned = true;
@@ -222,9 +222,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				int num7 = targetRect.int_3 - targetRect.int_1;
 
 				NativeWindowMethods.WindowRect struct9 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().imethod_33(out struct9);
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out struct9);
 				NativeWindowMethods.WindowRect struct10 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().imethod_34(out struct10);
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
 
 				// Example: a 1000x600 target with a 17 px-wide first rect and a 17 px-high second
 				// rect gives a 983x583 layer. A non-positive result skips drawing.
@@ -332,7 +332,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 						{
 							int num10 = hostRect.int_2 - hostRect.int_0;
 							int num11 = hostRect.int_3 - hostRect.int_1;
-							NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().imethod_24(), hostRect.int_0, hostRect.int_1, num10, num11, true);
+							NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, num10, num11, true);
 						}
 					}
 				}
@@ -345,8 +345,8 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				if (hostMoved)
 				{
 					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
-					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().imethod_24(), 1);
-					NativeWindowMethods.smethod_4(ServiceLocator.GetHost().imethod_24());
+					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 1);
+					MathViewInterop.EquationConverter.ResumeRedraw(ServiceLocator.GetHost().GetHwndSafe());
 				}
 			}
 		}
@@ -414,7 +414,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			if (Utility.smethod_31())
 			{
 				NativeWindowMethods.WindowRect relativeToRectangle;
-				NativeWindowMethods.smethod_1(ServiceLocator.GetHost().imethod_25(), out relativeToRectangle);
+				NativeWindowMethods.smethod_1(ServiceLocator.GetHost().GetDesktopHwnd(), out relativeToRectangle);
 
 				NativeWindowMethods.WindowRect fixedWindowRectangle;
 				NativeWindowMethods.smethod_1(attachedWindowHandle, out fixedWindowRectangle);
@@ -423,9 +423,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				int height = fixedWindowRectangle.int_3 - fixedWindowRectangle.int_1;
 
 				NativeWindowMethods.WindowRect tracker;
-				ServiceLocator.GetHost().imethod_33(out tracker);
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out tracker);
 				NativeWindowMethods.WindowRect struct10;
-				ServiceLocator.GetHost().imethod_34(out struct10);
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
 
 				width -= (tracker.int_2 - tracker.int_0);
 				height -= (struct10.int_3 - struct10.int_1);

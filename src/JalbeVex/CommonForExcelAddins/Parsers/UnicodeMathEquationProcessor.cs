@@ -31,6 +31,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         {
             Ascii = 0,
             LinearFormat = 1,
+            Latex = 2,
         }
 
         protected StringBuilder OutputBuilder;

@@ -498,7 +498,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         {
                             for (int gapColumn = 1; gapColumn <= lastColumn; gapColumn++)
                             {
-                                string columnName = JalbeVex.Common.Utility.smethod_30(gapColumn);
+                                string columnName = MathViewInterop.EquationConverter.ToColumnLetters(gapColumn);
                                 string address = string.Format("{0}{1}", columnName, gapRow);
                                 styles["Default"].AddCellAddress(sheetName, address);
                             }
@@ -546,7 +546,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         {
                             for (int gapColumn = nextColumn; gapColumn < columnIndex; gapColumn++)
                             {
-                                string columnName = JalbeVex.Common.Utility.smethod_30(gapColumn);
+                                string columnName = MathViewInterop.EquationConverter.ToColumnLetters(gapColumn);
                                 string address = string.Format("{0}{1}", columnName, rowIndex);
                                 styles["Default"].AddCellAddress(sheetName, address);
                             }
@@ -557,7 +557,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                     // ever registered.
                     if (!((cellElement.SelectSingleNode("ss:Data", namespaceManager) != null) & skipDataCells) && (!onlyDataCells || cellElement.SelectSingleNode("ss:Data", namespaceManager) != null))
                     {
-                        cellColumnName = JalbeVex.Common.Utility.smethod_30(columnIndex);
+                        cellColumnName = MathViewInterop.EquationConverter.ToColumnLetters(columnIndex);
                         cellStyleId = string.Empty;
                         cellStyleAttribute = cellElement.Attributes["ss:StyleID"];
                         if (cellStyleAttribute == null)
@@ -586,7 +586,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 {
                     for (columnIndex++; columnIndex <= lastColumn; columnIndex++)
                     {
-                        string columnName = JalbeVex.Common.Utility.smethod_30(columnIndex);
+                        string columnName = MathViewInterop.EquationConverter.ToColumnLetters(columnIndex);
                         string address = string.Format("{0}{1}", columnName, rowIndex);
                         styles["Default"].AddCellAddress(sheetName, address);
                     }

@@ -1,8 +1,9 @@
-using FormulaMath.Events;
+using static JalbeVex.Common.Services.Events.ExcelInfoServiceEvents;
 using FormulaMath.Models.Documentation;
 using Microsoft.Office.Interop.Excel;
 using ExcelSupport;
 using FormulaEvaluation;
+using Native;
 using System;
 using System.Linq;
 using System.Windows.Forms;
@@ -79,7 +80,7 @@ namespace FormulaMath.Forms.UserControls.Editors
             // Only a minimized main window gets the ShowWindow call before it is brought forward.
             if (NativeWindowMethods.IsIconic(useToken))
                 NativeWindowMethods.ShowWindow(useToken, 9);
-            NativeWindowMethods.smethod_0(useToken, false);
+            NativeWindowMethods.BringWindowToTop(useToken, false);
         }
 
         protected override void Dispose(bool disposing)

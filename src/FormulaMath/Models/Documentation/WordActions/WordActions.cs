@@ -411,7 +411,7 @@ namespace FormulaMath.Models.Documentation.WordActions
                         contentControl2.Tag = $"{formulaCell.Id}:{option}:EQ:{rangeStyle}:{formulaText.Replace(":", "<colon>")}";
                         contentControl2.Title = $"FormulaCell_{option}";
                         contentControl2.LockContentControl = false;
-                        end = Math.Max(end, contentControl2.Range.End);
+                        end = System.Math.Max(end, contentControl2.Range.End);
                     }
                     wordApplication.Selection.Start = end + 1;
                     string text = $"{formulaCell.Id}_{option}_EQ_{rangeStyle}_{formulaText.Replace(":", "_colon_")}";

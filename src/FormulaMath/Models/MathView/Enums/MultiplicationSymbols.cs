@@ -1,0 +1,10 @@
+namespace FormulaMath.Models.MathView.Enums
+{
+	public enum MultiplicationSymbols
+	{
+		x,
+		dot,
+		asterisk,
+		none,
+	}
+}

@@ -1,0 +1,15 @@
+using System;
+
+namespace JalbeVex.Common
+{
+	public static partial class Utility
+	{
+		/// <summary>
+		/// True on Windows 7 and earlier, where a layered window cannot be the child of another window.
+		/// </summary>
+		public static bool smethod_31()
+		{
+			return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version < new Version(6, 2);
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Models2
+{
+	public interface IExcelStatus
+	{
+		bool IsExcelInEditMode { get; }
+	}
+}

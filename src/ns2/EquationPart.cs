@@ -1,0 +1,41 @@
+using System;
+using static JalbeVex.Common.Parsers.FormulaParser;
+
+namespace ns2
+{
+	/// <summary>
+	/// One reference in a formula or in the equation text built from it: its text (the address,
+	/// for the parts GraphProcessor records) and where it stands, [StartIndex, EndIndex).
+	/// </summary>
+	public sealed class EquationPart : IDisposable
+	{
+		public enum Enum6
+		{
+			green
+		}
+
+		public Token token_0;
+
+		public string Address { get; }
+
+		public int StartIndex { get; set; }
+
+		public int EndIndex { get; set; }
+
+		public EquationPart(Enum6 colour, string text, int start, int length, int tokenRight, int tokenLeft, Token token)
+		{
+			Address = text;
+			StartIndex = start;
+			EndIndex = start + length;
+			token_0 = token;
+		}
+
+		/// <summary>
+		/// Lets go of the token only: the tree belongs to whoever parsed it.
+		/// </summary>
+		public void Dispose()
+		{
+			token_0 = null;
+		}
+	}
+}

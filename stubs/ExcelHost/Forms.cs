@@ -1,0 +1,154 @@
+// Part of the console host: shows the windows the add-in opened and works their controls as a user would.
+using System;
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using System.Linq;
+using System.Windows.Forms;
+using System.Windows.Forms.DataVisualization.Charting;
+
+namespace ExcelHost
+{
+    internal static class Forms
+    {
+        private static IEnumerable<Form> Open() => Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Text != "Excel").ToList();
+
+        private static T OnThread<T>(Control control, Func<T> action) => control.InvokeRequired ? (T)control.Invoke(action) : action();
+
+        public static void List(Action<string> write)
+        {
+            foreach (Form form in Open())
+                OnThread(form, () =>
+                {
+                    write("form " + form.Name + " '" + form.Text + "'" + (form.Modal ? " (dialog)" : ""));
+                    ListControls(form, "  ", write);
+                    return 0;
+                });
+        }
+
+        private static void ListControls(Control parent, string indent, Action<string> write)
+        {
+            foreach (Control control in parent.Controls.Cast<Control>().Where(c => c.Visible).OrderBy(c => c.Top).ThenBy(c => c.Left))
+            {
+                string line = indent + control.GetType().Name + " " + control.Name + (string.IsNullOrEmpty(control.Text) ? "" : " '" + control.Text.Replace("\n", "\\n") + "'") + (control.Enabled ? "" : " (disabled)");
+                switch (control)
+                {
+                    case CheckBox checkBox:
+                        line += checkBox.Checked ? " [x]" : " [ ]";
+                        break;
+                    case RadioButton radio:
+                        line += radio.Checked ? " (o)" : " ( )";
+                        break;
+                    case ListBox list:
+                        line += " items: " + string.Join(" | ", list.Items.Cast<object>().Select(i => (list.SelectedItems.Contains(i) ? "*" : "") + list.GetItemText(i)));
+                        break;
+                    case ComboBox combo:
+                        line += " items: " + string.Join(" | ", combo.Items.Cast<object>().Select(combo.GetItemText));
+                        break;
+                    case TreeView tree:
+                        foreach (TreeNode node in All(tree.Nodes))
+                            write(indent + "  " + new string(' ', 2 * node.Level) + (node.IsSelected ? "* " : "- ") + node.Text);
+                        break;
+                    case ListView view:
+                        foreach (ListViewItem item in view.Items)
+                            write(indent + "  " + (item.Selected ? "* " : "- ") + string.Join(" | ", item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text)));
+                        break;
+                    case DataGridView grid:
+                        foreach (DataGridViewRow row in grid.Rows)
+                            write(indent + "  - " + string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(c => c.FormattedValue)));
+                        break;
+                    case Chart chart:
+                        foreach (Series series in chart.Series)
+                            write(indent + "  series " + series.Name + ": " + string.Join(" ", series.Points.Select(p => "(" + p.XValue + "," + string.Join(",", p.YValues) + ")")));
+                        break;
+                    case WebBrowser browser:
+                        write(indent + "  text: " + (browser.DocumentText ?? "").Length + " characters of HTML");
+                        break;
+                }
+                write(line);
+                if (!(control is UpDownBase) && !(control is DataGridView))
+                    ListControls(control, indent + "  ", write);
+            }
+        }
+
+        private static IEnumerable<TreeNode> All(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(n => new[] { n }.Concat(All(n.Nodes)));
+
+        private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>
+        /// click FORM CONTROL | settext FORM CONTROL TEXT | check FORM CONTROL true|false | choose FORM CONTROL ITEM | close FORM | screenshot FORM FILE.
+        /// A form or control is named by its Name or its Text.
+        /// </summary>
+        public static void Act(string verb, string argument, Action<string> write)
+        {
+            string[] parts = argument.Split(new[] { ' ' }, verb == "close" ? 1 : verb == "click" ? 2 : 3);
+            Form form = Open().FirstOrDefault(f => f.Name == parts[0] || f.Text == parts[0]);
+            if (form == null)
+            {
+                write("no form " + parts[0]);
+                return;
+            }
+            write(OnThread(form, () =>
+            {
+                if (verb == "close")
+                {
+                    form.Close();
+                    return "closed " + parts[0];
+                }
+                if (verb == "screenshot")
+                {
+                    using (var bitmap = new System.Drawing.Bitmap(form.Width, form.Height))
+                    {
+                        form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        bitmap.Save(parts[1] + (parts.Length > 2 ? " " + parts[2] : ""), ImageFormat.Png);
+                    }
+                    return "screenshot " + parts[1];
+                }
+                Control control = All(form).FirstOrDefault(c => c.Name == parts[1] || c.Text == parts[1]);
+                if (control == null)
+                    return "no control " + parts[1];
+                string value = parts.Length > 2 ? parts[2] : "";
+                switch (verb)
+                {
+                    case "click":
+                        if (control is Button button)
+                            button.PerformClick();
+                        else
+                            control.GetType().GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+                        break;
+                    case "settext":
+                        control.Text = value;
+                        break;
+                    case "check":
+                        ((CheckBox)control).Checked = bool.Parse(value);
+                        break;
+                    case "choose":
+                        Choose(control, value);
+                        break;
+                }
+                return verb + " " + parts[1];
+            }));
+        }
+
+        private static void Choose(Control control, string item)
+        {
+            switch (control)
+            {
+                case ListBox box:
+                    box.SelectedIndex = box.Items.Cast<object>().ToList().FindIndex(i => box.GetItemText(i) == item);
+                    break;
+                case ComboBox combo:
+                    combo.SelectedIndex = combo.Items.Cast<object>().ToList().FindIndex(i => combo.GetItemText(i) == item);
+                    break;
+                case TreeView tree:
+                    tree.SelectedNode = All(tree.Nodes).First(n => n.Text == item);
+                    break;
+                case ListView view:
+                    foreach (ListViewItem entry in view.Items)
+                        entry.Selected = entry.Text == item || entry.SubItems.Cast<ListViewItem.ListViewSubItem>().Any(s => s.Text == item);
+                    break;
+                default:
+                    throw new InvalidOperationException(control.Name + " has no items");
+            }
+        }
+    }
+}

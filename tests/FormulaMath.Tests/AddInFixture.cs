@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using ExcelDna.Integration;
+using ExcelHost;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace FormulaMath.Tests
+{
+    [CollectionDefinition("AddIn")]
+    public class AddInCollection : ICollectionFixture<AddInFixture>
+    {
+    }
+
+    /// <summary>
+    /// The add-in loaded once into the host, as Excel-DNA loads it; queued macros run when a test calls RunMacros.
+    /// </summary>
+    public sealed class AddInFixture : IDisposable
+    {
+        public AddInFixture()
+        {
+            Host = new Host(Output);
+            ExcelAsyncUtil.MacroContext = null;
+            Host.Load(typeof(DnaStartup).Assembly);
+        }
+
+        public StringWriter Output { get; } = new StringWriter();
+
+        public Host Host { get; }
+
+        public Excel.Application Excel => Host.Excel;
+
+        /// <summary>
+        /// A new workbook, active.
+        /// </summary>
+        public Excel.Workbook NewWorkbook() => Excel.Workbooks.Add();
+
+        public void RunMacros()
+        {
+            for (int i = 0; i < 50 && (ExcelAsyncUtil.RunQueuedMacros() > 0 || i < 5); i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f != Host.MainWindow).ToList())
+                form.Invoke((Action)form.Close);
+            Host.Close();
+        }
+    }
+}
