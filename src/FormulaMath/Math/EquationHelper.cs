@@ -2,7 +2,6 @@ using JalbeVex.CommonForExcelAddins;
 using JalbeVex.Common.Services;
 using JalbeVex.Common.Services.Enums;
 using static JalbeVex.Common.Utility;
-// using JalbeVex.LibraryExceptions; (no such namespace, and nothing from it is used)
 using FormulaMath.Services;
 using Microsoft.Office.Core;
 using System;

@@ -8,7 +8,6 @@ using Extensions;
 using JalbeVex.Common;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaMath.Models.Documentation.Templates;
-using FormulaMath.Models.HierarchyGraph;
 using OfficeDocuments;
 
 namespace FormulaMath.Models.Documentation

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FormulaMath.Models.Documentation.Templates;
-using FormulaMath.Models.HierarchyGraph;
 
 namespace FormulaMath.Models.Documentation
 {

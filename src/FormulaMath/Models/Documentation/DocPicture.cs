@@ -3,7 +3,6 @@ using ExcelDna.Integration;
 using Extensions;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaMath.Models.Documentation.Templates;
-using FormulaMath.Models.HierarchyGraph;
 using System.Windows.Forms;
 using System.Xml;
 using System.Drawing;

@@ -3,7 +3,6 @@ using ExcelDna.Integration;
 using JalbeVex.Common;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaMath.Models.Documentation.Templates;
-using FormulaMath.Models.HierarchyGraph;
 
 namespace FormulaMath.Models.Documentation
 {

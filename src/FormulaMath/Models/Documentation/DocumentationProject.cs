@@ -7,7 +7,6 @@ using System.Xml;
 using ExcelDna.Integration;
 using JalbeVex.Common;
 using FormulaMath.Models.Documentation.Templates;
-using FormulaMath.Models.HierarchyGraph;
 using FormulaMath.Resources;
 using System.Windows.Forms;
 
