@@ -269,7 +269,7 @@ namespace FormulaMath.Services
             return new(activeChart.Name, ChartNameCache.RegisterChart(activeChart), SheetKind.Chart);
         }
 
-        public Worksheet GetActiveWorksheet() => App.ActiveSheet as Worksheet;
+        public Worksheet? GetActiveWorksheet() => App.ActiveSheet as Worksheet;
 
         public string GetAppCaption() => App.Caption;
 
@@ -735,7 +735,7 @@ namespace FormulaMath.Services
         /// <summary>
         /// Whether the value is one of Excel's error values, and its text.
         /// </summary>
-        public bool imethod_49(object value, out string errorText)
+        public bool imethod_49(object value, out string? errorText)
         {
             errorText = value is int code ? code switch
             {
