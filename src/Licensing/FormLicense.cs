@@ -20,8 +20,8 @@ namespace Licensing
 		private readonly string publicKeySecondary;
 		private readonly LicenseManager licenseManager;
 		private readonly Label labelState = new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(440, 0) };
-		private readonly TextBox textSerial = new TextBox { Width = 240 };
-		private readonly TextBox textEmail = new TextBox { Width = 240 };
+		private readonly TextBox textSerial = new TextBox { Name = "textSerial", Width = 240 };
+		private readonly TextBox textEmail = new TextBox { Name = "textEmail", Width = 240 };
 		private readonly Button buttonDeactivate = new Button { Text = "Deactivate", AutoSize = true };
 
 		public FormLicense(string publicKeyPrimary, string publicKeySecondary, LicenseManager licenseManager, int ownerHwnd)
@@ -29,6 +29,7 @@ namespace Licensing
 			this.publicKeyPrimary = publicKeyPrimary;
 			this.publicKeySecondary = publicKeySecondary;
 			this.licenseManager = licenseManager;
+			Name = "FormLicense";
 			Text = UpdateHelper.GetAddinName() + " License";
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			MaximizeBox = false;

@@ -13,10 +13,11 @@ namespace ns17
 	/// </summary>
 	internal sealed class FormAbout : Form
 	{
-		private readonly CheckedListBox listFeatureFlags = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true };
+		private readonly CheckedListBox listFeatureFlags = new CheckedListBox { Name = "listFeatureFlags", Dock = DockStyle.Fill, CheckOnClick = true };
 
 		public FormAbout(LicenseResult license)
 		{
+			Name = "FormAbout";
 			Text = "About " + UpdateHelper.GetAddinName();
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			MaximizeBox = false;
@@ -26,6 +27,7 @@ namespace ns17
 			ClientSize = new System.Drawing.Size(380, 300);
 			Label labelInfo = new Label
 			{
+				Name = "labelInfo",
 				Dock = DockStyle.Top,
 				Height = 130,
 				Padding = new Padding(10),

@@ -15,6 +15,7 @@ namespace ns17
 
 		public FormUpdateToast(UpdateHelper.UpdateInfo info, int seconds, string appCaption)
 		{
+			Name = "FormUpdateToast";
 			Text = appCaption;
 			FormBorderStyle = FormBorderStyle.FixedToolWindow;
 			ShowInTaskbar = false;

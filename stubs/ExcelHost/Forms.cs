@@ -10,7 +10,7 @@ namespace ExcelHost
 {
     internal static class Forms
     {
-        private static IEnumerable<Form> Open() => Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Text != "Excel").ToList();
+        private static IEnumerable<Form> Open() => Application.OpenForms.Cast<Form>().Where(f => f.Visible && !(f.GetType() == typeof(Form) && f.Text == "Excel")).ToList();
 
         private static T OnThread<T>(Control control, Func<T> action) => control.InvokeRequired ? (T)control.Invoke(action) : action();
 
@@ -20,6 +20,8 @@ namespace ExcelHost
                 OnThread(form, () =>
                 {
                     write("form " + form.Name + " '" + form.Text + "'" + (form.Modal ? " (dialog)" : ""));
+                    if (form.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(form) is string message)
+                        write("  message '" + message.Replace("\n", "\\n") + "'");
                     ListControls(form, "  ", write);
                     return 0;
                 });
@@ -76,12 +78,12 @@ namespace ExcelHost
 
         /// <summary>
         /// click FORM CONTROL | settext FORM CONTROL TEXT | check FORM CONTROL true|false | choose FORM CONTROL ITEM | close FORM | screenshot FORM FILE.
-        /// A form or control is named by its Name or its Text.
+        /// A form or control is named by its Name or its Text; of several forms so named, the one opened last.
         /// </summary>
         public static void Act(string verb, string argument, Action<string> write)
         {
             string[] parts = argument.Split(new[] { ' ' }, verb == "close" ? 1 : verb == "click" ? 2 : 3);
-            Form form = Open().FirstOrDefault(f => f.Name == parts[0] || f.Text == parts[0]);
+            Form form = Open().LastOrDefault(f => f.Name == parts[0] || f.Text == parts[0]);
             if (form == null)
             {
                 write("no form " + parts[0]);

@@ -12,14 +12,15 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 	public sealed class FormShortcutManager : Form
 	{
 		private readonly ShortcutUtility shortcutUtility;
-		private readonly ListView listCommands = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
-		private readonly TextBox textShortcut = new TextBox { Width = 200 };
+		private readonly ListView listCommands = new ListView { Name = "listCommands", Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
+		private readonly TextBox textShortcut = new TextBox { Name = "textShortcut", Width = 200 };
 		/// <summary>The key as Application.OnKey takes it, from the last key press in the box.</summary>
 		private string pressedShortcut;
 
 		public FormShortcutManager(ShortcutUtility shortcutUtility)
 		{
 			this.shortcutUtility = shortcutUtility;
+			Name = "FormShortcutManager";
 			Text = "Keyboard Shortcuts";
 			ShowInTaskbar = false;
 			MinimizeBox = false;
