@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+using System.IO;
+using FormulaMath.UDF;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace FormulaMath.Tests
+{
+    [Collection("AddIn")]
+    public class InternalFunctionTests
+    {
+        private readonly AddInFixture addIn;
+
+        public InternalFunctionTests(AddInFixture addIn)
+        {
+            this.addIn = addIn;
+        }
+
+        [Fact]
+        public void HiddenFunctionsCountRecalculationsAndReportChanges()
+        {
+            string a1 = $"'[{addIn.NewWorkbook().Name}]Sheet1'!A1";
+            Excel.Range Cell(string address) => addIn.Excel.get_Range(address);
+            string file = Path.GetTempFileName();
+            List<string> changed = new List<string>();
+            List<object> monitored = new List<object>();
+            VolatilityHelperFunctions.CalculationCounters.Clear();
+            VolatilityHelperFunctions.RangeValueChangedEvent = changed.Add;
+            CellMonitorFunctions.RangeValueChangedEvent = (address, value) => monitored.Add(value);
+            try
+            {
+                Cell("A1").Value2 = 1.0;
+                Cell("B1").Formula = "=FD.Internal.CountOfRecalculations(A1,\"Sheet1\")";
+                Cell("B2").Formula = "=FD.Internal.CheckIfCellChanged(A1,\"A1\")";
+                Cell("B3").Formula = "=FD.Internal.MonitorIfCellChanged(A1,\"A1\",\"id\")";
+                Cell("A1").Value2 = 2.0;
+                addIn.Excel.Calculate();
+                addIn.RunMacros();
+                Assert.Equal(2L, VolatilityHelperFunctions.CalculationCounters["Sheet1,0,0"]);
+                Assert.Equal(new[] { a1, a1, a1 }, changed);
+                Assert.Equal(new object[] { 1.0, 2.0, 2.0 }, monitored);
+                Cell("C1").Formula = $"=FD.Internal.WriteCalculationCountersToDisk(\"{file}\")";
+                Assert.Equal("Sheet1,0,0|2", File.ReadAllText(file).Trim());
+                Cell("C2").Formula = "=FD.Internal.ClearCalculationCounters()";
+                Assert.StartsWith("1 CalculationCounters cleared.", (string)Cell("C2").Value2);
+                Assert.Empty(VolatilityHelperFunctions.CalculationCounters);
+            }
+            finally
+            {
+                VolatilityHelperFunctions.RangeValueChangedEvent = null;
+                CellMonitorFunctions.RangeValueChangedEvent = null;
+                File.Delete(file);
+            }
+        }
+    }
+}
