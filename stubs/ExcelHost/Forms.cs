@@ -39,7 +39,7 @@ namespace ExcelHost
                         line += radio.Checked ? " (o)" : " ( )";
                         break;
                     case ListBox list:
-                        line += " items: " + string.Join(" | ", list.Items.Cast<object>().Select(i => (list.SelectedItems.Contains(i) ? "*" : "") + list.GetItemText(i)));
+                        line += " items: " + string.Join(" | ", list.Items.Cast<object>().Select((i, n) => (list.SelectedItems.Contains(i) ? "*" : "") + (list is CheckedListBox checkedList && checkedList.GetItemChecked(n) ? "[x] " : "") + list.GetItemText(i)));
                         break;
                     case ComboBox combo:
                         line += " items: " + string.Join(" | ", combo.Items.Cast<object>().Select(combo.GetItemText));

@@ -164,6 +164,13 @@ namespace ExcelHost
                     case "screenshot":
                         Forms.Act(parts[0], argument, Write);
                         break;
+                    case "word":
+                        Word(argument);
+                        break;
+                    case "wordsave":
+                        (Microsoft.Office.Interop.Word.Application.Running ?? throw new InvalidOperationException("Word is not running")).ActiveDocument.SaveAs2(Path.GetFullPath(argument));
+                        Write("saved " + argument);
+                        break;
                     case "quit":
                         Quit();
                         break;
@@ -264,6 +271,19 @@ namespace ExcelHost
                 }
             }
             Write("no control " + parts[0]);
+        }
+
+        /// <summary>
+        /// word: what the open Word documents hold; word new: the user makes a new document in the running Word.
+        /// </summary>
+        private void Word(string argument)
+        {
+            if (argument != "new")
+                Write(Microsoft.Office.Interop.Word.Application.DescribeAll().TrimEnd());
+            else if (Microsoft.Office.Interop.Word.Application.Running == null)
+                Write("Word is not running");
+            else
+                Write("document " + Microsoft.Office.Interop.Word.Application.Running.Documents.Add().Name);
         }
 
         private void Shapes()

@@ -142,6 +142,9 @@ namespace Microsoft.Office.Interop.Word
             else WindowSelectionChange?.Invoke(s);
         }
 
+        /// <summary>The Word started last, which the host plays the user's part in; null when none runs.</summary>
+        public static Application Running { get { lock (live) return live.LastOrDefault(); } }
+
         /// <summary>Every open document of every running stand-in Word: text with _{sub}/^{super}, tables, content controls, equations, bookmarks, pictures.</summary>
         public static string DescribeAll()
         {

@@ -17,9 +17,9 @@ namespace FormulaMath.Forms
 	/// </summary>
 	public class FormWordWriter : Form
 	{
-		private readonly ComboBox comboBoxDocuments = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
+		private readonly ComboBox comboBoxDocuments = new ComboBox { Name = "comboBoxDocuments", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
 
-		private readonly ComboBox comboBoxReferenceStyle = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
+		private readonly ComboBox comboBoxReferenceStyle = new ComboBox { Name = "comboBoxReferenceStyle", DropDownStyle = ComboBoxStyle.DropDownList, Width = 140 };
 
 		private readonly Label labelStatus = new Label { Dock = DockStyle.Bottom, Height = 20, TextAlign = ContentAlignment.MiddleLeft };
 
@@ -27,6 +27,7 @@ namespace FormulaMath.Forms
 
 		public FormWordWriter()
 		{
+			Name = nameof(FormWordWriter);
 			Text = "Word Writer";
 			ClientSize = new Size(1120, 560);
 			ShowInTaskbar = false;

@@ -13,12 +13,13 @@ namespace FormulaMath.StaticExternal
 	/// </summary>
 	public class FormCellChooser : Form
 	{
-		private readonly CheckedListBox listCells = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true };
+		private readonly CheckedListBox listCells = new CheckedListBox { Name = "listCells", Dock = DockStyle.Fill, CheckOnClick = true };
 
 		private readonly List<string> cellAddresses = new List<string>();
 
 		public FormCellChooser(string addresses)
 		{
+			Name = nameof(FormCellChooser);
 			Text = "Choose cells";
 			StartPosition = FormStartPosition.CenterParent;
 			ClientSize = new Size(320, 300);
