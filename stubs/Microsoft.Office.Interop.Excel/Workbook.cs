@@ -104,7 +104,8 @@ namespace Microsoft.Office.Interop.Excel
             X.Dispose();
             if (App.Active != this) return;
             App.Active = null;
-            App.Books.LastOrDefault()?.Activate();
+            // As in Excel, a workbook whose window is hidden does not become the active one.
+            App.Books.LastOrDefault(b => b.Win.Visible)?.Activate();
         }
     }
 

@@ -597,7 +597,7 @@ namespace FormulaMath.Forms.UserControls
                 this.panelTableContainer.Controls.Clear();
 
                 // With no list selection, table actions are disabled and the hint label is shown.
-                if (this.objectListView1.SelectedObjects == null)
+                if (this.objectListView1.SelectedObjects.Count == 0)
                 {
                     this.buttonInsertTableRow.Enabled = false;
                     this.splitButtonNewWordTable.Enabled = false;

@@ -215,9 +215,9 @@ namespace FormulaMath.Models.Documentation
 
         public static DocumentationProject FromXml(string xml)
         {
-            // The layouts read below are added after the default layout the constructor already
-            // put in, so the default appears twice if the file also holds it.
+            // The saved layouts, the default among them, replace the one the constructor put in.
             var project = new DocumentationProject();
+            project.cellLayouts.Clear();
 
             var doc = new XmlDocument();
             doc.LoadXml(xml);
