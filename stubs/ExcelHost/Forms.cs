@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Linq;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 
 namespace ExcelHost
 {
@@ -56,10 +55,6 @@ namespace ExcelHost
                         foreach (DataGridViewRow row in grid.Rows)
                             write(indent + "  - " + string.Join(" | ", row.Cells.Cast<DataGridViewCell>().Select(c => c.FormattedValue)));
                         break;
-                    case Chart chart:
-                        foreach (Series series in chart.Series)
-                            write(indent + "  series " + series.Name + ": " + string.Join(" ", series.Points.Select(p => "(" + p.XValue + "," + string.Join(",", p.YValues) + ")")));
-                        break;
                     case WebBrowser browser:
                         write(indent + "  text: " + (browser.DocumentText ?? "").Length + " characters of HTML");
                         break;
@@ -99,6 +94,15 @@ namespace ExcelHost
                     using (var bitmap = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
                         form.DrawToBitmap(bitmap, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        // Mono draws only the form itself: each visible control is drawn over it at its place.
+                        using (var graphics = System.Drawing.Graphics.FromImage(bitmap))
+                            foreach (Control shown in All(form).Where(c => c.Visible && c.Width > 0 && c.Height > 0))
+                                using (var own = new System.Drawing.Bitmap(shown.Width, shown.Height))
+                                {
+                                    shown.DrawToBitmap(own, new System.Drawing.Rectangle(0, 0, shown.Width, shown.Height));
+                                    System.Drawing.Point at = shown.PointToScreen(System.Drawing.Point.Empty);
+                                    graphics.DrawImage(own, at.X - form.Left, at.Y - form.Top);
+                                }
                         bitmap.Save(parts[1] + (parts.Length > 2 ? " " + parts[2] : ""), ImageFormat.Png);
                     }
                     return "screenshot " + parts[1];

@@ -356,11 +356,20 @@ namespace Microsoft.Office.Interop.Excel
 
         // Evaluates a formula: the add-in's functions are called here (innermost first) and their results written back into the
         // text as literals; ClosedXML evaluates what is left. When the whole formula is one add-in call, its result is returned as is.
+        // In an array evaluation an add-in's array result is lifted as Excel lifts it into scalar functions: the formula is
+        // evaluated once per element (so a function that takes the whole array, such as SUM, also sees one element at a time).
         internal object Eval(string f, Worksheet ctx, int r, int c, bool array)
         {
-            var s = Subst(f.Trim(), ctx, r, c, out var raw);
+            var lifted = array ? new List<Array>() : null;
+            var s = Subst(f.Trim(), ctx, r, c, out var raw, lifted);
             if (s == null) return raw;
-            return array ? Any(s, ctx, r, c) : Xl.FromX(ctx.X.Evaluate(s, Xl.Col(c) + r));
+            if (!array) return Xl.FromX(ctx.X.Evaluate(s, Xl.Col(c) + r));
+            if (lifted.Count == 0) return Any(s, ctx, r, c);
+            var res = new object[lifted.Max(a => a.Rank == 1 ? 1 : a.GetLength(0)), lifted.Max(a => a.Rank == 1 ? a.Length : a.GetLength(1))];
+            for (int i = 0; i < res.GetLength(0); i++)
+                for (int j = 0; j < res.GetLength(1); j++)
+                    res[i, j] = Pick(Any(Regex.Replace(s, "\u0001(\\d+)\u0001", m => Xl.Lit(Pick(lifted[int.Parse(m.Groups[1].Value)], i, j))), ctx, r, c), i, j);
+            return res;
         }
 
         AddInFunction Fn(string name)
@@ -369,7 +378,7 @@ namespace Microsoft.Office.Interop.Excel
             return fns.TryGetValue(name, out var fn) ? fn : null;
         }
 
-        string Subst(string f, Worksheet ctx, int r, int c, out object raw)
+        string Subst(string f, Worksheet ctx, int r, int c, out object raw, List<Array> lifted = null)
         {
             raw = null;
             for (int i = 0; ;)
@@ -390,7 +399,8 @@ namespace Microsoft.Office.Interop.Excel
                     catch (Exception) { res = Xl.ErrValue; }
                     if (res is Range rr && (rr.Ws.Wb != ctx.Wb || m.Index == 0 && end == f.Length)) res = rr.Value2;
                     if (m.Index == 0 && end == f.Length) { raw = res; return null; }
-                    lit = Xl.Lit(res);
+                    if (lifted != null && res is Array la && la.Length > 1) { lit = "\u0001" + lifted.Count + "\u0001"; lifted.Add(la); }
+                    else lit = Xl.Lit(res);
                 }
                 else if (sh.Value.Contains("[") && SheetOf(sh, ctx) is Worksheet ws)
                     lit = ws.Wb != ctx.Wb ? Xl.Lit(m.Groups["a"].Success ? new Range(ws, Xl.ParseArea(m.Groups["a"].Value).Value).Value2 : EvaluateText(id.Value, ws))

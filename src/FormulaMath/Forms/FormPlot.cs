@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
 using FormulaEvaluation;
 using FormulaMath.Models.Plotting;
 using FormulaMath.UDF;
@@ -14,15 +14,19 @@ namespace FormulaMath.Forms
 {
     /// <summary>
     /// Plot viewer: plots function cells against their variable cell over an x range. Excel computes the y values by
-    /// evaluating the function's formula with the variable replaced by GetPlotXvalues().
+    /// evaluating the function's formula with the variable replaced by GetPlotXvalues(). The chart is drawn here with GDI+.
     /// </summary>
     internal sealed class FormPlot : Form
     {
         private static readonly Color[] palette = { Color.Blue, Color.Red, Color.Green, Color.DarkOrange, Color.Purple };
 
-        private readonly Chart chart = new Chart { Name = "chartPlot", Dock = DockStyle.Fill };
+        private readonly PictureBox chart = new PictureBox { Name = "chartPlot", Dock = DockStyle.Fill, BackColor = Color.White };
 
-        private readonly ListBox listSeries = new ListBox { Name = "listSeries", Dock = DockStyle.Fill, IntegralHeight = false };
+        private readonly List<(Color Color, List<(double X, double? Y)> Points)> plotted = new List<(Color, List<(double, double?)>)>();
+
+        private string plotTitle;
+
+        private readonly ListBox listSeries = new ListBox { Name = "listSeries", Dock = DockStyle.Fill, IntegralHeight = false, FormattingEnabled = true };
 
         private readonly TextBox textXStart = TextBox("textXStart");
 
@@ -52,6 +56,8 @@ namespace FormulaMath.Forms
             textXStart.Text = defaults.XaxisStart.ToString();
             textXEnd.Text = defaults.XaxisEnd.ToString();
             textXIncrement.Text = defaults.XaxisIncrement.ToString();
+            chart.Paint += DrawChart;
+            chart.Resize += (sender, e) => chart.Invalidate();
             listSeries.Format += (sender, e) => e.Value = ((SeriesPlotSettings)e.ListItem).PlotFunction + " against " + ((SeriesPlotSettings)e.ListItem).YaxisVariable;
             buttonColour.Click += (sender, e) =>
             {
@@ -125,25 +131,86 @@ namespace FormulaMath.Forms
                 };
                 if (settings.XaxisIncrement <= 0 || settings.XaxisEnd < settings.XaxisStart)
                     throw new ArgumentException("The x range needs a step above 0 and an end not below its start.");
-                chart.ChartAreas.Clear();
-                chart.Series.Clear();
-                chart.Titles.Clear();
-                chart.ChartAreas.Add(new ChartArea());
-                if (settings.Title.Length > 0)
-                    chart.Titles.Add(new Title(settings.Title));
-                foreach (SeriesPlotSettings seriesSettings in listSeries.Items)
-                {
-                    Series series = new Series(seriesSettings.PlotFunction) { ChartType = SeriesChartType.Line, Color = seriesSettings.Color };
-                    series.EmptyPointStyle.Color = Color.Transparent;
-                    foreach ((double x, double? y) in ComputeSeries(settings, seriesSettings))
-                        series.Points.Add(new DataPoint(x, y ?? 0) { IsEmpty = y == null });
-                    chart.Series.Add(series);
-                }
+                List<(Color, List<(double, double?)>)> series = listSeries.Items.Cast<SeriesPlotSettings>().Select(s => (s.Color, ComputeSeries(settings, s))).ToList();
+                plotted.Clear();
+                plotted.AddRange(series);
+                plotTitle = settings.Title;
+                chart.Invalidate();
             }
             catch (Exception exception)
             {
                 MessageBox.Show(this, exception.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
+        }
+
+        /// <summary>
+        /// Axes with grid lines and labels, the title, and each series as lines between its points with a marker on each
+        /// point; a missing point breaks the line.
+        /// </summary>
+        private void DrawChart(object sender, PaintEventArgs e)
+        {
+            List<(double X, double Y)> all = plotted.SelectMany(s => s.Points).Where(p => p.Y != null).Select(p => (p.X, p.Y.Value)).ToList();
+            if (all.Count == 0)
+                return;
+            Graphics g = e.Graphics;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            (double min, double max, double step) xAxis = Scale(all.Min(p => p.X), all.Max(p => p.X)), yAxis = Scale(all.Min(p => p.Y), all.Max(p => p.Y));
+            Rectangle area = new Rectangle(70, 45, System.Math.Max(chart.Width - 100, 10), System.Math.Max(chart.Height - 90, 10));
+            PointF At(double x, double y) => new PointF((float)(area.Left + (x - xAxis.min) / (xAxis.max - xAxis.min) * area.Width), (float)(area.Bottom - (y - yAxis.min) / (yAxis.max - yAxis.min) * area.Height));
+            using (Font font = new Font(Font.FontFamily, 8f))
+            using (Pen grid = new Pen(Color.Gainsboro))
+            {
+                for (double x = xAxis.min; x <= xAxis.max + xAxis.step / 2; x += xAxis.step)
+                {
+                    PointF p = At(x, yAxis.min);
+                    g.DrawLine(grid, p.X, area.Top, p.X, area.Bottom);
+                    string label = System.Math.Round(x, 10).ToString("G6");
+                    g.DrawString(label, font, Brushes.Black, p.X - g.MeasureString(label, font).Width / 2, area.Bottom + 4);
+                }
+                for (double y = yAxis.min; y <= yAxis.max + yAxis.step / 2; y += yAxis.step)
+                {
+                    PointF p = At(xAxis.min, y);
+                    g.DrawLine(grid, area.Left, p.Y, area.Right, p.Y);
+                    string label = System.Math.Round(y, 10).ToString("G6");
+                    SizeF size = g.MeasureString(label, font);
+                    g.DrawString(label, font, Brushes.Black, area.Left - size.Width - 4, p.Y - size.Height / 2);
+                }
+            }
+            g.DrawRectangle(Pens.Black, area);
+            if (!string.IsNullOrEmpty(plotTitle))
+                using (Font font = new Font(Font.FontFamily, 12f, FontStyle.Bold))
+                    g.DrawString(plotTitle, font, Brushes.Black, (chart.Width - g.MeasureString(plotTitle, font).Width) / 2, 12);
+            foreach ((Color color, List<(double X, double? Y)> points) in plotted)
+            {
+                using (Pen pen = new Pen(color, 2f))
+                using (Brush brush = new SolidBrush(color))
+                {
+                    for (int i = 0; i < points.Count; i++)
+                    {
+                        if (points[i].Y == null)
+                            continue;
+                        PointF p = At(points[i].X, points[i].Y.Value);
+                        g.FillEllipse(brush, p.X - 3, p.Y - 3, 6, 6);
+                        if (i > 0 && points[i - 1].Y != null)
+                            g.DrawLine(pen, At(points[i - 1].X, points[i - 1].Y.Value), p);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// An axis from min to max in round steps of 1, 2 or 5 times a power of ten.
+        /// </summary>
+        private static (double, double, double) Scale(double min, double max)
+        {
+            if (max - min < 1e-12)
+            {
+                min -= 1;
+                max += 1;
+            }
+            double step = System.Math.Pow(10, System.Math.Floor(System.Math.Log10((max - min) / 5)));
+            step *= (max - min) / step > 25 ? 5 : (max - min) / step > 10 ? 2 : 1;
+            return (System.Math.Floor(min / step + 1e-9) * step, System.Math.Ceiling(max / step - 1e-9) * step, step);
         }
 
         internal static List<double> GetXValues(CellPlotSettings settings)

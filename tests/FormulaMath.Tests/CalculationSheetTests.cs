@@ -1,0 +1,107 @@
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using DocumentExport;
+using ExportModels;
+using FormulaMath.Forms;
+using JalbeVex.CommonForExcelAddins.Parsers;
+using TextReport;
+using Xunit;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace FormulaMath.Tests
+{
+    [Collection("AddIn")]
+    public class CalculationSheetTests
+    {
+        private readonly AddInFixture addIn;
+
+        public CalculationSheetTests(AddInFixture addIn)
+        {
+            this.addIn = addIn;
+        }
+
+        /// <summary>
+        /// Two labelled inputs with units, and a formula cell using them.
+        /// </summary>
+        private Excel.Worksheet AreaSheet()
+        {
+            Excel.Worksheet sheet = (Excel.Worksheet)addIn.NewWorkbook().ActiveSheet;
+            string[,] cells = { { "b", "2", "m" }, { "h", "3", "m" }, { "A", "=B1*B2", "m^2" } };
+            for (int row = 0; row < 3; row++)
+                for (int column = 0; column < 3; column++)
+                    sheet.Cells[row + 1, column + 1].Formula = cells[row, column];
+            return sheet;
+        }
+
+        [Fact]
+        public void ReportShowsTheInputsAndEachFormulaWithItsValues()
+        {
+            Excel.Worksheet sheet = AreaSheet();
+            string html;
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+
+            Assert.Contains("<td class=\"equation line-left\">`b`</td><td class=\"right\">`2`</td><td>`m`</td>", html);
+            Assert.Contains("<td class=\"equation line-left\">`h`</td><td class=\"right\">`3`</td><td>`m`</td>", html);
+            Assert.Contains("<td class=\"line-left\">`A`</td><td colspan=\"3\">`b * h`</td>", html);
+            Assert.Contains("`2 * 3`</td><td class=\"line-left line-right\">= `6&nbsp;m^2`</td>", html);
+            Assert.Contains("href=\"cell:Sheet1!B3\"", html);
+
+            sheet.Range["B3"].Formula = "6";
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            Assert.DoesNotContain("Single input", html);
+            Assert.DoesNotContain("`", html.Substring(html.IndexOf("<body>")));
+        }
+
+        /// <summary>
+        /// Here the export stops at Word's XPS rendering, after the .docx has been written, opened in Word and built up.
+        /// </summary>
+        [Fact]
+        public void ExportWritesTheReportTableIntoWord()
+        {
+            Excel.Worksheet sheet = AreaSheet();
+            using (FormulaReportExporter exporter = new FormulaReportExporter(true, false))
+            {
+                COMException stop = Assert.Throws<COMException>(() => exporter.WriteFormulaReport(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.LinearFormat), 1));
+                Assert.Contains("XPS", stop.Message);
+                string word = Microsoft.Office.Interop.Word.Application.DescribeAll();
+                Assert.Contains("| 1.1 Sheet1 |", word);
+                Assert.Contains("| Single inputs | Value | Units | Comments | Cell Ref. |", word);
+                Assert.Contains("| $b$ | 2 | m |  | B1 |", word);
+                Assert.Contains("| $h$ | 3 | m |  | B2 |", word);
+                Assert.Contains("| $A$  [B3] | $", word);
+                Assert.Contains("| = 6 m^2 |", word);
+                Assert.Contains("Equations: b (built up) | h (built up) | A (built up)", word);
+            }
+        }
+
+        [Fact]
+        public void TextReportWrapsParagraphsAndAlignsTableColumns()
+        {
+            MemoryStream stream = new MemoryStream();
+            using (TextReportWriter writer = new TextReportWriter(stream) { LineWidth = 20 })
+            {
+                writer.WriteHeading(new Heading { Text = "Inputs", Level = 1 });
+                writer.WriteHeading(new Heading { Text = "Plate", Level = 2 });
+                writer.WriteParagraph(new Paragraph { Text = "The width of the plate and its height." });
+                Table table = new Table { Caption = "Values" };
+                foreach (Alignment alignment in new[] { Alignment.Left, Alignment.Right, Alignment.Center })
+                    table.Columns.Add(new TableColumn { Alignment = alignment });
+                foreach (string[] cells in new[] { new[] { "b", "2", "m" }, new[] { "height", "30", "mm" }, new[] { "t", null, "m" } })
+                {
+                    TableRow row = new TableRow();
+                    row.Cells.AddRange(cells.Select(text => new TableCell { Text = text }));
+                    table.Rows.Add(row);
+                }
+                writer.WriteTable(table);
+            }
+
+            Assert.Equal(new[] { "Inputs", "======", "", "Plate", "", "The width of the", "plate and its", "height.", "", "Table 1. Values", "",
+                "| b      |  2 |  m |", "| height | 30 | mm |", "| t      |    |  m |", "", "" },
+                Encoding.UTF8.GetString(stream.ToArray()).Split('\n').Select(line => line.TrimEnd('\r')));
+        }
+    }
+}
