@@ -98,6 +98,13 @@ namespace ExcelDna.Integration
         }
     }
 
+    /// <summary>What a function gets for an argument of type object that the formula leaves out.</summary>
+    public sealed class ExcelMissing
+    {
+        public static readonly ExcelMissing Value = new ExcelMissing();
+        private ExcelMissing() { }
+    }
+
     public class XlCallException : Exception
     {
         public XlCallException(XlCall.XlReturn xlReturn) : base("XlCall failed: " + xlReturn) { }
@@ -277,7 +284,7 @@ namespace ExcelDna.Integration
             {
                 if (parameter.HasDefaultValue && type == parameter.ParameterType)
                     return parameter.DefaultValue;
-                return type == typeof(string) ? "" : type.IsValueType ? Activator.CreateInstance(type) : Missing.Value;
+                return type == typeof(string) ? "" : type.IsValueType ? Activator.CreateInstance(type) : type == typeof(object) ? ExcelMissing.Value : Missing.Value;
             }
             arg = ToExcelDnaValue(arg);
             if (type == typeof(object))

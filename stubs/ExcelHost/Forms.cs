@@ -65,6 +65,8 @@ namespace ExcelHost
                         break;
                 }
                 write(line);
+                if (control.ContextMenuStrip != null)
+                    write(indent + "  context menu: " + string.Join(" | ", control.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text)));
                 if (!(control is UpDownBase) && !(control is DataGridView))
                     ListControls(control, indent + "  ", write);
             }
@@ -80,7 +82,10 @@ namespace ExcelHost
         /// </summary>
         public static void Act(string verb, string argument, Action<string> write)
         {
-            string[] parts = argument.Split(new[] { ' ' }, verb == "close" ? 1 : verb == "click" ? 2 : 3);
+            // The form's Name or Text (which may hold spaces) starts the argument.
+            string key = Open().SelectMany(f => new[] { f.Name, f.Text }).Where(k => k.Length > 0 && (argument == k || argument.StartsWith(k + " "))).OrderByDescending(k => k.Length).FirstOrDefault() ?? argument.Split(' ')[0];
+            string rest = argument.Substring(key.Length).Trim();
+            string[] parts = new[] { key }.Concat(verb == "close" || rest.Length == 0 ? new string[0] : rest.Split(new[] { ' ' }, verb == "click" ? 1 : 2)).ToArray();
             Form form = Open().FirstOrDefault(f => f.Name == parts[0] || f.Text == parts[0]);
             if (form == null)
             {
@@ -104,6 +109,8 @@ namespace ExcelHost
                     return "screenshot " + parts[1];
                 }
                 Control control = All(form).FirstOrDefault(c => c.Name == parts[1] || c.Text == parts[1]);
+                if (control == null && verb == "click")
+                    return ClickMenuItem(form, parts[1]);
                 if (control == null)
                     return "no control " + parts[1];
                 string value = parts.Length > 2 ? parts[2] : "";
@@ -127,6 +134,24 @@ namespace ExcelHost
                 }
                 return verb + " " + parts[1];
             }));
+        }
+
+        /// <summary>
+        /// A context menu item: its menu opens (on the control that has it, as a right-click does), then the item is clicked.
+        /// </summary>
+        private static string ClickMenuItem(Form form, string name)
+        {
+            Control owner = All(form).FirstOrDefault(c => c.ContextMenuStrip != null && c.ContextMenuStrip.Items.Cast<ToolStripItem>().Any(i => i.Name == name || i.Text == name));
+            if (owner == null)
+                return "no control " + name;
+            ContextMenuStrip menu = owner.ContextMenuStrip;
+            System.ComponentModel.CancelEventArgs opening = new System.ComponentModel.CancelEventArgs();
+            typeof(ToolStripDropDown).GetMethod("OnOpening", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(menu, new object[] { opening });
+            ToolStripItem item = menu.Items.Cast<ToolStripItem>().First(i => i.Name == name || i.Text == name);
+            if (opening.Cancel || !item.Available)
+                return "menu item not shown: " + name;
+            item.PerformClick();
+            return "click " + name;
         }
 
         private static void Choose(Control control, string item)

@@ -120,6 +120,12 @@ namespace ExcelHost
                         Set(argument);
                         break;
                     case "select":
+                        if (argument.Length == 0)
+                        {
+                            Write("selection " + (Excel.Selection is Excel.Range selection ? selection.get_Address(false, false) : Excel.Selection is Excel.TextBox box ? "shape " + box.ShapeRange[1].Name : Excel.Selection is Excel.ShapeRange shapes ? "shapes " + string.Join(",", Enumerable.Range(1, shapes.Count).Select(i => shapes[i].Name)) : "none")
+                                + " on " + ((Excel.Worksheet)Excel.ActiveSheet).Name + ", active cell " + Excel.ActiveCell.get_Address(false, false));
+                            break;
+                        }
                         Excel.get_Range(argument).Select();
                         Write("selected " + argument);
                         break;

@@ -138,7 +138,8 @@ namespace Microsoft.Office.Interop.Excel
 
         public void set_Value(object RangeValueDataType, object value) => Value = value;
 
-        public object Text => Single ? X(F.R1, F.C1).GetFormattedString() : Same((r, c) => X(r, c).GetFormattedString());
+        // Mixed texts give Null (DBNull), as in Excel.
+        public object Text => Single ? X(F.R1, F.C1).GetFormattedString() : Same((r, c) => X(r, c).GetFormattedString()) ?? DBNull.Value;
 
         string FormulaOf(int r, int c, bool r1c1)
         {
@@ -269,7 +270,16 @@ namespace Microsoft.Office.Interop.Excel
         public object RowHeight
         {
             get { var hs = Enumerable.Range(F.R1, F.Rows).Select(r => Ws.X.Row(r).Height).Distinct().ToList(); return hs.Count == 1 ? (object)hs[0] : null; }
-            set { foreach (var a in A) Ws.X.Rows(a.R1, a.R2).Height = Convert.ToDouble(value, Xl.Inv); }
+            // Shapes below the rows move with the cells, as Excel's shapes do.
+            set
+            {
+                foreach (var a in A)
+                {
+                    double bottom = Ws.Top(a.R2 + 1), before = bottom - Ws.Top(a.R1);
+                    Ws.X.Rows(a.R1, a.R2).Height = Convert.ToDouble(value, Xl.Inv);
+                    foreach (var s in Ws.ShapeList.Where(s => s.Top >= bottom)) s.Top += (float)(Ws.Top(a.R2 + 1) - Ws.Top(a.R1) - before);
+                }
+            }
         }
 
         // ---- fonts ----

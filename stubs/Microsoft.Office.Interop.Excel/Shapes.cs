@@ -96,6 +96,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal readonly List<Shape> L;
         internal ShapeRange(List<Shape> l) { L = l; }
+        public int Count => L.Count;
         public Shape this[object Index] => Index is string s ? L.First(x => x.Name == s) : L[Convert.ToInt32(Index) - 1];
         public FillFormat Fill => L[0].Fill;
         public TextFrame2 TextFrame2 => L[0].TextFrame2;

@@ -339,10 +339,21 @@ namespace FormulaMath.Forms
                         // clipboard stays closed for other code after this.
                         shape.CopyPicture(Excel.XlPictureAppearance.xlPrinter, Excel.XlCopyPictureFormat.xlPicture);
 
-                        var img = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
+                        System.Drawing.Imaging.Metafile img = null;
+                        // Without Win32 (off Windows) the metafile cannot be read: no preview then.
+                        try
+                        {
+                            img = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
 
-                        ExcelSupport.ClipboardHelper.EmptyClipboard();
-                        ExcelSupport.ClipboardHelper.CloseClipboard();
+                            ExcelSupport.ClipboardHelper.EmptyClipboard();
+                            ExcelSupport.ClipboardHelper.CloseClipboard();
+                        }
+                        catch (EntryPointNotFoundException)
+                        {
+                        }
+                        catch (DllNotFoundException)
+                        {
+                        }
 
 
                         pictureBox1.Image = img;

@@ -166,10 +166,11 @@ namespace FormulaMath.Forms
 			Run(() =>
 			{
 				DataObject data = new DataObject(DataFormats.UnicodeText, textEquation.Text);
-				if (checkPicture.Checked)
-					data.SetImage(EquationHelper.GetFormulaAsEquationImage(cells[0].FormulaLocal.ToString(), cells[0], (MathViewRangeStyles)comboStyle.SelectedItem, MathViewerSettings.CurrentMultiplcationChar, Settings.Instance.Math_DecimalPlaceRules));
+				System.Drawing.Image picture = checkPicture.Checked ? EquationHelper.GetFormulaAsEquationImage(cells[0].FormulaLocal.ToString(), cells[0], (MathViewRangeStyles)comboStyle.SelectedItem, MathViewerSettings.CurrentMultiplcationChar, Settings.Instance.Math_DecimalPlaceRules) : null;
+				if (picture != null)
+					data.SetImage(picture);
 				System.Windows.Forms.Clipboard.SetDataObject(data, true);
-				return checkPicture.Checked ? "Copied with picture" : "Copied";
+				return picture != null ? "Copied with picture" : checkPicture.Checked ? "Copied; the picture could not be read from the clipboard" : "Copied";
 			});
 		}
 

@@ -101,7 +101,7 @@ namespace FormulaMath.Math
                 }
 
                 actionCell.Delete();
-                return (Image)img.Clone();
+                return (Image)img?.Clone();
             }
             finally
             {
