@@ -1,0 +1,199 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using FormulaMath.Forms;
+using FormulaMath.Math;
+using FormulaMath.Models.MathView;
+using FormulaMath.Services;
+using JalbeVex.CommonForExcelAddins.Parsers;
+using MathViewInterop;
+using ns2;
+using Xunit;
+using static JalbeVex.Common.Services.Enums.SettingsEnums;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace FormulaMath.Tests
+{
+    [Collection("AddIn")]
+    public class EquationTests
+    {
+        private readonly AddInFixture addIn;
+
+        public EquationTests(AddInFixture addIn)
+        {
+            this.addIn = addIn;
+        }
+
+        /// <summary>
+        /// The linear text with Office's invisible grouping brackets 〖〗 written as { }.
+        /// </summary>
+        internal static string Plain(string text) => text.Replace('〖', '{').Replace('〗', '}');
+
+        /// <summary>
+        /// The active sheet of a new workbook holding the cells.
+        /// </summary>
+        internal static Excel.Worksheet Sheet(AddInFixture addIn, params object[] cellsAndValues)
+        {
+            Excel.Worksheet sheet = (Excel.Worksheet)addIn.NewWorkbook().ActiveSheet;
+            for (int i = 0; i < cellsAndValues.Length; i += 2)
+                sheet.get_Range((string)cellsAndValues[i]).Formula = cellsAndValues[i + 1];
+            return sheet;
+        }
+
+        internal static Excel.Shape Shape(Excel.Worksheet sheet, string name) => sheet.Shapes.Cast<Excel.Shape>().SingleOrDefault(shape => shape.Name == name);
+
+        internal static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
+
+        internal static MathManager Manager(Excel.Worksheet sheet) => Global.GetWorkbookController(((Excel.Workbook)sheet.Parent).Name);
+
+        private static void Choose(ComboBox combo, string text) => combo.SelectedIndex = combo.Items.Cast<object>().ToList().FindIndex(item => combo.GetItemText(item) == text);
+
+        private static Excel.Worksheet Inputs(AddInFixture addIn)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A2", "x", "B2", 2.0, "C2", "y", "D2", 3.0, "B1", "alpha", "D1", "beta");
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            book.Names.Add("rate", "=Sheet1!$D$2");
+            Excel.Worksheet data = (Excel.Worksheet)book.Worksheets.Add();
+            data.Name = "Data";
+            data.get_Range("B2").Value2 = 7.0;
+            sheet.Activate();
+            return sheet;
+        }
+
+        private static string Equation(Excel.Range cell, MathViewRangeStyles style, out List<EquationPart> parts)
+        {
+            parts = new List<EquationPart>();
+            return Plain(EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, "{Formula}", style, ref parts, new List<Excel.Range> { cell }, "×", Settings.Instance.Math_DecimalPlaceRules));
+        }
+
+        [Theory]
+        [InlineData("ShowEquation_v2({0},C1)", "D1")]
+        [InlineData("ShowEquation_v3({0},\"Value\",C1)", "D1")]
+        [InlineData("ShowEquation_v4({0},\"Value\",\"CellBelow\",C1)", "C2")]
+        public void LiveFunctionKeepsTheEquationBesideItsCellCurrent(string call, string location)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 3.0, "C1", "=A1*B1");
+            sheet.get_Range("D1").Formula = "=" + string.Format(call, "\"{Formula:Value} = {Result:Value}\",\"×\",FALSE,\"EqFDs_1\"");
+            addIn.RunMacros();
+            Excel.Shape shape = Shape(sheet, "EqFDs_1");
+            Assert.Equal("ShowEquation(\"xxx\")", sheet.get_Range("D1").Value2);
+            Assert.Equal((location, "Sheet1!C1", "{{2}×{3}} = 6"), (shape.TopLeftCell.get_Address(false, false), shape.AlternativeText, Plain(shape.Text)));
+
+            sheet.get_Range("A1").Value2 = 5.0;
+            addIn.RunMacros();
+            Assert.Equal("{{5}×{3}} = 15", Plain(shape.Text));
+        }
+
+        [Fact]
+        public void LiveFunctionOnAnEmptyCellClearsItselfAndDrawsNothing()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "C1", "=1+1");
+            sheet.get_Range("D1").Formula = "=ShowEquation_v4(\"{Formula}\",\"×\",FALSE,\"EqFDs_1\",\"\",\"\",H5)";
+            addIn.RunMacros();
+            Assert.False((bool)sheet.get_Range("D1").HasFormula);
+            Assert.Equal(0, sheet.Shapes.Count);
+        }
+
+        [Fact]
+        public void MathViewerShowsTheCellsEquationAndInsertsItStaticAndLive()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 3.0, "C1", "=A1*B1");
+            sheet.get_Range("C1").Select();
+            bool insertLive = Settings.Instance.MathViewer_InsertLiveEquations;
+            string template = MathViewerSettings.DisplayTemplate;
+            Manager(sheet).ShowMathViewer();
+            FormMathViewer viewer = Application.OpenForms.OfType<FormMathViewer>().Single();
+            try
+            {
+                Choose(Find<ComboBox>(viewer, "comboTemplate"), "Formula = Result");
+                Choose(Find<ComboBox>(viewer, "comboStyle"), "Value");
+                string times = MathViewerSettings.CurrentMultiplcationChar;
+                Assert.Equal("{{2}" + times + "{3}} = 6", Plain(Find<TextBox>(viewer, "textEquation").Text));
+
+                Find<CheckBox>(viewer, "checkLive").Checked = false;
+                Find<Button>(viewer, "buttonInsert").PerformClick();
+                Find<CheckBox>(viewer, "checkLive").Checked = true;
+                Find<Button>(viewer, "buttonInsert").PerformClick();
+                addIn.RunMacros();
+                sheet.get_Range("A1").Value2 = 5.0;
+                addIn.RunMacros();
+
+                Assert.Equal(("D1", "{{2}" + times + "{3}} = 6"), (Shape(sheet, "EqFDs_1").TopLeftCell.get_Address(false, false), Plain(Shape(sheet, "EqFDs_1").Text)));
+                Assert.Equal(("D1", "{{5}" + times + "{3}} = 15"), (Shape(sheet, "EqFDl_1").TopLeftCell.get_Address(false, false), Plain(Shape(sheet, "EqFDl_1").Text)));
+                Assert.Equal(Excel.XlSheetVisibility.xlSheetVeryHidden, Manager(sheet).GetLiveSheet().Visible);
+            }
+            finally
+            {
+                viewer.Close();
+                Settings.Instance.MathViewer_InsertLiveEquations = insertLive;
+                MathViewerSettings.DisplayTemplate = template;
+            }
+        }
+
+        [Fact]
+        public void BulkWriterAddsAnEquationBesideEachFormulaCellOfTheSelection()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 3.0, "C1", "=A1*B1", "C2", "=A1+B1", "C3", "=C1/C2", "C4", 1.0);
+            sheet.get_Range("C1:C4").Select();
+            bool insertLive = Settings.Instance.MathViewer_InsertLiveEquations;
+            string template = MathViewerSettings.DisplayTemplate;
+            Manager(sheet).ShowBulkWriter();
+            FormBulkEquationWriter writer = Application.OpenForms.OfType<FormBulkEquationWriter>().Single();
+            try
+            {
+                Choose(Find<ComboBox>(writer, "comboTemplate"), "Formula");
+                Choose(Find<ComboBox>(writer, "comboStyle"), "Address");
+                Find<CheckBox>(writer, "checkLive").Checked = false;
+                Find<Button>(writer, "buttonAdd").PerformClick();
+
+                Assert.Equal(new[] { "D1 Sheet1!C1 {{A_1}" + MathViewerSettings.CurrentMultiplcationChar + "{B_1}}", "D2 Sheet1!C2 {{A_1}+{B_1}}", "D3 Sheet1!C3 {{C_1}/{C_2}}" },
+                    sheet.Shapes.Cast<Excel.Shape>().Select(shape => shape.TopLeftCell.get_Address(false, false) + " " + shape.AlternativeText + " " + Plain(shape.Text)).OrderBy(line => line));
+            }
+            finally
+            {
+                writer.Close();
+                Settings.Instance.MathViewer_InsertLiveEquations = insertLive;
+                MathViewerSettings.DisplayTemplate = template;
+            }
+        }
+
+        [Theory]
+        [InlineData("=(B2+D2)*B2", "{({B_2}+{D_2})×{B_2}}")]
+        [InlineData("=B2-(D2-B2)", "{{B_2}−({D_2}−{B_2})}")]
+        [InlineData("=-B2^2", "{(−{B_2})^2}")]
+        [InlineData("=B2^2/D2", "{{B_2}^2/{D_2}}")]
+        [InlineData("=MAX(B2,D2,1)", "{max({B_2}, {D_2}, 1)}")]
+        [InlineData("=SQRT(B2+D2)", "{√{{B_2}+{D_2}}}")]
+        [InlineData("=Data!B2*B2", "{{Data!B_2}×{B_2}}")]
+        [InlineData("=B2 * unknown", "{{B_2}×unknown}")]
+        public void ParserKeepsPrecedenceArgumentsAndSheets(string formula, string expected)
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            cell.Formula = formula;
+            Assert.Equal(expected, Equation(cell, MathViewRangeStyles.Address, out _));
+        }
+
+        [Fact]
+        public void ParserRecordsEachReferenceAndNameWithItsPlace()
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            cell.Formula = "=Data!B2*rate+SUM(B2:D2)";
+            Assert.Equal("{{7}×{3}+∑({R2C2:R2C4})}", Equation(cell, MathViewRangeStyles.Value, out List<EquationPart> parts));
+            Assert.Equal(new[] { "Data!B2 1-8", "rate 9-13", "B2:D2 18-23" }, parts.Select(part => part.Address + " " + part.StartIndex + "-" + part.EndIndex));
+        }
+
+        [Theory]
+        [InlineData(MathViewRangeStyles.Address, "=B2*D2", "{{B_2}×{D_2}}")]
+        [InlineData(MathViewRangeStyles.Name, "=B2*D2", "{{B_2}×{rate}}")]
+        [InlineData(MathViewRangeStyles.Value, "=B2*D2", "{{2}×{3}}")]
+        [InlineData(MathViewRangeStyles.CellToLeft, "=B2*D2", "{{x}×{y}}")]
+        [InlineData(MathViewRangeStyles.CellAbove, "=B2*D2", "{{α}×{β}}")]
+        [InlineData(MathViewRangeStyles.CellToLeft, "=B2*Data!B2", "{{x}×{Data!B_2}}")]
+        public void ReferencesShowInTheChosenStyle(MathViewRangeStyles style, string formula, string expected)
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            cell.Formula = formula;
+            Assert.Equal(expected, Equation(cell, style, out _));
+        }
+    }
+}

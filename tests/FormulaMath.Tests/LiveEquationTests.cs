@@ -1,0 +1,90 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using FormulaMath.Forms;
+using FormulaMath.Models.MathView;
+using FormulaMath.Services;
+using JalbeVex.Common.Services;
+using JalbeVex.CommonForExcelAddins.ExtensionMethods;
+using Xunit;
+using static FormulaMath.Tests.EquationTests;
+using static JalbeVex.Common.Services.Enums.SettingsEnums;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace FormulaMath.Tests
+{
+    [Collection("AddIn")]
+    public class LiveEquationTests
+    {
+        private readonly AddInFixture addIn;
+
+        public LiveEquationTests(AddInFixture addIn)
+        {
+            this.addIn = addIn;
+        }
+
+        /// <summary>
+        /// A sheet with a live equation (Value style) beside each of the formula cells, made as the Math Viewer makes them.
+        /// </summary>
+        private Excel.Worksheet LiveEquations(params string[] cells)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 3.0, "C1", "=A1*B1", "C2", "=A1+B1");
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            WorkbookWindowIdentifier identifier = new WorkbookWindowIdentifier(book.GetWorkbookId(), book.GetConservedWindowId());
+            foreach (string cell in cells)
+                FormMathViewer.InsertEquation(identifier, new List<Excel.Range> { sheet.get_Range(cell) }, "{Formula}", MathViewRangeStyles.Value, MathViewInsertLocations.CellToRight, true);
+            addIn.RunMacros();
+            return sheet;
+        }
+
+        private static IEnumerable<string> Nodes(TreeNodeCollection nodes) => nodes.Cast<TreeNode>().SelectMany(node => new[] { node.Text }.Concat(Nodes(node.Nodes).Select(child => node.Text + "/" + child)));
+
+        [Fact]
+        public void EquationListShowsEquationsByCellGoesToOneAndDeletesIt()
+        {
+            Excel.Worksheet sheet = LiveEquations("C1", "C2");
+            addIn.Host.Execute("press ButtonShowEquationlist");
+            FormEquationList list = Application.OpenForms.OfType<FormEquationList>().Single();
+            try
+            {
+                TreeView tree = Find<TreeView>(list, "treeView1");
+                Assert.Equal(new[] { "Sheet1", "Sheet1/C1", "Sheet1/C2" }, Nodes(tree.Nodes));
+
+                tree.SelectedNode = tree.Nodes[0].Nodes[1];
+                Assert.Equal("EqFDl_2", ((Excel.TextBox)addIn.Excel.Selection).ShapeRange[1].Name);
+
+                Find<Button>(list, "buttonDelete").PerformClick();
+                Assert.Null(Shape(sheet, "EqFDl_2"));
+                Assert.Equal(new[] { "Sheet1", "Sheet1/C1" }, Nodes(tree.Nodes));
+            }
+            finally
+            {
+                list.Close();
+            }
+        }
+
+        [Fact]
+        public void PausedFunctionsLeaveEquationsAsTheyAreUntilRefreshAll()
+        {
+            Excel.Worksheet sheet = LiveEquations("C1");
+            bool paused = Settings.Instance.LiveEquations_PauseAutoUpdates;
+            string times = MathViewerSettings.CurrentMultiplcationChar;
+            try
+            {
+                Settings.Instance.LiveEquations_PauseAutoUpdates = true;
+                sheet.get_Range("A1").Value2 = 5.0;
+                addIn.RunMacros();
+                Assert.Equal("{{2}" + times + "{3}}", Plain(Shape(sheet, "EqFDl_1").Text));
+
+                Settings.Instance.LiveEquations_PauseAutoUpdates = false;
+                Global.ForceLiveEquationsRefresh();
+                addIn.RunMacros();
+                Assert.Equal("{{5}" + times + "{3}}", Plain(Shape(sheet, "EqFDl_1").Text));
+            }
+            finally
+            {
+                Settings.Instance.LiveEquations_PauseAutoUpdates = paused;
+            }
+        }
+    }
+}
