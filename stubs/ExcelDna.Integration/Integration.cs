@@ -178,10 +178,19 @@ namespace ExcelDna.Integration
             MacroContext?.Post(_ => RunQueuedMacros(), null);
         }
 
-        /// <summary>Host side: runs the queued macros, as Excel does once it is ready; returns how many ran.</summary>
+        private static int running;
+
+        /// <summary>Host side: macros are queued or running.</summary>
+        public static bool Busy => running > 0 || !queue.IsEmpty;
+
+        /// <summary>Host side: runs the queued macros one after another, as Excel does once it is ready (not inside a running
+        /// macro); returns how many ran.</summary>
         public static int RunQueuedMacros()
         {
             int count = 0;
+            if (running > 0)
+                return 0;
+            running++;
             while (queue.TryDequeue(out ExcelAction action))
             {
                 count++;
@@ -194,6 +203,7 @@ namespace ExcelDna.Integration
                     Console.Error.WriteLine("Queued macro failed: " + ex);
                 }
             }
+            running--;
             return count;
         }
     }

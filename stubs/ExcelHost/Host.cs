@@ -20,6 +20,8 @@ namespace ExcelHost
         private readonly List<IExcelAddIn> addIns = new List<IExcelAddIn>();
         private readonly Dictionary<string, MethodInfo> commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         private bool closed;
+        // Mono raises Application.Idle on every thread that runs a message loop.
+        private readonly Thread mainThread = Thread.CurrentThread;
 
         public Host(TextWriter output)
         {
@@ -66,19 +68,25 @@ namespace ExcelHost
         }
 
         /// <summary>
-        /// Runs a command on Excel's main thread and returns when it is done, or when a dialog it opened waits for the user.
+        /// Runs a command on Excel's main thread and returns when it is done, or when a dialog it opened waits for the user
+        /// (not the licence dialog, which the add-in shows from a thread of its own).
         /// </summary>
         public void Run(string line)
         {
+            // As Excel, the host takes no command while a queued macro runs (the macro's DoEvents would run it halfway).
+            for (int i = 0; i < 1000 && ExcelAsyncUtil.Busy; i++)
+                Thread.Sleep(10);
             ManualResetEvent done = new ManualResetEvent(false);
             ManualResetEvent waiting = new ManualResetEvent(false);
+            List<Form> before = null;
             EventHandler idle = (sender, e) =>
             {
-                if (Application.OpenForms.Cast<Form>().Any(form => form.Modal))
+                if (Thread.CurrentThread == mainThread && Application.OpenForms.Cast<Form>().Any(form => form.Modal && !form.InvokeRequired && !before.Contains(form)))
                     waiting.Set();
             };
             MainWindow.BeginInvoke((Action)(() =>
             {
+                before = Application.OpenForms.Cast<Form>().Where(form => form.Modal).ToList();
                 Application.Idle += idle;
                 try
                 {
