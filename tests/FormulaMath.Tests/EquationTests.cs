@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using FormulaMath.Forms;
+using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
@@ -101,10 +102,12 @@ namespace FormulaMath.Tests
             sheet.get_Range("C1").Select();
             bool insertLive = Settings.Instance.MathViewer_InsertLiveEquations;
             string template = MathViewerSettings.DisplayTemplate;
+            MathViewInsertLocations location = Settings.Instance.MathViewInsertLocation;
             Manager(sheet).ShowMathViewer();
             FormMathViewer viewer = Application.OpenForms.OfType<FormMathViewer>().Single();
             try
             {
+                Find<InsertLocationComboBox>(viewer, "comboLocation").SelectedInsertLocation = MathViewInsertLocations.CellToRight;
                 Choose(Find<ComboBox>(viewer, "comboTemplate"), "Formula = Result");
                 Choose(Find<ComboBox>(viewer, "comboStyle"), "Value");
                 string times = MathViewerSettings.CurrentMultiplcationChar;
@@ -126,6 +129,7 @@ namespace FormulaMath.Tests
             {
                 viewer.Close();
                 Settings.Instance.MathViewer_InsertLiveEquations = insertLive;
+                Settings.Instance.MathViewInsertLocation = location;
                 MathViewerSettings.DisplayTemplate = template;
             }
         }
@@ -137,10 +141,12 @@ namespace FormulaMath.Tests
             sheet.get_Range("C1:C4").Select();
             bool insertLive = Settings.Instance.MathViewer_InsertLiveEquations;
             string template = MathViewerSettings.DisplayTemplate;
+            MathViewInsertLocations location = Settings.Instance.MathViewInsertLocation;
             Manager(sheet).ShowBulkWriter();
             FormBulkEquationWriter writer = Application.OpenForms.OfType<FormBulkEquationWriter>().Single();
             try
             {
+                Find<InsertLocationComboBox>(writer, "comboLocation").SelectedInsertLocation = MathViewInsertLocations.CellToRight;
                 Choose(Find<ComboBox>(writer, "comboTemplate"), "Formula");
                 Choose(Find<ComboBox>(writer, "comboStyle"), "Address");
                 Find<CheckBox>(writer, "checkLive").Checked = false;
@@ -153,6 +159,7 @@ namespace FormulaMath.Tests
             {
                 writer.Close();
                 Settings.Instance.MathViewer_InsertLiveEquations = insertLive;
+                Settings.Instance.MathViewInsertLocation = location;
                 MathViewerSettings.DisplayTemplate = template;
             }
         }
