@@ -348,10 +348,7 @@ namespace FormulaMath.Forms
                             ExcelSupport.ClipboardHelper.EmptyClipboard();
                             ExcelSupport.ClipboardHelper.CloseClipboard();
                         }
-                        catch (EntryPointNotFoundException)
-                        {
-                        }
-                        catch (DllNotFoundException)
+                        catch (Exception ex) when (ex is EntryPointNotFoundException || ex is DllNotFoundException)
                         {
                         }
 
