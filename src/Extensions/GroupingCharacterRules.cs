@@ -12,7 +12,7 @@ namespace Extensions
 	public static class GroupingCharacterRules
 	{
 		/// <summary>
-		/// Line-break style for smethod_0: const_0 is CR LF.
+		/// The template a blank template text stands for: const_0 is the formula alone ("{Formula}").
 		/// </summary>
 		public enum Enum8
 		{
@@ -20,11 +20,11 @@ namespace Extensions
 		}
 
 		/// <summary>
-		/// Brings every line break (CR LF, CR or LF) to the given style; null becomes "".
+		/// The template text with its line breaks as CR LF; a blank text gives the default template.
 		/// </summary>
-		public static string smethod_0(string text, Enum8 lineBreak)
+		public static string smethod_0(string text, Enum8 defaultTemplate)
 		{
-			return Regex.Replace(text ?? "", "\r\n|\r|\n", "\r\n");
+			return string.IsNullOrWhiteSpace(text) ? "{Formula}" : Regex.Replace(text, "\r\n|\r|\n", "\r\n");
 		}
 
 		/// <summary>
