@@ -68,7 +68,9 @@ namespace ExcelHost
                 string label = (string)element.Attribute("label") ?? (string)Call(element, "getLabel");
                 if (label != null)
                     line += " '" + label + "'";
-                foreach (string attribute in new[] { "getEnabled", "getPressed", "getVisible" })
+                if (element.Attribute("onAction") != null || element.Attribute("getContent") != null)
+                    line += " enabled=" + Enabled(element);
+                foreach (string attribute in new[] { "getPressed", "getVisible" })
                 {
                     object answer = Call(element, attribute);
                     if (answer != null)

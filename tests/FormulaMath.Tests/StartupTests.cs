@@ -43,7 +43,7 @@ namespace FormulaMath.Tests
                 host.WaitForExit(60000);
                 Assert.StartsWith("loaded FormulaMath", output);
                 Assert.Contains("toggleButton ButtonShowMathViewer 'Math Viewer' enabled=False", output);
-                Assert.Contains("button ButtonShowEquationlist 'Manage Live Equations...' onAction", output);
+                Assert.Contains("button ButtonShowEquationlist 'Manage Live Equations...' enabled=True", output);
                 Assert.DoesNotContain("error", output);
                 Assert.EndsWith("closed", output.Trim());
             }
