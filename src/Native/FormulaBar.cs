@@ -20,10 +20,10 @@ namespace Native
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, StringBuilder lParam);
 
-		[DllImport("user32.dll")]
+		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, out int wParam, out int lParam);
 
-		[DllImport("user32.dll")]
+		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
 		public static void GetSelection(out string text, out int start, out int end)
@@ -44,9 +44,15 @@ namespace Native
 	{
 		private static IDataObject saved;
 
+		/// <summary>
+		/// Copies what the clipboard holds: the object GetDataObject gives reads the clipboard live.
+		/// </summary>
 		public static void Begin()
 		{
-			saved = System.Windows.Forms.Clipboard.GetDataObject();
+			IDataObject current = System.Windows.Forms.Clipboard.GetDataObject();
+			saved = current == null ? null : new DataObject();
+			foreach (string format in current?.GetFormats(false) ?? new string[0])
+				saved.SetData(format, current.GetData(format, false));
 		}
 
 		public static void Abort()
