@@ -58,6 +58,11 @@ namespace FormulaMath.Tests
         public void DialogAddsAndRemovesAFormatAndCancelKeepsIt()
         {
             const string unit = " kN·m";
+            // The licence dialog opens on its own thread soon after the add-in loads; Mono's X11 layer fails when modal dialogs run on two threads at once.
+            for (int i = 0; i < 200 && !Application.OpenForms.OfType<Licensing.FormLicense>().Any(f => f.Visible); i++)
+                System.Threading.Thread.Sleep(50);
+            foreach (Form licence in Application.OpenForms.OfType<Licensing.FormLicense>().ToList())
+                licence.Invoke((Action)licence.Close);
             Dialog(form => { form.Controls.Find("textFormat", true)[0].Text = unit; Click(form, "buttonAdd"); Click(form, "buttonOk"); });
             Assert.Contains($"label=\"{unit}\"", Ribbon.GetNumberFormatMenuContent(new Control("DynamicNumberFormat")));
             Dialog(form => { Select(form, unit); Click(form, "buttonRemove"); Click(form, "buttonCancel"); });
@@ -75,11 +80,13 @@ namespace FormulaMath.Tests
         /// </summary>
         private void Dialog(Action<Form> work)
         {
+            // Mono raises Idle on every thread that runs a message loop: the dialog is worked on its own thread only.
+            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
             EventHandler idle = null;
             idle = (sender, e) =>
             {
-                Form form = Application.OpenForms.OfType<FormCustomNumberFormats>().FirstOrDefault();
-                if (form == null)
+                Form form = Application.OpenForms.OfType<FormCustomNumberFormats>().FirstOrDefault(f => f.Visible);
+                if (form == null || System.Threading.Thread.CurrentThread != thread)
                     return;
                 Application.Idle -= idle;
                 work(form);
