@@ -24,6 +24,12 @@ namespace FormulaMath.Tests
             Host = new Host(Output);
             ExcelAsyncUtil.MacroContext = null;
             Host.Load(typeof(DnaStartup).Assembly);
+            // The licence check opens its dialog on a thread of its own soon after the start (no licence exists);
+            // it is closed first, since Mono's X11 layer fails when modal dialogs run on two threads at once.
+            for (int i = 0; i < 200 && !Application.OpenForms.OfType<Licensing.FormLicense>().Any(f => f.Visible); i++)
+                System.Threading.Thread.Sleep(50);
+            foreach (Form licence in Application.OpenForms.OfType<Licensing.FormLicense>().ToList())
+                licence.Invoke((Action)licence.Close);
         }
 
         public StringWriter Output { get; } = new StringWriter();

@@ -58,11 +58,6 @@ namespace FormulaMath.Tests
         public void DialogAddsAndRemovesAFormatAndCancelKeepsIt()
         {
             const string unit = " kN·m";
-            // The licence dialog opens on its own thread soon after the add-in loads; Mono's X11 layer fails when modal dialogs run on two threads at once.
-            for (int i = 0; i < 200 && !Application.OpenForms.OfType<Licensing.FormLicense>().Any(f => f.Visible); i++)
-                System.Threading.Thread.Sleep(50);
-            foreach (Form licence in Application.OpenForms.OfType<Licensing.FormLicense>().ToList())
-                licence.Invoke((Action)licence.Close);
             Dialog(form => { form.Controls.Find("textFormat", true)[0].Text = unit; Click(form, "buttonAdd"); Click(form, "buttonOk"); });
             Assert.Contains($"label=\"{unit}\"", Ribbon.GetNumberFormatMenuContent(new Control("DynamicNumberFormat")));
             Dialog(form => { Select(form, unit); Click(form, "buttonRemove"); Click(form, "buttonCancel"); });
