@@ -23,14 +23,15 @@ namespace FormulaMath.Tests
         }
 
         /// <summary>
-        /// Two labelled inputs with units, and a formula cell using them.
+        /// Two labelled inputs with units, and a formula cell using them, in the standard column scheme: description,
+        /// name, value, unit, comment.
         /// </summary>
         private Excel.Worksheet AreaSheet()
         {
             Excel.Worksheet sheet = (Excel.Worksheet)addIn.NewWorkbook().ActiveSheet;
-            string[,] cells = { { "b", "2", "m" }, { "h", "3", "m" }, { "A", "=B1*B2", "m^2" } };
+            string[,] cells = { { "Breadth", "b", "2", "m", "measured" }, { "Height", "h", "3", "m", "" }, { "Area", "A", "=C1*C2", "m^2", "of the plate" } };
             for (int row = 0; row < 3; row++)
-                for (int column = 0; column < 3; column++)
+                for (int column = 0; column < 5; column++)
                     sheet.Cells[row + 1, column + 1].Formula = cells[row, column];
             return sheet;
         }
@@ -43,13 +44,14 @@ namespace FormulaMath.Tests
             using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
                 html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
 
-            Assert.Contains("<td class=\"equation line-left\">`b`</td><td class=\"right\">`2`</td><td>`m`</td>", html);
+            Assert.Contains("<td class=\"equation line-left\">`b`</td><td class=\"right\">`2`</td><td>`m`</td><td>measured</td>", html);
             Assert.Contains("<td class=\"equation line-left\">`h`</td><td class=\"right\">`3`</td><td>`m`</td>", html);
+            Assert.Contains("<td colspan=\"5\" class=\"line-left\">Area of the plate</td>", html);
             Assert.Contains("<td class=\"line-left\">`A`</td><td colspan=\"3\">`b * h`</td>", html);
             Assert.Contains("`2 * 3`</td><td class=\"line-left line-right\">= `6&nbsp;m^2`</td>", html);
-            Assert.Contains("href=\"cell:Sheet1!B3\"", html);
+            Assert.Contains("href=\"cell:Sheet1!C3\"", html);
 
-            sheet.Range["B3"].Formula = "6";
+            sheet.Range["C3"].Formula = "6";
             using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
                 html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
             Assert.DoesNotContain("Single input", html);
@@ -70,9 +72,10 @@ namespace FormulaMath.Tests
                 string word = Microsoft.Office.Interop.Word.Application.DescribeAll();
                 Assert.Contains("| 1.1 Sheet1 |", word);
                 Assert.Contains("| Single inputs | Value | Units | Comments | Cell Ref. |", word);
-                Assert.Contains("| $b$ | 2 | m |  | B1 |", word);
-                Assert.Contains("| $h$ | 3 | m |  | B2 |", word);
-                Assert.Contains("| $A$  [B3] | $", word);
+                Assert.Contains("| $b$ | 2 | m | Breadth | C1 |", word);
+                Assert.Contains("| $h$ | 3 | m | Height | C2 |", word);
+                Assert.Contains("| Area of the plate |", word);
+                Assert.Contains("| $A$  [C3] | $", word);
                 Assert.Contains("| = 6 m^2 |", word);
                 Assert.Contains("Equations: b (built up) | h (built up) | A (built up)", word);
             }

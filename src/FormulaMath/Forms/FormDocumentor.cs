@@ -6,6 +6,7 @@ using DocumentExport;
 using ExcelAddinHelpers;
 using ExportModels;
 using FormulaEvaluation;
+using FormulaMath.Models.Documentation;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
 using JalbeVex.Common.Services.Enums;
@@ -109,7 +110,8 @@ namespace FormulaMath.Forms
 
         /// <summary>
         /// One section for the sheet with one group: the constant cells the formulas refer to as inputs, and the formula
-        /// cells as links. A sheet without formulas gives an empty section.
+        /// cells as links, each with the description and comment of the standard column scheme. A sheet without formulas
+        /// gives an empty section.
         /// </summary>
         internal static ExportSection BuildSection(Excel.Worksheet sheet, UnicodeMathEquationProcessor.Modes mode)
         {
@@ -118,6 +120,7 @@ namespace FormulaMath.Forms
             DecimalPlaceRules rules = Settings.Instance.WordWriter_DecimalPlaceRules;
             string multiplication = MathViewerSettings.CurrentMultiplcationChar;
             HashSet<string> inputs = new HashSet<string>();
+            ColumnOffsets scheme = ColumnOffsets.Default();
             foreach (Excel.Range cell in sheet.UsedRange.Cells)
             {
                 if (cell.GetFormulaKind() != RangeExtensions.FormulaKind.Formula)
@@ -125,7 +128,7 @@ namespace FormulaMath.Forms
                     continue;
                 }
                 string formula = cell.FormulaLocal.ToString();
-                ExcelCellInfo info = new ExcelCellInfo { Name = EquationConverter.GetRangeText(cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, true, mode), Address = LocalAddress(cell, sheet), Unit = cell.Offset[0, 1].GetTextWithSubscripts() };
+                ExcelCellInfo info = new ExcelCellInfo { Name = EquationConverter.GetRangeText(cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, true, mode), Address = LocalAddress(cell, sheet), Unit = cell.Offset[0, 1].GetTextWithSubscripts(), Description = ColumnOffsets.GetOffsetColumnText(cell, scheme.Description), Comment = ColumnOffsets.GetOffsetColumnText(cell, scheme.Comment) };
                 info.SetSourceSheet(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, out _, false, rules, multiplication, out _));
                 info.SetSourceRange(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.Value, null, out _, false, rules, multiplication, out List<string> references));
                 info.SetSourceFile(ValueText(cell, rules));
@@ -136,7 +139,7 @@ namespace FormulaMath.Forms
                     {
                         if (input.Value != null && input.GetFormulaKind() == RangeExtensions.FormulaKind.Constant && inputs.Add(input.GetExternalAddress(false)))
                         {
-                            ParameterItem item = new ParameterItem { Name = EquationConverter.GetRangeText(input, SettingsEnums.MathViewRangeStyles.CellToLeft, null, true, mode), Value = ValueText(input, rules), Unit = input.Offset[0, 1].GetTextWithSubscripts(), Address = LocalAddress(input, sheet) };
+                            ParameterItem item = new ParameterItem { Name = EquationConverter.GetRangeText(input, SettingsEnums.MathViewRangeStyles.CellToLeft, null, true, mode), Value = ValueText(input, rules), Unit = input.Offset[0, 1].GetTextWithSubscripts(), Address = LocalAddress(input, sheet), Description = ColumnOffsets.GetOffsetColumnText(input, scheme.Description), Comment = ColumnOffsets.GetOffsetColumnText(input, scheme.Comment) };
                             item.SetLink(input.GetExternalAddress(false));
                             group.GetItems().Add(item);
                         }
