@@ -18,7 +18,6 @@ namespace ExcelHost
     {
         private readonly TextWriter output;
         private readonly List<IExcelAddIn> addIns = new List<IExcelAddIn>();
-        private readonly Dictionary<string, MethodInfo> commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
         private bool closed;
         // Mono raises Application.Idle on every thread that runs a message loop.
         private readonly Thread mainThread = Thread.CurrentThread;
@@ -50,8 +49,6 @@ namespace ExcelHost
             List<MethodInfo> methods = types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
                 .Where(m => m.GetCustomAttribute<ExcelFunctionAttribute>() != null || m.GetCustomAttribute<ExcelCommandAttribute>() != null).ToList();
             ExcelIntegration.RegisterMethods(methods);
-            foreach (MethodInfo method in methods.Where(m => m.GetCustomAttribute<ExcelCommandAttribute>() != null))
-                commands[method.GetCustomAttribute<ExcelCommandAttribute>().Name ?? method.Name] = method;
             foreach (Type type in types.Where(t => typeof(IExcelAddIn).IsAssignableFrom(t) && !t.IsAbstract))
             {
                 IExcelAddIn instance = (IExcelAddIn)Activator.CreateInstance(type);
@@ -159,7 +156,7 @@ namespace ExcelHost
                         Write(Excel.PressKey(argument) ? "key " + argument : "no macro bound to " + argument);
                         break;
                     case "macro":
-                        Write(argument + " returned " + Format(commands[argument].Invoke(null, null)));
+                        Write(argument + " returned " + Format(Excel.Run(argument)));
                         break;
                     case "answer":
                         Excel.QueueInputBoxAnswer(argument);

@@ -35,7 +35,7 @@ namespace Microsoft.Office.Interop.Excel
         internal Workbook Active;
         internal int BookNo, NextHwnd = 0x10010, NamesVer;
         readonly Dictionary<string, AddInFunction> fns = new Dictionary<string, AddInFunction>(StringComparer.OrdinalIgnoreCase);
-        readonly Dictionary<string, Action> macros = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, Func<object>> macros = new Dictionary<string, Func<object>>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, string> keys = new Dictionary<string, string>();
         readonly Queue<object> answers = new Queue<object>();
         readonly HashSet<Fm> pending = new HashSet<Fm>();
@@ -175,14 +175,13 @@ namespace Microsoft.Office.Interop.Excel
             var name = Convert.ToString(Macro);
             name = name.Substring(name.LastIndexOf('!') + 1);
             if (!macros.TryGetValue(name, out var a)) throw new COMException("Cannot run the macro '" + name + "'.");
-            a();
-            return null;
+            return a();
         }
 
         // ---- host side ----
         public void RegisterAddInFunction(string excelName, AddInFunction fn) => fns[excelName] = fn;
         public Range Caller { get; private set; }
-        public void RegisterMacro(string name, Action action) => macros[name] = action;
+        public void RegisterMacro(string name, Func<object> action) => macros[name] = action;
         public void QueueInputBoxAnswer(object answer) => answers.Enqueue(answer);
 
         public bool PressKey(string key)

@@ -283,7 +283,8 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         // ---- fonts ----
-        public Font Font => new Font(p => Same((r, c) => Get(X(r, c).Style.Font, p)), (p, v) => { foreach (var a in A) Set(Ws.X.Range(a.R1, a.C1, a.R2, a.C2).Style.Font, p, v); });
+        // A cell's font answers for its characters, as Excel's does: null when they differ.
+        public Font Font => new Font(p => Same((r, c) => Cell(r, c).Characters.Get(p)), (p, v) => { foreach (var a in A) Set(Ws.X.Range(a.R1, a.C1, a.R2, a.C2).Style.Font, p, v); });
         public Characters Characters => new Characters(Cell(F.R1, F.C1), 1, int.MaxValue / 2);
 
         internal static object Get(IXLFontBase f, string p) =>
@@ -389,7 +390,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public Font Font => new Font(Get, Set);
 
-        object Get(string p)
+        internal object Get(string p)
         {
             var x = cell.TopCell;
             if (!x.HasRichText) return Range.Get(x.Style.Font, p);

@@ -85,9 +85,9 @@ namespace FormulaMath.Tests
         [Fact]
         public void CommandsForOtherAddInsGiveNameAndBuildDate()
         {
-            Assert.Equal("JalbeVex Math", InterAddinCommunicator.GetName());
+            Assert.Equal("JalbeVex Math", addIn.Excel.Run("GetName"));
             DateTime written = File.GetLastWriteTimeUtc(typeof(InterAddinCommunicator).Assembly.Location);
-            Assert.InRange(InterAddinCommunicator.GetBuildDate(), written.AddDays(-1), written);
+            Assert.InRange((DateTime)addIn.Excel.Run("GetBuildDate"), written.AddDays(-1), written);
         }
 
         [Theory]

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using FormulaMath.Ribbon;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -51,6 +54,31 @@ namespace FormulaMath.Tests
             Excel.Range cell = sheet.get_Range("A1");
             Assert.Equal("α_{1} + β^{2}", Marked((string)cell.Value2, i => (bool)cell.Characters[i + 1, 1].Font.Subscript ? 1 : (bool)cell.Characters[i + 1, 1].Font.Superscript ? 2 : 0));
             Assert.Equal("=\"alpha_1\"", sheet.get_Range("B1").Formula);
+            book.Close(false);
+        }
+
+        /// <summary>
+        /// The Superscript and Subscript toggles show pressed only for a cell whose every character has that script.
+        /// </summary>
+        [Fact]
+        public void ScriptButtonsArePressedOnlyWhenEveryCharacterHasTheScript()
+        {
+            Excel.Workbook book = addIn.NewWorkbook();
+            Excel.Worksheet sheet = (Excel.Worksheet)book.ActiveSheet;
+            string[] texts = { "^(ab)", "_(ab)", "^(2)m" };
+            for (int row = 0; row < texts.Length; row++)
+                sheet.get_Range("A" + (row + 1)).Value2 = texts[row];
+            sheet.get_Range("A1:A3").Select();
+            TextTransformer.ConvertCellText(true, true, "()");
+
+            FormulaMathRibbon ribbon = (FormulaMathRibbon)typeof(ExcelHost.Ribbon).GetField("addIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addIn.Host.Ribbons.Single());
+            List<string> pressed = new List<string>();
+            foreach (string address in new[] { "A1", "A2", "A3" })
+            {
+                sheet.get_Range(address).Select();
+                pressed.Add(ribbon.OnToggleButtonSuperScript_GetPressed(null) + " " + ribbon.OnToggleButtonSubScript_GetPressed(null));
+            }
+            Assert.Equal(new[] { "True False", "False True", "False False" }, pressed);
             book.Close(false);
         }
 
