@@ -1,9 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using ExcelHost;
+using FormulaMath.Ribbon;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
 
@@ -37,6 +39,11 @@ namespace FormulaMath.Tests
         public Host Host { get; }
 
         public Excel.Application Excel => Host.Excel;
+
+        /// <summary>
+        /// The add-in's ribbon, as the host loaded it.
+        /// </summary>
+        public FormulaMathRibbon Ribbon => (FormulaMathRibbon)typeof(ExcelHost.Ribbon).GetField("addIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Host.Ribbons.Single());
 
         /// <summary>
         /// A new workbook, active.

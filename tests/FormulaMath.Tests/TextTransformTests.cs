@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
 using System.Text;
 using FormulaMath.Ribbon;
 using JalbeVex.CommonForExcelAddins.Utilities;
@@ -71,7 +69,7 @@ namespace FormulaMath.Tests
             sheet.get_Range("A1:A3").Select();
             TextTransformer.ConvertCellText(true, true, "()");
 
-            FormulaMathRibbon ribbon = (FormulaMathRibbon)typeof(ExcelHost.Ribbon).GetField("addIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addIn.Host.Ribbons.Single());
+            FormulaMathRibbon ribbon = addIn.Ribbon;
             List<string> pressed = new List<string>();
             foreach (string address in new[] { "A1", "A2", "A3" })
             {

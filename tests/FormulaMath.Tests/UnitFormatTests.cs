@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using ExcelDna.Integration.CustomUI;
@@ -24,7 +23,7 @@ namespace FormulaMath.Tests
             this.addIn = addIn;
         }
 
-        private FormulaMathRibbon Ribbon => (FormulaMathRibbon)typeof(ExcelHost.Ribbon).GetField("addIn", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(addIn.Host.Ribbons.Single());
+        private FormulaMathRibbon Ribbon => addIn.Ribbon;
 
         private sealed class Control : IRibbonControl
         {
