@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using FormulaMath.UDF;
@@ -22,6 +23,7 @@ namespace FormulaMath.Tests
             string a1 = $"'[{addIn.NewWorkbook().Name}]Sheet1'!A1";
             Excel.Range Cell(string address) => addIn.Excel.get_Range(address);
             string file = Path.GetTempFileName();
+            string outside = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.GetFileName(file));
             List<string> changed = new List<string>();
             List<object> monitored = new List<object>();
             VolatilityHelperFunctions.CalculationCounters.Clear();
@@ -41,6 +43,10 @@ namespace FormulaMath.Tests
                 Assert.Equal(new object[] { 1.0, 2.0, 2.0 }, monitored);
                 Cell("C1").Formula = $"=FD.Internal.WriteCalculationCountersToDisk(\"{file}\")";
                 Assert.Equal("Sheet1,0,0|2", File.ReadAllText(file).Trim());
+                File.Delete(file);
+                Cell("C3").Formula = $"=FD.Internal.WriteCalculationCountersToDisk(\"{outside}\")";
+                Assert.False(File.Exists(outside));
+                Assert.Equal("Sheet1,0,0|2", File.ReadAllText(file).Trim());
                 Cell("C2").Formula = "=FD.Internal.ClearCalculationCounters()";
                 Assert.StartsWith("1 CalculationCounters cleared.", (string)Cell("C2").Value2);
                 Assert.Empty(VolatilityHelperFunctions.CalculationCounters);
@@ -50,6 +56,7 @@ namespace FormulaMath.Tests
                 VolatilityHelperFunctions.RangeValueChangedEvent = null;
                 CellMonitorFunctions.RangeValueChangedEvent = null;
                 File.Delete(file);
+                File.Delete(outside);
             }
         }
     }

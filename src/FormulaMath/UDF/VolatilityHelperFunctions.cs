@@ -38,7 +38,8 @@ namespace FormulaMath.UDF
       StringBuilder stringBuilder = new StringBuilder(1000);
       foreach (string key in VolatilityHelperFunctions.CalculationCounters.Keys)
         stringBuilder.AppendLine(string.Format("{0}|{1}", (object) key, (object) VolatilityHelperFunctions.CalculationCounters[key]));
-      File.WriteAllText(path, stringBuilder.ToString());
+      // Only the file name is taken: the counters are written into the temporary folder.
+      File.WriteAllText(Path.Combine(Path.GetTempPath(), Path.GetFileName(path)), stringBuilder.ToString());
       return "";
     }
 
@@ -60,7 +61,7 @@ namespace FormulaMath.UDF
       {
         Stopwatch stopwatch = new Stopwatch();
         stopwatch.Start();
-        XlCall.TryExcel(XlCall.xlCoerce, out range, new object[0]);
+        XlCall.TryExcel(XlCall.xlCoerce, out _, range);
         stopwatch.Stop();
         return stopwatch.ElapsedTicks;
       }
