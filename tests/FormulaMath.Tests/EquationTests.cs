@@ -68,16 +68,17 @@ namespace FormulaMath.Tests
         }
 
         [Theory]
-        [InlineData("ShowEquation_v2({0},C1)", "D1")]
-        [InlineData("ShowEquation_v3({0},\"Value\",C1)", "D1")]
-        [InlineData("ShowEquation_v4({0},\"Value\",\"CellBelow\",C1)", "C2")]
-        public void LiveFunctionKeepsTheEquationBesideItsCellCurrent(string call, string location)
+        [InlineData("ShowEquation(C1,{0})", "D1", "ShowEquation(\"'[{0}]Sheet1'!C1\")")]
+        [InlineData("ShowEquation_v2({0},C1)", "D1", "ShowEquation(\"xxx\")")]
+        [InlineData("ShowEquation_v3({0},\"Value\",C1)", "D1", "ShowEquation(\"xxx\")")]
+        [InlineData("ShowEquation_v4({0},\"Value\",\"CellBelow\",C1)", "C2", "ShowEquation(\"xxx\")")]
+        public void LiveFunctionKeepsTheEquationBesideItsCellCurrent(string call, string location, string value)
         {
             Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 3.0, "C1", "=A1*B1");
             sheet.get_Range("D1").Formula = "=" + string.Format(call, "\"{Formula:Value} = {Result:Value}\",\"×\",FALSE,\"EqFDs_1\"");
             addIn.RunMacros();
             Excel.Shape shape = Shape(sheet, "EqFDs_1");
-            Assert.Equal("ShowEquation(\"xxx\")", sheet.get_Range("D1").Value2);
+            Assert.Equal(string.Format(value, ((Excel.Workbook)sheet.Parent).Name), sheet.get_Range("D1").Value2);
             Assert.Equal((location, "Sheet1!C1", "{{2}×{3}} = 6"), (shape.TopLeftCell.get_Address(false, false), shape.AlternativeText, Plain(shape.Text)));
 
             sheet.get_Range("A1").Value2 = 5.0;

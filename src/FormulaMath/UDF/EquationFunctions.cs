@@ -67,7 +67,7 @@ namespace FormulaMath.UDF
     {
       try
       {
-        if (Services.Settings.Instance.LiveEquations_PauseAutoUpdates)
+        if (Services.Settings.Instance.LiveEquations_PauseAutoUpdates && _countOfCellsAllowToUpdateWhilePaused <= 0)
           return "ShowEquation(\"xxx\")";
         if (string.IsNullOrEmpty(multiplicationChar))
           multiplicationChar = MathViewerSettings.CurrentMultiplcationChar;
@@ -83,7 +83,7 @@ namespace FormulaMath.UDF
         equationEntry.TemplateText = templateText;
         equationEntry.SetLabel(multiplicationChar);
         equationEntry.SetAddress(SheetReferenceFormatter.ToQualifiedAddress(callerReference));
-        equationEntry.SetCellRefs(new List<string>{null});
+        equationEntry.SetCellRefs(new List<string>{range is ExcelReference ? SheetReferenceFormatter.ToQualifiedAddress((ExcelReference)range) : null});
         equationEntry.SetShapeName(equationName);
         equationEntry.SetRangeStyle(MathViewRangeStyles.Address);
         mathManager.QueueEntry(equationEntry, true);
