@@ -1,6 +1,11 @@
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using FormulaMath.Services;
+using JalbeVex.Common;
 using Xunit;
 
 namespace FormulaMath.Tests
@@ -20,6 +25,33 @@ namespace FormulaMath.Tests
         {
             ExcelHost.Ribbon ribbon = addIn.Host.Ribbons.Single();
             Assert.All(ribbon.CallbackNames.Where(name => name != "LoadImage"), name => Assert.NotNull(ribbon.Method(name)));
+        }
+
+        [Fact]
+        public void SettingsSavedAreReadAtTheNextStart()
+        {
+            Settings running = Settings.Instance;
+            Utility.DecimalPlaceRules rules = running.WordWriter_DecimalPlaceRules;
+            using (Form form = new Form { Name = "StartupTestsForm", Size = new Size(300, 200) })
+            {
+                try
+                {
+                    running.WordWriter_DecimalPlaceRules = new Utility.DecimalPlaceRules(5, 3, 1);
+                    running.UpsertFormSettings(form, "a,b");
+                    // The next start: the settings' static state anew, read from the registry.
+                    typeof(Settings.DefaultValues).TypeInitializer.Invoke(null, null);
+                    typeof(Settings).TypeInitializer.Invoke(null, null);
+                    Settings next = Settings.Instance;
+                    Assert.Equal(5.0, next.WordWriter_DecimalPlaceRules.Cutover);
+                    next.ApplyFormSettings(form, out string otherSettings);
+                    Assert.Equal("a,b", otherSettings);
+                }
+                finally
+                {
+                    typeof(Settings).GetField("_Instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, running);
+                    running.WordWriter_DecimalPlaceRules = rules;
+                }
+            }
         }
 
         [Fact]

@@ -952,10 +952,10 @@ namespace FormulaMath.Services
 				var lines = innerCsv.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
 				foreach (var formCsv in lines)
 				{
-					var splitByComma = formCsv.Split(',');
+					var splitByComma = formCsv.Split(new[] { ',' }, 4);
 					// Rows need name, width and height; a fourth field holds other settings and is
-					// optional. A name containing a comma would shift the fields and break
-					// parsing.
+					// optional, and keeps any commas of its own. A name containing a comma would
+					// shift the fields and break parsing.
 					if (splitByComma.Length < 3 || splitByComma.Length > 4)                    // 4 is greater for forward compatability
 						throw new Exception("Invalid formCsv: " + formCsv);
 
@@ -1366,6 +1366,7 @@ namespace FormulaMath.Services
 				FieldRuleForRef = (FieldRules)(Enum.Parse(typeof(FieldRules), node.GetStringSetting("FieldRuleForRef", Settings.DefaultValues.FieldRuleForRef.ToString())));
 				PrefixForComment = node.GetStringSetting("PrefixForComment", DefaultValues.PrefixForComment);
 				PrefixForRef = node.GetStringSetting("PrefixForRef", DefaultValues.PrefixForRef);
+				WordWriter_DecimalPlaces_Cutover = node.GetDecimalSetting("WordWriter_DecimalPlaces_Cutover", DefaultValues.Math_DecimalPlaces_Cutover);
 				WordWriter_DecimalPlaces_Small = node.GetNumberSetting<int>("WordWriter_DecimalPlaces_Small", DefaultValues.WordWriter_DecimalPlaces_Small);
 				WordWriter_DecimalPlaces_Large = node.GetNumberSetting<int>("WordWriter_DecimalPlaces_Large", DefaultValues.WordWriter_DecimalPlaces_Large);
 				WordWriter_ShowFormulaWithValues = node.GetBoolSetting("WordWriter_ShowFormulaWithValues", DefaultValues.WordWriter_ShowFormulaWithValues);
@@ -1518,6 +1519,7 @@ namespace FormulaMath.Services
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "FieldRuleForRef", FieldRuleForRef));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "PrefixForComment", PrefixForComment));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "PrefixForRef", PrefixForRef));
+			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "WordWriter_DecimalPlaces_Cutover", WordWriter_DecimalPlaces_Cutover));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "WordWriter_DecimalPlaces_Small", WordWriter_DecimalPlaces_Small));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "WordWriter_DecimalPlaces_Large", WordWriter_DecimalPlaces_Large));
 			node.AppendChild(SettingsXmlHelper.CreateSettingNode(doc, "WordWriter_ShowFormulaWithValues", WordWriter_ShowFormulaWithValues));
