@@ -65,6 +65,15 @@ namespace FormulaMath.Tests
             Assert.DoesNotContain($"label=\"{unit}\"", Ribbon.GetNumberFormatMenuContent(new Control("DynamicNumberFormat")));
         }
 
+        [Fact]
+        public void CheckUnitsOnASelectionOutsideTheUsedRangeListsNothing()
+        {
+            Excel.Worksheet sheet = EquationTests.Sheet(addIn, "A1", 2.0, "B1", "m", "A2", "=A1*2");
+            sheet.get_Range("H10:H12").Select();
+            using (FormUnits form = new FormUnits())
+                Assert.Empty(EquationTests.Find<ListView>(form, "listLinks").Items);
+        }
+
         private static void Click(Form form, string name) => ((Button)form.Controls.Find(name, true)[0]).PerformClick();
 
         private static void Select(Form form, string item) => ((ListBox)form.Controls.Find("listFormats", true)[0]).SelectedItem = item;

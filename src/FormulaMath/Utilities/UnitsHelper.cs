@@ -58,9 +58,9 @@ namespace FormulaMath.Utilities
                     EquationPart item = formulaLink.GetReferenceTokens()[i];
                     if (item.token_0.class4_0.method_2() == FormulaTokenKind.Range)
                     {
-                        // The token value is used as an address on the selection's own sheet, so a
-                        // reference that names another sheet is looked up on this sheet.
-                        Range item1 = worksheet.Range[item.token_0.class4_0.Value];
+                        // The token value is evaluated on the formula cell's own sheet, so a
+                        // reference that names another sheet is read from that sheet.
+                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.token_0.class4_0.Value);
                         object itemValue = item1.Offset[0, 1].Value;
                         // A precedent with no unit yields an empty string rather than null, so the
                         // splice below inserts nothing for it.
@@ -86,6 +86,11 @@ namespace FormulaMath.Utilities
             // Limits the selection to the used range so that selecting whole columns or rows does
             // not enumerate millions of empty cells.
             selection = ServiceLocator.GetHost().App.Intersect(selection.Worksheet.UsedRange, selection, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+            // A selection wholly outside the used range has no cells left, and so no formulas.
+            if (selection == null)
+            {
+                return;
+            }
             // Links on this sheet are keyed by short addresses and links on other sheets by
             // external addresses; see the FormulaLink constructor.
             this.currentSheetName = RangeExtensions.GetSheetName(selection);
@@ -189,11 +194,11 @@ namespace FormulaMath.Utilities
                     FormulaLink item = links[address];
                     // Duplicate checks on both sides keep edges unique when the same cell appears
                     // more than once in a formula.
-                    if (!formulaLink0.GetPrecedents().Any<FormulaLink>((FormulaLink precedent) => precedent.Address == address))
+                    if (!formulaLink0.GetPrecedents().Any<FormulaLink>((FormulaLink precedent) => precedent.Address == item.Address))
                     {
                         formulaLink0.GetPrecedents().Add(item);
                     }
-                    if (!item.GetDependents().Any<FormulaLink>((FormulaLink dependent) => dependent.Address == str))
+                    if (!item.GetDependents().Any<FormulaLink>((FormulaLink dependent) => dependent.Address == formulaLink0.Address))
                     {
                         item.GetDependents().Add(formulaLink0);
                     }
