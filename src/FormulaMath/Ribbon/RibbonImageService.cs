@@ -37,10 +37,12 @@ namespace FormulaMath.Ribbon
         {
             // The resource name is the namespace prefix plus the file name, so a renamed or moved
             // image breaks this lookup. A missing resource gives a null stream and the Bitmap
-            // constructor throws.
+            // constructor throws. A bitmap read from a stream needs that stream for its whole life,
+            // so the cached icon is a copy that does not.
             using (Stream manifestResourceStream = assembly.GetManifestResourceStream("FormulaMath.Ribbon.Images." + fileName))
+            using (Bitmap bitmap = new Bitmap(manifestResourceStream))
             {
-                return new Bitmap(manifestResourceStream);
+                return new Bitmap(bitmap);
             }
         }
 
