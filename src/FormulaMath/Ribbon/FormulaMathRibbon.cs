@@ -1047,7 +1047,7 @@ namespace FormulaMath.Ribbon
 					// The item's position in the list becomes its id suffix. The items therefore
 					// stay in step with the list only while the menu is rebuilt after edits, which
 					// invalidateContentOnDrop in the XML requests.
-					stringBuilder.AppendFormat("<button id=\"buttonNumberFormat_{0}\" label=\"{1}\" onAction=\"OnButtonNumberFormatItem_Click\" />", i, numberFormat.Format);
+					stringBuilder.AppendFormat("<button id=\"buttonNumberFormat_{0}\" label=\"{1}\" onAction=\"OnButtonNumberFormatItem_Click\" />", i, System.Security.SecurityElement.Escape(numberFormat.Format));
 				}
 				stringBuilder.Append("<menuSeparator id='MyNumberFormatSeparator' />");
 				stringBuilder.Append("<button id=\"buttonNumberFormat_More\" label=\"Add/Edit Unit Formats...\" onAction=\"OnButtonNumberFormatMore_Click\" />");
