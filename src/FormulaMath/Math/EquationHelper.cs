@@ -100,7 +100,9 @@ namespace FormulaMath.Math
                 }
 
                 actionCell.Delete();
-                return (Image)img?.Clone();
+                // The clipboard's metafile is released once the copy is made.
+                using (img)
+                    return (Image)img?.Clone();
             }
             finally
             {
