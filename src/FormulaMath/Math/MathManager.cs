@@ -215,6 +215,7 @@ namespace FormulaMath.Math
 				isDisposing = true;
 				liveSheet = null;
 				ServiceLocator.GetHost().RemoveVisibilityChanged(OnEditModeChanged);
+				ServiceLocator.GetHost().RemoveShutdownStarted(OnHostClosing);
 				UnsubscribeWorkbookEvents();
 				updateTimer.Elapsed -= UpdateTimer_Elapsed;
 				if (mathViewer != null)
@@ -274,7 +275,6 @@ namespace FormulaMath.Math
 				workbookEventSubscriber.method_22(OnWorkbookSaving);
 				workbookEventSubscriber.method_24(OnWorkbookSaved);
 				ServiceLocator.GetHost().RemoveWorkbookSubscriber(workbookEventSubscriber);
-				ServiceLocator.GetHost().RemoveShutdownStarted(OnHostClosing);
 				workbookEventSubscriber.Dispose();
 			}
 		}
