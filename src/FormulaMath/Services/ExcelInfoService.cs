@@ -256,15 +256,17 @@ namespace FormulaMath.Services
         /// </summary>
         public ReadOnlyCollection<WorkbookEventSubscriber> GetWorkbookSubscribers() => _workbookEventSubscribers.AsReadOnly();
 
-        public SheetContext GetActiveSheetInfo()
+        public SheetContext? GetActiveSheetInfo()
         {
             var activeWorkbook = ActiveWorkbook;
-            // The active sheet is either a worksheet or a chart sheet. The chart branch assumes
-            // the cast succeeds whenever the sheet is not a worksheet.
+            // The active sheet is a worksheet or a chart sheet; any other sheet (a macro or
+            // dialog sheet) gives null.
             var activeSheet = activeWorkbook.ActiveSheet as Worksheet;
             if (activeSheet != null)
                 return new(activeSheet.Name, RangeAddressHelper.smethod_11(activeSheet), SheetKind.Worksheet);
             var activeChart = activeWorkbook.ActiveSheet as Chart;
+            if (activeChart == null)
+                return null;
 
             return new(activeChart.Name, ChartNameCache.RegisterChart(activeChart), SheetKind.Chart);
         }
@@ -402,10 +404,13 @@ namespace FormulaMath.Services
                                 return;
 
                             // Any exception from the setup, including a failed second load of the
-                            // detector, is swallowed here and never reaches Excel.
+                            // detector, is logged here and never reaches Excel.
                             InitialzeMembers_InAddInThread();
                         }
-                        catch { }
+                        catch (Exception ex)
+                        {
+                            ServiceLocator.GetLogger()?.LogError(ex);
+                        }
                     });
                 }
                 catch (Exception ex)
