@@ -107,21 +107,27 @@ namespace ClipboardTools
 			bool enableEvents = ServiceLocator.GetHost().EnableEvents;
 			ServiceLocator.GetHost().ScreenUpdating_And_NoSetCursor = false;
 			ServiceLocator.GetHost().EnableEvents = false;
-			ClearCalculationCounters();
-			ClearTrackedSheets();
-			foreach (object sheet in ExcelApplicationExtensions.GetWorksheets(ServiceLocator.GetHost().App))
+			try
 			{
-				if (sheet is Microsoft.Office.Interop.Excel.Worksheet)
+				ClearCalculationCounters();
+				ClearTrackedSheets();
+				foreach (object sheet in ExcelApplicationExtensions.GetWorksheets(ServiceLocator.GetHost().App))
 				{
-					Microsoft.Office.Interop.Excel.Worksheet worksheet = sheet as Microsoft.Office.Interop.Excel.Worksheet;
-					trackedSheets.Add(worksheet);
-					AddRecalculationCounters(worksheet);
+					if (sheet is Microsoft.Office.Interop.Excel.Worksheet)
+					{
+						Microsoft.Office.Interop.Excel.Worksheet worksheet = sheet as Microsoft.Office.Interop.Excel.Worksheet;
+						trackedSheets.Add(worksheet);
+						AddRecalculationCounters(worksheet);
+					}
 				}
+				ServiceLocator.GetHost().App.Calculate();
+				ClearCalculationCounters();
 			}
-			ServiceLocator.GetHost().App.Calculate();
-			ClearCalculationCounters();
-			ServiceLocator.GetHost().EnableEvents = enableEvents;
-			ServiceLocator.GetHost().ScreenUpdating = screenUpdating;
+			finally
+			{
+				ServiceLocator.GetHost().EnableEvents = enableEvents;
+				ServiceLocator.GetHost().ScreenUpdating = screenUpdating;
+			}
 		}
 
 		/// <summary>
@@ -164,14 +170,14 @@ namespace ClipboardTools
 			Microsoft.Office.Interop.Excel.Worksheet shadowSheet = GetOrAddSheet(worksheet.Name);
 			// A multi-area address is joined with the list separator, so it is split on that
 			// separator to get each area.
-			string[] array = formulaCells.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlR1C1].Split(new char[1] { ServiceLocator.GetHost().ListSeparator }, StringSplitOptions.RemoveEmptyEntries);
+			string[] array = formulaCells.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1].Split(new char[1] { ServiceLocator.GetHost().ListSeparator }, StringSplitOptions.RemoveEmptyEntries);
 			Microsoft.Office.Interop.Excel.Range references = shadowSheet.get_Range(array[0]);
 			for (int i = 0; i < array.Length; i++)
 			{
 				Microsoft.Office.Interop.Excel.Range cell = shadowSheet.get_Range(array[i]);
 				references = ExcelApplicationExtensions.UnionRanges(ServiceLocator.GetHost().App, references, cell, false);
 			}
-			string workbookName = ServiceLocator.GetHost().ActiveWorkbook.Name;
+			string workbookName = RangeAddressHelper.GetParentWorkbook(worksheet).Name;
 			string sheetName = worksheet.Name;
 			// Inside the quoted sheet reference, single quotes are doubled. Inside the string
 			// literal, double quotes are doubled. The relative RC makes each shadow cell point at

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using ClipboardTools;
 using FormulaMath.UDF;
 using Xunit;
 using Excel = Microsoft.Office.Interop.Excel;
@@ -51,6 +52,16 @@ namespace FormulaMath.Tests
                 CellMonitorFunctions.RangeValueChangedEvent = null;
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void RecalculationTrackerListsTheCellsAChangeRecalculates()
+        {
+            Excel.Worksheet sheet = EquationTests.Sheet(addIn, "A1", 1.0, "B1", "=A1*2", "C1", 5.0, "D1", "=C1+1");
+            RecalculationTracker tracker = new RecalculationTracker();
+            tracker.RecalculateAndCount();
+            Assert.True(addIn.Excel.ScreenUpdating && addIn.Excel.EnableEvents);
+            Assert.Equal(new[] { "Sheet1,1,0" }, tracker.CountRecalculatedCells(sheet.get_Range("A1")));
         }
     }
 }
