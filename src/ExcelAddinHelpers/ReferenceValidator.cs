@@ -66,49 +66,52 @@ namespace ExcelAddinHelpers
 					prefix = sheetAndAddress[0] + "!";
 					reference = sheetAndAddress[1];
 					bounds = reference.Split(new char[1] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-					// Anything with a [workbook] prefix is accepted without resolving it.
+					// A part with a [workbook] prefix is accepted without resolving it.
 					if (prefix.Contains("["))
 					{
-						return true;
+						continue;
 					}
+				}
+				if (bounds.Length == 0)
+				{
+					return false;
 				}
 				if (bounds.Length == 1)
 				{
-					if (ExcelApplicationExtensions.GetRange(ServiceLocator.GetHost().App, bounds[0]) == null)
+					if (ExcelApplicationExtensions.GetRange(ServiceLocator.GetHost().App, prefix + bounds[0]) == null)
 					{
-						if (!invalidReferences.ContainsKey(reference))
+						if (!invalidReferences.ContainsKey(prefix + reference))
 						{
-							invalidReferences.Add(reference, value: false);
+							invalidReferences.Add(prefix + reference, value: false);
 						}
 						return false;
 					}
 					continue;
 				}
 				// The sheet prefix is added back so the span resolves on the named sheet; if that
-				// fails, the two bounds are tried as separate corners.
+				// fails, the two bounds are tried as separate corners on that sheet.
 				string address = prefix + bounds[0] + ":" + bounds[1];
 				if (ExcelApplicationExtensions.GetRange(ServiceLocator.GetHost().App, address) == null)
 				{
 					Microsoft.Office.Interop.Excel.Range range = null;
 					try
 					{
-						range = ServiceLocator.GetHost().App.get_Range(bounds[0], bounds[1]);
+						range = ServiceLocator.GetHost().App.get_Range(prefix + bounds[0], prefix + bounds[1]);
 					}
 					catch (Exception)
 					{
 					}
 					if (range == null)
 					{
-						if (!invalidReferences.ContainsKey(reference))
+						if (!invalidReferences.ContainsKey(prefix + reference))
 						{
-							invalidReferences.Add(reference, value: false);
+							invalidReferences.Add(prefix + reference, value: false);
 						}
 						return false;
 					}
 				}
-				// Returning here means only the first list-separated part with two bounds is
-				// checked; later parts are skipped.
-				return true;
+				// The span is valid; the later list-separated parts are checked in turn.
+				continue;
 			}
 			return true;
 		}

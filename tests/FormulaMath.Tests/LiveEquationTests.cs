@@ -86,5 +86,16 @@ namespace FormulaMath.Tests
                 Settings.Instance.LiveEquations_PauseAutoUpdates = paused;
             }
         }
+
+        [Fact]
+        public void ReferenceCheckResolvesEveryPartOnItsOwnSheet()
+        {
+            Sheet(addIn, "A1", 1.0);
+            Assert.True(ExcelAddinHelpers.ReferenceValidator.IsValidReference("Sheet1!A1:B2,Sheet1!C3"));
+            Assert.False(ExcelAddinHelpers.ReferenceValidator.IsValidReference("Nosheet!A1"));
+            Assert.True(ExcelAddinHelpers.ReferenceValidator.IsValidReference("A1"));
+            Assert.False(ExcelAddinHelpers.ReferenceValidator.IsValidReference("A1:B2,total"));
+            Assert.False(ExcelAddinHelpers.ReferenceValidator.IsValidReference("Sheet1!"));
+        }
     }
 }
