@@ -458,9 +458,10 @@ namespace ExcelAddinHelpers
 			if (listObject != null)
 			{
 				// A header row exists only when the table starts above its data body; the header
-				// cell is in that first table row and in the range's column.
+				// cell is in that first table row and in the range's column. A table without data
+				// rows has no data body and is its header row alone.
 				long tableFirstRow = listObject.Range.GetFirstRow();
-				long bodyFirstRow = listObject.DataBodyRange.GetFirstRow();
+				long bodyFirstRow = listObject.DataBodyRange?.GetFirstRow() ?? tableFirstRow + 1;
 				if (tableFirstRow < bodyFirstRow)
 				{
 					return range.Worksheet.Cells[tableFirstRow, range.Column] as Range;
@@ -471,9 +472,9 @@ namespace ExcelAddinHelpers
 
 		public static void SelectFirstVisibleCell(this Range range)
 		{
-			// Steps down at most 100 rows from a hidden row and selects the first cell not fully
-			// hidden; with a hidden column it steps right instead. If neither or both are hidden
-			// nothing is selected.
+			// Steps down at most 100 rows from a hidden row and selects the first visible cell;
+			// with a hidden column it steps right instead. If neither or both are hidden nothing
+			// is selected.
 			if ((bool)range.Rows.Hidden && !(bool)range.Columns.Hidden)
 			{
 				int row = range.Row;
@@ -482,7 +483,7 @@ namespace ExcelAddinHelpers
 				{
 					row++;
 					Range cell = range.Worksheet.Cells[row, range.Column] as Range;
-					if (cell.GetVisibilityState() != VisibilityState.AllHidden)
+					if (cell.GetVisibilityState() == VisibilityState.AllVisible)
 					{
 						cell.Select();
 						break;
@@ -501,7 +502,7 @@ namespace ExcelAddinHelpers
 				{
 					column++;
 					Range cell = range.Worksheet.Cells[range.Row, column] as Range;
-					if (cell.GetVisibilityState() != VisibilityState.AllVisible)
+					if (cell.GetVisibilityState() == VisibilityState.AllVisible)
 					{
 						cell.Select();
 						break;

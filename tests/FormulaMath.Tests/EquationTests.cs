@@ -202,5 +202,17 @@ namespace FormulaMath.Tests
             cell.Formula = formula;
             Assert.Equal(expected, Equation(cell, style, out _));
         }
+
+        [Theory]
+        [InlineData("B:C", true, "B1", "D1")]
+        [InlineData("2:3", false, "A2", "A4")]
+        public void SelectionMovesFromAHiddenCellToTheFirstVisibleOne(string hidden, bool columns, string cell, string expected)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 1.0);
+            Excel.Range range = sheet.get_Range(hidden);
+            (columns ? range.Columns : range.Rows).Hidden = true;
+            ExcelAddinHelpers.RangeExtensions.SelectFirstVisibleCell(sheet.get_Range(cell));
+            Assert.Equal(expected, ((Excel.Range)addIn.Excel.Selection).get_Address(false, false));
+        }
     }
 }
