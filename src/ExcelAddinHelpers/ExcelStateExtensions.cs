@@ -68,9 +68,9 @@ namespace ExcelAddinHelpers
         {
             try
             {
-                // Returns null when no workbook is active instead of letting GetWorksheets throw.
+                // Returns null when no workbook is active instead of letting Sheets throw.
                 if (ServiceLocator.GetHost().ActiveWorkbook == null) return null;
-                foreach (object o in ServiceLocator.GetHost().App.GetWorksheets())
+                foreach (object o in ServiceLocator.GetHost().App.Sheets)
                 {
                     // Returns the first worksheet or chart whose name matches exactly; COM errors
                     // while looking give null.

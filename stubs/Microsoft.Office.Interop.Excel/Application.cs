@@ -86,6 +86,8 @@ namespace Microsoft.Office.Interop.Excel
         public Range ActiveCell => (ActiveSheet as Worksheet)?.Act;
         public object Selection => (ActiveSheet as Worksheet)?.Sel;
         public Sheets Worksheets => Active?.Worksheets;
+        // The stand-in keeps no chart sheets, so the sheets are the worksheets.
+        public Sheets Sheets => Active?.Worksheets;
         public Names Names => Active?.Names;
         public Indexer<Range> Range => new Indexer<Range>(a => get_Range(a[0], a[1]));
 
