@@ -28,6 +28,7 @@ internal sealed class ClipboardCopier
 			NativeClipboard.Open();
 			try
 			{
+				NativeClipboard.EmptyClipboard();
 				// Bare line feeds become CR LF pairs before the text is placed on the clipboard.
 				text = text.Replace("\n", "\r\n");
 				ClipboardHelper2.SetTextWithRetries(text);
@@ -35,7 +36,6 @@ internal sealed class ClipboardCopier
 			}
 			finally
 			{
-				NativeClipboard.EmptyClipboard();
 				NativeClipboard.CloseClipboard();
 			}
 		}
