@@ -103,15 +103,15 @@ namespace ExcelSupport
             // No event is sent before DocumentCompleted has fired.
             if (!documentLoaded)
                 return;
-            // Drains the queue in order. A failing event stays at the head and is retried after a
-            // 1 second pause, so later events never overtake it.
+            // Drains the queue in order. A failing event stays at the head and is retried on the
+            // next tick, so later events never overtake it.
             while (pendingEvents.Count > 0)
             {
                 GClass1 logEvent = pendingEvents.Peek();
                 if (TryLogEvent(logEvent))
                     pendingEvents.Dequeue();
                 else
-                    Thread.Sleep(1000);
+                    break;
             }
         }
 
