@@ -25,7 +25,7 @@ namespace ExcelDialogAutomation
 		private static void HookObjectCreate()
 		{
 			// 0x8000 for both bounds limits the hook to object-creation events only.
-			winEventHook = NativeWindowMethods.SetWinEventHook(0x8000u, 0x8000u, IntPtr.Zero, OnObjectCreated, 0u, 0u, 0u);
+			winEventHook = NativeWindowMethods.SetWinEventHook(0x8000u, 0x8000u, IntPtr.Zero, objectCreatedCallback, 0u, 0u, 0u);
 		}
 
 		private static void OnObjectCreated(IntPtr hook, uint eventType, IntPtr window, int objectId, int childId, uint eventThread, uint eventTime)
@@ -47,6 +47,10 @@ namespace ExcelDialogAutomation
 		}
 
 		private static nint winEventHook;
+
+		// The hook's callback is kept here for as long as the add-in runs, so the collector does not
+		// free the delegate the native hook calls.
+		private static readonly NativeWindowMethods.WinEventDelegate objectCreatedCallback = OnObjectCreated;
 
 		private static bool enableOption;
 	}
