@@ -40,10 +40,10 @@ namespace ExcelAddinHelpers
         /// <returns>chart hashcode</returns>
         static public long RegisterChart(this Excel.Chart chart)
         {
-            // The key is the hash of the chart name only, so charts with the same name in
-            // different workbooks share one entry.
-            int ret = chart.Name.GetHashCode();
+            // The key is the hash of the workbook-chart name, as a worksheet's id is, so charts
+            // with the same name in different workbooks get entries of their own.
             string fullname = $"[{chart.GetWorkbookName()}]{chart.Name}";
+            int ret = fullname.GetHashCode();
             // A repeated key overwrites the stored name, so the entry holds the most recently
             // registered chart.
             if (_chartNameCache.ContainsKey(ret))

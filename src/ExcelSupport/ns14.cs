@@ -28,6 +28,9 @@ namespace ExcelSupport
         [DllImport("user32.dll", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
         public static extern short IsClipboardFormatAvailable(int format);
 
+        [DllImport("gdi32.dll", EntryPoint = "CopyEnhMetaFileW", ExactSpelling = true, CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+        public static extern IntPtr CopyEnhMetaFile(IntPtr metafileHandle, IntPtr fileName);
+
         public static Metafile GetClipboardMetafile(IntPtr windowHandle)
         {
             // Tries to open the clipboard about 21 times, 10 ms apart, because another window may
@@ -44,7 +47,8 @@ namespace ExcelSupport
             {
                 if (IsClipboardFormatAvailable(14) != 0)
                 {
-                    Metafile metafile = new Metafile(GetClipboardData(14), true);
+                    // The clipboard keeps owning its handle; the metafile owns and deletes a copy.
+                    Metafile metafile = new Metafile(CopyEnhMetaFile(GetClipboardData(14), IntPtr.Zero), true);
                     CloseClipboard();
                     return metafile;
                 }
