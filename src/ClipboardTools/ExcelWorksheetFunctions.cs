@@ -139,8 +139,11 @@ namespace ClipboardTools
 								this.SheetName = RangeExtensions.GetSheetName(refersToRange);
 								this.ResolvedAddress = refersToRange.get_Address(null, null, global::Microsoft.Office.Interop.Excel.XlReferenceStyle.xlR1C1, Type.Missing, Type.Missing);
 								// The R1C1 address keeps the sheet prefix exactly as written in
-								// the original reference.
-								this.ResolvedAddress = string.Format("{0}!{1}", originalText.Substring(0, originalText.IndexOf("!")), this.ResolvedAddress);
+								// the original reference; a name written without one keeps none.
+								if (originalText.Contains("!"))
+								{
+									this.ResolvedAddress = string.Format("{0}!{1}", originalText.Substring(0, originalText.IndexOf("!")), this.ResolvedAddress);
+								}
 								return;
 							}
 						}

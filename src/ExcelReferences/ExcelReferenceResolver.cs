@@ -103,7 +103,15 @@ namespace ExcelReferences
 						if (name.Name.Equals(reference, StringComparison.InvariantCultureIgnoreCase))
 						{
 							isName = true;
-							cellCount = name.RefersToRange.Cells.Count;
+							try
+							{
+								// A name holding a constant or formula has no range; cellCount then
+								// stays 0, as for a sheet's name below.
+								cellCount = name.RefersToRange.Cells.Count;
+							}
+							catch
+							{
+							}
 							string resolvedReference = originalReference;
 							result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(originalReference).ToString(), default(TimeSpan), dataUpdated: true, cellCount == 1, resolvedReference, "", byTrigger: false);
 							list.Add(resolvedReference);

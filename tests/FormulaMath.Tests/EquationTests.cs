@@ -214,5 +214,23 @@ namespace FormulaMath.Tests
             ExcelAddinHelpers.RangeExtensions.SelectFirstVisibleCell(sheet.get_Range(cell));
             Assert.Equal(expected, ((Excel.Range)addIn.Excel.Selection).get_Address(false, false));
         }
+
+        [Fact]
+        public void ReferenceToANameWithoutASheetResolvesToItsCell()
+        {
+            Inputs(addIn);
+            ClipboardTools.ExcelWorksheetFunctions.ExcelRangeReference reference = new ClipboardTools.ExcelWorksheetFunctions.ExcelRangeReference("rate");
+            Assert.Equal(("Sheet1", 2L, 4L, "3"), (reference.SheetName, reference.Row, reference.Column, reference.Text));
+        }
+
+        [Fact]
+        public void WorkbookNameHoldingAConstantResolvesToItsValue()
+        {
+            Excel.Worksheet sheet = Inputs(addIn);
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            book.Names.Add("factor", "=0.5");
+            List<string> resolved = ExcelReferences.ExcelReferenceResolver.ResolveReference("Sheet1", book.Name + "!factor", new Dictionary<string, Excel.Worksheet> { { "sheet1", sheet } }, new Dictionary<string, Excel.Name>(), out bool isName, out long count, out FormulaResults.CellOutcomes.CellResult result);
+            Assert.Equal((book.Name + "!factor", true, "0.5"), (string.Join(",", resolved), isName, result.string_0));
+        }
     }
 }
