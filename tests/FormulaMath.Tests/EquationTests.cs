@@ -203,5 +203,35 @@ namespace FormulaMath.Tests
             cell.Formula = formula;
             Assert.Equal(expected, Equation(cell, style, out _));
         }
+
+        [Theory]
+        [InlineData("B:C", true, "B1", "D1")]
+        [InlineData("2:3", false, "A2", "A4")]
+        public void SelectionMovesFromAHiddenCellToTheFirstVisibleOne(string hidden, bool columns, string cell, string expected)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 1.0);
+            Excel.Range range = sheet.get_Range(hidden);
+            (columns ? range.Columns : range.Rows).Hidden = true;
+            ExcelAddinHelpers.RangeExtensions.SelectFirstVisibleCell(sheet.get_Range(cell));
+            Assert.Equal(expected, ((Excel.Range)addIn.Excel.Selection).get_Address(false, false));
+        }
+
+        [Fact]
+        public void ReferenceToANameWithoutASheetResolvesToItsCell()
+        {
+            Inputs(addIn);
+            ClipboardTools.ExcelWorksheetFunctions.ExcelRangeReference reference = new ClipboardTools.ExcelWorksheetFunctions.ExcelRangeReference("rate");
+            Assert.Equal(("Sheet1", 2L, 4L, "3"), (reference.SheetName, reference.Row, reference.Column, reference.Text));
+        }
+
+        [Fact]
+        public void WorkbookNameHoldingAConstantResolvesToItsValue()
+        {
+            Excel.Worksheet sheet = Inputs(addIn);
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            book.Names.Add("factor", "=0.5");
+            List<string> resolved = ExcelReferences.ExcelReferenceResolver.ResolveReference("Sheet1", book.Name + "!factor", new Dictionary<string, Excel.Worksheet> { { "sheet1", sheet } }, new Dictionary<string, Excel.Name>(), out bool isName, out long count, out FormulaResults.CellOutcomes.CellResult result);
+            Assert.Equal((book.Name + "!factor", true, "0.5"), (string.Join(",", resolved), isName, result.string_0));
+        }
     }
 }
