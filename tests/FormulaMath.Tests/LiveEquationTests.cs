@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FormulaMath.Forms;
 using FormulaMath.Models.MathView;
@@ -56,6 +57,37 @@ namespace FormulaMath.Tests
                 Find<Button>(list, "buttonDelete").PerformClick();
                 Assert.Null(Shape(sheet, "EqFDl_2"));
                 Assert.Equal(new[] { "Sheet1", "Sheet1/C1" }, Nodes(tree.Nodes));
+            }
+            finally
+            {
+                list.Close();
+            }
+        }
+
+        [Fact]
+        public void GoingToACellWithSeveralEquationsOnAnotherSheetShowsIt()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A100", 2.0, "B100", 3.0, "C100", "=A100*B100");
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            WorkbookWindowIdentifier identifier = new WorkbookWindowIdentifier(book.GetWorkbookId(), book.GetConservedWindowId());
+            for (int i = 0; i < 2; i++)
+                FormMathViewer.InsertEquation(identifier, new List<Excel.Range> { sheet.get_Range("C100") }, "{Formula}", MathViewRangeStyles.Value, MathViewInsertLocations.CellToRight, true);
+            addIn.RunMacros();
+            Excel.Worksheet other = (Excel.Worksheet)book.Worksheets.Add();
+            addIn.Host.Execute("press ButtonShowEquationlist");
+            FormEquationList list = Application.OpenForms.OfType<FormEquationList>().Single();
+            try
+            {
+                TreeView tree = Find<TreeView>(list, "treeView1");
+                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(node => node.Text == "C100 (multiple equations)");
+                Assert.Equal(sheet.Name, ((Excel.Worksheet)addIn.Excel.ActiveSheet).Name);
+                Assert.NotNull(addIn.Excel.Intersect(addIn.Excel.ActiveWindow.VisibleRange, sheet.get_Range("C100")));
+
+                other.Activate();
+                addIn.Excel.ActiveWindow.SmallScroll(Up: 1000);
+                typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Find<Label>(list, "labelCellAddress"), new object[] { System.EventArgs.Empty });
+                Assert.Equal(sheet.Name, ((Excel.Worksheet)addIn.Excel.ActiveSheet).Name);
+                Assert.NotNull(addIn.Excel.Intersect(addIn.Excel.ActiveWindow.VisibleRange, sheet.get_Range("C100")));
             }
             finally
             {

@@ -447,9 +447,10 @@ namespace FormulaMath.Forms
                 var ws = rng.Worksheet;
                 if (ws.Visible == Excel.XlSheetVisibility.xlSheetVisible)
                 {
-                    // Show scrolls the cell into view before the sheet and cell are selected.
-                    rng.Show();
+                    // The sheet is selected first: Show scrolls the cell into view only on the
+                    // active sheet.
                     ws.Select();
+                    rng.Show();
                     rng.Select();
                 }
                 else
@@ -660,8 +661,8 @@ namespace FormulaMath.Forms
             // On a hidden sheet nothing happens and no message is shown, unlike in SelectItem.
             if (ws.Visible == Excel.XlSheetVisibility.xlSheetVisible)
             {
-                rng.Show();
                 ws.Select();
+                rng.Show();
                 rng.Select();
             }
         }
