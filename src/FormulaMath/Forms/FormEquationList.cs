@@ -294,6 +294,7 @@ namespace FormulaMath.Forms
                 labelCellAddress.Enabled = false;
 
                 pictureBox1.Visible = false;
+                pictureBox1.Image?.Dispose();
                 pictureBox1.Image = null;
                 panelDetailsTop.Visible = true;
                 return;
@@ -353,6 +354,7 @@ namespace FormulaMath.Forms
                         }
 
 
+                        pictureBox1.Image?.Dispose();
                         pictureBox1.Image = img;
                         pictureBox1.Visible = true;
                     }
@@ -378,6 +380,7 @@ namespace FormulaMath.Forms
                 labelCellAddress.Text = $"Go to: {treeNodes.First().GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
 
                 pictureBox1.Visible = false;
+                pictureBox1.Image?.Dispose();
                 pictureBox1.Image = null;
                 panelDetailsTop.Visible = true;
             }
@@ -584,9 +587,9 @@ namespace FormulaMath.Forms
                                                                           .FirstOrDefault()?
                                                                           .FirstOrDefault();
 
-                // A shape that cannot be found ends the loop, and in that case the tree is not
+                // A shape that cannot be found is skipped; the others are deleted and the tree is
                 // rebuilt.
-                if (shape == null) return;
+                if (shape == null) continue;
                 
                 shape.Delete();
                
