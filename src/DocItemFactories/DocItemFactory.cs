@@ -43,8 +43,16 @@ namespace DocItemFactories
                 return group;
             }
 
-            // Any other element name, including "doc-picture", ends the whole load with this
-            // exception.
+            // An imported image is the "doc-picture" that carries a SourceType.
+            if (nodeName == "doc-picture" && node.Attributes["SourceType"] != null)
+            {
+                var imageImported = new DocImageImported(0L, parent, DocImageImported.SourceTypes.File, null, null);
+                imageImported.UpdateFromXml(node);
+                return imageImported;
+            }
+
+            // Any other element name, including the "doc-picture" of an Excel picture, ends the
+            // whole load with this exception.
             throw new NotSupportedException(nodeName);
         }
     }

@@ -1,8 +1,12 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FormulaMath.Forms;
+using FormulaMath.Forms.UserControls;
 using FormulaMath.Models.Documentation;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
@@ -106,6 +110,67 @@ namespace FormulaMath.Tests
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void ImportedImagesJoinTheModelAndKeepTheirPictureThroughASaveAndALoad()
+        {
+            Excel.Worksheet sheet = NewSheet();
+            FormWordWriter form = OpenWordWriter(sheet, "B1");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fdp");
+            string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            try
+            {
+                using (Bitmap bitmap = new Bitmap(4, 3))
+                    bitmap.Save(png, ImageFormat.Png);
+                System.Windows.Forms.Clipboard.SetImage(Image.FromStream(new MemoryStream(File.ReadAllBytes(png))));
+                Dialog("Enter name", dialog => Find<Button>(dialog, "OK").PerformClick(), () => MenuItem(form, "pasteToolStripMenuItem").PerformClick());
+                Dialog("Select an image file", dialog => { All(dialog).OfType<ComboBox>().First(box => box.Text == "").Text = png; Find<Button>(dialog, "Open").PerformClick(); },
+                    () => MenuItem(form, "browseToolStripMenuItem").PerformClick());
+
+                DocImageImported[] images = DocumentationProject.Instance.Model.ItemsByType<DocImageImported>().ToArray();
+                Assert.Equal(new[] { DocImageImported.SourceTypes.Clipboard, DocImageImported.SourceTypes.File }, images.Select(image => image.SourceType).ToArray());
+                Assert.Equal(new Size(4, 3), images[1].Image.Size);
+                DocumentationProject.Instance.FilePath = file;
+                DocumentationProject.Instance.Save();
+                DocumentationProject.Load(file);
+                Assert.Equal(images.Select(image => image.ImageBase64), DocumentationProject.Instance.Model.ItemsByType<DocImageImported>().Select(image => image.ImageBase64));
+            }
+            finally
+            {
+                form.Close();
+                File.Delete(file);
+                File.Delete(png);
+            }
+        }
+
+        /// <summary>
+        /// Opens a dialog with open and works it once it waits for the user, on this thread.
+        /// </summary>
+        private static void Dialog(string title, Action<Form> work, Action open)
+        {
+            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
+                if (dialog == null || System.Threading.Thread.CurrentThread != thread)
+                    return;
+                Application.Idle -= idle;
+                work(dialog);
+            };
+            Application.Idle += idle;
+            try
+            {
+                open();
+            }
+            finally
+            {
+                Application.Idle -= idle;
+            }
+        }
+
+        private static ToolStripMenuItem MenuItem(FormWordWriter form, string name) =>
+            (ToolStripMenuItem)typeof(UcWordWriter).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.WordWriter);
 
         /// <summary>
         /// Labels in A, values in B1:B2 and their product in B3.

@@ -405,6 +405,7 @@ namespace FormulaMath.Forms.UserControls
 
             foreach (Excel.Range item in val.Cells)
                 list.Add(item);
+            Add(list);
 
             Cursor = Cursors.Default;
         }
@@ -542,6 +543,8 @@ namespace FormulaMath.Forms.UserControls
                 // Intersecting with the used range drops empty rows and columns from whole-column
                 // or whole-row picks.
                 range = ExcelDnaHelper.Instance.App.Intersect((range.Worksheet as Excel._Worksheet).UsedRange, range);
+                // Cells wholly outside the used range leave nothing to add.
+                if (range == null) return null;
                 adr = range.get_Address();
                 // A single cell skips the chooser dialog.
                 if (range.Count == 1) return adr;
@@ -1005,6 +1008,7 @@ namespace FormulaMath.Forms.UserControls
                 var image = System.Windows.Forms.Clipboard.GetImage();
                 var imgSrc = new DocImageImported(0, null, DocImageImported.SourceTypes.Clipboard, str, documentationProject);
                 imgSrc.ImageBase64 = OfficeHelper.ImageToBase64(image); // to base64
+                Add(new List<object> { imgSrc });
             }
         }
 
@@ -1019,6 +1023,7 @@ namespace FormulaMath.Forms.UserControls
                 var image = Image.FromFile(browse.FileName);
                 var imgSrc = new DocImageImported(0, null, DocImageImported.SourceTypes.File, browse.FileName, documentationProject);
                 imgSrc.ImageBase64 = OfficeHelper.ImageToBase64(image); // to base64
+                Add(new List<object> { imgSrc });
             }
         }
 

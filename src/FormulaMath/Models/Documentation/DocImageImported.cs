@@ -62,10 +62,11 @@ namespace FormulaMath.Models.Documentation
             base.UpdateXml(ele);
             ele.AddAttribute("SourceName", SourceName);
             ele.AddAttribute("SourceType", SourceType);
+            ele.AddAttribute("ImageBase64", ImageBase64);
         }
 
         /// <summary>
-        /// Throws if either attribute is missing; SourceType must match an enum member name, for
+        /// Throws if any attribute is missing; SourceType must match an enum member name, for
         /// example "File".
         /// </summary>
         public void UpdateFromXml(XmlNode ele)
@@ -74,6 +75,7 @@ namespace FormulaMath.Models.Documentation
 
             SourceName = ele.Attributes["SourceName"].Value;
             SourceType = (SourceTypes)Enum.Parse(typeof(SourceTypes), ele.Attributes["SourceType"].Value);
+            ImageBase64 = ele.Attributes["ImageBase64"].Value;
         }
     }
 }
