@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using FormulaMath.Forms;
 using FormulaMath.Forms.UserControls;
+using FormulaMath.Forms.UserControls.Editors;
 using FormulaMath.Models.Documentation;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
@@ -140,6 +141,32 @@ namespace FormulaMath.Tests
                 form.Close();
                 File.Delete(file);
                 File.Delete(png);
+            }
+        }
+
+        [Fact]
+        public void ValueCellEditorKeepsTheChosenColumnSchemeOnTheCell()
+        {
+            Excel.Worksheet sheet = NewSheet();
+            FormWordWriter form = OpenWordWriter(sheet, "B1");
+            try
+            {
+                DocValueCell cell = (DocValueCell)DocumentationProject.Instance.Model.Items.Single();
+                ColumnOffsets scheme = DocumentationManager.ColumnOffsetTemplates.OrderBy(offsets => offsets.Name).First();
+                UcEditorValueCell editor = new UcEditorValueCell();
+                string seen = "";
+                editor.OnColumnOffsetSchemeChanged += () => seen = cell.ExtraColumnInfoId;
+                editor.Init(cell);
+                ComboBox combo = Find<ComboBox>(editor, "comboBoxColumnOffsets");
+
+                combo.SelectedItem = scheme;
+                Assert.Equal(scheme.Id, seen);
+                combo.SelectedIndex = 0;
+                Assert.Null(cell.ExtraColumnInfoId);
+            }
+            finally
+            {
+                form.Close();
             }
         }
 

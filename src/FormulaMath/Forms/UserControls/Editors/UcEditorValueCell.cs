@@ -64,6 +64,7 @@ namespace FormulaMath.Forms.UserControls.Editors
         {
             if (updatingValues)
                 return;
+            docValueCell.ExtraColumnInfoId = (comboBoxColumnOffsets.SelectedItem as ColumnOffsets)?.Id;
             OnColumnOffsetSchemeChanged?.Invoke();
         }
 
