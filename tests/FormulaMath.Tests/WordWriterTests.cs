@@ -98,12 +98,16 @@ namespace FormulaMath.Tests
             try
             {
                 DocumentationProject.Instance.FilePath = file;
+                DocumentationProject.Instance.CellLayouts_Add(new ColumnOffsets("Name and unit") { VariableName = -1, Unit = 1, UnitIsFormat = true });
                 string saved = DocumentationProject.Instance.ToXml().OuterXml;
                 DocumentationProject.Instance.Save();
                 DocumentationProject.Load(file);
 
                 Assert.Equal(saved, DocumentationProject.Instance.ToXml().OuterXml);
                 Assert.Contains("doc-formula-cell", saved);
+                ColumnOffsets[] layouts = DocumentationProject.Instance.CellLayouts.ToArray();
+                Assert.Equal(new[] { true, false }, layouts.Select(layout => layout.IsBuiltIn));
+                Assert.Equal(new object[] { -1, null, 1, null, true }, new object[] { layouts[1].VariableName, layouts[1].Description, layouts[1].Unit, layouts[1].Comment, layouts[1].UnitIsFormat });
             }
             finally
             {

@@ -101,8 +101,7 @@ namespace FormulaMath.Models.Documentation
         }
 
         /// <summary>
-        /// UnitIsFormat and IsBuiltIn are not written out, so they are lost after a save and
-        /// reload.
+        /// A null offset is written as an empty value.
         /// </summary>
         public XmlElement ToXml(XmlDocument doc, string nodeName = "cell-layout")
         {
@@ -114,6 +113,8 @@ namespace FormulaMath.Models.Documentation
             node.AddAttribute("description-offset", Description);
             node.AddAttribute("unit-offset", Unit);
             node.AddAttribute("variablename-offset", VariableName);
+            node.AddAttribute("unit-is-format", UnitIsFormat);
+            node.AddAttribute("is-built-in", IsBuiltIn);
 
             return node;
         }
@@ -127,15 +128,17 @@ namespace FormulaMath.Models.Documentation
             var u_offset = ele.Attributes["unit-offset"].Value;
             var v_offset = ele.Attributes["variablename-offset"].Value;
 
-            // Every offset attribute must hold an integer; an empty value, meaning null, makes
-            // Int32.Parse throw.
+            // Every offset attribute must be present; an empty value stands for null. The flags
+            // are false when absent, as in files written before they were saved.
             return new ColumnOffsets(name)
                 {
                     Id = id,
-                    Comment = Int32.Parse(c_offset),
-                    Description = Int32.Parse(d_offset),
-                    Unit = Int32.Parse(u_offset),
-                    VariableName = Int32.Parse(v_offset)
+                    Comment = c_offset == "" ? (int?)null : Int32.Parse(c_offset),
+                    Description = d_offset == "" ? (int?)null : Int32.Parse(d_offset),
+                    Unit = u_offset == "" ? (int?)null : Int32.Parse(u_offset),
+                    VariableName = v_offset == "" ? (int?)null : Int32.Parse(v_offset),
+                    UnitIsFormat = ele.Attributes["unit-is-format"]?.Value == bool.TrueString,
+                    IsBuiltIn = ele.Attributes["is-built-in"]?.Value == bool.TrueString
                 };
         }
     }
