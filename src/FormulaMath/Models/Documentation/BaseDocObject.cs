@@ -18,9 +18,8 @@ namespace FormulaMath.Models.Documentation
 
         public override void DisposeManagedResources()
         {
-            // Disposing a child also disposes its parent, so the whole chain up to the root is
-            // disposed.
-            Parent?.Dispose();
+            // A disposed child lets go of its parent; the parent and the rest of the tree stay.
+            Parent = null;
         }
 
         public override void DisposeNativeResources()
