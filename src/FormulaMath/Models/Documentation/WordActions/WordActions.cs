@@ -158,7 +158,7 @@ namespace FormulaMath.Models.Documentation.WordActions
         {
             if (!isInserting && CanUpdateContentControl != null && !contentControl.LockContents)
             {
-                cancel = CanUpdateContentControl(contentControl);
+                cancel = !CanUpdateContentControl(contentControl);
             }
         }
 
@@ -646,8 +646,10 @@ namespace FormulaMath.Models.Documentation.WordActions
                 WordTagInfo tagInfo = ParseTag(item);
                 // Enum.Parse throws if the type segment of the tag is missing or unknown.
                 ValueCellOptions valueCellOptions = (ValueCellOptions)Enum.Parse(typeof(ValueCellOptions), tagInfo.Type);
+                bool lockContents = item.LockContents;
                 item.LockContents = false;
                 WriteRuns(item.Range, BuildValueRuns(valueCell, valueCellOptions));
+                item.LockContents = lockContents;
             }
         }
 
@@ -679,6 +681,7 @@ namespace FormulaMath.Models.Documentation.WordActions
                 bool lockContents = item.LockContents;
                 item.LockContents = false;
                 WriteRuns(item.Range, BuildFormulaRuns(mode, formulaCell, formulaCellOptions, rangeStyle, tagInfo.GetFormulaText(), decimalPlaceRules));
+                item.LockContents = lockContents;
             }
         }
 
