@@ -34,9 +34,9 @@ namespace FormulaMath.Models.Documentation
             try
             {
                 UnderlyingChart.Export(path, "PNG", false);
-                // Image.FromFile holds the file open while the image lives, so the delete below
-                // can fail. That failure is swallowed, which may leave the temp file behind.
-                return System.Drawing.Image.FromFile(path);
+                // The image is read from the file's bytes, so the file is not held open and the
+                // delete below can remove it.
+                return System.Drawing.Image.FromStream(new System.IO.MemoryStream(System.IO.File.ReadAllBytes(path)));
             }
             finally
             {

@@ -85,7 +85,8 @@ namespace FormulaMath.Models.Documentation
 
         public static void CreateNewProject()
         {
-            // Replaces the instance without disposing the old one.
+            // Disposes the old instance and its model before replacing it.
+            instance?.Dispose();
             instance = NewProject();
         }
 
@@ -169,13 +170,14 @@ namespace FormulaMath.Models.Documentation
         }
 
         /// <summary>
-        /// Replaces the instance without disposing the old one; a read or parse error leaves the
-        /// current project in place.
+        /// Disposes the old instance and replaces it; a read or parse error leaves the current
+        /// project in place.
         /// </summary>
         public static void Load(string file)
         {
             var result = DocumentationProject.FromXml(File.ReadAllText(file));
             result.FilePath = file;
+            instance?.Dispose();
             instance = result;
         }
 

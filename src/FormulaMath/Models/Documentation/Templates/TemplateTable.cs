@@ -312,10 +312,10 @@ namespace FormulaMath.Models.Documentation.Templates {
             }
 
             int rowCounter = rowStartIndex;
-            // Each row runs from "<w:tr" to the next "</w:tr>". The counter goes up for every row,
-            // typed or not. Rows with no type are dropped, so they are missing from the rebuilt
-            // table.
-            while (rowStart > 0) {
+            // Each row runs from "<w:tr" to the next "</w:tr>", up to the table's end. The counter
+            // goes up for every row, typed or not. Rows with no type are dropped, so they are
+            // missing from the rebuilt table.
+            while (rowStart > 0 && rowStart < tblEnd) {
                 var rowEnd = wordXml.IndexOf("</w:tr>", rowStart) + "</w:tr>".Length;
                 try {
                     var rowXml = wordXml.Substring(rowStart, (rowEnd - rowStart));
