@@ -1,8 +1,13 @@
 using System;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using FormulaMath.Forms;
+using FormulaMath.Forms.UserControls;
+using FormulaMath.Forms.UserControls.Editors;
 using FormulaMath.Models.Documentation;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
@@ -93,12 +98,16 @@ namespace FormulaMath.Tests
             try
             {
                 DocumentationProject.Instance.FilePath = file;
+                DocumentationProject.Instance.CellLayouts_Add(new ColumnOffsets("Name and unit") { VariableName = -1, Unit = 1, UnitIsFormat = true });
                 string saved = DocumentationProject.Instance.ToXml().OuterXml;
                 DocumentationProject.Instance.Save();
                 DocumentationProject.Load(file);
 
                 Assert.Equal(saved, DocumentationProject.Instance.ToXml().OuterXml);
                 Assert.Contains("doc-formula-cell", saved);
+                ColumnOffsets[] layouts = DocumentationProject.Instance.CellLayouts.ToArray();
+                Assert.Equal(new[] { true, false }, layouts.Select(layout => layout.IsBuiltIn));
+                Assert.Equal(new object[] { -1, null, 1, null, true }, new object[] { layouts[1].VariableName, layouts[1].Description, layouts[1].Unit, layouts[1].Comment, layouts[1].UnitIsFormat });
             }
             finally
             {
@@ -106,6 +115,93 @@ namespace FormulaMath.Tests
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void ImportedImagesJoinTheModelAndKeepTheirPictureThroughASaveAndALoad()
+        {
+            Excel.Worksheet sheet = NewSheet();
+            FormWordWriter form = OpenWordWriter(sheet, "B1");
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".fdp");
+            string png = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png");
+            try
+            {
+                using (Bitmap bitmap = new Bitmap(4, 3))
+                    bitmap.Save(png, ImageFormat.Png);
+                System.Windows.Forms.Clipboard.SetImage(Image.FromStream(new MemoryStream(File.ReadAllBytes(png))));
+                Dialog("Enter name", dialog => Find<Button>(dialog, "OK").PerformClick(), () => MenuItem(form, "pasteToolStripMenuItem").PerformClick());
+                Dialog("Select an image file", dialog => { All(dialog).OfType<ComboBox>().First(box => box.Text == "").Text = png; Find<Button>(dialog, "Open").PerformClick(); },
+                    () => MenuItem(form, "browseToolStripMenuItem").PerformClick());
+
+                DocImageImported[] images = DocumentationProject.Instance.Model.ItemsByType<DocImageImported>().ToArray();
+                Assert.Equal(new[] { DocImageImported.SourceTypes.Clipboard, DocImageImported.SourceTypes.File }, images.Select(image => image.SourceType).ToArray());
+                Assert.Equal(new Size(4, 3), images[1].Image.Size);
+                DocumentationProject.Instance.FilePath = file;
+                DocumentationProject.Instance.Save();
+                DocumentationProject.Load(file);
+                Assert.Equal(images.Select(image => image.ImageBase64), DocumentationProject.Instance.Model.ItemsByType<DocImageImported>().Select(image => image.ImageBase64));
+            }
+            finally
+            {
+                form.Close();
+                File.Delete(file);
+                File.Delete(png);
+            }
+        }
+
+        [Fact]
+        public void ValueCellEditorKeepsTheChosenColumnSchemeOnTheCell()
+        {
+            Excel.Worksheet sheet = NewSheet();
+            FormWordWriter form = OpenWordWriter(sheet, "B1");
+            try
+            {
+                DocValueCell cell = (DocValueCell)DocumentationProject.Instance.Model.Items.Single();
+                ColumnOffsets scheme = DocumentationManager.ColumnOffsetTemplates.OrderBy(offsets => offsets.Name).First();
+                UcEditorValueCell editor = new UcEditorValueCell();
+                string seen = "";
+                editor.OnColumnOffsetSchemeChanged += () => seen = cell.ExtraColumnInfoId;
+                editor.Init(cell);
+                ComboBox combo = Find<ComboBox>(editor, "comboBoxColumnOffsets");
+
+                combo.SelectedItem = scheme;
+                Assert.Equal(scheme.Id, seen);
+                combo.SelectedIndex = 0;
+                Assert.Null(cell.ExtraColumnInfoId);
+            }
+            finally
+            {
+                form.Close();
+            }
+        }
+
+        /// <summary>
+        /// Opens a dialog with open and works it once it waits for the user, on this thread.
+        /// </summary>
+        private static void Dialog(string title, Action<Form> work, Action open)
+        {
+            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
+                if (dialog == null || System.Threading.Thread.CurrentThread != thread)
+                    return;
+                Application.Idle -= idle;
+                work(dialog);
+            };
+            Application.Idle += idle;
+            try
+            {
+                open();
+            }
+            finally
+            {
+                Application.Idle -= idle;
+            }
+        }
+
+        private static ToolStripMenuItem MenuItem(FormWordWriter form, string name) =>
+            (ToolStripMenuItem)typeof(UcWordWriter).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form.WordWriter);
 
         /// <summary>
         /// Labels in A, values in B1:B2 and their product in B3.

@@ -294,6 +294,7 @@ namespace FormulaMath.Forms
                 labelCellAddress.Enabled = false;
 
                 pictureBox1.Visible = false;
+                pictureBox1.Image?.Dispose();
                 pictureBox1.Image = null;
                 panelDetailsTop.Visible = true;
                 return;
@@ -353,6 +354,7 @@ namespace FormulaMath.Forms
                         }
 
 
+                        pictureBox1.Image?.Dispose();
                         pictureBox1.Image = img;
                         pictureBox1.Visible = true;
                     }
@@ -378,6 +380,7 @@ namespace FormulaMath.Forms
                 labelCellAddress.Text = $"Go to: {treeNodes.First().GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
 
                 pictureBox1.Visible = false;
+                pictureBox1.Image?.Dispose();
                 pictureBox1.Image = null;
                 panelDetailsTop.Visible = true;
             }
@@ -447,9 +450,10 @@ namespace FormulaMath.Forms
                 var ws = rng.Worksheet;
                 if (ws.Visible == Excel.XlSheetVisibility.xlSheetVisible)
                 {
-                    // Show scrolls the cell into view before the sheet and cell are selected.
-                    rng.Show();
+                    // The sheet is selected first: Show scrolls the cell into view only on the
+                    // active sheet.
                     ws.Select();
+                    rng.Show();
                     rng.Select();
                 }
                 else
@@ -583,9 +587,9 @@ namespace FormulaMath.Forms
                                                                           .FirstOrDefault()?
                                                                           .FirstOrDefault();
 
-                // A shape that cannot be found ends the loop, and in that case the tree is not
+                // A shape that cannot be found is skipped; the others are deleted and the tree is
                 // rebuilt.
-                if (shape == null) return;
+                if (shape == null) continue;
                 
                 shape.Delete();
                
@@ -660,8 +664,8 @@ namespace FormulaMath.Forms
             // On a hidden sheet nothing happens and no message is shown, unlike in SelectItem.
             if (ws.Visible == Excel.XlSheetVisibility.xlSheetVisible)
             {
-                rng.Show();
                 ws.Select();
+                rng.Show();
                 rng.Select();
             }
         }
