@@ -73,12 +73,17 @@ namespace JalbeVex.Common
 			// The flag is set before the cleanup hooks run, so a re-entrant Dispose from inside a
 			// hook returns early instead of cleaning twice.
 			IsDisposed = true;
-			DisposeManagedResources();
-			DisposeNativeResources();
-			GC.SuppressFinalize(this);
-			// Unregistering comes last, so an object whose cleanup hook throws remains registered
-			// and already counts as disposed.
-			LiveCheckerQueuePop();
+			try
+			{
+				DisposeManagedResources();
+				DisposeNativeResources();
+				GC.SuppressFinalize(this);
+			}
+			finally
+			{
+				// Unregistering comes last and runs even when a cleanup hook throws.
+				LiveCheckerQueuePop();
+			}
 		}
 
 		/// <summary>
