@@ -155,12 +155,13 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		}
 
 		/// <summary>
-		/// Never throws: every failure ends in the empty catch, and the finally still shows the
-		/// host window again if it was moved.
+		/// Never throws: every failure ends in the empty catch, and the finally still puts the
+		/// host window back at its saved rectangle and shows it again if it was moved.
 		/// </summary>
 		public void RefreshLayeredWindow(bool isStartup = false)
 		{
 			bool hostMoved = false;
+			NativeWindowMethods.WindowRect hostRect = default(NativeWindowMethods.WindowRect);
 			try
 			{
 				int num = 255;
@@ -173,7 +174,6 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				{
 					return;
 				}
-				NativeWindowMethods.WindowRect hostRect = default(NativeWindowMethods.WindowRect);
 				IntPtr monitorHandle = IntPtr.Zero;
 				float num2 = ScreenUtility.smethod_3(attachedWindowHandle, ScreenUtility.GClass3.GEnum0.const_2, out monitorHandle);
 				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.list_0
@@ -323,16 +323,6 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								LayeredWindowNative.DeleteObject(hbitmap);
 							}
 							LayeredWindowNative.DeleteDC(intptr2);
-							LayeredWindowNative.DeleteDC(dc);
-							LayeredWindowNative.DeleteDC(hbitmap);
-							LayeredWindowNative.DeleteDC(zero);
-						}
-						// Puts the host back at its saved rectangle, this time with a repaint.
-						if (hostMoved)
-						{
-							int num10 = hostRect.int_2 - hostRect.int_0;
-							int num11 = hostRect.int_3 - hostRect.int_1;
-							NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, num10, num11, true);
 						}
 					}
 				}
@@ -344,6 +334,10 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			{
 				if (hostMoved)
 				{
+					// Puts the host back at its saved rectangle, this time with a repaint.
+					int num10 = hostRect.int_2 - hostRect.int_0;
+					int num11 = hostRect.int_3 - hostRect.int_1;
+					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, num10, num11, true);
 					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
 					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 1);
 					MathViewInterop.EquationConverter.ResumeRedraw(ServiceLocator.GetHost().GetHwndSafe());
