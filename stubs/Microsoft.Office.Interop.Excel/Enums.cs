@@ -5,7 +5,7 @@ namespace Microsoft.Office.Interop.Excel
 
     public enum XlReferenceStyle { xlA1 = 1, xlR1C1 = -4150 }
     public enum XlSheetVisibility { xlSheetVisible = -1, xlSheetHidden = 0, xlSheetVeryHidden = 2 }
-    public enum XlCellType { xlCellTypeConstants = 2, xlCellTypeFormulas = -4123, xlCellTypeSameFormatConditions = -4173 }
+    public enum XlCellType { xlCellTypeConstants = 2, xlCellTypeBlanks = 4, xlCellTypeFormulas = -4123, xlCellTypeSameFormatConditions = -4173 }
     public enum XlCalculation { xlCalculationAutomatic = -4105, xlCalculationManual = -4135, xlCalculationSemiautomatic = 2 }
     public enum XlRangeValueDataType { xlRangeValueDefault = 10, xlRangeValueXMLSpreadsheet = 11 }
     public enum XlPictureAppearance { xlScreen = 1, xlPrinter = 2 }

@@ -451,26 +451,30 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 {
                     if (skipDataCells)
                     {
-                        // If SpecialCellsOrNull finds no matching cells it yields null, and the
-                        // Cells loop below then dereferences null.
-                        selection = RangeExtensions.SpecialCellsOrNull(selection, XlCellType.xlCellTypeSameFormatConditions);
+                        // Only the blank cells are kept. If SpecialCellsOrNull finds none it
+                        // yields null, and no cell is registered.
+                        selection = RangeExtensions.SpecialCellsOrNull(selection, XlCellType.xlCellTypeBlanks);
                     }
                     else if (onlyDataCells)
                     {
                         Microsoft.Office.Interop.Excel.Range constants = RangeExtensions.SpecialCellsOrNull(selection, XlCellType.xlCellTypeConstants);
                         Microsoft.Office.Interop.Excel.Range formulas = RangeExtensions.SpecialCellsOrNull(selection, XlCellType.xlCellTypeFormulas);
-                        // When neither constants nor formulas exist, the unfiltered selection is
-                        // kept, so every selected cell is registered.
+                        // When neither constants nor formulas exist, no cell is registered.
                         if (constants != null && formulas != null)
                             selection = ExcelApplicationExtensions.UnionRanges(ServiceLocator.GetHost().App, constants, formulas, false);
                         else if (constants != null)
                             selection = constants;
                         else if (formulas != null)
                             selection = formulas;
+                        else
+                            selection = null;
                     }
-                    foreach (Microsoft.Office.Interop.Excel.Range cell in selection.Cells)
+                    if (selection != null)
                     {
-                        styles.Values.First().AddCellAddress(sheetName, cell.get_Address());
+                        foreach (Microsoft.Office.Interop.Excel.Range cell in selection.Cells)
+                        {
+                            styles.Values.First().AddCellAddress(sheetName, cell.get_Address());
+                        }
                     }
                 }
             }
@@ -487,16 +491,14 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                     // ss:Index is 1-based within the area, and startRow was decremented, so an
                     // area starting at row 5 with ss:Index="3" gives 3 + 4 = 7 on the sheet.
                     rowIndex = int.Parse(rowIndexAttribute.Value) + startRow;
-                    // Gap filling starts at nextRow + 1, so the first skipped row is never filled;
-                    // when rowIndex jumps from 4 to 7, only row 6 gets Default, and a jump of
-                    // exactly two rows fills nothing.
-                    if (registerAllCells && rowIndex > nextRow + 1)
+                    // Gap filling starts at nextRow, the first skipped row; when rowIndex jumps
+                    // from 4 to 7, rows 5 and 6 get Default.
+                    if (registerAllCells && rowIndex > nextRow)
                     {
-                        // Gap cells always use columns 1..lastColumn, not offsets from the area's
-                        // start column.
-                        for (int gapRow = nextRow + 1; gapRow < rowIndex; gapRow++)
+                        // Gap cells use the area's columns, from its start column to lastColumn.
+                        for (int gapRow = nextRow; gapRow < rowIndex; gapRow++)
                         {
-                            for (int gapColumn = 1; gapColumn <= lastColumn; gapColumn++)
+                            for (int gapColumn = startColumn + 1; gapColumn <= lastColumn; gapColumn++)
                             {
                                 string columnName = MathViewInterop.EquationConverter.ToColumnLetters(gapColumn);
                                 string address = string.Format("{0}{1}", columnName, gapRow);
@@ -540,7 +542,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                         int nextColumn = columnIndex + 1;
                         // Column ss:Index is 1-based within the area like the row index. Here the
                         // gap starts at nextColumn itself, so every skipped column gets Default,
-                        // unlike the row gap above.
+                        // as in the row gap above.
                         columnIndex = int.Parse(cellIndexAttribute.Value) + startColumn;
                         if (registerAllCells)
                         {
