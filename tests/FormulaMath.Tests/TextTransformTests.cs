@@ -87,6 +87,9 @@ namespace FormulaMath.Tests
         [InlineData("\\alpha\\", "α")]
         [InlineData("\\alphax", "αx")]
         [InlineData("alphabet pi2", "alphabet pi2")]
+        [InlineData("x1 \\alpha beta", "x1 α β")]
+        [InlineData("\\alpha beta", "α β")]
+        [InlineData("\\\\", "\\\\")]
         public void GreekNamesBecomeSymbols(string text, string expected)
         {
             Assert.Equal(expected, TextTransformer.ConvertLinearText(text));
@@ -103,6 +106,18 @@ namespace FormulaMath.Tests
         {
             List<TextTransformer.ScriptFlags> flags = TextTransformer.ParseScriptMarkers(parens, ref text);
             Assert.Equal(expected, Marked(text, i => flags[i].GetSubscript() ? 1 : flags[i].GetSuperscript() ? 2 : 0));
+        }
+
+        /// <summary>
+        /// Script runs back to linear text, as an Ascii equation writes a value with markers: a superscript right
+        /// before a subscript, and the other way round, is closed before the next one opens.
+        /// </summary>
+        [Theory]
+        [InlineData("x^2_i+y", "x^(2)_i+y")]
+        [InlineData("x_ab^2+y", "x_(ab)^2+y")]
+        public void ScriptRunsBecomeLinearFormat(string text, string expected)
+        {
+            Assert.Equal(expected, TextTransformer.BuildLinearFormat(TextTransformer.ParseLinearFormat(text, "()")));
         }
     }
 }

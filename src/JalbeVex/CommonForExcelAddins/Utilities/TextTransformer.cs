@@ -95,12 +95,40 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
 
             // A capitalised single word is tried upper-cased so "Gamma" resolves through the
             // upper-case key.
-            if (Char.IsUpper(normalizedInput[0])
+            if (normalizedInput.Length > 0 && Char.IsUpper(normalizedInput[0])
                 &&
                 RangeFormatter.GetGreekLetters().Keys.Contains(normalizedInput.ToUpperInvariant()))
                 return RangeFormatter.GetGreekLetters()[normalizedInput.ToUpperInvariant()];
 
-            var matches = GetGreekWords(normalizedInput);
+            var minInputLength = RangeFormatter.GetGreekLetters().Keys.Min(t => t.Length);
+            var maxInputLength = RangeFormatter.GetGreekLetters().Keys.Max(t => t.Length);
+            // The backslash pass runs once, before the words are matched, so no replacement
+            // shortens the text under a pending match; i is advanced past the backslash before
+            // searching so IndexOf does not find the same one forever.
+            for (var i = input.IndexOf("\\"); i >= 0; i = input.IndexOf("\\", i))
+            {
+                i += 1;
+                string substringWithIndex = null;
+                // Lengths are tried from longest to shortest so the longest matching name
+                // after a backslash wins.
+                for (var j = Math.Min(input.Length - i, maxInputLength); j >= minInputLength; j--)
+                {
+                    substringWithIndex = input.Substring(i, j);
+                    var normalized = substringWithIndex;
+                    if (char.IsUpper(normalized[0])) normalized = normalized.ToUpperInvariant();
+
+                    if (RangeFormatter.GetGreekLetters().ContainsKey(normalized))
+                    {
+                        // Replace swaps every occurrence of this backslash-name pair at
+                        // once, not just the one at i.
+                        input = input.Replace("\\" + substringWithIndex,
+                            RangeFormatter.GetGreekLetters()[normalized]);
+                        break;
+                    }
+                }
+            }
+
+            var matches = GetGreekWords(input);
             var listOfMatches = new List<Match>();
             foreach (var match in matches)
             {
@@ -130,33 +158,6 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
 
                         if (RangeFormatter.GetGreekLetters().Keys.Contains(val))
                             input = input.Substring(0, match.Index) + RangeFormatter.GetGreekLetters()[val] + input.Substring(match.Index + match.Length);
-                    }
-
-                    var minInputLength = RangeFormatter.GetGreekLetters().Keys.Min(t => t.Length);
-                    var maxInputLength = RangeFormatter.GetGreekLetters().Keys.Max(t => t.Length);
-                    // This backslash pass runs again for every match; i is advanced past the
-                    // backslash before searching so IndexOf does not find the same one forever.
-                    for (var i = input.IndexOf("\\"); i >= 0; i = input.IndexOf("\\", i))
-                    {
-                        i += 1;
-                        string substringWithIndex = null;
-                        // Lengths are tried from longest to shortest so the longest matching name
-                        // after a backslash wins.
-                        for (var j = Math.Min(input.Length - i, maxInputLength); j >= minInputLength; j--)
-                        {
-                            substringWithIndex = input.Substring(i, j);
-                            var normalized = substringWithIndex;
-                            if (char.IsUpper(normalized[0])) normalized = normalized.ToUpperInvariant();
-
-                            if (RangeFormatter.GetGreekLetters().ContainsKey(normalized))
-                            {
-                                // Replace swaps every occurrence of this backslash-name pair at
-                                // once, not just the one at i.
-                                input = input.Replace("\\" + substringWithIndex,
-                                    RangeFormatter.GetGreekLetters()[normalized]);
-                                break;
-                            }
-                        }
                     }
                 }
             }
@@ -323,10 +324,12 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 var previous = previousStack.Count == 0 ? ScriptState.Plain : previousStack.Peek();
                 if (item.GetFlags().GetSubscript())
                 {
-                    // A subscript after a superscript pushes without popping, so the stack can
-                    // hold more than one entry and only the top is closed later.
+                    // A subscript right after a superscript closes and leaves that mode first, so
+                    // the stack holds at most one entry.
                     if (previous != ScriptState.Subscript && previous != ScriptState.SubscriptGroup)
                     {
+                        if (previous == ScriptState.SuperscriptGroup) sb.Append(")");
+                        if (previous != ScriptState.Plain) previousStack.Pop();
                         var state = Isthereclosing(scriptList, i) ? ScriptState.SubscriptGroup : ScriptState.Subscript;
                         previousStack.Push(state);
                         sb.Append("_");
@@ -338,6 +341,8 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                     if (previous != ScriptState.Superscript &&
                         previous != ScriptState.SuperscriptGroup)
                     {
+                        if (previous == ScriptState.SubscriptGroup) sb.Append(")");
+                        if (previous != ScriptState.Plain) previousStack.Pop();
                         var state = Isthereclosing(scriptList, i) ? ScriptState.SuperscriptGroup : ScriptState.Superscript;
                         previousStack.Push(state);
                         sb.Append("^");
