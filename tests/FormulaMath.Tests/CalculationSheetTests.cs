@@ -59,6 +59,26 @@ namespace FormulaMath.Tests
         }
 
         /// <summary>
+        /// Roots are written as AsciiMath, with the names and with the values: a cube root of a cell and a square root of
+        /// a sum.
+        /// </summary>
+        [Fact]
+        public void ReportWritesRootsAsAsciiMath()
+        {
+            Excel.Worksheet sheet = AreaSheet();
+            sheet.Range["C3"].Formula = "=C1^(1/3)";
+            sheet.Range["C4"].Formula = "=(C1+C2)^(1/2)";
+            string html;
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+
+            Assert.Contains("<td colspan=\"3\">` root(3) b`</td>", html);
+            Assert.Contains("` root(3) 2`</td>", html);
+            Assert.Contains("<td colspan=\"3\">` sqrt (b + h)`</td>", html);
+            Assert.Contains("` sqrt (2 + 3)`</td>", html);
+        }
+
+        /// <summary>
         /// Here the export stops at Word's XPS rendering, after the .docx has been written, opened in Word and built up.
         /// </summary>
         [Fact]

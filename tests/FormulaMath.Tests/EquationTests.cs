@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using FormulaEvaluation;
 using FormulaMath.Forms;
 using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
@@ -173,6 +174,9 @@ namespace FormulaMath.Tests
         [InlineData("=SQRT(B2+D2)", "{√{{B_2}+{D_2}}}")]
         [InlineData("=Data!B2*B2", "{{Data!B_2}×{B_2}}")]
         [InlineData("=B2 * unknown", "{{B_2}×unknown}")]
+        [InlineData("=B2^(1/3)", "{√({3}&{B_2})}")]
+        [InlineData("=(B2+D2)^(1/(D2+1))", "{√({{D_2}+1}&{{B_2}+{D_2}})}")]
+        [InlineData("=((B2+1)*D2)^(1/3)", "{√({3}&{({B_2}+1)×{D_2}})}")]
         public void ParserKeepsPrecedenceArgumentsAndSheets(string formula, string expected)
         {
             Excel.Range cell = Inputs(addIn).get_Range("F2");
@@ -187,6 +191,30 @@ namespace FormulaMath.Tests
             cell.Formula = "=Data!B2*rate+SUM(B2:D2)";
             Assert.Equal("{{7}×{3}+∑({R2C2:R2C4})}", Equation(cell, MathViewRangeStyles.Value, out List<EquationPart> parts));
             Assert.Equal(new[] { "Data!B2 1-8", "rate 9-13", "B2:D2 18-23" }, parts.Select(part => part.Address + " " + part.StartIndex + "-" + part.EndIndex));
+        }
+
+        /// <summary>
+        /// The processor records each reference it writes with its place in the text, also inside a root, whose index and
+        /// base are written apart and then joined.
+        /// </summary>
+        [Theory]
+        [InlineData("=B2^(1/D2)", UnicodeMathEquationProcessor.Modes.LinearFormat)]
+        [InlineData("=B2*(B2+D2)^(1/D2)", UnicodeMathEquationProcessor.Modes.LinearFormat)]
+        [InlineData("=B2*(B2+D2)^(1/D2)", UnicodeMathEquationProcessor.Modes.Ascii)]
+        public void RootReferencesAreRecordedAtTheirPlace(string formula, UnicodeMathEquationProcessor.Modes mode)
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            cell.Formula = formula;
+            int position = 0;
+            GraphProcessor parser = new GraphProcessor(ServiceLocator.GetHost(), ref formula, ref position, ServiceLocator.GetHost().GetSheetNames(), cell, ServiceLocator.GetHost().GetNameSet(), ServiceLocator.GetHost().GetWorkbookNameSet(), false, null);
+            using (UnicodeMathEquationProcessor processor = new UnicodeMathEquationProcessor(parser.Parse(false, true), Settings.Instance.Math_DecimalPlaceRules))
+            {
+                string text = processor.ConvertFormula(mode, MathViewRangeStyles.Address, null, cell, true, "×");
+                if (mode == UnicodeMathEquationProcessor.Modes.LinearFormat)
+                    text = text.Substring(1, text.Length - 2);
+                Assert.NotEmpty(processor.ResultItems);
+                Assert.All(processor.ResultItems, part => Assert.Equal(part.Address, text.Substring(part.StartIndex, part.EndIndex - part.StartIndex)));
+            }
         }
 
         [Theory]

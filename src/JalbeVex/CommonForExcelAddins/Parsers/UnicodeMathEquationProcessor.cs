@@ -50,6 +50,10 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         /// </summary>
         public Dictionary<string, string> NameMap = new Dictionary<string, string>();
         Range _rg;
+        /// <summary>
+        /// The operand base of the root being written, which is rendered as a plain operand.
+        /// </summary>
+        Token _rootBase;
 
         public SettingsEnums.MathViewRangeStyles RangeStyle;
         public SettingsEnums.MathViewRangeStyles? FallbackRangeStyle;
@@ -186,7 +190,8 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         /// a plain operand as the base and the second handles a bracketed subexpression. When it
         /// matches, stop is set to 2 so the caller skips the "/" and n tokens it has already
         /// consumed. Output built before the root is held in currentString while the sub-parts are
-        /// rendered into an emptied builder, and then the two are joined.
+        /// rendered into an emptied builder, and then the two are joined; the parts recorded for a
+        /// sub-part are moved to where it lands.
         /// </summary>
         bool MathModeTest(Token tokenInOneOfThreeEquations, out int stop)
         {
@@ -207,8 +212,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 )
             {
                 // The first case is an operand base. The index n is placed inside the root's
-                // group, then "&", then the radicand. For example, A1^(1/3) becomes √(〖3〗&〖A1〗).
-                OutputBuilder.AppendFormat("√({0}", BracketSymbols.OpenBracket());
+                // group, then "&", then the radicand. For example, A1^(1/3) becomes √(〖3〗&〖A1〗),
+                // and " root(3) A1" in Ascii mode, as for a bracketed base.
+                if (modes == Modes.LinearFormat) OutputBuilder.AppendFormat("√({0}", BracketSymbols.OpenBracket());
                 // ListOfToken[2] is the n in "1 / n".
                 var tokenDenominator = tokenInOneOfThreeEquations
                                         .FindParent()
@@ -217,6 +223,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
                 var currentString = OutputBuilder.ToString();
                 OutputBuilder.Clear();
+                int firstPart = ResultItems.Count;
                 GetTransformation(tokenDenominator, out stop);
                 // The stop value from rendering the index is discarded. The caller's skip count is
                 // set explicitly at the end.
@@ -224,27 +231,36 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
                 // One leading "(" and one trailing ")" are trimmed so the index is not wrapped
                 // twice.
+                MoveParts(firstPart, currentString.Length + (modes == Modes.LinearFormat ? 0 : " root(".Length) - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
                 string denominatorPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
                 OutputBuilder.Clear();
-                OutputBuilder.Append(currentString + denominatorPart);
-                OutputBuilder.AppendFormat("{0}&", BracketSymbols.CloseBracket());
+                if (modes == Modes.LinearFormat)
+                {
+                    OutputBuilder.Append(currentString + denominatorPart);
+                    OutputBuilder.AppendFormat("{0}&", BracketSymbols.CloseBracket());
+                }
+                else OutputBuilder.Append(currentString + " root(" + denominatorPart + ") ");
 
                 if (tokenInOneOfThreeEquations.ListOfToken.Count == 0)
                 {
-                    OutputBuilder.Append(tokenInOneOfThreeEquations.tokenOriginalValue);
+                    // The base is written like any operand, in the chosen range style.
+                    _rootBase = tokenInOneOfThreeEquations;
+                    GetTransformation(tokenInOneOfThreeEquations, out stop);
+                    _rootBase = null;
+                    stop = 0;
                 }
                 else
                 {
                     OutputBuilder.Append(BracketSymbols.OpenBracket());
-                    for (int i = 0; i < tokenDenominator.ListOfToken.Count; i++)
+                    for (int i = 0; i < tokenInOneOfThreeEquations.ListOfToken.Count; i++)
                     {
-                        GetTransformation(tokenDenominator.ListOfToken[i], out stop);
+                        GetTransformation(tokenInOneOfThreeEquations.ListOfToken[i], out stop);
                         i += stop;
                         stop = 0;
                     }
                     OutputBuilder.Append(BracketSymbols.CloseBracket());
                 }
-                OutputBuilder.Append(")");
+                if (modes == Modes.LinearFormat) OutputBuilder.Append(")");
 
                 // This tells the caller to skip two more sibling tokens after this one.
                 stop = 2;
@@ -268,7 +284,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 )
             {
                 // In Ascii mode there is no √ symbol. A non-square index becomes " root(n) " in
-                // front of the base.
+                // front of the base, and a square root " sqrt ".
                 if (modes == Modes.LinearFormat) OutputBuilder.Append("√(");
                 var tokenIndex = tokenInOneOfThreeEquations
                             .FindParent()
@@ -280,30 +296,33 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                     && tokenIndex.tokenOriginalValue == "2";
 
                 var currentString = OutputBuilder.ToString();
+                int firstPart = ResultItems.Count;
                 if (!isSquareRoot)
                 {
                     OutputBuilder.Clear();
                     if (modes == Modes.LinearFormat)
                     {
-                        OutputBuilder.Append(BracketSymbols.OpenBracket());
                         GetTransformation(tokenIndex, out stop);
                         // The trimming is the same as for the operand case, applied to the
-                        // rendered index.
+                        // rendered index before its group is opened.
+                        MoveParts(firstPart, currentString.Length + BracketSymbols.OpenBracket().Length - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
                         string indexPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
                     
                         OutputBuilder.Clear();
-                        OutputBuilder.Append(currentString + indexPart);
+                        OutputBuilder.Append(currentString + BracketSymbols.OpenBracket() + indexPart);
                         OutputBuilder.AppendFormat("{0}&", BracketSymbols.CloseBracket());
                     }
                     else if (modes == Modes.Ascii)
                     {
                         GetTransformation(tokenIndex, out stop);
+                        MoveParts(firstPart, currentString.Length + " root(".Length - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
                         string indexPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
 
                         OutputBuilder.Clear();
                         OutputBuilder.Append(currentString + " root(" + indexPart + ") ");
                     }
                 }
+                else if (modes == Modes.Ascii) OutputBuilder.Append(" sqrt ");
 
                 if (tokenInOneOfThreeEquations.ListOfToken.Count == 0) OutputBuilder.Append(tokenInOneOfThreeEquations.tokenOriginalValue);
                 else
@@ -312,6 +331,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
                     currentString = OutputBuilder.ToString();
                     OutputBuilder.Clear();
+                    firstPart = ResultItems.Count;
 
                     for (int i = 0; i < tokenInOneOfThreeEquations.ListOfToken.Count; i++)
                     {
@@ -319,9 +339,10 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                         i += stop;
                         stop = 0;
                     }
-                    // The base's own parentheses are trimmed so that the 〖〗 group is the only
-                    // enclosure.
-                    string radicalString = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
+                    // The base's own closing parenthesis is trimmed so that the 〖〗 group is the
+                    // only enclosure; its opening one is not among its children.
+                    MoveParts(firstPart, currentString.Length);
+                    string radicalString = GroupingCharacterRules.TrimFront(OutputBuilder.ToString(), ')');
 
                     OutputBuilder.Clear();
                     OutputBuilder.Append(currentString + radicalString);
@@ -372,7 +393,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
             // A token can begin an nth-root pattern at any depth, not only among the root's
             // children.
-            if (MathModeTest(token, out stop)) return;
+            if (token != _rootBase && MathModeTest(token, out stop)) return;
 
             // Excel functions
             if (token.tokenType == ExcelFormulaTokenType.Function
@@ -959,6 +980,19 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         void PostProcess(EquationPart equationPart)
         {
             ResultItems.Add(equationPart);
+        }
+
+        /// <summary>
+        /// Moves the parts recorded from firstPart on by offset, when the text they were recorded
+        /// in was rendered into an emptied builder and has been joined behind other output.
+        /// </summary>
+        void MoveParts(int firstPart, int offset)
+        {
+            for (int i = firstPart; i < ResultItems.Count; i++)
+            {
+                ResultItems[i].StartIndex += offset;
+                ResultItems[i].EndIndex += offset;
+            }
         }
         /// <summary>
         /// In linear mode the value is always wrapped in a group. In Ascii mode a value is left
