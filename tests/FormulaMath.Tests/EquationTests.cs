@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ClosedXML.Excel;
 using FormulaEvaluation;
 using FormulaMath.Forms;
 using FormulaMath.Forms.UserControls;
@@ -214,6 +216,40 @@ namespace FormulaMath.Tests
                     text = text.Substring(1, text.Length - 2);
                 Assert.NotEmpty(processor.ResultItems);
                 Assert.All(processor.ResultItems, part => Assert.Equal(part.Address, text.Substring(part.StartIndex, part.EndIndex - part.StartIndex)));
+            }
+        }
+
+        /// <summary>
+        /// A table reference in the first column shows the header above it; one in the first row has no cell above and
+        /// shows the table's name.
+        /// </summary>
+        [Theory]
+        [InlineData("=Table1[@a]*Table1[@b]", "{a×b}")]
+        [InlineData("=Table1[[#Headers],[b]]", "{Table1}")]
+        public void TableReferencesShowTheCellAbove(string formula, string expected)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
+            using (XLWorkbook file = new XLWorkbook())
+            {
+                IXLWorksheet table = file.AddWorksheet("Sheet1");
+                table.Cell("A1").Value = "a";
+                table.Cell("B1").Value = "b";
+                table.Cell("A2").Value = 2;
+                table.Cell("B2").Value = 3;
+                table.Range("A1:B2").CreateTable("Table1");
+                file.SaveAs(path);
+            }
+            Excel.Workbook book = addIn.Excel.Workbooks.Open(path);
+            try
+            {
+                Excel.Range cell = ((Excel.Worksheet)book.ActiveSheet).get_Range("D2");
+                cell.Formula = formula;
+                Assert.Equal(expected, Equation(cell, MathViewRangeStyles.CellAbove, out _));
+            }
+            finally
+            {
+                book.Close(false);
+                File.Delete(path);
             }
         }
 

@@ -851,10 +851,10 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                     case SettingsEnums.MathViewRangeStyles.CellAbove:
                     case SettingsEnums.MathViewRangeStyles.CellAboveAllowFormulas:
                         string valueOfHeader = "";
-                        // The header is only searched when the column is greater than 1. This
-                        // check is also applied to CellAbove, so a reference in column A never
-                        // gets a header and falls back to the table name.
-                        if (range.Column > 1)
+                        // The header is only searched when there is a cell to the left (column
+                        // greater than 1) or above (row greater than 1); otherwise the reference
+                        // falls back to the table name.
+                        if (RangeStyle == SettingsEnums.MathViewRangeStyles.CellToLeft || RangeStyle == SettingsEnums.MathViewRangeStyles.CellToLeftAllowFormulas ? range.Column > 1 : range.Row > 1)
                         {
                             Range rng = null;
                             switch (RangeStyle)
