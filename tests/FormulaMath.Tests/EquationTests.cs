@@ -1,6 +1,9 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using ClosedXML.Excel;
+using FormulaEvaluation;
 using FormulaMath.Forms;
 using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
@@ -174,6 +177,9 @@ namespace FormulaMath.Tests
         [InlineData("=SQRT(B2+D2)", "{√{{B_2}+{D_2}}}")]
         [InlineData("=Data!B2*B2", "{{Data!B_2}×{B_2}}")]
         [InlineData("=B2 * unknown", "{{B_2}×unknown}")]
+        [InlineData("=B2^(1/3)", "{√({3}&{B_2})}")]
+        [InlineData("=(B2+D2)^(1/(D2+1))", "{√({{D_2}+1}&{{B_2}+{D_2}})}")]
+        [InlineData("=((B2+1)*D2)^(1/3)", "{√({3}&{({B_2}+1)×{D_2}})}")]
         public void ParserKeepsPrecedenceArgumentsAndSheets(string formula, string expected)
         {
             Excel.Range cell = Inputs(addIn).get_Range("F2");
@@ -188,6 +194,64 @@ namespace FormulaMath.Tests
             cell.Formula = "=Data!B2*rate+SUM(B2:D2)";
             Assert.Equal("{{7}×{3}+∑({R2C2:R2C4})}", Equation(cell, MathViewRangeStyles.Value, out List<EquationPart> parts));
             Assert.Equal(new[] { "Data!B2 1-8", "rate 9-13", "B2:D2 18-23" }, parts.Select(part => part.Address + " " + part.StartIndex + "-" + part.EndIndex));
+        }
+
+        /// <summary>
+        /// The processor records each reference it writes with its place in the text, also inside a root, whose index and
+        /// base are written apart and then joined.
+        /// </summary>
+        [Theory]
+        [InlineData("=B2^(1/D2)", UnicodeMathEquationProcessor.Modes.LinearFormat)]
+        [InlineData("=B2*(B2+D2)^(1/D2)", UnicodeMathEquationProcessor.Modes.LinearFormat)]
+        [InlineData("=B2*(B2+D2)^(1/D2)", UnicodeMathEquationProcessor.Modes.Ascii)]
+        public void RootReferencesAreRecordedAtTheirPlace(string formula, UnicodeMathEquationProcessor.Modes mode)
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            cell.Formula = formula;
+            int position = 0;
+            GraphProcessor parser = new GraphProcessor(ServiceLocator.GetHost(), ref formula, ref position, ServiceLocator.GetHost().GetSheetNames(), cell, ServiceLocator.GetHost().GetNameSet(), ServiceLocator.GetHost().GetWorkbookNameSet(), false, null);
+            using (UnicodeMathEquationProcessor processor = new UnicodeMathEquationProcessor(parser.Parse(false, true), Settings.Instance.Math_DecimalPlaceRules))
+            {
+                string text = processor.ConvertFormula(mode, MathViewRangeStyles.Address, null, cell, true, "×");
+                if (mode == UnicodeMathEquationProcessor.Modes.LinearFormat)
+                    text = text.Substring(1, text.Length - 2);
+                Assert.NotEmpty(processor.ResultItems);
+                Assert.All(processor.ResultItems, part => Assert.Equal(part.Address, text.Substring(part.StartIndex, part.EndIndex - part.StartIndex)));
+            }
+        }
+
+        /// <summary>
+        /// A table reference in the first column shows the header above it; one in the first row has no cell above and
+        /// shows the table's name.
+        /// </summary>
+        [Theory]
+        [InlineData("=Table1[@a]*Table1[@b]", "{a×b}")]
+        [InlineData("=Table1[[#Headers],[b]]", "{Table1}")]
+        public void TableReferencesShowTheCellAbove(string formula, string expected)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".xlsx");
+            using (XLWorkbook file = new XLWorkbook())
+            {
+                IXLWorksheet table = file.AddWorksheet("Sheet1");
+                table.Cell("A1").Value = "a";
+                table.Cell("B1").Value = "b";
+                table.Cell("A2").Value = 2;
+                table.Cell("B2").Value = 3;
+                table.Range("A1:B2").CreateTable("Table1");
+                file.SaveAs(path);
+            }
+            Excel.Workbook book = addIn.Excel.Workbooks.Open(path);
+            try
+            {
+                Excel.Range cell = ((Excel.Worksheet)book.ActiveSheet).get_Range("D2");
+                cell.Formula = formula;
+                Assert.Equal(expected, Equation(cell, MathViewRangeStyles.CellAbove, out _));
+            }
+            finally
+            {
+                book.Close(false);
+                File.Delete(path);
+            }
         }
 
         [Theory]
