@@ -89,9 +89,10 @@ namespace DocumentExport
 
         ~FormulaReportExporter()
         {
-            // This runs on the finalizer thread. Dispose calls GC.SuppressFinalize only as its
-            // last step, so any throw earlier in Dispose leaves this to run later.
-            throw new Exception("Dispose wasn't called!");
+            // This runs on the finalizer thread, where a throw would end the process. Dispose calls
+            // GC.SuppressFinalize only as its last step, so any throw earlier in Dispose leaves
+            // this to run later.
+            System.Diagnostics.Debug.WriteLine("Dispose wasn't called!");
         }
         #endregion
 

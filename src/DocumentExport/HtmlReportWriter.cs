@@ -32,7 +32,7 @@ namespace DocumentExport
 
         ~HtmlReportWriter()
         {
-            throw new Exception("Dispose wasn't called!");
+            System.Diagnostics.Debug.WriteLine("Dispose wasn't called!");
         }
 
         public void set_ShowInputs(bool value)

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using DocumentExport;
@@ -78,6 +79,21 @@ namespace FormulaMath.Tests
                 Assert.Contains("| $A$  [C3] | $", word);
                 Assert.Contains("| = 6 m^2 |", word);
                 Assert.Contains("Equations: b (built up) | h (built up) | A (built up)", word);
+            }
+        }
+
+        /// <summary>
+        /// The collector finalizes a writer or exporter that was never disposed on its finalizer thread, where a throw
+        /// would end Excel.
+        /// </summary>
+        [Fact]
+        public void ReportWritersLeftUndisposedAreFinalizedQuietly()
+        {
+            HtmlReportWriter writer = new HtmlReportWriter(true, true);
+            using (FormulaReportExporter exporter = new FormulaReportExporter(true, false))
+            {
+                foreach (object undisposed in new object[] { writer, exporter })
+                    undisposed.GetType().GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(undisposed, null);
             }
         }
 
