@@ -64,6 +64,7 @@ namespace DocumentExport
         string _tempFile;
         bool _disposed = false;
         bool _wordFullyLoaded;
+        readonly Task _wordStart;
         readonly string _tempFolder = Path.Combine(Path.GetTempPath(), "FormulaMath");
         #region Props
 
@@ -80,9 +81,9 @@ namespace DocumentExport
         /// <param name="leaveWordOpen">Whether Word should be left open.</param>
         public FormulaReportExporter(bool scriptFormattingEnabled, bool leaveWordOpen)
         {
-            // The returned task is discarded, so an exception in startWord leaves _wordFullyLoaded
-            // false and waitForWordAppToOpen never returns.
-            _ = Task.Factory.StartNew(startWord);
+            // The task is kept, so waitForWordAppToOpen rethrows an exception in startWord instead
+            // of waiting for _wordFullyLoaded forever.
+            _wordStart = Task.Factory.StartNew(startWord);
             ScriptFormattingEnabled = scriptFormattingEnabled;
             LeaveWordOpen = leaveWordOpen;
         } 
@@ -177,10 +178,11 @@ namespace DocumentExport
 
         void waitForWordAppToOpen()
         {
-            // This polls every 50 ms with no timeout and blocks the calling thread until
-            // openWordApp completes.
-            while (!_wordFullyLoaded)
+            // This polls every 50 ms and blocks the calling thread until openWordApp completes,
+            // or rethrows what made it fail.
+            while (!_wordFullyLoaded && !_wordStart.IsFaulted)
                 System.Threading.Thread.Sleep(50);
+            _wordStart.GetAwaiter().GetResult();
         }
 
         /// <summary>
