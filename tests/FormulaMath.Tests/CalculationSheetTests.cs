@@ -52,6 +52,15 @@ namespace FormulaMath.Tests
             Assert.Contains("`2 * 3`</td><td class=\"line-left line-right\">= `6&nbsp;m^2`</td>", html);
             Assert.Contains("href=\"cell:Sheet1!C3\"", html);
 
+            // Cell text goes into the page as text, not as markup.
+            sheet.Range["B1"].Formula = "a<b & c";
+            sheet.Range["C3"].Formula = "=IF(C1<C2,C1*C2,0)";
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            Assert.Contains("<td class=\"equation line-left\">`a&lt;b &amp; c`</td>", html);
+            Assert.Contains("`IF((a&lt;b &amp; c) &lt; h, (a&lt;b &amp; c) * h, 0)`", html);
+            Assert.Contains("`IF(2 &lt; 3, 2 * 3, 0)`", html);
+
             sheet.Range["C3"].Formula = "6";
             using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
                 html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
