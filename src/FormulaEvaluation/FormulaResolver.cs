@@ -229,7 +229,7 @@ namespace FormulaEvaluation
 									}
 								}
 								CellOutcomes.CellResult mapped;
-								if (this.TryMapErrorCode(targetCell, value, elapsed, strict, worksheet, formula, stopwatch, sheetName, isCellError, asArray, out mapped, out usedTempCell))
+								if (this.TryMapErrorCode(targetCell, value, elapsed, strict, worksheet, formula, stopwatch, sheetName, isCellError, asArray, out mapped, out usedTempCell) || mapped != null)
 								{
 									result = mapped;
 								}

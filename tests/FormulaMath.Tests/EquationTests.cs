@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
+using FormulaEvaluation;
 using FormulaMath.Forms;
 using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
@@ -201,6 +202,18 @@ namespace FormulaMath.Tests
             Excel.Range cell = Inputs(addIn).get_Range("F2");
             cell.Formula = formula;
             Assert.Equal(expected, Equation(cell, style, out _));
+        }
+
+        /// <summary>
+        /// A reference error from evaluating the formula alone (as at A1, where the index is past the range) is tried again
+        /// in a spare cell of the sheet (B3, where the index is 1), whose value is the result.
+        /// </summary>
+        [Fact]
+        public void ReferenceErrorIsRetriedInASpareCell()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 4.0, "A2", 5.0);
+            string value = ServiceLocator.GetHost().ResolveRange(sheet.get_Range("A1"), "INDEX(A1:A2,4-ROW())", false, "Sheet1", out bool usedTempCell).ToString();
+            Assert.Equal(("4", true), (value, usedTempCell));
         }
     }
 }
