@@ -422,7 +422,7 @@ namespace MathViewInterop
                 equationParts = graphProcessor.Parts;
                 foreach (EquationPart part in graphProcessor.Parts)
                 {
-                    Range partRange = part.Address.Contains("!") ? ServiceLocator.GetHost().App.Range[part.Address] : range.Worksheet.Range[part.Address];
+                    Range partRange;
                     // A qualified address is resolved through the application. A bare address is
                     // looked up on the formula's own sheet first, then through the application as
                     // a fallback.

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
@@ -202,6 +203,20 @@ namespace FormulaMath.Tests
             Excel.Range cell = Inputs(addIn).get_Range("F2");
             cell.Formula = formula;
             Assert.Equal(expected, Equation(cell, style, out _));
+        }
+
+        /// <summary>
+        /// A bare name that the formula's sheet cannot resolve (here a name for a constant) is also looked up through Excel
+        /// before the conversion gives up with a message naming it and the formula.
+        /// </summary>
+        [Fact]
+        public void UnresolvedNameEndsTheConversionWithAMessageNamingIt()
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            ((Excel.Workbook)cell.Worksheet.Parent).Names.Add("g", "=9.81");
+            cell.Formula = "=B2*g";
+            Exception failure = Assert.Throws<Exception>(() => Equation(cell, MathViewRangeStyles.Address, out _));
+            Assert.Equal("Address cannot be found: g (from formula in cell $F$2. Formula: =B2*g)", failure.Message);
         }
 
         /// <summary>
