@@ -85,7 +85,7 @@ namespace OfficeDocuments
                     jpegBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
                     // The file data is JPEG even though the name ends in ".bmp". Existing files
                     // are overwritten on each run.
-                    string str = "d:\\xpstobmp" + i.ToString() + ".bmp";
+                    string str = Path.Combine(Path.GetTempPath(), "xpstobmp" + i.ToString() + ".bmp");
                     strs1.Add(str);
                     using (FileStream fileStream = new FileStream(str, FileMode.Create, FileAccess.Write))
                     {
