@@ -33,7 +33,7 @@ namespace FormulaEvaluation
 			ExcelError error = (ExcelError)value;
 			if (error == ExcelError.DivideByZero)
 			{
-				result = new CellOutcomes.CellResult("#DIV/0", elapsed, true);
+				result = new CellOutcomes.CellResult("#DIV/0!", elapsed, true);
 				return true;
 			}
 			if (error == ExcelError.NotAvailable)
@@ -365,7 +365,7 @@ namespace FormulaEvaluation
 										{
 											for (int column = 1; column <= columnCount; column++)
 											{
-												string itemText = values[row, column].ToString();
+												string itemText = (values[row, column] ?? string.Empty).ToString();
 												int itemCode;
 												CellOutcomes.CellResult mappedItem;
 												if (int.TryParse(itemText, out itemCode) && this.TryMapErrorCode(targetCell, itemCode, elapsed, strict, worksheet, formula, stopwatch, sheetName, isCellError, asArray, out mappedItem, out usedTempCell))
