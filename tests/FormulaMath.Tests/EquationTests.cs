@@ -8,6 +8,8 @@ using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
+using JalbeVex.Common.Services;
+using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using JalbeVex.CommonForExcelAddins.Parsers;
 using MathViewInterop;
 using ns2;
@@ -203,6 +205,20 @@ namespace FormulaMath.Tests
             Excel.Range cell = Inputs(addIn).get_Range("F2");
             cell.Formula = formula;
             Assert.Equal(expected, Equation(cell, style, out _));
+        }
+
+        /// <summary>
+        /// A cell in column A has no cell to its left, so the left-hand placements put the equation on the cell itself.
+        /// </summary>
+        [Theory]
+        [InlineData(MathViewInsertLocations.CellBelowLeft)]
+        [InlineData(MathViewInsertLocations.CellAboveLeft)]
+        public void LeftPlacementsOfACellInColumnAFallBackToTheCell(MathViewInsertLocations location)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "B1", 2.0, "A2", "=B1*3");
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            string name = FormMathViewer.InsertEquation(new WorkbookWindowIdentifier(book.GetWorkbookId(), book.GetConservedWindowId()), new List<Excel.Range> { sheet.get_Range("A2") }, "{Formula}", MathViewRangeStyles.Address, location, false);
+            Assert.Equal("A2", Shape(sheet, name).TopLeftCell.get_Address(false, false));
         }
 
         /// <summary>
