@@ -516,7 +516,8 @@ namespace MathViewInterop
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.Value)
             {
                 object value = range.get_Value(Type.Missing);
-                str = ((value == null) ? null : value.ToString()) ?? "";
+                // An error value comes as its code and reads as Excel shows it, for example #DIV/0!.
+                str = ServiceLocator.GetHost().imethod_49(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.FormattedValue)
             {

@@ -208,6 +208,17 @@ namespace FormulaMath.Tests
         }
 
         /// <summary>
+        /// The value of a cell holding an error reads as Excel shows the error.
+        /// </summary>
+        [Fact]
+        public void ValueOfACellHoldingAnErrorReadsAsTheError()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 0.0, "C1", "=A1/B1");
+            List<EquationPart> parts = new List<EquationPart>();
+            Assert.Equal("{{2}/{0}} = #DIV/0!", Plain(EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, "{Formula} = {Result}", MathViewRangeStyles.Value, ref parts, new List<Excel.Range> { sheet.get_Range("C1") }, "×", Settings.Instance.Math_DecimalPlaceRules)));
+        }
+
+        /// <summary>
         /// A cell in column A has no cell to its left, so the left-hand placements put the equation on the cell itself.
         /// </summary>
         [Theory]
