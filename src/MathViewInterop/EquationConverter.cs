@@ -422,7 +422,7 @@ namespace MathViewInterop
                 equationParts = graphProcessor.Parts;
                 foreach (EquationPart part in graphProcessor.Parts)
                 {
-                    Range partRange = part.Address.Contains("!") ? ServiceLocator.GetHost().App.Range[part.Address] : range.Worksheet.Range[part.Address];
+                    Range partRange;
                     // A qualified address is resolved through the application. A bare address is
                     // looked up on the formula's own sheet first, then through the application as
                     // a fallback.
@@ -516,7 +516,8 @@ namespace MathViewInterop
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.Value)
             {
                 object value = range.get_Value(Type.Missing);
-                str = ((value == null) ? null : value.ToString()) ?? "";
+                // An error value comes as its code and reads as Excel shows it, for example #DIV/0!.
+                str = ServiceLocator.GetHost().imethod_49(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.FormattedValue)
             {

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using DocumentExport;
@@ -51,6 +52,15 @@ namespace FormulaMath.Tests
             Assert.Contains("`2 * 3`</td><td class=\"line-left line-right\">= `6&nbsp;m^2`</td>", html);
             Assert.Contains("href=\"cell:Sheet1!C3\"", html);
 
+            // Cell text goes into the page as text, not as markup.
+            sheet.Range["B1"].Formula = "a<b & c";
+            sheet.Range["C3"].Formula = "=IF(C1<C2,C1*C2,0)";
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            Assert.Contains("<td class=\"equation line-left\">`a&lt;b &amp; c`</td>", html);
+            Assert.Contains("`IF((a&lt;b &amp; c) &lt; h, (a&lt;b &amp; c) * h, 0)`", html);
+            Assert.Contains("`IF(2 &lt; 3, 2 * 3, 0)`", html);
+
             sheet.Range["C3"].Formula = "6";
             using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
                 html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
@@ -98,6 +108,21 @@ namespace FormulaMath.Tests
                 Assert.Contains("| $A$  [C3] | $", word);
                 Assert.Contains("| = 6 m^2 |", word);
                 Assert.Contains("Equations: b (built up) | h (built up) | A (built up)", word);
+            }
+        }
+
+        /// <summary>
+        /// The collector finalizes a writer or exporter that was never disposed on its finalizer thread, where a throw
+        /// would end Excel.
+        /// </summary>
+        [Fact]
+        public void ReportWritersLeftUndisposedAreFinalizedQuietly()
+        {
+            HtmlReportWriter writer = new HtmlReportWriter(true, true);
+            using (FormulaReportExporter exporter = new FormulaReportExporter(true, false))
+            {
+                foreach (object undisposed in new object[] { writer, exporter })
+                    undisposed.GetType().GetMethod("Finalize", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(undisposed, null);
             }
         }
 

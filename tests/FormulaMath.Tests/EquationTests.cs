@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,8 @@ using FormulaMath.Forms.UserControls;
 using FormulaMath.Math;
 using FormulaMath.Models.MathView;
 using FormulaMath.Services;
+using JalbeVex.Common.Services;
+using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using JalbeVex.CommonForExcelAddins.Parsers;
 using MathViewInterop;
 using ns2;
@@ -296,6 +299,57 @@ namespace FormulaMath.Tests
             book.Names.Add("factor", "=0.5");
             List<string> resolved = ExcelReferences.ExcelReferenceResolver.ResolveReference("Sheet1", book.Name + "!factor", new Dictionary<string, Excel.Worksheet> { { "sheet1", sheet } }, new Dictionary<string, Excel.Name>(), out bool isName, out long count, out FormulaResults.CellOutcomes.CellResult result);
             Assert.Equal((book.Name + "!factor", true, "0.5"), (string.Join(",", resolved), isName, result.string_0));
+        }
+
+        /// <summary>
+        /// The value of a cell holding an error reads as Excel shows the error.
+        /// </summary>
+        [Fact]
+        public void ValueOfACellHoldingAnErrorReadsAsTheError()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 2.0, "B1", 0.0, "C1", "=A1/B1");
+            List<EquationPart> parts = new List<EquationPart>();
+            Assert.Equal("{{2}/{0}} = #DIV/0!", Plain(EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, "{Formula} = {Result}", MathViewRangeStyles.Value, ref parts, new List<Excel.Range> { sheet.get_Range("C1") }, "×", Settings.Instance.Math_DecimalPlaceRules)));
+        }
+
+        /// <summary>
+        /// A cell in column A has no cell to its left, so the left-hand placements put the equation on the cell itself.
+        /// </summary>
+        [Theory]
+        [InlineData(MathViewInsertLocations.CellBelowLeft)]
+        [InlineData(MathViewInsertLocations.CellAboveLeft)]
+        public void LeftPlacementsOfACellInColumnAFallBackToTheCell(MathViewInsertLocations location)
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "B1", 2.0, "A2", "=B1*3");
+            Excel.Workbook book = (Excel.Workbook)sheet.Parent;
+            string name = FormMathViewer.InsertEquation(new WorkbookWindowIdentifier(book.GetWorkbookId(), book.GetConservedWindowId()), new List<Excel.Range> { sheet.get_Range("A2") }, "{Formula}", MathViewRangeStyles.Address, location, false);
+            Assert.Equal("A2", Shape(sheet, name).TopLeftCell.get_Address(false, false));
+        }
+
+        /// <summary>
+        /// A bare name that the formula's sheet cannot resolve (here a name for a constant) is also looked up through Excel
+        /// before the conversion gives up with a message naming it and the formula.
+        /// </summary>
+        [Fact]
+        public void UnresolvedNameEndsTheConversionWithAMessageNamingIt()
+        {
+            Excel.Range cell = Inputs(addIn).get_Range("F2");
+            ((Excel.Workbook)cell.Worksheet.Parent).Names.Add("g", "=9.81");
+            cell.Formula = "=B2*g";
+            Exception failure = Assert.Throws<Exception>(() => Equation(cell, MathViewRangeStyles.Address, out _));
+            Assert.Equal("Address cannot be found: g (from formula in cell $F$2. Formula: =B2*g)", failure.Message);
+        }
+
+        /// <summary>
+        /// A reference error from evaluating the formula alone (as at A1, where the index is past the range) is tried again
+        /// in a spare cell of the sheet (B3, where the index is 1), whose value is the result.
+        /// </summary>
+        [Fact]
+        public void ReferenceErrorIsRetriedInASpareCell()
+        {
+            Excel.Worksheet sheet = Sheet(addIn, "A1", 4.0, "A2", 5.0);
+            string value = ServiceLocator.GetHost().ResolveRange(sheet.get_Range("A1"), "INDEX(A1:A2,4-ROW())", false, "Sheet1", out bool usedTempCell).ToString();
+            Assert.Equal(("4", true), (value, usedTempCell));
         }
     }
 }
