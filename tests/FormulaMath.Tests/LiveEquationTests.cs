@@ -119,6 +119,22 @@ namespace FormulaMath.Tests
             }
         }
 
+        /// <summary>
+        /// An equation on a sheet that is not active shows the values of its own sheet's cells.
+        /// </summary>
+        [Fact]
+        public void EquationOnAnInactiveSheetShowsItsOwnSheetsValues()
+        {
+            Excel.Worksheet sheet = LiveEquations("C1");
+            Excel.Worksheet other = (Excel.Worksheet)((Excel.Workbook)sheet.Parent).Worksheets.Add();
+            other.get_Range("A1").Value2 = 7.0;
+            other.get_Range("B1").Value2 = 11.0;
+            other.Activate();
+            sheet.get_Range("A1").Value2 = 5.0;
+            addIn.RunMacros();
+            Assert.Equal("{{5}" + MathViewerSettings.CurrentMultiplcationChar + "{3}}", Plain(Shape(sheet, "EqFDl_1").Text));
+        }
+
         [Fact]
         public void ReferenceCheckResolvesEveryPartOnItsOwnSheet()
         {

@@ -175,14 +175,14 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
         }
         /// <summary>
-        /// Names are looked up against the active worksheet's name in lower case. Later comparisons
-        /// against it are case-insensitive.
+        /// Names are looked up against the formula cell's worksheet name in lower case. Later
+        /// comparisons against it are case-insensitive.
         /// </summary>
         void PreProcess()
         {
             NameMap.Clear();
             NameMap = ExcelApplicationExtensions.GetNamedRangeMap(ServiceLocator.GetHost().App);
-            SetSheetName(ServiceLocator.GetHost().GetActiveWorksheet().Name.ToLower());
+            SetSheetName(_rg.Worksheet.Name.ToLower());
         }
         /// <summary>
         /// Recognises x^(1/n), a power whose exponent group is exactly four tokens of the form "1",
