@@ -37,13 +37,20 @@ namespace FormulaMath.Tests
             return sheet;
         }
 
+        /// <summary>
+        /// The Calculation Sheet's page for the sheet, in AsciiMath.
+        /// </summary>
+        private static string Html(Excel.Worksheet sheet)
+        {
+            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
+                return writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+        }
+
         [Fact]
         public void ReportShowsTheInputsAndEachFormulaWithItsValues()
         {
             Excel.Worksheet sheet = AreaSheet();
-            string html;
-            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
-                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            string html = Html(sheet);
 
             Assert.Contains("<td class=\"equation line-left\">`b`</td><td class=\"right\">`2`</td><td>`m`</td><td>measured</td>", html);
             Assert.Contains("<td class=\"equation line-left\">`h`</td><td class=\"right\">`3`</td><td>`m`</td>", html);
@@ -55,15 +62,13 @@ namespace FormulaMath.Tests
             // Cell text goes into the page as text, not as markup.
             sheet.Range["B1"].Formula = "a<b & c";
             sheet.Range["C3"].Formula = "=IF(C1<C2,C1*C2,0)";
-            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
-                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            html = Html(sheet);
             Assert.Contains("<td class=\"equation line-left\">`a&lt;b &amp; c`</td>", html);
             Assert.Contains("`IF((a&lt;b &amp; c) &lt; h, (a&lt;b &amp; c) * h, 0)`", html);
             Assert.Contains("`IF(2 &lt; 3, 2 * 3, 0)`", html);
 
             sheet.Range["C3"].Formula = "6";
-            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
-                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            html = Html(sheet);
             Assert.DoesNotContain("Single input", html);
             Assert.DoesNotContain("`", html.Substring(html.IndexOf("<body>")));
         }
@@ -78,9 +83,7 @@ namespace FormulaMath.Tests
             Excel.Worksheet sheet = AreaSheet();
             sheet.Range["C3"].Formula = "=C1^(1/3)";
             sheet.Range["C4"].Formula = "=(C1+C2)^(1/2)";
-            string html;
-            using (HtmlReportWriter writer = new HtmlReportWriter(true, true))
-                html = writer.BuildHtml(FormDocumentor.BuildSection(sheet, UnicodeMathEquationProcessor.Modes.Ascii), true);
+            string html = Html(sheet);
 
             Assert.Contains("<td colspan=\"3\">` root(3) b`</td>", html);
             Assert.Contains("` root(3) 2`</td>", html);

@@ -51,6 +51,33 @@ namespace FormulaMath.Tests
 
         internal static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true).Single();
 
+        /// <summary>
+        /// Opens a dialog with open and works it once it waits for the user, on this thread.
+        /// </summary>
+        internal static void Dialog(string title, Action<Form> work, Action open)
+        {
+            // Mono raises Idle on every thread that runs a message loop: the dialog is worked on its own thread only.
+            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
+            EventHandler idle = null;
+            idle = (sender, e) =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
+                if (dialog == null || System.Threading.Thread.CurrentThread != thread)
+                    return;
+                Application.Idle -= idle;
+                work(dialog);
+            };
+            Application.Idle += idle;
+            try
+            {
+                open();
+            }
+            finally
+            {
+                Application.Idle -= idle;
+            }
+        }
+
         internal static MathManager Manager(Excel.Worksheet sheet) => Global.GetWorkbookController(((Excel.Workbook)sheet.Parent).Name);
 
         private static void Choose(ComboBox combo, string text) => combo.SelectedIndex = combo.Items.Cast<object>().ToList().FindIndex(item => combo.GetItemText(item) == text);

@@ -81,28 +81,7 @@ namespace FormulaMath.Tests
         /// <summary>
         /// Opens the dialog through Add/Edit Unit Formats... and works it once it waits for the user.
         /// </summary>
-        private void Dialog(Action<Form> work)
-        {
-            // Mono raises Idle on every thread that runs a message loop: the dialog is worked on its own thread only.
-            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
-            EventHandler idle = null;
-            idle = (sender, e) =>
-            {
-                Form form = Application.OpenForms.OfType<FormCustomNumberFormats>().FirstOrDefault(f => f.Visible);
-                if (form == null || System.Threading.Thread.CurrentThread != thread)
-                    return;
-                Application.Idle -= idle;
-                work(form);
-            };
-            Application.Idle += idle;
-            try
-            {
-                Ribbon.OnButtonNumberFormatMore_Click(new Control("buttonNumberFormat_More"));
-            }
-            finally
-            {
-                Application.Idle -= idle;
-            }
-        }
+        private void Dialog(Action<Form> work) =>
+            EquationTests.Dialog("Unit Formats", work, () => Ribbon.OnButtonNumberFormatMore_Click(new Control("buttonNumberFormat_More")));
     }
 }

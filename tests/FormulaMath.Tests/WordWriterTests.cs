@@ -128,8 +128,8 @@ namespace FormulaMath.Tests
                 using (Bitmap bitmap = new Bitmap(4, 3))
                     bitmap.Save(png, ImageFormat.Png);
                 System.Windows.Forms.Clipboard.SetImage(Image.FromStream(new MemoryStream(File.ReadAllBytes(png))));
-                Dialog("Enter name", dialog => Find<Button>(dialog, "OK").PerformClick(), () => MenuItem(form, "pasteToolStripMenuItem").PerformClick());
-                Dialog("Select an image file", dialog => { All(dialog).OfType<ComboBox>().First(box => box.Text == "").Text = png; Find<Button>(dialog, "Open").PerformClick(); },
+                EquationTests.Dialog("Enter name", dialog => Find<Button>(dialog, "OK").PerformClick(), () => MenuItem(form, "pasteToolStripMenuItem").PerformClick());
+                EquationTests.Dialog("Select an image file", dialog => { All(dialog).OfType<ComboBox>().First(box => box.Text == "").Text = png; Find<Button>(dialog, "Open").PerformClick(); },
                     () => MenuItem(form, "browseToolStripMenuItem").PerformClick());
 
                 DocImageImported[] images = DocumentationProject.Instance.Model.ItemsByType<DocImageImported>().ToArray();
@@ -171,32 +171,6 @@ namespace FormulaMath.Tests
             finally
             {
                 form.Close();
-            }
-        }
-
-        /// <summary>
-        /// Opens a dialog with open and works it once it waits for the user, on this thread.
-        /// </summary>
-        private static void Dialog(string title, Action<Form> work, Action open)
-        {
-            System.Threading.Thread thread = System.Threading.Thread.CurrentThread;
-            EventHandler idle = null;
-            idle = (sender, e) =>
-            {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title);
-                if (dialog == null || System.Threading.Thread.CurrentThread != thread)
-                    return;
-                Application.Idle -= idle;
-                work(dialog);
-            };
-            Application.Idle += idle;
-            try
-            {
-                open();
-            }
-            finally
-            {
-                Application.Idle -= idle;
             }
         }
 
