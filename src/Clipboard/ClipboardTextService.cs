@@ -7,7 +7,7 @@ namespace Clipboard
 	{
 		public void SetTextWithRetries(string text)
 		{
-            ExcelSupport.ClipboardHelper2.SetTextWithRetries(text);
+            ExcelSupport.ClipboardAccess.SetTextWithRetries(text);
 		}
 	}
 }

@@ -52,7 +52,7 @@ internal sealed class ErrorLogger : ILoggerService
 				catch (Exception exception)
 				{
 					string message = $"This message has been copied to the clipboard. Please email to: support@mailbox.example.\n\nError in LogErrorEx: {exception.Message}\n\nInitial error: {ex.Message}\n\nStacktrace: {ex.StackTrace}";
-					ClipboardHelper2.SetTextWithRetries(message);
+					ClipboardAccess.SetTextWithRetries(message);
 					MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				}
 			});
@@ -60,7 +60,7 @@ internal sealed class ErrorLogger : ILoggerService
 		catch (Exception exception)
 		{
 			string message = $"This message has been copied to the clipboard. Please email to: support@mailbox.example.\n\nError in LogErrorEx: {exception.Message}\n\nInitial error: {ex.Message}\n\nStacktrace: {ex.StackTrace}";
-			ClipboardHelper2.SetTextWithRetries(message);
+			ClipboardAccess.SetTextWithRetries(message);
 			MessageBox.Show(message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 		}
 	}

@@ -23,7 +23,7 @@ internal sealed class ClipboardCopier
 			ClipboardSession.Abort();
 			return;
 		}
-		if (ClipboardHelper2.WaitForClipboard(50, ServiceLocator.GetHost().IsNewExcelVersion()))
+		if (ClipboardAccess.WaitForClipboard(50, ServiceLocator.GetHost().IsNewExcelVersion()))
 		{
 			NativeClipboard.Open();
 			try
@@ -31,7 +31,7 @@ internal sealed class ClipboardCopier
 				NativeClipboard.EmptyClipboard();
 				// Bare line feeds become CR LF pairs before the text is placed on the clipboard.
 				text = text.Replace("\n", "\r\n");
-				ClipboardHelper2.SetTextWithRetries(text);
+				ClipboardAccess.SetTextWithRetries(text);
 				ClipboardSession.End();
 			}
 			finally

@@ -61,7 +61,7 @@ namespace ExcelSupport
         }
     }
 
-    internal static class ClipboardHelper2
+    internal static class ClipboardAccess
     {
         /// <summary>
         /// Waits up to timeoutMs for no window to hold the clipboard open. On true the clipboard is
@@ -72,22 +72,22 @@ namespace ExcelSupport
         {
             Stopwatch stopwatch = new Stopwatch();
             stopwatch.Start();
-            IntPtr openClipboardWindow = Class74.GetOpenClipboardWindow();
-            int num = 0;
+            IntPtr openClipboardWindow = ClipboardOwnerMethods.GetOpenClipboardWindow();
+            int pass = 0;
             while (true)
             {
-                if (!(openClipboardWindow != IntPtr.Zero) || stopwatch.ElapsedMilliseconds >= timeoutMs)
+                if (openClipboardWindow == IntPtr.Zero || stopwatch.ElapsedMilliseconds >= timeoutMs)
                 {
                     break;
                 }
 
                 // The first pass tries once to close the clipboard and ignores failures. Later
                 // passes only poll every 10 ms.
-                if (num == 0)
+                if (pass == 0)
                 {
                     try
                     {
-                        Class74.CloseClipboard();
+                        ClipboardOwnerMethods.CloseClipboard();
                     }
                     catch
                     {
@@ -95,13 +95,13 @@ namespace ExcelSupport
                 }
                 else
                     Thread.Sleep(10);
-                ++num;
-                openClipboardWindow = Class74.GetOpenClipboardWindow();
+                ++pass;
+                openClipboardWindow = ClipboardOwnerMethods.GetOpenClipboardWindow();
             }
             stopwatch.Stop();
             if (openClipboardWindow == IntPtr.Zero)
             {
-                Class74.OpenClipboard(windowHandle);
+                ClipboardOwnerMethods.OpenClipboard(windowHandle);
                 return true;
             }
             return false;

@@ -6,7 +6,7 @@ namespace ExcelSupport
 	/// <summary>
 	/// Win32 clipboard ownership (user32).
 	/// </summary>
-	internal static class Class74
+	internal static class ClipboardOwnerMethods
 	{
 		[DllImport("user32.dll")]
 		public static extern IntPtr GetOpenClipboardWindow();
