@@ -33,11 +33,11 @@ namespace ExcelSupport
                     return null;
                 // Length is the larger of count and start, capped at maxLength. For example, count
                 // 5, start 8 and maxLength 255 give 8.
-                int num = Math.Min(Math.Max(structure.count, structure.start), structure.maxLength);
+                int length = Math.Min(Math.Max(structure.count, structure.start), structure.maxLength);
                 fullText = Marshal.PtrToStringUni(structure.buffer);
                 column = structure.column;
                 start = structure.start;
-                return Marshal.PtrToStringUni(structure.buffer, num);
+                return Marshal.PtrToStringUni(structure.buffer, length);
             }
             catch (AccessViolationException)
             {

@@ -2,12 +2,12 @@ using System.IO;
 
 namespace ExcelSupport
 {
-	internal static class Class82
+	internal static class ExecutableInfo
 	{
 		/// <summary>
 		/// Whether the program file is built for 32-bit x86: the machine field of its PE header is 0x14C.
 		/// </summary>
-		public static bool smethod_1(string exePath)
+		public static bool IsX86(string exePath)
 		{
 			using (BinaryReader reader = new BinaryReader(File.OpenRead(exePath)))
 			{

@@ -1,9 +1,9 @@
-namespace ns1
+namespace ExcelSupport
 {
 	/// <summary>
 	/// One event for the event page's LogEvent script: category, action, label and value.
 	/// </summary>
-	internal sealed class GClass1
+	internal sealed class TrackingEvent
 	{
 		private readonly string category;
 
@@ -11,7 +11,7 @@ namespace ns1
 
 		private readonly string label;
 
-		public GClass1(string category, string action, string label, int value)
+		public TrackingEvent(string category, string action, string label, int value)
 		{
 			this.category = category;
 			this.action = action;
@@ -21,10 +21,10 @@ namespace ns1
 
 		public int Value { get; }
 
-		public string method_0() => category;
+		public string GetCategory() => category;
 
-		public string method_1() => action;
+		public string GetAction() => action;
 
-		public string method_2() => label;
+		public string GetLabel() => label;
 	}
 }

@@ -1,74 +1,6 @@
-using JalbeVex.Common;
-using JalbeVex.Common.Services.Enums;
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Security.AccessControl;
-using System.Threading;
 using System.Windows.Forms;
-using static JalbeVex.Common.Utility;
-using Microsoft.Win32;
-using ns1;
-
-namespace ExcelSupport
-{
-    /// <summary>
-    /// Finds excel.exe for one Office version through the Path value under Excel\InstallRoot in
-    /// HKLM.
-    /// </summary>
-    internal sealed class ExcelPathResolver
-    {
-        private ExcelVersions excelVersion = ExcelVersions.Unknown;
-
-        public ExcelPathResolver(ExcelVersions version) => this.excelVersion = version;
-
-        public string GetExcelPath()
-        {
-            // The enum's integer is the major version in the key name. For example, 16 gives
-            // Software\Microsoft\Office\16.0\Excel\InstallRoot.
-            int num = (int) this.excelVersion;
-            object path;
-            RegistryKey registryKey1;
-            // The 32-bit registry view is checked first. If the key is found there but lacks Path,
-            // or Path points to a missing file, it throws instead of trying the 64-bit view.
-            if ((registryKey1 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(string.Format("Software\\Microsoft\\Office\\{0}.0\\Excel\\InstallRoot", (object) num), RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ExecuteKey)) != null)
-            {
-                path = registryKey1.GetValue("Path");
-                if (path != null)
-                {
-                    path = Path.Combine(path.ToString(), "excel.exe");
-                    if (File.Exists(path.ToString()))
-                        return path.ToString();
-                    throw new Exception("Excel path specified in Registry not found on disk: " + path);
-                }
-
-                throw new Exception("InstallRoot key doesn't contain Path sub-key");
-            }
-
-            RegistryKey registryKey2;
-            if ((registryKey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(string.Format("Software\\Microsoft\\Office\\{0}.0\\Excel\\InstallRoot", (object) num), RegistryKeyPermissionCheck.ReadSubTree, RegistryRights.ExecuteKey)) != null)
-            {
-                path = registryKey2.GetValue("Path");
-                if (path != null)
-                {
-                    path = Path.Combine(path.ToString(), "excel.exe");
-                    if (File.Exists(path.ToString()))
-                        return path.ToString();
-                    throw new Exception("Excel path specified in Registry not found on disk: " + path);
-                }
-                throw new Exception("InstallRoot key doesn't contain Path sub-key");
-            }
-
-            // Reached only when neither registry view has the key.
-            throw new Exception("Excel file path (InstallRoot key) not found");
-        }
-
-        /// <summary>
-        /// Resolves the path again on every read and throws in the same cases as GetExcelPath.
-        /// </summary>
-        public bool ExcelIs32bit => Class82.smethod_1(GetExcelPath());
-    }
-}
 
 namespace ExcelSupport
 {
@@ -81,7 +13,7 @@ namespace ExcelSupport
         /// <summary>
         /// Events wait here until the page has loaded and the script reports success.
         /// </summary>
-        private Queue<GClass1> pendingEvents = new Queue<GClass1>();
+        private Queue<TrackingEvent> pendingEvents = new Queue<TrackingEvent>();
         private bool documentLoaded;
         private System.Windows.Forms.Timer retryTimer = new System.Windows.Forms.Timer();
         private System.ComponentModel.IContainer components;
@@ -107,7 +39,7 @@ namespace ExcelSupport
             // next tick, so later events never overtake it.
             while (pendingEvents.Count > 0)
             {
-                GClass1 logEvent = pendingEvents.Peek();
+                TrackingEvent logEvent = pendingEvents.Peek();
                 if (TryLogEvent(logEvent))
                     pendingEvents.Dequeue();
                 else
@@ -123,15 +55,15 @@ namespace ExcelSupport
         /// Counts as success only when the script returns "SUCCESS". Any exception, including a
         /// null result or a missing document, counts as failure.
         /// </summary>
-        private bool TryLogEvent(GClass1 logEvent)
+        private bool TryLogEvent(TrackingEvent logEvent)
         {
             try
             {
                 return webBrowser1.Document.InvokeScript("LogEvent", new object[4]
                 {
-                    logEvent.method_0(),
-                    logEvent.method_1(),
-                    logEvent.method_2(),
+                    logEvent.GetCategory(),
+                    logEvent.GetAction(),
+                    logEvent.GetLabel(),
                     logEvent.Value
                 }).ToString() == "SUCCESS";
             }
