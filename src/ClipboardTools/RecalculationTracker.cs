@@ -162,7 +162,7 @@ namespace ClipboardTools
 
 		private void AddRecalculationCounters(Microsoft.Office.Interop.Excel.Worksheet worksheet)
 		{
-			RangeAddressHelper.smethod_1(worksheet);
+			RangeAddressHelper.ResetUsedRange(worksheet);
 			if (!RangeExtensions.TryGetFormulaCells(worksheet.UsedRange, out var formulaCells))
 			{
 				return;

@@ -45,7 +45,7 @@ namespace ExcelAddinHelpers
 		/// <summary>
 		/// Reads the sheet's used range, which has Excel trim it to the cells now in use.
 		/// </summary>
-		public static Range smethod_1(Worksheet worksheet)
+		public static Range ResetUsedRange(Worksheet worksheet)
 		{
 			return worksheet.UsedRange;
 		}
@@ -55,7 +55,7 @@ namespace ExcelAddinHelpers
 		/// an address, so a longer list is read in pieces that are then united. With nullIfInvalid an
 		/// address Excel cannot read gives null instead of an exception.
 		/// </summary>
-		public static Range smethod_2(Worksheet worksheet, string addressList, bool nullIfInvalid)
+		public static Range GetRangeFromAddressList(Worksheet worksheet, string addressList, bool nullIfInvalid)
 		{
 			try
 			{
@@ -80,7 +80,7 @@ namespace ExcelAddinHelpers
 			}
 		}
 
-		public static Range smethod_0(Worksheet worksheet)
+		public static Range GetUsedRangeOrNull(Worksheet worksheet)
 		{
 			return GetUsedRange(worksheet, out Range usedRange) ? usedRange : null;
 		}
@@ -88,7 +88,7 @@ namespace ExcelAddinHelpers
 		/// <summary>
 		/// Evaluates the formula on the sheet; false when Excel cannot evaluate it.
 		/// </summary>
-		public static bool smethod_3(Worksheet worksheet, string formula, out object value)
+		public static bool TryEvaluate(Worksheet worksheet, string formula, out object value)
 		{
 			try
 			{
@@ -105,7 +105,7 @@ namespace ExcelAddinHelpers
 		/// <summary>
 		/// An id for the sheet, built from its workbook and sheet name.
 		/// </summary>
-		public static long smethod_11(Worksheet worksheet)
+		public static long GetSheetId(Worksheet worksheet)
 		{
 			return ("[" + GetParentWorkbook(worksheet).Name + "]" + worksheet.Name).GetHashCode();
 		}
@@ -113,13 +113,13 @@ namespace ExcelAddinHelpers
 		/// <summary>
 		/// The sheet name as it stands before the "!" of a reference, quoted when it needs quotes.
 		/// </summary>
-		public static string smethod_12(Worksheet worksheet)
+		public static string GetSheetNameForReference(Worksheet worksheet)
 		{
 			string name = worksheet.Name.Replace("'", "''");
 			return Extensions.GroupingCharacterRules.smethod_5(name) ? name : "'" + name + "'";
 		}
 
-		public static long smethod_13(Worksheet worksheet)
+		public static long GetRowCount(Worksheet worksheet)
 		{
 			return worksheet.Rows.Count;
 		}

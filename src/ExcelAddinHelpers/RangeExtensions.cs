@@ -326,7 +326,7 @@ namespace ExcelAddinHelpers
 		public static string GetFullAddress(this Range range)
 		{
 			Microsoft.Office.Interop.Excel.Worksheet worksheet = range.Worksheet;
-			return string.Format("{0}!{1}", RangeAddressHelper.smethod_12(worksheet), range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1).Replace("$", ""));
+			return string.Format("{0}!{1}", RangeAddressHelper.GetSheetNameForReference(worksheet), range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1).Replace("$", ""));
 		}
 
 		public static bool Intersects(this Range range, Range other)

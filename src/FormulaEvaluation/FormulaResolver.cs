@@ -200,7 +200,7 @@ namespace FormulaEvaluation
 							object value = null;
 							stopwatch.Reset();
 							stopwatch.Start();
-							if (!RangeAddressHelper.smethod_3(worksheet, formula, out value))
+							if (!RangeAddressHelper.TryEvaluate(worksheet, formula, out value))
 							{
 								stopwatch.Stop();
 								elapsed = stopwatch.Elapsed;

@@ -423,7 +423,7 @@ namespace FormulaMath.Math
 		public void RecalculateLiveSheet()
 		{
 			Worksheet worksheet = GetLiveSheet();
-			Range range = (worksheet != null) ? RangeAddressHelper.smethod_0(worksheet) : null;
+			Range range = (worksheet != null) ? RangeAddressHelper.GetUsedRangeOrNull(worksheet) : null;
 			if (range == null)
 			{
 				return;
@@ -808,7 +808,7 @@ namespace FormulaMath.Math
 				FindOrCreateLiveSheet();
 			}
 			Range curEnd = RangeExtensions.GetLastCell(((_Worksheet)GetLiveSheet()).UsedRange);
-			range = ((curEnd.Row >= RangeAddressHelper.smethod_13(GetLiveSheet()) - 1) ? RangeExtensions.GetRangeByAddress((Range)((_Worksheet)GetLiveSheet()).Cells[1, curEnd.Column + 1]) : RangeExtensions.GetRangeByAddress(curEnd.get_Offset(1, 0)));
+			range = ((curEnd.Row >= RangeAddressHelper.GetRowCount(GetLiveSheet()) - 1) ? RangeExtensions.GetRangeByAddress((Range)((_Worksheet)GetLiveSheet()).Cells[1, curEnd.Column + 1]) : RangeExtensions.GetRangeByAddress(curEnd.get_Offset(1, 0)));
 			bool liveEquations_PauseAutoUpdates = Settings.Instance.LiveEquations_PauseAutoUpdates;
 			Settings.Instance.LiveEquations_PauseAutoUpdates = false;
 			EquationFunctions.IncrementCountOfCellsAllowToUpdateWhilePaused();

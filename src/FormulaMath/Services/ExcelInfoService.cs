@@ -263,7 +263,7 @@ namespace FormulaMath.Services
             // dialog sheet) gives null.
             var activeSheet = activeWorkbook.ActiveSheet as Worksheet;
             if (activeSheet != null)
-                return new(activeSheet.Name, RangeAddressHelper.smethod_11(activeSheet), SheetKind.Worksheet);
+                return new(activeSheet.Name, RangeAddressHelper.GetSheetId(activeSheet), SheetKind.Worksheet);
             var activeChart = activeWorkbook.ActiveSheet as Chart;
             if (activeChart == null)
                 return null;

@@ -622,7 +622,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
                 // Addresses are joined with the host's list separator, because range address
                 // parsing depends on the regional setting.
                 string addressList = string.Join(ServiceLocator.GetHost().ListSeparatorString, addresses);
-                Microsoft.Office.Interop.Excel.Range styledRange = RangeAddressHelper.smethod_2(worksheet, addressList, false);
+                Microsoft.Office.Interop.Excel.Range styledRange = RangeAddressHelper.GetRangeFromAddressList(worksheet, addressList, false);
                 // Uniting the range with itself merges the listed cell addresses into contiguous
                 // areas, so each applied range covers a block rather than one cell.
                 Areas areas = ExcelApplicationExtensions.UnionRanges(ServiceLocator.GetHost().App, styledRange, styledRange, false).Areas;
