@@ -157,7 +157,7 @@ namespace ClipboardTools
 				{
 					// Case follows the first letter. "Alpha" becomes "ALPHA" and maps to the
 					// capital glyph, while "alpha" or "aLPHA" maps to the lower-case one.
-					string letterKey = GroupingCharacterRules.TrimBack(name, '\\');
+					string letterKey = GroupingCharacterRules.RemoveLeading(name, '\\');
 					if (!string.IsNullOrWhiteSpace(letterKey) && char.IsUpper(letterKey[0]))
 					{
 						letterKey = letterKey.ToUpperInvariant();
@@ -288,7 +288,7 @@ namespace ClipboardTools
 					// Trailing separators are stripped from labels, so "x =" gives "x" and "Rate:"
 					// gives "Rate".
 					neighbourText = neighbourText.TrimEnd(' ', '=', ':').Trim();
-					string letterKey = GroupingCharacterRules.TrimBack(neighbourText, '\\');
+					string letterKey = GroupingCharacterRules.RemoveLeading(neighbourText, '\\');
 					if (!string.IsNullOrWhiteSpace(letterKey) && char.IsUpper(letterKey[0]))
 					{
 						letterKey = letterKey.ToUpperInvariant();

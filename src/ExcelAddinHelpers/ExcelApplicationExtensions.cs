@@ -163,7 +163,7 @@ namespace ExcelAddinHelpers
             {
                 // The key is the reference text after '=', lowercased with '$' removed, so
                 // "=Sheet1!$A$1" gives "sheet1!a1" and absolute and relative forms share a key.
-                var k = name.RefersToLocal.ToString().Split1('=').Replace("$", "").ToLower();
+                var k = name.RefersToLocal.ToString().SubstringAfter('=').Replace("$", "").ToLower();
                 // When several names refer to the same range, the first one enumerated wins.
                 if (!names.ContainsKey(k))
                 {

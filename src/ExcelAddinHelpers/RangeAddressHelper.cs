@@ -116,7 +116,7 @@ namespace ExcelAddinHelpers
 		public static string GetSheetNameForReference(Worksheet worksheet)
 		{
 			string name = worksheet.Name.Replace("'", "''");
-			return Extensions.GroupingCharacterRules.smethod_5(name) ? name : "'" + name + "'";
+			return Extensions.GroupingCharacterRules.CanBeUnquoted(name) ? name : "'" + name + "'";
 		}
 
 		public static long GetRowCount(Worksheet worksheet)

@@ -376,7 +376,7 @@ namespace ExcelAddinHelpers
 			// Embedded apostrophes are doubled as in a quoted sheet reference, e.g. Bob's becomes
 			// Bob''s.
 			string sheetName = worksheet.Name.Replace("'", "''");
-			bool sheetNeedsQuotes = !GroupingCharacterRules.smethod_5(sheetName);
+			bool sheetNeedsQuotes = !GroupingCharacterRules.CanBeUnquoted(sheetName);
 			string address = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1).Replace("$", "");
 			if (includeWorkbook)
 			{

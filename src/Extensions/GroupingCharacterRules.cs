@@ -12,17 +12,17 @@ namespace Extensions
 	public static class GroupingCharacterRules
 	{
 		/// <summary>
-		/// The template a blank template text stands for: const_0 is the formula alone ("{Formula}").
+		/// The template a blank template text stands for: Formula is the formula alone ("{Formula}").
 		/// </summary>
-		public enum Enum8
+		public enum DefaultTemplate
 		{
-			const_0
+			Formula
 		}
 
 		/// <summary>
 		/// The template text with its line breaks as CR LF; a blank text gives the default template.
 		/// </summary>
-		public static string smethod_0(string text, Enum8 defaultTemplate)
+		public static string NormalizeTemplateText(string text, DefaultTemplate defaultTemplate)
 		{
 			return string.IsNullOrWhiteSpace(text) ? "{Formula}" : Regex.Replace(text, "\r\n|\r|\n", "\r\n");
 		}
@@ -32,17 +32,17 @@ namespace Extensions
 		/// quotes: letters, digits, '_' and '.', not starting with a digit, and not readable as an
 		/// A1 or R1C1 reference.
 		/// </summary>
-		public static bool smethod_5(string sheetName)
+		public static bool CanBeUnquoted(string sheetName)
 		{
 			return Regex.IsMatch(sheetName, @"^[\p{L}_][\p{L}\p{N}_.]*$") && !Regex.IsMatch(sheetName, @"^(?:[A-Za-z]{1,3}\d+|[Rr]\d*(?:[Cc]\d*)?|[Cc]\d*)$");
 		}
 
 		/// <summary>
-		/// Removes one leading <paramref name="c"/>; TrimFront is its counterpart at the end, so
-		/// TrimFront(TrimBack(s, '('), ')') strips one outer bracket pair and TrimBack(s, '\\') a
-		/// leading backslash ("\alpha").
+		/// Removes one leading <paramref name="c"/>; RemoveTrailing is its counterpart at the end,
+		/// so RemoveTrailing(RemoveLeading(s, '('), ')') strips one outer bracket pair and
+		/// RemoveLeading(s, '\\') a leading backslash ("\alpha").
 		/// </summary>
-		public static string TrimBack(string text, char c)
+		public static string RemoveLeading(string text, char c)
 		{
 			return text.Length > 0 && text[0] == c ? text.Substring(1) : text;
 		}
@@ -50,7 +50,7 @@ namespace Extensions
 		/// <summary>
 		/// Removes one trailing <paramref name="c"/>.
 		/// </summary>
-		public static string TrimFront(string text, char c)
+		public static string RemoveTrailing(string text, char c)
 		{
 			return text.Length > 0 && text[text.Length - 1] == c ? text.Substring(0, text.Length - 1) : text;
 		}

@@ -8,7 +8,7 @@ namespace Extensions
 		/// <summary>
 		/// The text after the first separator, or the whole text without one.
 		/// </summary>
-		public static string Split1(this string text, char separator)
+		public static string SubstringAfter(this string text, char separator)
 		{
 			int index = text.IndexOf(separator);
 			return index < 0 ? text : text.Substring(index + 1);

@@ -59,7 +59,7 @@ namespace FormulaMath.Math
 				}
 				set
 				{
-					templateText = GroupingCharacterRules.smethod_0(value, GroupingCharacterRules.Enum8.const_0);
+					templateText = GroupingCharacterRules.NormalizeTemplateText(value, GroupingCharacterRules.DefaultTemplate.Formula);
 				}
 			}
 

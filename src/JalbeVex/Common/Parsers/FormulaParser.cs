@@ -141,7 +141,7 @@ namespace JalbeVex.Common.Parsers
 					range = cell.Application.Intersect(range, cell.EntireRow);
 				}
 				string sheetName = range.Worksheet.Name.Replace("'", "''");
-				return (GroupingCharacterRules.smethod_5(sheetName) ? sheetName : "'" + sheetName + "'") + "!" + range.get_Address(false, false, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
+				return (GroupingCharacterRules.CanBeUnquoted(sheetName) ? sheetName : "'" + sheetName + "'") + "!" + range.get_Address(false, false, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
 			}
 
 			/// <summary>

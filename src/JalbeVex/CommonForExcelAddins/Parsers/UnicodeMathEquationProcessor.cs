@@ -232,7 +232,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 // One leading "(" and one trailing ")" are trimmed so the index is not wrapped
                 // twice.
                 MoveParts(firstPart, currentString.Length + (modes == Modes.LinearFormat ? 0 : " root(".Length) - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
-                string denominatorPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
+                string denominatorPart = GroupingCharacterRules.RemoveTrailing(GroupingCharacterRules.RemoveLeading(OutputBuilder.ToString(), '('), ')');
                 OutputBuilder.Clear();
                 if (modes == Modes.LinearFormat)
                 {
@@ -306,7 +306,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                         // The trimming is the same as for the operand case, applied to the
                         // rendered index before its group is opened.
                         MoveParts(firstPart, currentString.Length + BracketSymbols.OpenBracket().Length - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
-                        string indexPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
+                        string indexPart = GroupingCharacterRules.RemoveTrailing(GroupingCharacterRules.RemoveLeading(OutputBuilder.ToString(), '('), ')');
                     
                         OutputBuilder.Clear();
                         OutputBuilder.Append(currentString + BracketSymbols.OpenBracket() + indexPart);
@@ -316,7 +316,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                     {
                         GetTransformation(tokenIndex, out stop);
                         MoveParts(firstPart, currentString.Length + " root(".Length - (OutputBuilder.ToString().StartsWith("(") ? 1 : 0));
-                        string indexPart = GroupingCharacterRules.TrimFront(GroupingCharacterRules.TrimBack(OutputBuilder.ToString(), '('), ')');
+                        string indexPart = GroupingCharacterRules.RemoveTrailing(GroupingCharacterRules.RemoveLeading(OutputBuilder.ToString(), '('), ')');
 
                         OutputBuilder.Clear();
                         OutputBuilder.Append(currentString + " root(" + indexPart + ") ");
@@ -342,7 +342,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                     // The base's own closing parenthesis is trimmed so that the 〖〗 group is the
                     // only enclosure; its opening one is not among its children.
                     MoveParts(firstPart, currentString.Length);
-                    string radicalString = GroupingCharacterRules.TrimFront(OutputBuilder.ToString(), ')');
+                    string radicalString = GroupingCharacterRules.RemoveTrailing(OutputBuilder.ToString(), ')');
 
                     OutputBuilder.Clear();
                     OutputBuilder.Append(currentString + radicalString);
@@ -883,7 +883,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                             // Text up to a backslash is looked up as a Greek letter name. Its case
                             // follows the first character, so "Alpha" and "alpha" can map to
                             // different letters.
-                            var indexOfBackslash = GroupingCharacterRules.TrimBack(valueOfHeader, '\\');
+                            var indexOfBackslash = GroupingCharacterRules.RemoveLeading(valueOfHeader, '\\');
                             if (!string.IsNullOrWhiteSpace(indexOfBackslash) && char.IsUpper(indexOfBackslash[0]))
                             {
                                 indexOfBackslash = indexOfBackslash.ToUpperInvariant();
