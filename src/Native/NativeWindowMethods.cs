@@ -10,13 +10,13 @@ namespace Native
 	{
 		public struct WindowRect
 		{
-			public int int_0;
+			public int Left;
 
-			public int int_1;
+			public int Top;
 
-			public int int_2;
+			public int Right;
 
-			public int int_3;
+			public int Bottom;
 		}
 
 		public delegate void WinEventDelegate(IntPtr hook, uint eventType, IntPtr window, int objectId, int childId, uint eventThread, uint eventTime);
@@ -25,7 +25,7 @@ namespace Native
 		public static extern bool GetWindowRect(IntPtr hWnd, ref WindowRect rect);
 
 		[DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-		public static extern bool smethod_1(IntPtr hWnd, out WindowRect rect);
+		public static extern bool TryGetWindowRect(IntPtr hWnd, out WindowRect rect);
 
 		[DllImport("user32.dll", CharSet = CharSet.Unicode)]
 		public static extern IntPtr FindWindowEx(IntPtr parent, IntPtr childAfter, string className, string windowTitle);

@@ -523,9 +523,9 @@ namespace FormulaMath.Services
 
             NativeWindowMethods.GetWindowRect(scrollBar, ref windowRect);
 
-            // A handle whose rectangle has int_1 equal to int_3 is treated as not visible, and the
+            // A handle whose rectangle has Top equal to Bottom is treated as not visible, and the
             // search moves on to the next sibling.
-            while (scrollBar != IntPtr.Zero && windowRect.int_1 == windowRect.int_3)
+            while (scrollBar != IntPtr.Zero && windowRect.Top == windowRect.Bottom)
             {
                 scrollBar = FindNextVerticalScrollbar(scrollBar);
 
@@ -569,7 +569,7 @@ namespace FormulaMath.Services
 
             NativeWindowMethods.GetWindowRect(scrollBar, ref windowRect);
 
-            while (scrollBar != IntPtr.Zero && windowRect.int_1 == windowRect.int_3)
+            while (scrollBar != IntPtr.Zero && windowRect.Top == windowRect.Bottom)
             {
                 scrollBar = FindNextHorizontalScrollbar(scrollBar);
 

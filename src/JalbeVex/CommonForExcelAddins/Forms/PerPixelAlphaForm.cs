@@ -208,8 +208,8 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 0);
 
 						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().GetHwndSafe(), ref hostRect);
-						int num5 = hostRect.int_2 - hostRect.int_0;
-						int num6 = hostRect.int_3 - hostRect.int_1;
+						int num5 = hostRect.Right - hostRect.Left;
+						int num6 = hostRect.Bottom - hostRect.Top;
 
 						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, num5, num6, false);
 
@@ -217,9 +217,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 					this.isPositioned = true;
 				}
 				NativeWindowMethods.WindowRect targetRect;
-				NativeWindowMethods.smethod_1(this.attachedWindowHandle, out targetRect);
-				int num4 = targetRect.int_2 - targetRect.int_0;
-				int num7 = targetRect.int_3 - targetRect.int_1;
+				NativeWindowMethods.TryGetWindowRect(this.attachedWindowHandle, out targetRect);
+				int num4 = targetRect.Right - targetRect.Left;
+				int num7 = targetRect.Bottom - targetRect.Top;
 
 				NativeWindowMethods.WindowRect struct9 = default(NativeWindowMethods.WindowRect);
 				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out struct9);
@@ -228,8 +228,8 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 
 				// Example: a 1000x600 target with a 17 px-wide first rect and a 17 px-high second
 				// rect gives a 983x583 layer. A non-positive result skips drawing.
-				long num8 = Math.Abs(struct9.int_2 - struct9.int_0);
-				long num9 = Math.Abs(struct10.int_3 - struct10.int_1);
+				long num8 = Math.Abs(struct9.Right - struct9.Left);
+				long num9 = Math.Abs(struct10.Bottom - struct10.Top);
 
 				num4 = (int)(num4 - num8);
 				num7 = (int)(num7 - num9);
@@ -281,18 +281,18 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								// = -100.
 								double optimalWidth = Math.Min((double)monitorInfo.method_2(), (double)monitorInfo2.method_2());
 								if (monitorInfo2.method_2() == 1) optimalWidth = monitorInfo.method_2();
-								position.Y = (int)(targetRect.int_1 * (1 - optimalWidth));
+								position.Y = (int)(targetRect.Top * (1 - optimalWidth));
 
 								double optimalHeight = Math.Min((double)monitorInfo.method_0(), (double)monitorInfo2.method_0());
 								if (monitorInfo2.method_0() == 1) optimalHeight = monitorInfo.method_0();
-								position.X = (int)(targetRect.int_0 * (1 - optimalHeight));
+								position.X = (int)(targetRect.Left * (1 - optimalHeight));
 
 								// For factors above 1, X is taken from the offset inside the
 								// monitor. Example: left 2100, monitor X 1920, factor 1.25 gives
 								// 180 * -0.25 = -45.
 								if (optimalHeight > 1)
 								{
-									int s = targetRect.int_0 - monitorInfo.rectangle_0.X;
+									int s = targetRect.Left - monitorInfo.rectangle_0.X;
 									s = (int)(s * (1 - (double)monitorInfo.method_0()));
 									position.X = s;
 								}
@@ -335,9 +335,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				if (hostMoved)
 				{
 					// Puts the host back at its saved rectangle, this time with a repaint.
-					int num10 = hostRect.int_2 - hostRect.int_0;
-					int num11 = hostRect.int_3 - hostRect.int_1;
-					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, num10, num11, true);
+					int num10 = hostRect.Right - hostRect.Left;
+					int num11 = hostRect.Bottom - hostRect.Top;
+					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.Left, hostRect.Top, num10, num11, true);
 					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
 					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 1);
 					MathViewInterop.EquationConverter.ResumeRedraw(ServiceLocator.GetHost().GetHwndSafe());
@@ -408,27 +408,27 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			if (Utility.smethod_31())
 			{
 				NativeWindowMethods.WindowRect relativeToRectangle;
-				NativeWindowMethods.smethod_1(ServiceLocator.GetHost().GetDesktopHwnd(), out relativeToRectangle);
+				NativeWindowMethods.TryGetWindowRect(ServiceLocator.GetHost().GetDesktopHwnd(), out relativeToRectangle);
 
 				NativeWindowMethods.WindowRect fixedWindowRectangle;
-				NativeWindowMethods.smethod_1(attachedWindowHandle, out fixedWindowRectangle);
+				NativeWindowMethods.TryGetWindowRect(attachedWindowHandle, out fixedWindowRectangle);
 
-				int width = fixedWindowRectangle.int_2 - fixedWindowRectangle.int_0;
-				int height = fixedWindowRectangle.int_3 - fixedWindowRectangle.int_1;
+				int width = fixedWindowRectangle.Right - fixedWindowRectangle.Left;
+				int height = fixedWindowRectangle.Bottom - fixedWindowRectangle.Top;
 
 				NativeWindowMethods.WindowRect tracker;
 				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out tracker);
 				NativeWindowMethods.WindowRect struct10;
 				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
 
-				width -= (tracker.int_2 - tracker.int_0);
-				height -= (struct10.int_3 - struct10.int_1);
+				width -= (tracker.Right - tracker.Left);
+				height -= (struct10.Bottom - struct10.Top);
 
 				Width = width;
 				Height = height;
 
-				Left = fixedWindowRectangle.int_0;
-				Top = fixedWindowRectangle.int_1;
+				Left = fixedWindowRectangle.Left;
+				Top = fixedWindowRectangle.Top;
 			}
 		}
 
