@@ -27,7 +27,7 @@ namespace ClipboardTools
 				{
 					// long.MinValue means the value has not been computed yet. The first read
 					// costs one macro call, and later reads reuse the result.
-					if (this.column == -9223372036854775808L)
+					if (this.column == long.MinValue)
 					{
 						this.column = ExcelWorksheetFunctions.GetColumnNumber(this.ResolvedAddress);
 					}
@@ -38,7 +38,7 @@ namespace ClipboardTools
 			{
 				get
 				{
-					if (this.row == -9223372036854775808L)
+					if (this.row == long.MinValue)
 					{
 						this.row = ExcelWorksheetFunctions.GetRowNumber(this.ResolvedAddress);
 					}
@@ -53,7 +53,7 @@ namespace ClipboardTools
 					{
 						// A resolved reference is evaluated by the host each time Text is read, so
 						// the value is never cached.
-						return ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).ExecuteExcel4Macro(this.FormulaText).ToString();
+						return ServiceLocator.GetHost().App.ExecuteExcel4Macro(this.FormulaText).ToString();
 					}
 					return this.FormulaText;
 				}
@@ -71,7 +71,7 @@ namespace ClipboardTools
 					{
 						string cellPart = text.Substring(text.IndexOf("!") + 1);
 						string sheetPart = text.Substring(0, text.IndexOf("!"));
-						string r1c1Address = ((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).get_Range(cellPart, Type.Missing).get_Address(null, null, global::Microsoft.Office.Interop.Excel.XlReferenceStyle.xlR1C1, Type.Missing, Type.Missing);
+						string r1c1Address = ServiceLocator.GetHost().App.get_Range(cellPart, Type.Missing).get_Address(null, null, global::Microsoft.Office.Interop.Excel.XlReferenceStyle.xlR1C1, Type.Missing, Type.Missing);
 						this.ResolvedAddress = string.Format("{0}!{1}", sheetPart, r1c1Address);
 						this.DisplayAddress = originalText;
 						this.OriginalReference = originalText;
@@ -87,17 +87,17 @@ namespace ClipboardTools
 				}
 				if (text.Contains("!"))
 				{
-					string text2 = text.Substring(0, text.IndexOf("!")).Trim(new char[]
+					string filePath = text.Substring(0, text.IndexOf("!")).Trim(new char[]
 					{
 						'\''
 					});
 					// A prefix containing ':' that names an existing file is treated as a path.
-					if (text2.Contains(":") && File.Exists(text2))
+					if (filePath.Contains(":") && File.Exists(filePath))
 					{
 						ExcelWorksheetFunctions.EvaluateMacro(text);
 						this.IsResolved = true;
 						this.IsNamedRange = true;
-						this.DisplayAddress = string.Format("{0}!{1}", text2, ExcelWorksheetFunctions.GetCellAddress(text));
+						this.DisplayAddress = string.Format("{0}!{1}", filePath, ExcelWorksheetFunctions.GetCellAddress(text));
 						this.OriginalReference = text;
 						this.FormulaText = ExcelWorksheetFunctions.EvaluateMacro(text);
 						this.SheetName = "";
@@ -110,17 +110,17 @@ namespace ClipboardTools
 				{
 					throw new Exception("[multiple cells]");
 				}
-				string text3 = ServiceLocator.GetHost().GetActiveWorkbookName();
+				string workbookName = ServiceLocator.GetHost().GetActiveWorkbookName();
 				if (text.Contains("!"))
 				{
-					string[] array2 = text.Split(new char[]
+					string[] parts = text.Split(new char[]
 					{
 						'!'
 					});
-					text3 = array2[0];
-					text = array2[1];
+					workbookName = parts[0];
+					text = parts[1];
 				}
-				global::Microsoft.Office.Interop.Excel.Workbook workbook = ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).Workbooks[text3];
+				global::Microsoft.Office.Interop.Excel.Workbook workbook = ServiceLocator.GetHost().App.Workbooks[workbookName];
 				if (workbook != null)
 				{
 					try
@@ -162,14 +162,13 @@ namespace ClipboardTools
 			public string FormulaText;
 			public bool IsResolved;
 			public bool IsNamedRange;
-			private long column = -9223372036854775808L;
-			private long row = -9223372036854775808L;
+			private long column = long.MinValue;
+			private long row = long.MinValue;
 		}
 
 		public static string EvaluateMacro(string macro)
         {
-            string res = ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).ExecuteExcel4Macro(macro).ToString();
-            return res;
+            return ServiceLocator.GetHost().App.ExecuteExcel4Macro(macro).ToString();
         }
 
         public static long GetColumnNumber(string reference)
@@ -177,22 +176,20 @@ namespace ClipboardTools
             string arg = string.Format("COLUMN({0})", reference);
             // ExecuteExcel4Macro returns ROW and COLUMN results as double, so the cast assumes a
             // numeric result.
-            double res = (double)((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).ExecuteExcel4Macro(arg);
+            double res = (double)ServiceLocator.GetHost().App.ExecuteExcel4Macro(arg);
             return (long)res;
         }
         public static long GetRowNumber(string reference)
         {
             string arg = string.Format("ROW({0})", reference);
-            double res = (double)((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).ExecuteExcel4Macro(arg);
+            double res = (double)ServiceLocator.GetHost().App.ExecuteExcel4Macro(arg);
             return (long)res;
         }
         public static string GetCellAddress(string reference)
         {
             // Example: a reference to B3 gives "$B$3" from ADDRESS, which becomes "B3".
             string arg = string.Format("ADDRESS(ROW({0}),COLUMN({0}))", reference);
-            string res = ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).ExecuteExcel4Macro(arg).ToString().Replace("$", "");
-
-            return res;
+            return ServiceLocator.GetHost().App.ExecuteExcel4Macro(arg).ToString().Replace("$", "");
         }
     }
 }
