@@ -10,13 +10,13 @@ internal sealed class ClipboardCopier
 	public static void CopyTextToClipboard()
 	{
 		string selectedText;
-		var num = 0;
-		var num2 = 0;
-		SelectionReader.GetSelection(out selectedText, out num, out num2);
+		var selectionStart = 0;
+		var selectionEnd = 0;
+		SelectionReader.GetSelection(out selectedText, out selectionStart, out selectionEnd);
 		// When the two offsets are equal, nothing inside is selected and the whole text is
 		// converted; otherwise only the span between them is converted, keeping the text before
 		// and after it unchanged.
-		var text = ((num == num2) ? TextTransformer.ConvertLinearText(selectedText) : (selectedText.Substring(0, num) + TextTransformer.ConvertLinearText(selectedText.Substring(num, num2 - num)) + selectedText.Substring(num2)));
+		var text = ((selectionStart == selectionEnd) ? TextTransformer.ConvertLinearText(selectedText) : (selectedText.Substring(0, selectionStart) + TextTransformer.ConvertLinearText(selectedText.Substring(selectionStart, selectionEnd - selectionStart)) + selectedText.Substring(selectionEnd)));
 		ClipboardSession.Begin();
 		if (text.Length == 0)
 		{

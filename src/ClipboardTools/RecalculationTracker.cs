@@ -59,12 +59,12 @@ namespace ClipboardTools
 			Dictionary<string, long> dictionary = new Dictionary<string, long>();
 			if (File.Exists(GetCounterFilePath()))
 			{
-				string[] array = File.ReadAllLines(GetCounterFilePath());
-				foreach (string obj in array)
+				string[] lines = File.ReadAllLines(GetCounterFilePath());
+				foreach (string line in lines)
 				{
-					string[] array2 = obj.Split('|');
-					string key = array2[0];
-					long value = long.Parse(array2[1]);
+					string[] parts = line.Split('|');
+					string key = parts[0];
+					long value = long.Parse(parts[1]);
 					dictionary.Add(key, value);
 				}
 				return dictionary;
@@ -144,7 +144,7 @@ namespace ClipboardTools
 			ClearCalculationCounters();
 			Microsoft.Office.Interop.Excel.Range arrayCells;
 			Stopwatch stopwatch = new Stopwatch();
-			if (RangeExtensions.GetFormulaKind(range) == 0)
+			if (RangeExtensions.GetFormulaKind(range) == RangeExtensions.FormulaKind.Formula)
 			{
 				RangeExtensions.CalculateWithArrays(range, out arrayCells, ref stopwatch);
 			}
@@ -157,7 +157,7 @@ namespace ClipboardTools
 				range.Value = value;
 			}
 			// Every counter that ran is reported, whatever its count.
-			return Enumerable.ToList((IEnumerable<string>)ReadCalculationCounters().Keys);
+			return Enumerable.ToList(ReadCalculationCounters().Keys);
 		}
 
 		private void AddRecalculationCounters(Microsoft.Office.Interop.Excel.Worksheet worksheet)
@@ -170,11 +170,11 @@ namespace ClipboardTools
 			Microsoft.Office.Interop.Excel.Worksheet shadowSheet = GetOrAddSheet(worksheet.Name);
 			// A multi-area address is joined with the list separator, so it is split on that
 			// separator to get each area.
-			string[] array = formulaCells.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1].Split(new char[1] { ServiceLocator.GetHost().ListSeparator }, StringSplitOptions.RemoveEmptyEntries);
-			Microsoft.Office.Interop.Excel.Range references = shadowSheet.get_Range(array[0]);
-			for (int i = 0; i < array.Length; i++)
+			string[] areaAddresses = formulaCells.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1].Split(new char[1] { ServiceLocator.GetHost().ListSeparator }, StringSplitOptions.RemoveEmptyEntries);
+			Microsoft.Office.Interop.Excel.Range references = shadowSheet.get_Range(areaAddresses[0]);
+			for (int i = 0; i < areaAddresses.Length; i++)
 			{
-				Microsoft.Office.Interop.Excel.Range cell = shadowSheet.get_Range(array[i]);
+				Microsoft.Office.Interop.Excel.Range cell = shadowSheet.get_Range(areaAddresses[i]);
 				references = ExcelApplicationExtensions.UnionRanges(ServiceLocator.GetHost().App, references, cell, false);
 			}
 			string workbookName = RangeAddressHelper.GetParentWorkbook(worksheet).Name;

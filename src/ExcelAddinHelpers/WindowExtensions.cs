@@ -34,8 +34,8 @@ namespace ExcelAddinHelpers
 
         public static double GetZoom(this Window window)
         {
-            bool previousFirst = FormulaEvaluation.ServiceLocator.GetHost().IsTrackingEnabled();
-            bool previousSecond = FormulaEvaluation.ServiceLocator.GetHost().EnableEvents;
+            bool previousTracking = FormulaEvaluation.ServiceLocator.GetHost().IsTrackingEnabled();
+            bool previousEnableEvents = FormulaEvaluation.ServiceLocator.GetHost().EnableEvents;
             double result;
             try
             {
@@ -47,8 +47,8 @@ namespace ExcelAddinHelpers
             {
                 // Restored in finally so both host settings get their earlier values back even
                 // when reading Zoom throws.
-                FormulaEvaluation.ServiceLocator.GetHost().SetTrackingEnabled(previousFirst);
-                FormulaEvaluation.ServiceLocator.GetHost().EnableEvents = previousSecond;
+                FormulaEvaluation.ServiceLocator.GetHost().SetTrackingEnabled(previousTracking);
+                FormulaEvaluation.ServiceLocator.GetHost().EnableEvents = previousEnableEvents;
             }
             return result;
         }

@@ -315,7 +315,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
 		private static bool IsNamedOperand(KeyValuePair<string, JalbeVex.Common.Parsers.FormulaParser.Token> pair)
 		{
-			// Only operand tokens whose kind is const_7 count, so functions and other operands are
+			// Only operand tokens whose kind is Range count, so functions and other operands are
 			// excluded.
 			if (pair.Value.class4_0 != null && pair.Value.class4_0.Type == JalbeVex.Common.Parsers.FormulaParser.ExcelFormulaTokenType.Operand)
 			{
