@@ -706,7 +706,7 @@ namespace FormulaEvaluation
 					cellValue = cell.get_Value(Type.Missing);
 					cellText = (string)cell.Text;
 					string errorText = string.Empty;
-					if (ServiceLocator.GetHost().imethod_49(cellValue, out errorText))
+					if (ServiceLocator.GetHost().TryGetErrorText(cellValue, out errorText))
 					{
 						usedTempCell = false;
 						failed = true;

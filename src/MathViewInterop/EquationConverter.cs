@@ -517,7 +517,7 @@ namespace MathViewInterop
             {
                 object value = range.get_Value(Type.Missing);
                 // An error value comes as its code and reads as Excel shows it, for example #DIV/0!.
-                str = ServiceLocator.GetHost().imethod_49(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
+                str = ServiceLocator.GetHost().TryGetErrorText(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.FormattedValue)
             {

@@ -263,8 +263,8 @@ namespace FormulaMath.Math
 			workbookEventSubscriber = null;
 			workbookEventSubscriber = new WorkbookEventSubscriber();
 			ServiceLocator.GetHost().AddWorkbookSubscriber(workbookEventSubscriber);
-			workbookEventSubscriber.method_21(OnWorkbookSaving);
-			workbookEventSubscriber.method_23(OnWorkbookSaved);
+			workbookEventSubscriber.AddSaving(OnWorkbookSaving);
+			workbookEventSubscriber.AddSaved(OnWorkbookSaved);
 		}
 
 		private void UnsubscribeWorkbookEvents()
@@ -272,8 +272,8 @@ namespace FormulaMath.Math
 			if (isSubscribed)
 			{
 				isSubscribed = false;
-				workbookEventSubscriber.method_22(OnWorkbookSaving);
-				workbookEventSubscriber.method_24(OnWorkbookSaved);
+				workbookEventSubscriber.RemoveSaving(OnWorkbookSaving);
+				workbookEventSubscriber.RemoveSaved(OnWorkbookSaved);
 				ServiceLocator.GetHost().RemoveWorkbookSubscriber(workbookEventSubscriber);
 				workbookEventSubscriber.Dispose();
 			}

@@ -70,45 +70,45 @@ namespace FormulaMath.Services
 
         #region Events
 
-        private event WorkbookEventSubscriber.GDelegate6? WorkbookAdded;
-        private event WorkbookEventSubscriber.GDelegate6? WorkbookRemoved;
+        private event WorkbookEventSubscriber.SubscriberEventHandler? WorkbookAdded;
+        private event WorkbookEventSubscriber.SubscriberEventHandler? WorkbookRemoved;
         private event EventHandler? ShutdownStarted;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1? VisibilityChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent? VisibilityChanged;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Refreshed;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3? ValueChanged;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate2? ScreenUpdateChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent? ValueChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ScreenUpdateEvent? ScreenUpdateChanged;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Calculated;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Idle;
 
-        public void AddWorkbookAdded(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookAdded += handler;
+        public void AddWorkbookAdded(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookAdded += handler;
 
-        public void RemoveWorkbookAdded(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookAdded -= handler;
+        public void RemoveWorkbookAdded(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookAdded -= handler;
 
-        public void AddWorkbookRemoved(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookRemoved += handler;
+        public void AddWorkbookRemoved(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookRemoved += handler;
 
-        public void RemoveWorkbookRemoved(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookRemoved -= handler;
+        public void RemoveWorkbookRemoved(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookRemoved -= handler;
 
         public void AddShutdownStarted(EventHandler handler) => ShutdownStarted += handler;
 
         public void RemoveShutdownStarted(EventHandler handler) => ShutdownStarted -= handler;
 
-        public void AddVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => VisibilityChanged += handler;
+        public void AddVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => VisibilityChanged += handler;
 
-        public void RemoveVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => VisibilityChanged -= handler;
+        public void RemoveVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => VisibilityChanged -= handler;
 
         public void AddRefreshed(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent handler) => Refreshed += handler;
 
         public void RemoveRefreshed(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent handler) => Refreshed -= handler;
 
-        public void AddValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged += handler;
+        public void AddValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent handler) => ValueChanged += handler;
 
-        public void RemoveValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged -= handler;
+        public void RemoveValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent handler) => ValueChanged -= handler;
 
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1? ExcelInfoChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent? ExcelInfoChanged;
 
-        public void AddExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged += handler;
+        public void AddExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => ExcelInfoChanged += handler;
 
-        public void RemoveExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged -= handler;
+        public void RemoveExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => ExcelInfoChanged -= handler;
 
         /// <summary>
         /// Passes on Excel's events that change what the ribbon offers, and the saving of workbooks.
@@ -740,7 +740,7 @@ namespace FormulaMath.Services
         /// <summary>
         /// Whether the value is one of Excel's error values, and its text.
         /// </summary>
-        public bool imethod_49(object value, out string? errorText)
+        public bool TryGetErrorText(object value, out string? errorText)
         {
             errorText = value is int code ? code switch
             {

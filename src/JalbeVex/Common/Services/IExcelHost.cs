@@ -42,7 +42,7 @@ namespace JalbeVex.Common.Services
 		Workbook CreateTempWorkbook(string language);
 		Range IntersectRanges(Range range1, Range range2);
 		CellOutcomes.CellResult ResolveRange(Range rangeReference, string activeSheetName, bool rangeAddressIsRow, string formerValue, out bool changeValueChanged);
-		bool imethod_49(object value, out string errorText);
+		bool TryGetErrorText(object value, out string errorText);
 		void RaiseValueChanged(string value, object valueKey);
 		void ActivateMainWindow();
 		IntPtr FindVisibleVerticalScrollbar(out NativeWindowMethods.WindowRect windowRect);
@@ -51,10 +51,10 @@ namespace JalbeVex.Common.Services
 		void SetTrackingEnabled(bool value);
 		bool IsSuspended();
 		void SetSuspended(bool value);
-		void AddExcelInfoChangedHandler(ExcelInfoServiceEvents.GDelegate1 handler);
-		void RemoveExcelInfoChangedHandler(ExcelInfoServiceEvents.GDelegate1 handler);
-		void AddVisibilityChanged(ExcelInfoServiceEvents.GDelegate1 handler);
-		void RemoveVisibilityChanged(ExcelInfoServiceEvents.GDelegate1 handler);
+		void AddExcelInfoChangedHandler(ExcelInfoServiceEvents.BoolEvent handler);
+		void RemoveExcelInfoChangedHandler(ExcelInfoServiceEvents.BoolEvent handler);
+		void AddVisibilityChanged(ExcelInfoServiceEvents.BoolEvent handler);
+		void RemoveVisibilityChanged(ExcelInfoServiceEvents.BoolEvent handler);
 		void AddShutdownStarted(EventHandler handler);
 		void RemoveShutdownStarted(EventHandler handler);
 		void AddWorkbookSubscriber(WorkbookEventSubscriber subscriber);

@@ -4,10 +4,10 @@ namespace JalbeVex.Common.Services.Events
 	{
 		public delegate void EmptyEvent();
 
-		public delegate void GDelegate1(bool value);
+		public delegate void BoolEvent(bool value);
 
-		public delegate void GDelegate2(bool value);
+		public delegate void ScreenUpdateEvent(bool value);
 
-		public delegate void GDelegate3(string value, object key);
+		public delegate void ValueChangedEvent(string value, object key);
 	}
 }

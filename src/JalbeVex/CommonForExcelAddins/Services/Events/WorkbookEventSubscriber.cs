@@ -7,7 +7,7 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
 	/// </summary>
 	public sealed class WorkbookEventSubscriber : IDisposable
 	{
-		public delegate void GDelegate6(WorkbookEventSubscriber subscriber);
+		public delegate void SubscriberEventHandler(WorkbookEventSubscriber subscriber);
 
 		public delegate void WorkbookEventHandler(string workbookId, int windowHwnd);
 
@@ -15,13 +15,13 @@ namespace JalbeVex.CommonForExcelAddins.Services.Events
 
 		private event WorkbookEventHandler Saved;
 
-		public void method_21(WorkbookEventHandler handler) => Saving += handler;
+		public void AddSaving(WorkbookEventHandler handler) => Saving += handler;
 
-		public void method_22(WorkbookEventHandler handler) => Saving -= handler;
+		public void RemoveSaving(WorkbookEventHandler handler) => Saving -= handler;
 
-		public void method_23(WorkbookEventHandler handler) => Saved += handler;
+		public void AddSaved(WorkbookEventHandler handler) => Saved += handler;
 
-		public void method_24(WorkbookEventHandler handler) => Saved -= handler;
+		public void RemoveSaved(WorkbookEventHandler handler) => Saved -= handler;
 
 		public void RaiseSaving(string workbookId, int windowHwnd) => Saving?.Invoke(workbookId, windowHwnd);
 
