@@ -412,11 +412,11 @@ namespace FormulaMath.Math
 		private void Load()
 		{
 			Workbook b;
-			if (!Class165.smethod_0(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
+			if (!WorkbookServices.TryFindWorkbook(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
 			{
 				throw new Exception("Workbook not accessible");
 			}
-			string text = b.smethod_6("FDM_EquationNames");
+			string text = b.GetCustomXml("FDM_EquationNames");
 			FromXml(this, text);
 		}
 
@@ -478,14 +478,14 @@ namespace FormulaMath.Math
 		public void Save()
 		{
 			Workbook b;
-			if (!Class165.smethod_0(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
+			if (!WorkbookServices.TryFindWorkbook(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
 			{
 				throw new Exception("Workbook not accessible");
 			}
 			bool saved = ((_Workbook)b).Saved;
-			b.smethod_5(new List<string> { "<Es" });
+			b.DeleteCustomXmlParts(new List<string> { "<Es" });
 			RemoveMissingNames(b);
-			b.smethod_4("FDM_EquationNames", ToXml(GetEquationNames()).OuterXml);
+			b.SetCustomXml("FDM_EquationNames", ToXml(GetEquationNames()).OuterXml);
 			if (saved)
 			{
 				((_Workbook)b).Saved = true;
@@ -511,11 +511,11 @@ namespace FormulaMath.Math
 		{
 			XmlDocument xmlDocument = new XmlDocument();
 			XmlElement xmlElement = xmlDocument.CreateElement("Es");
-			XmlElementHelper.smethod_1(xmlElement, "LastSaved", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+			XmlElementHelper.SetAttribute(xmlElement, "LastSaved", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 			xmlDocument.AppendChild(xmlElement);
 			foreach (string item in names)
 			{
-				XmlElementHelper.smethod_1(XmlElementHelper.smethod_0(xmlElement, "E"), "N", item);
+				XmlElementHelper.SetAttribute(XmlElementHelper.AppendElement(xmlElement, "E"), "N", item);
 			}
 			return xmlDocument;
 		}

@@ -450,7 +450,7 @@ namespace FormulaMath.Services
                     // The user is told before re-enabling begins, since the message box blocks
                     // until it is dismissed.
                     System.Windows.Forms.MessageBox.Show("It seems like the JalbeVex COM add-in is currently disabled. It will now be re-enabled automatically...", "JalbeVex is disabled", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
-                    AddInEnabler.smethod_0("JalbeVex", ExcelDnaHelper.Instance.ExcelVersion);
+                    AddInEnabler.EnableAddIn("JalbeVex", ExcelDnaHelper.Instance.ExcelVersion);
                     reEnabled = true;
                 }
                 catch
@@ -606,7 +606,7 @@ namespace FormulaMath.Services
 
             // Only the first window that matches is handled, and the break ends the loop right
             // after it.
-            foreach (Window window in WorkbookExtensions.smethod_12(targetWorkbook))
+            foreach (Window window in WorkbookExtensions.GetWindows(targetWorkbook))
             {
                 // What value means depends on the Excel version. On Excel 2010 it is compared with
                 // WindowNumber, and on every other version with the window's Hwnd.
@@ -790,7 +790,7 @@ namespace FormulaMath.Services
                 // A zero handle is returned when there is no application or active workbook, or
                 // when anything throws.
                 if (App != null && ActiveWorkbook != null)
-                    return WorkbookExtensions.smethod_10(ActiveWorkbook);
+                    return WorkbookExtensions.GetConservedWindowHandle(ActiveWorkbook);
                 else return IntPtr.Zero;
             }
             catch

@@ -11,7 +11,7 @@ namespace JalbeVex.CommonForExcelAddins
 	/// </summary>
 	internal static class AddInEnabler
 	{
-		public static void smethod_0(string addInName, ExcelVersions excelVersion)
+		public static void EnableAddIn(string addInName, ExcelVersions excelVersion)
 		{
 			string disabledItemsPath = $"Software\\Microsoft\\Office\\{(int)excelVersion}.0\\Excel\\Resiliency\\DisabledItems";
 			using (RegistryKey disabledItems = Registry.CurrentUser.OpenSubKey(disabledItemsPath, writable: true))

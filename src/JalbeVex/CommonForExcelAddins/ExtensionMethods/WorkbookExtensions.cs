@@ -26,12 +26,12 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
 			return workbook.Windows[1].Hwnd;
 		}
 
-		public static IntPtr smethod_10(this Workbook workbook)
+		public static IntPtr GetConservedWindowHandle(this Workbook workbook)
 		{
 			return new IntPtr(workbook.GetConservedWindowId());
 		}
 
-		public static IEnumerable<Window> smethod_12(this Workbook workbook)
+		public static IEnumerable<Window> GetWindows(this Workbook workbook)
 		{
 			return workbook.Windows.Cast<Window>();
 		}
@@ -58,7 +58,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
 		/// <summary>
 		/// Stores XML in the workbook as a custom XML part, found again by the name through a hidden defined name.
 		/// </summary>
-		public static void smethod_4(this Workbook workbook, string name, string xml)
+		public static void SetCustomXml(this Workbook workbook, string name, string xml)
 		{
 			Microsoft.Office.Core.CustomXMLPart part = workbook.CustomXMLParts.Add(xml);
 			workbook.Names.Add(name, "=\"" + part.Id + "\"", false);
@@ -67,7 +67,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
 		/// <summary>
 		/// Deletes the custom XML parts whose XML starts with one of the prefixes.
 		/// </summary>
-		public static void smethod_5(this Workbook workbook, List<string> prefixes)
+		public static void DeleteCustomXmlParts(this Workbook workbook, List<string> prefixes)
 		{
 			foreach (Microsoft.Office.Core.CustomXMLPart part in workbook.CustomXMLParts.Cast<Microsoft.Office.Core.CustomXMLPart>().ToList())
 			{
@@ -79,7 +79,7 @@ namespace JalbeVex.CommonForExcelAddins.ExtensionMethods
 		/// <summary>
 		/// The XML stored under the name, or null.
 		/// </summary>
-		public static string smethod_6(this Workbook workbook, string name)
+		public static string GetCustomXml(this Workbook workbook, string name)
 		{
 			Name definedName = workbook.Names.Cast<Name>().FirstOrDefault(n => n.Name == name);
 			string id = definedName?.RefersTo?.ToString().Trim('=', '"');

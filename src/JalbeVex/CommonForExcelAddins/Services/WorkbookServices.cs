@@ -4,12 +4,12 @@ using Microsoft.Office.Interop.Excel;
 
 namespace JalbeVex.CommonForExcelAddins.Services
 {
-	internal static class Class165
+	internal static class WorkbookServices
 	{
 		/// <summary>
 		/// Finds the open workbook with the id.
 		/// </summary>
-		public static bool smethod_0(Workbooks workbooks, string workbookId, out Workbook workbook)
+		public static bool TryFindWorkbook(Workbooks workbooks, string workbookId, out Workbook workbook)
 		{
 			foreach (Workbook candidate in workbooks)
 			{
@@ -29,12 +29,12 @@ namespace JalbeVex.CommonForExcelAddins.Services
 		/// <summary>
 		/// Appends a new child element.
 		/// </summary>
-		public static XmlElement smethod_0(XmlElement parent, string name)
+		public static XmlElement AppendElement(XmlElement parent, string name)
 		{
 			return (XmlElement)parent.AppendChild(parent.OwnerDocument.CreateElement(name));
 		}
 
-		public static void smethod_1(XmlElement element, string attribute, string value)
+		public static void SetAttribute(XmlElement element, string attribute, string value)
 		{
 			element.SetAttribute(attribute, value);
 		}
