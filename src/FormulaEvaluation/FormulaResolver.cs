@@ -338,8 +338,8 @@ namespace FormulaEvaluation
 										fullText.Append("}");
 										previewText.Append("}");
 										// ResultCache.Add throws on a duplicate key, so each key
-										// from Utility.smethod_28 has to be new.
-										long cacheKey = Utility.smethod_28();
+										// from Utility.NewKey has to be new.
+										long cacheKey = Utility.NewKey();
 										this.ResultCache.Add(cacheKey, fullText.ToString());
 										string displayText = string.Empty;
 										if (previewText.ToString().Contains("..."))
@@ -388,7 +388,7 @@ namespace FormulaEvaluation
 												joined += "; ";
 											}
 										}
-										long cacheKey = Utility.smethod_28();
+										long cacheKey = Utility.NewKey();
 										this.ResultCache.Add(cacheKey, joined);
 										string displayText = string.Empty;
 										if (joined.ToString().Contains("..."))
@@ -462,7 +462,7 @@ namespace FormulaEvaluation
 											index += 1L;
 										}
 										builder.Append("}");
-										long cacheKey = Utility.smethod_28();
+										long cacheKey = Utility.NewKey();
 										this.ResultCache.Add(cacheKey, builder.ToString());
 										CellOutcomes.CellResult cellResult = new CellOutcomes.CellResult(string.Format("[{0} items] {{{1}, {2}, {3}...{4}}}", new object[]
 										{

@@ -7,7 +7,7 @@ namespace JalbeVex.Common
 		/// <summary>
 		/// True on Windows 7 and earlier, where a layered window cannot be the child of another window.
 		/// </summary>
-		public static bool smethod_31()
+		public static bool IsWindows7OrEarlier()
 		{
 			return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version < new Version(6, 2);
 		}

@@ -90,7 +90,7 @@ namespace JalbeVex.Common
 		/// <summary>
 		/// A new key, different from every key handed out before in this session.
 		/// </summary>
-		public static long smethod_28()
+		public static long NewKey()
 		{
 			return Interlocked.Increment(ref lastKey);
 		}

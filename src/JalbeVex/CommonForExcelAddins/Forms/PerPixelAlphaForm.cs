@@ -73,7 +73,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			{
 				return;
 			}
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				return;
 			}
@@ -94,7 +94,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		/// </summary>
 		public PerPixelAlphaForm(IntPtr handleOfWindowToAttachTo, string name, bool isFullyClickThrough = true)
 		{
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				InitializeComponent();
 			}
@@ -175,25 +175,25 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 					return;
 				}
 				IntPtr monitorHandle = IntPtr.Zero;
-				float num2 = ScreenUtility.smethod_3(attachedWindowHandle, ScreenUtility.GClass3.GEnum0.const_2, out monitorHandle);
-				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.list_0
-										   where info.intptr_0 == monitorHandle
+				float num2 = ScreenUtility.GetMonitorScale(attachedWindowHandle, ScreenUtility.NativeMethods.MonitorDpiType.RawDpi, out monitorHandle);
+				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.Monitors
+										   where info.Handle == monitorHandle
 										   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
-				// On a miss, ScreenUtility.smethod_0 runs and the lookup is tried once more. A
+				// On a miss, ScreenUtility.RefreshMonitors runs and the lookup is tried once more. A
 				// second miss leaves monitorInfo null, and the next dereference ends the refresh
 				// through the catch.
 				if (monitorInfo == null)
 				{
-					ScreenUtility.smethod_0();
-					monitorInfo = (from info in ScreenUtility.list_0
-								   where info.intptr_0 == monitorHandle
+					ScreenUtility.RefreshMonitors();
+					monitorInfo = (from info in ScreenUtility.Monitors
+								   where info.Handle == monitorHandle
 								   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
 				}
-				// Single throws unless exactly one entry in list_0 has bool_0 set.
-				ScreenUtility.MonitorInfo monitorInfo2 = (from info in ScreenUtility.list_0
-																  where info.bool_0
+				// Single throws unless exactly one entry in Monitors has IsPrimary set.
+				ScreenUtility.MonitorInfo monitorInfo2 = (from info in ScreenUtility.Monitors
+																  where info.IsPrimary
 																  select info).Single<ScreenUtility.MonitorInfo>();
-				bool isPrimary = monitorInfo.intptr_0 == ScreenUtility.intptr_0;
+				bool isPrimary = monitorInfo.Handle == ScreenUtility.PrimaryMonitor;
 				// Runs only on the first refresh. On a non-primary monitor the host is hidden and
 				// moved to 0,0 at its own size without repainting.
 				if (!this.isPositioned)
@@ -251,7 +251,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							// GetHbitmap copies the bitmap.
 							if (this.drawHandler != null)
 							{
-								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, num2, monitorInfo.intptr_0);
+								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, num2, monitorInfo.Handle);
 							}
 						}
 						finally
@@ -279,12 +279,12 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								// When the primary's factor is 1, the current monitor's factor is
 								// used. Example: top 200 with factor 1.5 gives Y = 200 * (1 - 1.5)
 								// = -100.
-								double optimalWidth = Math.Min((double)monitorInfo.method_2(), (double)monitorInfo2.method_2());
-								if (monitorInfo2.method_2() == 1) optimalWidth = monitorInfo.method_2();
+								double optimalWidth = Math.Min((double)monitorInfo.GetScaleY(), (double)monitorInfo2.GetScaleY());
+								if (monitorInfo2.GetScaleY() == 1) optimalWidth = monitorInfo.GetScaleY();
 								position.Y = (int)(targetRect.int_1 * (1 - optimalWidth));
 
-								double optimalHeight = Math.Min((double)monitorInfo.method_0(), (double)monitorInfo2.method_0());
-								if (monitorInfo2.method_0() == 1) optimalHeight = monitorInfo.method_0();
+								double optimalHeight = Math.Min((double)monitorInfo.GetScaleX(), (double)monitorInfo2.GetScaleX());
+								if (monitorInfo2.GetScaleX() == 1) optimalHeight = monitorInfo.GetScaleX();
 								position.X = (int)(targetRect.int_0 * (1 - optimalHeight));
 
 								// For factors above 1, X is taken from the offset inside the
@@ -292,8 +292,8 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								// 180 * -0.25 = -45.
 								if (optimalHeight > 1)
 								{
-									int s = targetRect.int_0 - monitorInfo.rectangle_0.X;
-									s = (int)(s * (1 - (double)monitorInfo.method_0()));
+									int s = targetRect.int_0 - monitorInfo.Bounds.X;
+									s = (int)(s * (1 - (double)monitorInfo.GetScaleX()));
 									position.X = s;
 								}
 							}
@@ -405,7 +405,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		{
 			// Sizes the form like RefreshLayeredWindow does, minus the same two rects, and places
 			// it at the attached window's top-left corner.
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				NativeWindowMethods.WindowRect relativeToRectangle;
 				NativeWindowMethods.smethod_1(ServiceLocator.GetHost().GetDesktopHwnd(), out relativeToRectangle);
