@@ -100,7 +100,7 @@ namespace ClipboardTools
 		/// </summary>
 		public static string GetRangeText(Range sourceRange, Token token, MathViewRangeStyles rangeStyle, MathViewRangeStyles? fallbackStyle, string activeSheetName, DecimalPlaceRules decimalPlaceRules, Dictionary<string, string> nameMap, bool convertToEquation, bool useSubscripts = true)
 		{
-			string input = token.class4_0.Value.Trim();
+			string input = token.tokenPiece.Value.Trim();
 			string rangeSheetName;
 			string r1c1Address;
 			string fullAddress;
@@ -110,7 +110,7 @@ namespace ClipboardTools
 			Range range = null;
 			// A parsed reference is read from the token text alone. Otherwise the live Excel range
 			// is fetched and read.
-			if (token.class4_0.bool_1)
+			if (token.tokenPiece.IsExternal)
 			{
 				ExcelWorksheetFunctions.ExcelRangeReference reference = new ExcelWorksheetFunctions.ExcelRangeReference(input);
 				rangeSheetName = reference.SheetName;
@@ -145,7 +145,7 @@ namespace ClipboardTools
 			{
 				string mappedName;
 				string name = string.Empty;
-				if (token.class4_0.bool_1)
+				if (token.tokenPiece.IsExternal)
 				{
 					name = fullAddress;
 				}
@@ -189,7 +189,7 @@ namespace ClipboardTools
 			}
 			case MathViewRangeStyles.Value:
 			{
-				if (token.class4_0.bool_1)
+				if (token.tokenPiece.IsExternal)
 				{
 					result = cellText;
 					break;
@@ -245,7 +245,7 @@ namespace ClipboardTools
 				// comes from the fallback or the address.
 				if ((rangeStyle == MathViewRangeStyles.CellToLeft || rangeStyle == MathViewRangeStyles.CellToLeftAllowFormulas) ? column > 1 : row > 1)
 				{
-					if (token.class4_0.bool_1)
+					if (token.tokenPiece.IsExternal)
 					{
 						string neighbourAddress = string.Empty;
 						// The neighbour is built in R1C1 form on the same sheet prefix. For

@@ -297,7 +297,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		{
 			// Keys must be unique across the whole tree. Dictionary.Add throws on a duplicate key,
 			// which would abort construction.
-			tokens.Add(token.string_1, token);
+			tokens.Add(token.tokenKey, token);
 			for (int i = 0; i < token.ListOfToken.Count; i++)
 			{
 				AddToken(token.ListOfToken[i]);
@@ -306,9 +306,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
 		private static bool IsFunctionToken(KeyValuePair<string, JalbeVex.Common.Parsers.FormulaParser.Token> pair)
 		{
-			if (pair.Value.class4_0 != null)
+			if (pair.Value.tokenPiece != null)
 			{
-				return pair.Value.class4_0.method_2() == FormulaTokenKind.const_12;
+				return pair.Value.tokenPiece.GetKind() == FormulaTokenKind.KnownFunction;
 			}
 			return false;
 		}
@@ -317,9 +317,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		{
 			// Only operand tokens whose kind is const_7 count, so functions and other operands are
 			// excluded.
-			if (pair.Value.class4_0 != null && pair.Value.class4_0.Type == JalbeVex.Common.Parsers.FormulaParser.ExcelFormulaTokenType.Operand)
+			if (pair.Value.tokenPiece != null && pair.Value.tokenPiece.Type == JalbeVex.Common.Parsers.FormulaParser.ExcelFormulaTokenType.Operand)
 			{
-				return pair.Value.class4_0.method_2() == FormulaTokenKind.Range;
+				return pair.Value.tokenPiece.GetKind() == FormulaTokenKind.Range;
 			}
 			return false;
 		}

@@ -56,11 +56,11 @@ namespace FormulaMath.Utilities
                 for (int i = formulaLink.GetReferenceTokens().Count - 1; i >= 0; i--)
                 {
                     EquationPart item = formulaLink.GetReferenceTokens()[i];
-                    if (item.token_0.class4_0.method_2() == FormulaTokenKind.Range)
+                    if (item.token_0.tokenPiece.GetKind() == FormulaTokenKind.Range)
                     {
                         // The token value is evaluated on the formula cell's own sheet, so a
                         // reference that names another sheet is read from that sheet.
-                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.token_0.class4_0.Value);
+                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.token_0.tokenPiece.Value);
                         object itemValue = item1.Offset[0, 1].Value;
                         // A precedent with no unit yields an empty string rather than null, so the
                         // splice below inserts nothing for it.
@@ -172,7 +172,7 @@ namespace FormulaMath.Utilities
             GraphProcessor graphProcessor = new GraphProcessor(ServiceLocator.GetHost(), ref str2, ref num, ServiceLocator.GetHost().GetSheetNames(), cell, date0, date1, false, null);
             graphProcessor.Parse(false, true);
             List<EquationPart> generalTokens = graphProcessor.Parts;
-            formulaLink0.SetFunctionTokens(graphProcessor.list_1);
+            formulaLink0.SetFunctionTokens(graphProcessor.FunctionCalls);
             foreach (EquationPart part in generalTokens)
             {
                 bool flag;

@@ -9,7 +9,7 @@ using Microsoft.Office.Interop.Excel;
 namespace JalbeVex.Common.Parsers
 {
 	/// <summary>
-	/// The token model of a parsed Excel formula. GraphProcessor lexes the text into Class4 pieces
+	/// The token model of a parsed Excel formula. GraphProcessor lexes the text into FormulaPieces
 	/// and builds the Token tree from them.
 	/// </summary>
 	public static class FormulaParser
@@ -29,17 +29,17 @@ namespace JalbeVex.Common.Parsers
 		}
 
 		/// <summary>
-		/// One lexed piece of the formula text [Start, End). A function name has kind const_12
-		/// when it is one of the known worksheet functions. bool_1 marks a reference into another
+		/// One lexed piece of the formula text [Start, End). A function name has kind KnownFunction
+		/// when it is one of the known worksheet functions. IsExternal marks a reference into another
 		/// workbook (or a 3-D reference): it must be read from its text, not through a live Range.
 		/// </summary>
-		public sealed class Class4
+		public sealed class FormulaPiece
 		{
 			public readonly ExcelFormulaTokenType Type;
 
 			public readonly string Value;
 
-			public readonly bool bool_1;
+			public readonly bool IsExternal;
 
 			internal readonly int Start;
 
@@ -47,17 +47,17 @@ namespace JalbeVex.Common.Parsers
 
 			private readonly FormulaTokenKind kind;
 
-			internal Class4(ExcelFormulaTokenType type, FormulaTokenKind kind, string value, int start, int end, bool external)
+			internal FormulaPiece(ExcelFormulaTokenType type, FormulaTokenKind kind, string value, int start, int end, bool external)
 			{
 				Type = type;
 				this.kind = kind;
 				Value = value;
 				Start = start;
 				End = end;
-				bool_1 = external;
+				IsExternal = external;
 			}
 
-			public FormulaTokenKind method_2()
+			public FormulaTokenKind GetKind()
 			{
 				return kind;
 			}
@@ -82,9 +82,9 @@ namespace JalbeVex.Common.Parsers
 
 			public List<Token> ListOfToken = new List<Token>();
 
-			public Class4 class4_0;
+			public FormulaPiece tokenPiece;
 
-			public string string_1;
+			public string tokenKey;
 
 			internal Token owner;
 

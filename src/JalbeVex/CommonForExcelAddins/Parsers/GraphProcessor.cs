@@ -10,7 +10,7 @@ using static JalbeVex.Common.Parsers.FormulaParser;
 namespace JalbeVex.CommonForExcelAddins.Parsers
 {
 	/// <summary>
-	/// Token sub-types, in the order of the common Excel formula token model; const_12 marks the
+	/// Token sub-types, in the order of the common Excel formula token model; KnownFunction marks the
 	/// name of a known worksheet function.
 	/// </summary>
 	public enum FormulaTokenKind
@@ -27,7 +27,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		Concatenation,
 		Intersection,
 		Union,
-		const_12
+		KnownFunction
 	}
 
 	/// <summary>
@@ -37,7 +37,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 	/// grouped ("-A1^2" is (-A1)^2 in Excel) and an intersection (space) operator holds its two
 	/// operands. Parse records one EquationPart per reference in Parts: cell references, defined
 	/// names (from <c>defaults</c>, the workbook's lower-case names) and structured references;
-	/// and in list_1 the calls of the known worksheet functions (<c>functions</c>, lower case).
+	/// and in FunctionCalls the calls of the known worksheet functions (<c>functions</c>, lower case).
 	/// </summary>
 	public sealed class GraphProcessor
 	{
@@ -65,7 +65,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
 		private readonly HashSet<string> functions;
 
-		private readonly List<Class4> pieces = new List<Class4>();
+		private readonly List<FormulaPiece> pieces = new List<FormulaPiece>();
 
 		private int next;
 
@@ -73,7 +73,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
 		public List<EquationPart> Parts = new List<EquationPart>();
 
-		public List<FunctionToken> list_1 = new List<FunctionToken>();
+		public List<FunctionToken> FunctionCalls = new List<FunctionToken>();
 
 		/// <summary>
 		/// The formula is read from <paramref name="position"/>, which is moved past a leading
@@ -97,14 +97,14 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		}
 
 		/// <summary>
-		/// Builds the tree (the root token has no tokenType) and fills Parts and list_1. Throws on
+		/// Builds the tree (the root token has no tokenType) and fills Parts and FunctionCalls. Throws on
 		/// text that is no formula. Every caller passes (false, true); the flags change nothing.
 		/// </summary>
 		public Token Parse(bool flag, bool flag2)
 		{
 			Lex();
 			Parts = new List<EquationPart>();
-			list_1 = new List<FunctionToken>();
+			FunctionCalls = new List<FunctionToken>();
 			next = 0;
 			keys = 0;
 			Token root = new Token { tokenLeft = start, tokenRight = formula.Length };
@@ -126,8 +126,8 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			{
 				int s = p;
 				char c = formula[p];
-				Class4 last = pieces.LastOrDefault();
-				bool afterOperand = last != null && (last.Type == ExcelFormulaTokenType.Operand || last.Type == ExcelFormulaTokenType.OperatorPostfix || last.method_2() == FormulaTokenKind.Stop);
+				FormulaPiece last = pieces.LastOrDefault();
+				bool afterOperand = last != null && (last.Type == ExcelFormulaTokenType.Operand || last.Type == ExcelFormulaTokenType.OperatorPostfix || last.GetKind() == FormulaTokenKind.Stop);
 				Match m;
 				if (char.IsWhiteSpace(c))
 				{
@@ -165,7 +165,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 					if (p < formula.Length && formula[p] == '(')
 					{
 						inFunction.Push(true);
-						Add(ExcelFormulaTokenType.Function, functions.Contains(m.Value.ToLower()) ? FormulaTokenKind.const_12 : FormulaTokenKind.Start, s, p);
+						Add(ExcelFormulaTokenType.Function, functions.Contains(m.Value.ToLower()) ? FormulaTokenKind.KnownFunction : FormulaTokenKind.Start, s, p);
 						Add(ExcelFormulaTokenType.FunctionOpenBracket, FormulaTokenKind.Start, p, ++p);
 					}
 					else if (p < formula.Length && formula[p] == '[' && m.Groups["name"].Success)
@@ -182,7 +182,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 						string sheetName = sheet.TrimEnd('!');
 						sheetName = sheetName.StartsWith("'") ? sheetName.Substring(1, sheetName.Length - 2).Replace("''", "'") : sheetName;
 						bool external = sheet != "" && (sheet.Contains("[") || !sheetNames.Contains(sheetName, StringComparer.OrdinalIgnoreCase));
-						pieces.Add(new Class4(ExcelFormulaTokenType.Operand, reference ? FormulaTokenKind.Range : FormulaTokenKind.Nothing, m.Value, s, p, external));
+						pieces.Add(new FormulaPiece(ExcelFormulaTokenType.Operand, reference ? FormulaTokenKind.Range : FormulaTokenKind.Nothing, m.Value, s, p, external));
 					}
 				}
 				else if ((m = Number.Match(formula, p)).Success)
@@ -219,7 +219,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
 		private void Add(ExcelFormulaTokenType type, FormulaTokenKind kind, int s, int e)
 		{
-			pieces.Add(new Class4(type, kind, formula.Substring(s, e - s), s, e, false));
+			pieces.Add(new FormulaPiece(type, kind, formula.Substring(s, e - s), s, e, false));
 		}
 
 		/// <summary>
@@ -253,7 +253,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		/// </summary>
 		private void Fill(Token owner)
 		{
-			while (next < pieces.Count && pieces[next].Type != ExcelFormulaTokenType.Argument && (pieces[next].method_2() != FormulaTokenKind.Stop || pieces[next].Type == ExcelFormulaTokenType.DataTable))
+			while (next < pieces.Count && pieces[next].Type != ExcelFormulaTokenType.Argument && (pieces[next].GetKind() != FormulaTokenKind.Stop || pieces[next].Type == ExcelFormulaTokenType.DataTable))
 			{
 				Token token = Node(pieces[next++]);
 				owner.ListOfToken.Add(token);
@@ -293,15 +293,15 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			Regroup(owner.ListOfToken);
 		}
 
-		private Token Node(Class4 piece)
+		private Token Node(FormulaPiece piece)
 		{
-			Token token = piece.Type == ExcelFormulaTokenType.Function && piece.method_2() != FormulaTokenKind.Stop ? new FunctionToken() : new Token();
+			Token token = piece.Type == ExcelFormulaTokenType.Function && piece.GetKind() != FormulaTokenKind.Stop ? new FunctionToken() : new Token();
 			token.tokenType = piece.Type;
-			token.tokenSubType = piece.method_2() == FormulaTokenKind.const_12 ? FormulaTokenKind.Start : piece.method_2();
+			token.tokenSubType = piece.GetKind() == FormulaTokenKind.KnownFunction ? FormulaTokenKind.Start : piece.GetKind();
 			token.tokenOriginalValue = piece.Value;
 			token.tokenLeft = piece.Start;
 			token.tokenRight = piece.End;
-			token.class4_0 = piece;
+			token.tokenPiece = piece;
 			token.cell = piece.Type == ExcelFormulaTokenType.DataTable ? cell : null;
 			return token;
 		}
@@ -347,7 +347,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 		/// </summary>
 		private void Finish(Token token)
 		{
-			token.string_1 = (keys++).ToString();
+			token.tokenKey = (keys++).ToString();
 			if (token.tokenType == ExcelFormulaTokenType.Operand && token.tokenSubType == FormulaTokenKind.Range)
 			{
 				Parts.Add(new EquationPart(EquationPart.Enum6.green, token.tokenOriginalValue, token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
@@ -356,9 +356,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			{
 				Parts.Add(new EquationPart(EquationPart.Enum6.green, token.GetCellReference(), token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
 			}
-			else if (token is FunctionToken function && token.class4_0.method_2() == FormulaTokenKind.const_12)
+			else if (token is FunctionToken function && token.tokenPiece.GetKind() == FormulaTokenKind.KnownFunction)
 			{
-				list_1.Add(function);
+				FunctionCalls.Add(function);
 			}
 			foreach (Token child in token.ListOfToken)
 			{
