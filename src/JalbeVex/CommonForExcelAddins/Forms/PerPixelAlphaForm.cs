@@ -37,7 +37,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		private LayerDrawHandler drawHandler;
 		private Button button1;
 		private string name;
-		public static int GwlExStyle;
+		public static int GwlStyle;
 		public static int WsChild;
 		private bool isAttached;
 		private bool isPositioned;
@@ -62,7 +62,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		{
 			// In the Win32 headers -16 is GWL_STYLE and 0x40000000 is WS_CHILD; AttachToParent ORs
 			// them to make the form a child window.
-			PerPixelAlphaForm.GwlExStyle = -16;
+			PerPixelAlphaForm.GwlStyle = -16;
 			PerPixelAlphaForm.WsChild = 1073741824;
 		}
 		private void AttachToParent(IntPtr parentHandle)
@@ -80,7 +80,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			this.isAttached = true;
 			base.SetBounds(0, 0, 0, 0, BoundsSpecified.Location);
 			IntPtr handle = base.Handle;
-			PerPixelAlphaForm.SetWindowLong(handle, PerPixelAlphaForm.GwlExStyle, PerPixelAlphaForm.GetWindowLong(handle, PerPixelAlphaForm.GwlExStyle) | PerPixelAlphaForm.WsChild);
+			PerPixelAlphaForm.SetWindowLong(handle, PerPixelAlphaForm.GwlStyle, PerPixelAlphaForm.GetWindowLong(handle, PerPixelAlphaForm.GwlStyle) | PerPixelAlphaForm.WsChild);
 			PerPixelAlphaForm.SetParent(handle, parentHandle);
 		}
 
@@ -164,7 +164,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			NativeWindowMethods.WindowRect hostRect = default(NativeWindowMethods.WindowRect);
 			try
 			{
-				int num = 255;
+				int constantAlpha = 255;
 				// Nothing is drawn while the host has ScreenUpdating or EnableEvents turned off.
 				if (!ServiceLocator.GetHost().ScreenUpdating)
 				{
@@ -175,7 +175,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 					return;
 				}
 				IntPtr monitorHandle = IntPtr.Zero;
-				float num2 = ScreenUtility.GetMonitorScale(attachedWindowHandle, ScreenUtility.NativeMethods.MonitorDpiType.RawDpi, out monitorHandle);
+				float scale = ScreenUtility.GetMonitorScale(attachedWindowHandle, ScreenUtility.NativeMethods.MonitorDpiType.RawDpi, out monitorHandle);
 				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.Monitors
 										   where info.Handle == monitorHandle
 										   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
@@ -190,7 +190,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
 				}
 				// Single throws unless exactly one entry in Monitors has IsPrimary set.
-				ScreenUtility.MonitorInfo monitorInfo2 = (from info in ScreenUtility.Monitors
+				ScreenUtility.MonitorInfo primaryMonitorInfo = (from info in ScreenUtility.Monitors
 																  where info.IsPrimary
 																  select info).Single<ScreenUtility.MonitorInfo>();
 				bool isPrimary = monitorInfo.Handle == ScreenUtility.PrimaryMonitor;
@@ -208,39 +208,39 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 0);
 
 						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().GetHwndSafe(), ref hostRect);
-						int num5 = hostRect.int_2 - hostRect.int_0;
-						int num6 = hostRect.int_3 - hostRect.int_1;
+						int hostWidth = hostRect.int_2 - hostRect.int_0;
+						int hostHeight = hostRect.int_3 - hostRect.int_1;
 
-						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, num5, num6, false);
+						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, hostWidth, hostHeight, false);
 
 					}
 					this.isPositioned = true;
 				}
 				NativeWindowMethods.WindowRect targetRect;
 				NativeWindowMethods.smethod_1(this.attachedWindowHandle, out targetRect);
-				int num4 = targetRect.int_2 - targetRect.int_0;
-				int num7 = targetRect.int_3 - targetRect.int_1;
+				int width = targetRect.int_2 - targetRect.int_0;
+				int height = targetRect.int_3 - targetRect.int_1;
 
-				NativeWindowMethods.WindowRect struct9 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out struct9);
-				NativeWindowMethods.WindowRect struct10 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
+				NativeWindowMethods.WindowRect verticalScrollbarRect = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out verticalScrollbarRect);
+				NativeWindowMethods.WindowRect horizontalScrollbarRect = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out horizontalScrollbarRect);
 
 				// Example: a 1000x600 target with a 17 px-wide first rect and a 17 px-high second
 				// rect gives a 983x583 layer. A non-positive result skips drawing.
-				long num8 = Math.Abs(struct9.int_2 - struct9.int_0);
-				long num9 = Math.Abs(struct10.int_3 - struct10.int_1);
+				long scrollbarWidth = Math.Abs(verticalScrollbarRect.int_2 - verticalScrollbarRect.int_0);
+				long scrollbarHeight = Math.Abs(horizontalScrollbarRect.int_3 - horizontalScrollbarRect.int_1);
 
-				num4 = (int)(num4 - num8);
-				num7 = (int)(num7 - num9);
-				if ((num4) > 0 && (num7 ) > 0)
+				width = (int)(width - scrollbarWidth);
+				height = (int)(height - scrollbarHeight);
+				if (width > 0 && height > 0)
 				{
 					// Only the height is scaled off the primary monitor: 583 * 1.25 = 728.75,
 					// truncated to 728.
-					if (!isPrimary) num7 = (int)(num7 * num2);
-					this.Width = num4;
-					this.Height = num7;
-					using (Bitmap bitmap = new Bitmap(num4, num7))
+					if (!isPrimary) height = (int)(height * scale);
+					this.Width = width;
+					this.Height = height;
+					using (Bitmap bitmap = new Bitmap(width, height))
 					{
 						Graphics graphics = Graphics.FromImage(bitmap);
 						try
@@ -251,7 +251,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							// GetHbitmap copies the bitmap.
 							if (this.drawHandler != null)
 							{
-								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, num2, monitorInfo.Handle);
+								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, scale, monitorInfo.Handle);
 							}
 						}
 						finally
@@ -262,15 +262,15 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							}
 						}
 						IntPtr dc = LayeredWindowNative.GetDC(IntPtr.Zero);
-						IntPtr intptr2 = LayeredWindowNative.CreateCompatibleDC(dc);
+						IntPtr memoryDc = LayeredWindowNative.CreateCompatibleDC(dc);
 						IntPtr hbitmap = IntPtr.Zero;
-						IntPtr zero = IntPtr.Zero;
+						IntPtr previousObject = IntPtr.Zero;
 						try
 						{
 							// A 32bpp HBITMAP keeps the per-pixel alpha that UpdateLayeredWindow
 							// blends with.
 							hbitmap = bitmap.GetHbitmap(Color.FromArgb(0));
-							zero = LayeredWindowNative.SelectObject(intptr2, hbitmap);
+							previousObject = LayeredWindowNative.SelectObject(memoryDc, hbitmap);
 							LayeredWindowNative.NativeSize size = new LayeredWindowNative.NativeSize(bitmap.Width, bitmap.Height);
 							LayeredWindowNative.NativePoint position = new LayeredWindowNative.NativePoint(0, 0);
 
@@ -279,29 +279,29 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								// When the primary's factor is 1, the current monitor's factor is
 								// used. Example: top 200 with factor 1.5 gives Y = 200 * (1 - 1.5)
 								// = -100.
-								double optimalWidth = Math.Min((double)monitorInfo.GetScaleY(), (double)monitorInfo2.GetScaleY());
-								if (monitorInfo2.GetScaleY() == 1) optimalWidth = monitorInfo.GetScaleY();
-								position.Y = (int)(targetRect.int_1 * (1 - optimalWidth));
+								double scaleY = Math.Min((double)monitorInfo.GetScaleY(), (double)primaryMonitorInfo.GetScaleY());
+								if (primaryMonitorInfo.GetScaleY() == 1) scaleY = monitorInfo.GetScaleY();
+								position.Y = (int)(targetRect.int_1 * (1 - scaleY));
 
-								double optimalHeight = Math.Min((double)monitorInfo.GetScaleX(), (double)monitorInfo2.GetScaleX());
-								if (monitorInfo2.GetScaleX() == 1) optimalHeight = monitorInfo.GetScaleX();
-								position.X = (int)(targetRect.int_0 * (1 - optimalHeight));
+								double scaleX = Math.Min((double)monitorInfo.GetScaleX(), (double)primaryMonitorInfo.GetScaleX());
+								if (primaryMonitorInfo.GetScaleX() == 1) scaleX = monitorInfo.GetScaleX();
+								position.X = (int)(targetRect.int_0 * (1 - scaleX));
 
 								// For factors above 1, X is taken from the offset inside the
 								// monitor. Example: left 2100, monitor X 1920, factor 1.25 gives
 								// 180 * -0.25 = -45.
-								if (optimalHeight > 1)
+								if (scaleX > 1)
 								{
-									int s = targetRect.int_0 - monitorInfo.Bounds.X;
-									s = (int)(s * (1 - (double)monitorInfo.GetScaleX()));
-									position.X = s;
+									int offsetX = targetRect.int_0 - monitorInfo.Bounds.X;
+									offsetX = (int)(offsetX * (1 - (double)monitorInfo.GetScaleX()));
+									position.X = offsetX;
 								}
 							}
 
 							LayeredWindowNative.BlendFunction blend = default(LayeredWindowNative.BlendFunction);
 							// 255 applies the bitmap's own alpha unchanged. AlphaFormat 1 is
 							// AC_SRC_ALPHA, and the final argument 2 is ULW_ALPHA.
-							blend.SourceConstantAlpha = (byte)num;
+							blend.SourceConstantAlpha = (byte)constantAlpha;
 							blend.AlphaFormat = 1;
 
 							// Called on every refresh but acts only once, before the first
@@ -310,7 +310,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 
 							LayeredWindowNative.NativePoint sourcePoint = new LayeredWindowNative.NativePoint(0,0);
 
-							LayeredWindowNative.UpdateLayeredWindow(Handle, dc, ref position, ref size, intptr2, ref sourcePoint, 0, ref blend, 2);
+							LayeredWindowNative.UpdateLayeredWindow(Handle, dc, ref position, ref size, memoryDc, ref sourcePoint, 0, ref blend, 2);
 						}
 						finally
 						{
@@ -319,10 +319,10 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							{
 								// The previous object is selected back first, because GDI does not
 								// delete a bitmap that is still selected into a DC.
-								LayeredWindowNative.SelectObject(intptr2, zero);
+								LayeredWindowNative.SelectObject(memoryDc, previousObject);
 								LayeredWindowNative.DeleteObject(hbitmap);
 							}
-							LayeredWindowNative.DeleteDC(intptr2);
+							LayeredWindowNative.DeleteDC(memoryDc);
 						}
 					}
 				}
@@ -335,9 +335,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				if (hostMoved)
 				{
 					// Puts the host back at its saved rectangle, this time with a repaint.
-					int num10 = hostRect.int_2 - hostRect.int_0;
-					int num11 = hostRect.int_3 - hostRect.int_1;
-					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, num10, num11, true);
+					int hostWidth = hostRect.int_2 - hostRect.int_0;
+					int hostHeight = hostRect.int_3 - hostRect.int_1;
+					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.int_0, hostRect.int_1, hostWidth, hostHeight, true);
 					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
 					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 1);
 					MathViewInterop.EquationConverter.ResumeRedraw(ServiceLocator.GetHost().GetHwndSafe());
@@ -416,13 +416,13 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				int width = fixedWindowRectangle.int_2 - fixedWindowRectangle.int_0;
 				int height = fixedWindowRectangle.int_3 - fixedWindowRectangle.int_1;
 
-				NativeWindowMethods.WindowRect tracker;
-				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out tracker);
-				NativeWindowMethods.WindowRect struct10;
-				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
+				NativeWindowMethods.WindowRect verticalScrollbarRect;
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out verticalScrollbarRect);
+				NativeWindowMethods.WindowRect horizontalScrollbarRect;
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out horizontalScrollbarRect);
 
-				width -= (tracker.int_2 - tracker.int_0);
-				height -= (struct10.int_3 - struct10.int_1);
+				width -= (verticalScrollbarRect.int_2 - verticalScrollbarRect.int_0);
+				height -= (horizontalScrollbarRect.int_3 - horizontalScrollbarRect.int_1);
 
 				Width = width;
 				Height = height;
