@@ -219,7 +219,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 var tokenDenominator = tokenInOneOfThreeEquations
                                         .FindParent()
                                         .FindParent()
-                                        .ListOfToken[1 + 1];
+                                        .ListOfToken[2];
 
                 var currentString = OutputBuilder.ToString();
                 OutputBuilder.Clear();
@@ -289,7 +289,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 var tokenIndex = tokenInOneOfThreeEquations
                             .FindParent()
                             .FindParent()
-                            .ListOfToken[1 + 1];
+                            .ListOfToken[2];
 
                 bool isSquareRoot = tokenIndex.tokenType == ExcelFormulaTokenType.Operand
                     && tokenIndex.ListOfToken.Count == 0
@@ -919,7 +919,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                             // name.
                             if (topRow < dataBodyRow)
                             {
-                                currentValue = RangeExtensions.GetTextWithSubscripts(((Worksheet)range.Worksheet).Cells[topRow, column] as Range, false);
+                                currentValue = RangeExtensions.GetTextWithSubscripts(range.Worksheet.Cells[topRow, column] as Range, false);
                                 headerCellFoundInTable = true;
                             }
                         }

@@ -76,7 +76,7 @@ public sealed class ShortcutUtility : DisposableEx
 					string current = enumerator.Current;
 					try
 					{
-						((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).OnKey(current, filter.key.ToString());
+						ServiceLocator.GetHost().App.OnKey(current, filter.key.ToString());
 					}
 					catch
 					{
@@ -101,9 +101,9 @@ public sealed class ShortcutUtility : DisposableEx
 		char c = Enumerable.Last<char>(shortcut);
 		if (char.IsNumber(c))
 		{
-			int num = int.Parse(c.ToString());
-			int num2 = 96 + num;
-			return shortcut.Substring(0, shortcut.Length - 1) + string.Format("{{{0}}}", num2);
+			int digit = int.Parse(c.ToString());
+			int keyCode = (int)Keys.NumPad0 + digit;
+			return shortcut.Substring(0, shortcut.Length - 1) + string.Format("{{{0}}}", keyCode);
 		}
 		return null;
 	}
@@ -118,7 +118,7 @@ public sealed class ShortcutUtility : DisposableEx
 		{
 			foreach (string current2 in current.GetKeys())
 			{
-				((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).OnKey(current2, System.Type.Missing);
+				ServiceLocator.GetHost().App.OnKey(current2, System.Type.Missing);
 			}
 			// The list is emptied in memory only; unlike SetKeys, this does not rewrite the saved
 			// setting.
@@ -136,7 +136,7 @@ public sealed class ShortcutUtility : DisposableEx
 		{
 			try
 			{
-				((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).OnKey(current, System.Type.Missing);
+				ServiceLocator.GetHost().App.OnKey(current, System.Type.Missing);
 			}
 			catch
 			{

@@ -446,7 +446,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
             // enumeration order.
             if (rowNodes.Count == 0 && scope == StyleHelper.ScopeNames.Selection && styles.Count == 1)
             {
-                Microsoft.Office.Interop.Excel.Range selection = ((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).Selection as Microsoft.Office.Interop.Excel.Range;
+                Microsoft.Office.Interop.Excel.Range selection = ServiceLocator.GetHost().App.Selection as Microsoft.Office.Interop.Excel.Range;
                 if (selection != null)
                 {
                     if (skipDataCells)

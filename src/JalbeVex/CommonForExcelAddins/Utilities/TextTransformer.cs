@@ -14,7 +14,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
 {
     public static class TextTransformer
     {
-        private static readonly Regex MyRegex = new Regex(@"[^\W\d]((?!_)\w|[-']{1,2}(?=\w))*");
+        private static readonly Regex WordRegex = new Regex(@"[^\W\d]((?!_)\w|[-']{1,2}(?=\w))*");
 
         public enum TextConversionTypes
         {
@@ -34,7 +34,7 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
 
         private static MatchCollection GetGreekWords(string input)
         {
-            return MyRegex.Matches(input);
+            return WordRegex.Matches(input);
         }
 
         public static void ConvertCellText(bool convertWordsToGreek, bool convertSubscripts, string parens)
@@ -58,8 +58,8 @@ namespace JalbeVex.CommonForExcelAddins.Utilities
             ServiceLocator.GetHost().ScreenUpdating_And_NoSetCursor = false;
             foreach (Range cell in selectedRange.Cells)
             {
-                // Cells whose formula kind is zero are left alone.
-                if ((int)RangeExtensions.GetFormulaKind(cell) == 0) continue;
+                // Formula cells are left alone.
+                if (RangeExtensions.GetFormulaKind(cell) == RangeExtensions.FormulaKind.Formula) continue;
 
                 if (convertWordsToGreek) ConvertWordsToGreek(cell);
                 if (convertSubscripts) ApplyScriptFormatting(cell, parens, true);
