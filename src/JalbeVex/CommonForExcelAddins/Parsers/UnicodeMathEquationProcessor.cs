@@ -193,21 +193,21 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         /// rendered into an emptied builder, and then the two are joined; the parts recorded for a
         /// sub-part are moved to where it lands.
         /// </summary>
-        bool MathModeTest(Token tokenInOneOfThreeEquations, out int stop)
+        bool TryWriteRoot(Token baseToken, out int stop)
         {
             stop = 0;
-            if (tokenInOneOfThreeEquations.tokenType == ExcelFormulaTokenType.Operand
-                && tokenInOneOfThreeEquations.FindParent() != null
-                && tokenInOneOfThreeEquations.FindParent().tokenType == ExcelFormulaTokenType.OperatorInfix
-                && tokenInOneOfThreeEquations.FindParent().tokenOriginalValue == "^"
-                && tokenInOneOfThreeEquations.FindParent().FindParent() != null
-                && tokenInOneOfThreeEquations.FindParent().FindParent().tokenType == ExcelFormulaTokenType.Subexpression
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken.Count == 4
+            if (baseToken.tokenType == ExcelFormulaTokenType.Operand
+                && baseToken.FindParent() != null
+                && baseToken.FindParent().tokenType == ExcelFormulaTokenType.OperatorInfix
+                && baseToken.FindParent().tokenOriginalValue == "^"
+                && baseToken.FindParent().FindParent() != null
+                && baseToken.FindParent().FindParent().tokenType == ExcelFormulaTokenType.Subexpression
+                && baseToken.FindParent().FindParent().ListOfToken.Count == 4
 
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[0].tokenType == ExcelFormulaTokenType.Operand
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[0].tokenOriginalValue == "1"
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[1].tokenType == ExcelFormulaTokenType.OperatorInfix
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[1].tokenOriginalValue == "/"
+                && baseToken.FindParent().FindParent().ListOfToken[0].tokenType == ExcelFormulaTokenType.Operand
+                && baseToken.FindParent().FindParent().ListOfToken[0].tokenOriginalValue == "1"
+                && baseToken.FindParent().FindParent().ListOfToken[1].tokenType == ExcelFormulaTokenType.OperatorInfix
+                && baseToken.FindParent().FindParent().ListOfToken[1].tokenOriginalValue == "/"
 
                 )
             {
@@ -216,7 +216,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 // and " root(3) A1" in Ascii mode, as for a bracketed base.
                 if (modes == Modes.LinearFormat) OutputBuilder.AppendFormat("√({0}", BracketSymbols.OpenBracket());
                 // ListOfToken[2] is the n in "1 / n".
-                var tokenDenominator = tokenInOneOfThreeEquations
+                var tokenDenominator = baseToken
                                         .FindParent()
                                         .FindParent()
                                         .ListOfToken[2];
@@ -241,20 +241,20 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 }
                 else OutputBuilder.Append(currentString + " root(" + denominatorPart + ") ");
 
-                if (tokenInOneOfThreeEquations.ListOfToken.Count == 0)
+                if (baseToken.ListOfToken.Count == 0)
                 {
                     // The base is written like any operand, in the chosen range style.
-                    _rootBase = tokenInOneOfThreeEquations;
-                    GetTransformation(tokenInOneOfThreeEquations, out stop);
+                    _rootBase = baseToken;
+                    GetTransformation(baseToken, out stop);
                     _rootBase = null;
                     stop = 0;
                 }
                 else
                 {
                     OutputBuilder.Append(BracketSymbols.OpenBracket());
-                    for (int i = 0; i < tokenInOneOfThreeEquations.ListOfToken.Count; i++)
+                    for (int i = 0; i < baseToken.ListOfToken.Count; i++)
                     {
-                        GetTransformation(tokenInOneOfThreeEquations.ListOfToken[i], out stop);
+                        GetTransformation(baseToken.ListOfToken[i], out stop);
                         i += stop;
                         stop = 0;
                     }
@@ -269,24 +269,24 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
             // The second case is a bracketed base, such as (A1+B1)^(1/n). An index of exactly "2"
             // gives a plain square root with no index part.
-            if (tokenInOneOfThreeEquations.tokenType == ExcelFormulaTokenType.Subexpression
-                && tokenInOneOfThreeEquations.FindParent() != null
-                && tokenInOneOfThreeEquations.FindParent().tokenType == ExcelFormulaTokenType.OperatorInfix
-                && tokenInOneOfThreeEquations.FindParent().tokenOriginalValue == "^"
-                && tokenInOneOfThreeEquations.FindParent().FindParent() != null
-                && tokenInOneOfThreeEquations.FindParent().FindParent().tokenType == ExcelFormulaTokenType.Subexpression
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken.Count == 4
+            if (baseToken.tokenType == ExcelFormulaTokenType.Subexpression
+                && baseToken.FindParent() != null
+                && baseToken.FindParent().tokenType == ExcelFormulaTokenType.OperatorInfix
+                && baseToken.FindParent().tokenOriginalValue == "^"
+                && baseToken.FindParent().FindParent() != null
+                && baseToken.FindParent().FindParent().tokenType == ExcelFormulaTokenType.Subexpression
+                && baseToken.FindParent().FindParent().ListOfToken.Count == 4
 
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[0].tokenType == ExcelFormulaTokenType.Operand
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[0].tokenOriginalValue == "1"
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[1].tokenType == ExcelFormulaTokenType.OperatorInfix
-                && tokenInOneOfThreeEquations.FindParent().FindParent().ListOfToken[1].tokenOriginalValue == "/"
+                && baseToken.FindParent().FindParent().ListOfToken[0].tokenType == ExcelFormulaTokenType.Operand
+                && baseToken.FindParent().FindParent().ListOfToken[0].tokenOriginalValue == "1"
+                && baseToken.FindParent().FindParent().ListOfToken[1].tokenType == ExcelFormulaTokenType.OperatorInfix
+                && baseToken.FindParent().FindParent().ListOfToken[1].tokenOriginalValue == "/"
                 )
             {
                 // In Ascii mode there is no √ symbol. A non-square index becomes " root(n) " in
                 // front of the base, and a square root " sqrt ".
                 if (modes == Modes.LinearFormat) OutputBuilder.Append("√(");
-                var tokenIndex = tokenInOneOfThreeEquations
+                var tokenIndex = baseToken
                             .FindParent()
                             .FindParent()
                             .ListOfToken[2];
@@ -324,7 +324,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 }
                 else if (modes == Modes.Ascii) OutputBuilder.Append(" sqrt ");
 
-                if (tokenInOneOfThreeEquations.ListOfToken.Count == 0) OutputBuilder.Append(tokenInOneOfThreeEquations.tokenOriginalValue);
+                if (baseToken.ListOfToken.Count == 0) OutputBuilder.Append(baseToken.tokenOriginalValue);
                 else
                 {
                     OutputBuilder.Append(BracketSymbols.OpenBracket());
@@ -333,9 +333,9 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                     OutputBuilder.Clear();
                     firstPart = ResultItems.Count;
 
-                    for (int i = 0; i < tokenInOneOfThreeEquations.ListOfToken.Count; i++)
+                    for (int i = 0; i < baseToken.ListOfToken.Count; i++)
                     {
-                        GetTransformation(tokenInOneOfThreeEquations.ListOfToken[i], out stop);
+                        GetTransformation(baseToken.ListOfToken[i], out stop);
                         i += stop;
                         stop = 0;
                     }
@@ -361,7 +361,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
         /// <summary>
         /// Appends the rendering of token and its children to OutputBuilder. The out value stop
         /// tells a caller looping over siblings how many further siblings this call consumed. Only
-        /// MathModeTest ever sets it above zero. A null tokenType marks the root list, whose
+        /// TryWriteRoot ever sets it above zero. A null tokenType marks the root list, whose
         /// children are walked directly.
         /// </summary>
         void GetTransformation(Token token, out int stop)
@@ -373,7 +373,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 {
                     var localToken = token.ListOfToken[i];
                     stop = 0;
-                    if (MathModeTest(localToken, out stop))
+                    if (TryWriteRoot(localToken, out stop))
                     {
                         i += stop;
                         stop = 0;
@@ -393,7 +393,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
             // A token can begin an nth-root pattern at any depth, not only among the root's
             // children.
-            if (token != _rootBase && MathModeTest(token, out stop)) return;
+            if (token != _rootBase && TryWriteRoot(token, out stop)) return;
 
             // Excel functions
             if (token.tokenType == ExcelFormulaTokenType.Function

@@ -116,9 +116,9 @@ public sealed class ShortcutUtility : DisposableEx
 		// of commands.
 		foreach (ShortcutUtility.ShortcutCommand current in Enumerable.ToList<ShortcutUtility.ShortcutCommand>(Enumerable.Where<ShortcutUtility.ShortcutCommand>(this.Commands, (ShortcutUtility.ShortcutCommand command) => command.GetKey() == filter.key)))
 		{
-			foreach (string current2 in current.GetKeys())
+			foreach (string boundKey in current.GetKeys())
 			{
-				ServiceLocator.GetHost().App.OnKey(current2, System.Type.Missing);
+				ServiceLocator.GetHost().App.OnKey(boundKey, System.Type.Missing);
 			}
 			// The list is emptied in memory only; unlike SetKeys, this does not rewrite the saved
 			// setting.
