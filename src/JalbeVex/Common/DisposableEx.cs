@@ -4,7 +4,7 @@ using ObjectTracking;
 namespace JalbeVex.Common
 {
 	/// <summary>
-	/// Предоставляет реализацию интерфейса <see cref="T:JalbeVex.Common.IDisposableEx" />.
+	/// Предоставляет реализацию интерфейса <see cref="T:JalbeVex.IDisposableEx" />.
 	/// </summary>
 	public class DisposableEx : IDisposableEx
 	{
