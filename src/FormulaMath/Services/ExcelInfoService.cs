@@ -70,45 +70,45 @@ namespace FormulaMath.Services
 
         #region Events
 
-        private event WorkbookEventSubscriber.GDelegate6? WorkbookAdded;
-        private event WorkbookEventSubscriber.GDelegate6? WorkbookRemoved;
+        private event WorkbookEventSubscriber.SubscriberEventHandler? WorkbookAdded;
+        private event WorkbookEventSubscriber.SubscriberEventHandler? WorkbookRemoved;
         private event EventHandler? ShutdownStarted;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1? VisibilityChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent? VisibilityChanged;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Refreshed;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3? ValueChanged;
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate2? ScreenUpdateChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent? ValueChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ScreenUpdateEvent? ScreenUpdateChanged;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Calculated;
         private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent? Idle;
 
-        public void AddWorkbookAdded(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookAdded += handler;
+        public void AddWorkbookAdded(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookAdded += handler;
 
-        public void RemoveWorkbookAdded(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookAdded -= handler;
+        public void RemoveWorkbookAdded(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookAdded -= handler;
 
-        public void AddWorkbookRemoved(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookRemoved += handler;
+        public void AddWorkbookRemoved(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookRemoved += handler;
 
-        public void RemoveWorkbookRemoved(WorkbookEventSubscriber.GDelegate6 handler) => WorkbookRemoved -= handler;
+        public void RemoveWorkbookRemoved(WorkbookEventSubscriber.SubscriberEventHandler handler) => WorkbookRemoved -= handler;
 
         public void AddShutdownStarted(EventHandler handler) => ShutdownStarted += handler;
 
         public void RemoveShutdownStarted(EventHandler handler) => ShutdownStarted -= handler;
 
-        public void AddVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => VisibilityChanged += handler;
+        public void AddVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => VisibilityChanged += handler;
 
-        public void RemoveVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => VisibilityChanged -= handler;
+        public void RemoveVisibilityChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => VisibilityChanged -= handler;
 
         public void AddRefreshed(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent handler) => Refreshed += handler;
 
         public void RemoveRefreshed(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.EmptyEvent handler) => Refreshed -= handler;
 
-        public void AddValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged += handler;
+        public void AddValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent handler) => ValueChanged += handler;
 
-        public void RemoveValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate3 handler) => ValueChanged -= handler;
+        public void RemoveValueChanged(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.ValueChangedEvent handler) => ValueChanged -= handler;
 
-        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1? ExcelInfoChanged;
+        private event JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent? ExcelInfoChanged;
 
-        public void AddExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged += handler;
+        public void AddExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => ExcelInfoChanged += handler;
 
-        public void RemoveExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.GDelegate1 handler) => ExcelInfoChanged -= handler;
+        public void RemoveExcelInfoChangedHandler(JalbeVex.Common.Services.Events.ExcelInfoServiceEvents.BoolEvent handler) => ExcelInfoChanged -= handler;
 
         /// <summary>
         /// Passes on Excel's events that change what the ribbon offers, and the saving of workbooks.
@@ -450,7 +450,7 @@ namespace FormulaMath.Services
                     // The user is told before re-enabling begins, since the message box blocks
                     // until it is dismissed.
                     System.Windows.Forms.MessageBox.Show("It seems like the JalbeVex COM add-in is currently disabled. It will now be re-enabled automatically...", "JalbeVex is disabled", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Hand);
-                    AddInEnabler.smethod_0("JalbeVex", ExcelDnaHelper.Instance.ExcelVersion);
+                    AddInEnabler.EnableAddIn("JalbeVex", ExcelDnaHelper.Instance.ExcelVersion);
                     reEnabled = true;
                 }
                 catch
@@ -606,7 +606,7 @@ namespace FormulaMath.Services
 
             // Only the first window that matches is handled, and the break ends the loop right
             // after it.
-            foreach (Window window in WorkbookExtensions.smethod_12(targetWorkbook))
+            foreach (Window window in WorkbookExtensions.GetWindows(targetWorkbook))
             {
                 // What value means depends on the Excel version. On Excel 2010 it is compared with
                 // WindowNumber, and on every other version with the window's Hwnd.
@@ -740,7 +740,7 @@ namespace FormulaMath.Services
         /// <summary>
         /// Whether the value is one of Excel's error values, and its text.
         /// </summary>
-        public bool imethod_49(object value, out string? errorText)
+        public bool TryGetErrorText(object value, out string? errorText)
         {
             errorText = value is int code ? code switch
             {
@@ -790,7 +790,7 @@ namespace FormulaMath.Services
                 // A zero handle is returned when there is no application or active workbook, or
                 // when anything throws.
                 if (App != null && ActiveWorkbook != null)
-                    return WorkbookExtensions.smethod_10(ActiveWorkbook);
+                    return WorkbookExtensions.GetConservedWindowHandle(ActiveWorkbook);
                 else return IntPtr.Zero;
             }
             catch

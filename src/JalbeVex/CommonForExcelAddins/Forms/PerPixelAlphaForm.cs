@@ -37,7 +37,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		private LayerDrawHandler drawHandler;
 		private Button button1;
 		private string name;
-		public static int GwlExStyle;
+		public static int GwlStyle;
 		public static int WsChild;
 		private bool isAttached;
 		private bool isPositioned;
@@ -62,7 +62,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		{
 			// In the Win32 headers -16 is GWL_STYLE and 0x40000000 is WS_CHILD; AttachToParent ORs
 			// them to make the form a child window.
-			PerPixelAlphaForm.GwlExStyle = -16;
+			PerPixelAlphaForm.GwlStyle = -16;
 			PerPixelAlphaForm.WsChild = 1073741824;
 		}
 		private void AttachToParent(IntPtr parentHandle)
@@ -73,14 +73,14 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			{
 				return;
 			}
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				return;
 			}
 			this.isAttached = true;
 			base.SetBounds(0, 0, 0, 0, BoundsSpecified.Location);
 			IntPtr handle = base.Handle;
-			PerPixelAlphaForm.SetWindowLong(handle, PerPixelAlphaForm.GwlExStyle, PerPixelAlphaForm.GetWindowLong(handle, PerPixelAlphaForm.GwlExStyle) | PerPixelAlphaForm.WsChild);
+			PerPixelAlphaForm.SetWindowLong(handle, PerPixelAlphaForm.GwlStyle, PerPixelAlphaForm.GetWindowLong(handle, PerPixelAlphaForm.GwlStyle) | PerPixelAlphaForm.WsChild);
 			PerPixelAlphaForm.SetParent(handle, parentHandle);
 		}
 
@@ -94,7 +94,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		/// </summary>
 		public PerPixelAlphaForm(IntPtr handleOfWindowToAttachTo, string name, bool isFullyClickThrough = true)
 		{
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				InitializeComponent();
 			}
@@ -164,7 +164,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 			NativeWindowMethods.WindowRect hostRect = default(NativeWindowMethods.WindowRect);
 			try
 			{
-				int num = 255;
+				int constantAlpha = 255;
 				// Nothing is drawn while the host has ScreenUpdating or EnableEvents turned off.
 				if (!ServiceLocator.GetHost().ScreenUpdating)
 				{
@@ -175,25 +175,25 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 					return;
 				}
 				IntPtr monitorHandle = IntPtr.Zero;
-				float num2 = ScreenUtility.smethod_3(attachedWindowHandle, ScreenUtility.GClass3.GEnum0.const_2, out monitorHandle);
-				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.list_0
-										   where info.intptr_0 == monitorHandle
+				float scale = ScreenUtility.GetMonitorScale(attachedWindowHandle, ScreenUtility.NativeMethods.MonitorDpiType.RawDpi, out monitorHandle);
+				ScreenUtility.MonitorInfo monitorInfo = (from info in ScreenUtility.Monitors
+										   where info.Handle == monitorHandle
 										   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
-				// On a miss, ScreenUtility.smethod_0 runs and the lookup is tried once more. A
+				// On a miss, ScreenUtility.RefreshMonitors runs and the lookup is tried once more. A
 				// second miss leaves monitorInfo null, and the next dereference ends the refresh
 				// through the catch.
 				if (monitorInfo == null)
 				{
-					ScreenUtility.smethod_0();
-					monitorInfo = (from info in ScreenUtility.list_0
-								   where info.intptr_0 == monitorHandle
+					ScreenUtility.RefreshMonitors();
+					monitorInfo = (from info in ScreenUtility.Monitors
+								   where info.Handle == monitorHandle
 								   select info).SingleOrDefault<ScreenUtility.MonitorInfo>();
 				}
-				// Single throws unless exactly one entry in list_0 has bool_0 set.
-				ScreenUtility.MonitorInfo monitorInfo2 = (from info in ScreenUtility.list_0
-																  where info.bool_0
+				// Single throws unless exactly one entry in Monitors has IsPrimary set.
+				ScreenUtility.MonitorInfo primaryMonitorInfo = (from info in ScreenUtility.Monitors
+																  where info.IsPrimary
 																  select info).Single<ScreenUtility.MonitorInfo>();
-				bool isPrimary = monitorInfo.intptr_0 == ScreenUtility.intptr_0;
+				bool isPrimary = monitorInfo.Handle == ScreenUtility.PrimaryMonitor;
 				// Runs only on the first refresh. On a non-primary monitor the host is hidden and
 				// moved to 0,0 at its own size without repainting.
 				if (!this.isPositioned)
@@ -208,39 +208,39 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 						NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 0);
 
 						NativeWindowMethods.GetWindowRect(ServiceLocator.GetHost().GetHwndSafe(), ref hostRect);
-						int num5 = hostRect.Right - hostRect.Left;
-						int num6 = hostRect.Bottom - hostRect.Top;
+						int hostWidth = hostRect.Right - hostRect.Left;
+						int hostHeight = hostRect.Bottom - hostRect.Top;
 
-						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, num5, num6, false);
+						NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), 0, 0, hostWidth, hostHeight, false);
 
 					}
 					this.isPositioned = true;
 				}
 				NativeWindowMethods.WindowRect targetRect;
 				NativeWindowMethods.TryGetWindowRect(this.attachedWindowHandle, out targetRect);
-				int num4 = targetRect.Right - targetRect.Left;
-				int num7 = targetRect.Bottom - targetRect.Top;
+				int width = targetRect.Right - targetRect.Left;
+				int height = targetRect.Bottom - targetRect.Top;
 
-				NativeWindowMethods.WindowRect struct9 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out struct9);
-				NativeWindowMethods.WindowRect struct10 = default(NativeWindowMethods.WindowRect);
-				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
+				NativeWindowMethods.WindowRect verticalScrollbarRect = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out verticalScrollbarRect);
+				NativeWindowMethods.WindowRect horizontalScrollbarRect = default(NativeWindowMethods.WindowRect);
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out horizontalScrollbarRect);
 
 				// Example: a 1000x600 target with a 17 px-wide first rect and a 17 px-high second
 				// rect gives a 983x583 layer. A non-positive result skips drawing.
-				long num8 = Math.Abs(struct9.Right - struct9.Left);
-				long num9 = Math.Abs(struct10.Bottom - struct10.Top);
+				long scrollbarWidth = Math.Abs(verticalScrollbarRect.Right - verticalScrollbarRect.Left);
+				long scrollbarHeight = Math.Abs(horizontalScrollbarRect.Bottom - horizontalScrollbarRect.Top);
 
-				num4 = (int)(num4 - num8);
-				num7 = (int)(num7 - num9);
-				if ((num4) > 0 && (num7 ) > 0)
+				width = (int)(width - scrollbarWidth);
+				height = (int)(height - scrollbarHeight);
+				if (width > 0 && height > 0)
 				{
 					// Only the height is scaled off the primary monitor: 583 * 1.25 = 728.75,
 					// truncated to 728.
-					if (!isPrimary) num7 = (int)(num7 * num2);
-					this.Width = num4;
-					this.Height = num7;
-					using (Bitmap bitmap = new Bitmap(num4, num7))
+					if (!isPrimary) height = (int)(height * scale);
+					this.Width = width;
+					this.Height = height;
+					using (Bitmap bitmap = new Bitmap(width, height))
 					{
 						Graphics graphics = Graphics.FromImage(bitmap);
 						try
@@ -251,7 +251,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							// GetHbitmap copies the bitmap.
 							if (this.drawHandler != null)
 							{
-								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, num2, monitorInfo.intptr_0);
+								this.drawHandler(GetTargetHandle(), ref graphics, isPrimary, scale, monitorInfo.Handle);
 							}
 						}
 						finally
@@ -262,15 +262,15 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							}
 						}
 						IntPtr dc = LayeredWindowNative.GetDC(IntPtr.Zero);
-						IntPtr intptr2 = LayeredWindowNative.CreateCompatibleDC(dc);
+						IntPtr memoryDc = LayeredWindowNative.CreateCompatibleDC(dc);
 						IntPtr hbitmap = IntPtr.Zero;
-						IntPtr zero = IntPtr.Zero;
+						IntPtr previousObject = IntPtr.Zero;
 						try
 						{
 							// A 32bpp HBITMAP keeps the per-pixel alpha that UpdateLayeredWindow
 							// blends with.
 							hbitmap = bitmap.GetHbitmap(Color.FromArgb(0));
-							zero = LayeredWindowNative.SelectObject(intptr2, hbitmap);
+							previousObject = LayeredWindowNative.SelectObject(memoryDc, hbitmap);
 							LayeredWindowNative.NativeSize size = new LayeredWindowNative.NativeSize(bitmap.Width, bitmap.Height);
 							LayeredWindowNative.NativePoint position = new LayeredWindowNative.NativePoint(0, 0);
 
@@ -279,29 +279,29 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 								// When the primary's factor is 1, the current monitor's factor is
 								// used. Example: top 200 with factor 1.5 gives Y = 200 * (1 - 1.5)
 								// = -100.
-								double optimalWidth = Math.Min((double)monitorInfo.method_2(), (double)monitorInfo2.method_2());
-								if (monitorInfo2.method_2() == 1) optimalWidth = monitorInfo.method_2();
-								position.Y = (int)(targetRect.Top * (1 - optimalWidth));
+								double scaleY = Math.Min((double)monitorInfo.GetScaleY(), (double)primaryMonitorInfo.GetScaleY());
+								if (primaryMonitorInfo.GetScaleY() == 1) scaleY = monitorInfo.GetScaleY();
+								position.Y = (int)(targetRect.Top * (1 - scaleY));
 
-								double optimalHeight = Math.Min((double)monitorInfo.method_0(), (double)monitorInfo2.method_0());
-								if (monitorInfo2.method_0() == 1) optimalHeight = monitorInfo.method_0();
-								position.X = (int)(targetRect.Left * (1 - optimalHeight));
+								double scaleX = Math.Min((double)monitorInfo.GetScaleX(), (double)primaryMonitorInfo.GetScaleX());
+								if (primaryMonitorInfo.GetScaleX() == 1) scaleX = monitorInfo.GetScaleX();
+								position.X = (int)(targetRect.Left * (1 - scaleX));
 
 								// For factors above 1, X is taken from the offset inside the
 								// monitor. Example: left 2100, monitor X 1920, factor 1.25 gives
 								// 180 * -0.25 = -45.
-								if (optimalHeight > 1)
+								if (scaleX > 1)
 								{
-									int s = targetRect.Left - monitorInfo.rectangle_0.X;
-									s = (int)(s * (1 - (double)monitorInfo.method_0()));
-									position.X = s;
+									int offsetX = targetRect.Left - monitorInfo.Bounds.X;
+									offsetX = (int)(offsetX * (1 - (double)monitorInfo.GetScaleX()));
+									position.X = offsetX;
 								}
 							}
 
 							LayeredWindowNative.BlendFunction blend = default(LayeredWindowNative.BlendFunction);
 							// 255 applies the bitmap's own alpha unchanged. AlphaFormat 1 is
 							// AC_SRC_ALPHA, and the final argument 2 is ULW_ALPHA.
-							blend.SourceConstantAlpha = (byte)num;
+							blend.SourceConstantAlpha = (byte)constantAlpha;
 							blend.AlphaFormat = 1;
 
 							// Called on every refresh but acts only once, before the first
@@ -310,7 +310,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 
 							LayeredWindowNative.NativePoint sourcePoint = new LayeredWindowNative.NativePoint(0,0);
 
-							LayeredWindowNative.UpdateLayeredWindow(Handle, dc, ref position, ref size, intptr2, ref sourcePoint, 0, ref blend, 2);
+							LayeredWindowNative.UpdateLayeredWindow(Handle, dc, ref position, ref size, memoryDc, ref sourcePoint, 0, ref blend, 2);
 						}
 						finally
 						{
@@ -319,10 +319,10 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 							{
 								// The previous object is selected back first, because GDI does not
 								// delete a bitmap that is still selected into a DC.
-								LayeredWindowNative.SelectObject(intptr2, zero);
+								LayeredWindowNative.SelectObject(memoryDc, previousObject);
 								LayeredWindowNative.DeleteObject(hbitmap);
 							}
-							LayeredWindowNative.DeleteDC(intptr2);
+							LayeredWindowNative.DeleteDC(memoryDc);
 						}
 					}
 				}
@@ -335,9 +335,9 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				if (hostMoved)
 				{
 					// Puts the host back at its saved rectangle, this time with a repaint.
-					int num10 = hostRect.Right - hostRect.Left;
-					int num11 = hostRect.Bottom - hostRect.Top;
-					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.Left, hostRect.Top, num10, num11, true);
+					int hostWidth = hostRect.Right - hostRect.Left;
+					int hostHeight = hostRect.Bottom - hostRect.Top;
+					NativeWindowMethods.MoveWindow(ServiceLocator.GetHost().GetHwndSafe(), hostRect.Left, hostRect.Top, hostWidth, hostHeight, true);
 					// 1 is SW_SHOWNORMAL; this undoes the SW_HIDE (0) used before the move.
 					NativeWindowMethods.ShowWindow(ServiceLocator.GetHost().GetHwndSafe(), 1);
 					MathViewInterop.EquationConverter.ResumeRedraw(ServiceLocator.GetHost().GetHwndSafe());
@@ -405,7 +405,7 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 		{
 			// Sizes the form like RefreshLayeredWindow does, minus the same two rects, and places
 			// it at the attached window's top-left corner.
-			if (Utility.smethod_31())
+			if (Utility.IsWindows7OrEarlier())
 			{
 				NativeWindowMethods.WindowRect relativeToRectangle;
 				NativeWindowMethods.TryGetWindowRect(ServiceLocator.GetHost().GetDesktopHwnd(), out relativeToRectangle);
@@ -416,13 +416,13 @@ namespace JalbeVex.CommonForExcelAddins.Forms
 				int width = fixedWindowRectangle.Right - fixedWindowRectangle.Left;
 				int height = fixedWindowRectangle.Bottom - fixedWindowRectangle.Top;
 
-				NativeWindowMethods.WindowRect tracker;
-				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out tracker);
-				NativeWindowMethods.WindowRect struct10;
-				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out struct10);
+				NativeWindowMethods.WindowRect verticalScrollbarRect;
+				ServiceLocator.GetHost().FindVisibleVerticalScrollbar(out verticalScrollbarRect);
+				NativeWindowMethods.WindowRect horizontalScrollbarRect;
+				ServiceLocator.GetHost().FindVisibleHorizontalScrollbar(out horizontalScrollbarRect);
 
-				width -= (tracker.Right - tracker.Left);
-				height -= (struct10.Bottom - struct10.Top);
+				width -= (verticalScrollbarRect.Right - verticalScrollbarRect.Left);
+				height -= (horizontalScrollbarRect.Bottom - horizontalScrollbarRect.Top);
 
 				Width = width;
 				Height = height;
