@@ -6,7 +6,6 @@ using JalbeVex.CommonForExcelAddins.Models.Math.Enums;
 using FormulaEvaluation;
 using FormulaResults;
 using Microsoft.Office.Interop.Excel;
-using ns2;
 using System;
 using System.Collections.Generic;
 using System.IO;

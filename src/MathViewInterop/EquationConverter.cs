@@ -27,8 +27,6 @@ using Models2;
 
 using Native;
 
-using ns2;
-
 using static JalbeVex.Common.Utility;
 
 using Application = System.Windows.Forms.Application;

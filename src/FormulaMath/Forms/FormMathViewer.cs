@@ -14,7 +14,6 @@ using JalbeVex.Common.Services;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using JalbeVex.CommonForExcelAddins.Parsers;
 using MathViewInterop;
-using ns2;
 using static JalbeVex.Common.Services.Enums.SettingsEnums;
 using Excel = Microsoft.Office.Interop.Excel;
 

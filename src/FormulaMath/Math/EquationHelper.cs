@@ -1,4 +1,5 @@
 using JalbeVex.CommonForExcelAddins;
+using JalbeVex.CommonForExcelAddins.Parsers;
 using JalbeVex.Common.Services;
 using JalbeVex.Common.Services.Enums;
 using static JalbeVex.Common.Utility;
@@ -24,7 +25,7 @@ namespace FormulaMath.Math
             DecimalPlaceRules decimalPlaceRules)
         {
             Image img = null;
-            List<ns2.EquationPart> RangesToDispose;
+            List<EquationPart> RangesToDispose;
             List<string> Warnings = null;
 
             try
@@ -40,7 +41,7 @@ namespace FormulaMath.Math
 
                 // The parts returned by the converter are disposed right away, because only the
                 // converted text is used after this point.
-                foreach (ns2.EquationPart OldRange in RangesToDispose)
+                foreach (EquationPart OldRange in RangesToDispose)
                     OldRange.Dispose();
 
                 RangesToDispose.Clear();

@@ -21,7 +21,6 @@ using FormulaMath.Services;
 using FormulaMath.UDF;
 using Microsoft.Office.Interop.Excel;
 using ns17;
-using ns2;
 using MathViewInterop;
 using Timer = System.Timers.Timer;
 

@@ -7,7 +7,6 @@ using ExcelAddinHelpers;
 using ExcelReferences;
 using FormulaEvaluation;
 using FormulaResults;
-using ns2;
 using MathViewInterop;
 using ExcelDna.Integration;
 using Microsoft.Office.Interop.Excel;
@@ -56,11 +55,11 @@ namespace FormulaMath.Utilities
                 for (int i = formulaLink.GetReferenceTokens().Count - 1; i >= 0; i--)
                 {
                     EquationPart item = formulaLink.GetReferenceTokens()[i];
-                    if (item.token_0.class4_0.method_2() == FormulaTokenKind.Range)
+                    if (item.Token.class4_0.method_2() == FormulaTokenKind.Range)
                     {
                         // The token value is evaluated on the formula cell's own sheet, so a
                         // reference that names another sheet is read from that sheet.
-                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.token_0.class4_0.Value);
+                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.Token.class4_0.Value);
                         object itemValue = item1.Offset[0, 1].Value;
                         // A precedent with no unit yields an empty string rather than null, so the
                         // splice below inserts nothing for it.

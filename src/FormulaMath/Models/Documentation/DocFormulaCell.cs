@@ -3,7 +3,6 @@ using System.Xml;
 using JalbeVex.Common.Services.Enums;
 using JalbeVex.CommonForExcelAddins.Parsers;
 using MathViewInterop;
-using ns2;
 using static JalbeVex.Common.Utility;
 using Excel = Microsoft.Office.Interop.Excel;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Excel;
 using Models2;
-using ns2;
 using static JalbeVex.Common.Parsers.FormulaParser;
 
 namespace JalbeVex.CommonForExcelAddins.Parsers
@@ -350,11 +349,11 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 			token.string_1 = (keys++).ToString();
 			if (token.tokenType == ExcelFormulaTokenType.Operand && token.tokenSubType == FormulaTokenKind.Range)
 			{
-				Parts.Add(new EquationPart(EquationPart.Enum6.green, token.tokenOriginalValue, token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
+				Parts.Add(new EquationPart(EquationPart.Colour.green, token.tokenOriginalValue, token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
 			}
 			else if (token.tokenType == ExcelFormulaTokenType.DataTable && token.tokenSubType == FormulaTokenKind.Start && !status.IsExcelInEditMode)
 			{
-				Parts.Add(new EquationPart(EquationPart.Enum6.green, token.GetCellReference(), token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
+				Parts.Add(new EquationPart(EquationPart.Colour.green, token.GetCellReference(), token.tokenLeft, token.tokenRight - token.tokenLeft, token.tokenRight, token.tokenLeft, token));
 			}
 			else if (token is FunctionToken function && token.class4_0.method_2() == FormulaTokenKind.const_12)
 			{

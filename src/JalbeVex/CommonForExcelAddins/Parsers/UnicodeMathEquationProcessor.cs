@@ -6,7 +6,6 @@ using JalbeVex.Common.Services.Enums;
 using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaEvaluation;
 using Microsoft.Office.Interop.Excel;
-using ns2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -792,7 +791,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
                 valueOfOperand = valueOfOperand.Replace("[", @"\[").Replace("]", @"\]");
                 // The part's start is the output length before this append. It must be recorded
                 // before Append, otherwise the offset points past the text.
-                var translationOfValueWithBrackets = new EquationPart(EquationPart.Enum6.green, valueOfOperand, OutputBuilder.Length, valueOfOperand.Length, token.tokenRight, token.tokenLeft, token);
+                var translationOfValueWithBrackets = new EquationPart(EquationPart.Colour.green, valueOfOperand, OutputBuilder.Length, valueOfOperand.Length, token.tokenRight, token.tokenLeft, token);
 
                 PostProcess(translationOfValueWithBrackets);
 
@@ -933,7 +932,7 @@ namespace JalbeVex.CommonForExcelAddins.Parsers
 
                 // In linear mode a name containing "_" is grouped so the subscript stays attached.
                 if (currentValue.Contains("_") && modes == Modes.LinearFormat) currentValue = BracketSymbols.OpenBracket() + currentValue + BracketSymbols.CloseBracket();
-                var translationOfValue = new EquationPart(EquationPart.Enum6.green, currentValue, OutputBuilder.Length, currentValue.Length, token.tokenRight, token.tokenLeft, token);
+                var translationOfValue = new EquationPart(EquationPart.Colour.green, currentValue, OutputBuilder.Length, currentValue.Length, token.tokenRight, token.tokenLeft, token);
                 PostProcess(translationOfValue);
                 OutputBuilder.Append(currentValue);
                 return;

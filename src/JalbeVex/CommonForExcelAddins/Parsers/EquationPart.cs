@@ -1,7 +1,7 @@
 using System;
 using static JalbeVex.Common.Parsers.FormulaParser;
 
-namespace ns2
+namespace JalbeVex.CommonForExcelAddins.Parsers
 {
 	/// <summary>
 	/// One reference in a formula or in the equation text built from it: its text (the address,
@@ -9,12 +9,12 @@ namespace ns2
 	/// </summary>
 	public sealed class EquationPart : IDisposable
 	{
-		public enum Enum6
+		public enum Colour
 		{
 			green
 		}
 
-		public Token token_0;
+		public Token Token;
 
 		public string Address { get; }
 
@@ -22,12 +22,12 @@ namespace ns2
 
 		public int EndIndex { get; set; }
 
-		public EquationPart(Enum6 colour, string text, int start, int length, int tokenRight, int tokenLeft, Token token)
+		public EquationPart(Colour colour, string text, int start, int length, int tokenRight, int tokenLeft, Token token)
 		{
 			Address = text;
 			StartIndex = start;
 			EndIndex = start + length;
-			token_0 = token;
+			Token = token;
 		}
 
 		/// <summary>
@@ -35,7 +35,7 @@ namespace ns2
 		/// </summary>
 		public void Dispose()
 		{
-			token_0 = null;
+			Token = null;
 		}
 	}
 }
