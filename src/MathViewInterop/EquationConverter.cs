@@ -10,6 +10,7 @@ using Microsoft.Office.Interop.Excel;
 
 using JalbeVex.Common;
 using static JalbeVex.Common.Parsers.FormulaParser;
+using JalbeVex.Common.Services;
 using JalbeVex.Common.Services.Enums;
 using JalbeVex.CommonForExcelAddins.ExtensionMethods;
 using JalbeVex.CommonForExcelAddins.Models.Math.Enums;
@@ -22,8 +23,6 @@ using Extensions;
 using FormulaEvaluation;
 
 using MathStyles;
-
-using Models2;
 
 using Native;
 

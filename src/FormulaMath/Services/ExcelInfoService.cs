@@ -12,7 +12,6 @@ using JalbeVex.CommonForExcelAddins.Utilities;
 using FormulaEvaluation;
 using FormulaResults;
 using Microsoft.Office.Interop.Excel;
-using Models2;
 using Native;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using FormulaMath.Models.MathView.Enums;
 using FormulaMath.Ribbon;
 using Extensions;
 using FormulaEvaluation;
-using Models2;
 using Translations;
 using Microsoft.Win32;
 using System;

@@ -6,7 +6,6 @@ using JalbeVex.Common.Services.Enums;
 using JalbeVex.Common.Services.Events;
 using JalbeVex.CommonForExcelAddins.Services.Events;
 using Microsoft.Office.Interop.Excel;
-using Models2;
 using Native;
 
 namespace JalbeVex.Common.Services

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.Excel;
-using Models2;
+using JalbeVex.Common.Services;
 using static JalbeVex.Common.Parsers.FormulaParser;
 
 namespace JalbeVex.CommonForExcelAddins.Parsers

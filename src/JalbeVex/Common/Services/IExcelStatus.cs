@@ -1,4 +1,4 @@
-namespace Models2
+namespace JalbeVex.Common.Services
 {
 	public interface IExcelStatus
 	{
