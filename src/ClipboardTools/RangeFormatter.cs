@@ -174,7 +174,7 @@ namespace ClipboardTools
 			case MathViewRangeStyles.FormattedValue:
 			{
 				CellOutcomes.CellResult cellResult = ServiceLocator.GetHost().ResolveRange(sourceRange, input, false, activeSheetName, out _);
-				if (cellResult.method_0() && !cellResult.method_2())
+				if (cellResult.IsErrorOrReference() && !cellResult.IsSingleCell())
 				{
 					// Here the address is shown instead of the cell text. It is the short R1C1
 					// form on the active sheet and the sheet-qualified form elsewhere. Sheet names
@@ -195,18 +195,18 @@ namespace ClipboardTools
 					break;
 				}
 				CellOutcomes.CellResult valueResult = ServiceLocator.GetHost().ResolveRange(sourceRange, input, false, activeSheetName, out _);
-				if (valueResult.method_0() && !valueResult.method_2())
+				if (valueResult.IsErrorOrReference() && !valueResult.IsSingleCell())
 				{
 					result = ((string.Compare(rangeSheetName, activeSheetName, StringComparison.OrdinalIgnoreCase) == 0) ? r1c1Address : fullAddress);
 				}
-				else if (GroupingCharacterRules.IsNumeric(valueResult.string_0))
+				else if (GroupingCharacterRules.IsNumeric(valueResult.Text))
 				{
-					result = valueResult.string_0;
+					result = valueResult.Text;
 					result = Utility.FormatValue(result, decimalPlaceRules);
 				}
 				else
 				{
-					result = $"\"'{valueResult.string_0}'\"";
+					result = $"\"'{valueResult.Text}'\"";
 				}
 				break;
 			}

@@ -45,7 +45,7 @@ namespace ExcelReferences
 						cellCount = 1L;
 						// Only one cell is read here, so cellCount is fixed at 1 and the result is
 						// flagged as a single cell.
-						result = new CellOutcomes.CellResult(value, default(TimeSpan), dataUpdated: true, cellCount == 1, reference.Replace("$", ""), "", byTrigger: false);
+						result = new CellOutcomes.CellResult(value, default(TimeSpan), isErrorOrReference: true, cellCount == 1, reference.Replace("$", ""), "", byTrigger: false);
 					}
 				}
 				catch
@@ -62,7 +62,7 @@ namespace ExcelReferences
 				if (filePath.Contains(":") && File.Exists(filePath))
 				{
 					cellCount = 1L;
-					result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(reference).ToString(), default(TimeSpan), dataUpdated: true, cellCount == 1, reference, "", byTrigger: false);
+					result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(reference).ToString(), default(TimeSpan), isErrorOrReference: true, cellCount == 1, reference, "", byTrigger: false);
 					list.Add(reference);
 					return list;
 				}
@@ -112,7 +112,7 @@ namespace ExcelReferences
 							{
 							}
 							string resolvedReference = originalReference;
-							result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(originalReference).ToString(), default(TimeSpan), dataUpdated: true, cellCount == 1, resolvedReference, "", byTrigger: false);
+							result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(originalReference).ToString(), default(TimeSpan), isErrorOrReference: true, cellCount == 1, resolvedReference, "", byTrigger: false);
 							list.Add(resolvedReference);
 							return list;
 						}

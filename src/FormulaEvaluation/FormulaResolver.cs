@@ -66,7 +66,7 @@ namespace FormulaEvaluation
 			if (error == ExcelError.InvalidReference)
 			{
 				CellOutcomes.CellResult cellResult = this.EvaluateInTempCell(targetCell, formula, worksheet, stopwatch, elapsed, sheetName, asArray, out usedTempCell);
-				if (cellResult.method_6())
+				if (cellResult.IsErrorOrReference())
 				{
 					result = new CellOutcomes.CellResult("#REF!", elapsed, true);
 					return true;
@@ -89,7 +89,7 @@ namespace FormulaEvaluation
 					return true;
 				}
 				CellOutcomes.CellResult cellResult = this.EvaluateInTempCell(targetCell, formula, worksheet, stopwatch, elapsed, sheetName, asArray, out usedTempCell);
-				if (cellResult.method_6())
+				if (cellResult.IsErrorOrReference())
 				{
 					result = new CellOutcomes.CellResult("#VALUE!", elapsed, true);
 					return true;
@@ -352,10 +352,10 @@ namespace FormulaEvaluation
 										}
 										CellOutcomes.CellResult cellResult = new CellOutcomes.CellResult(displayText, elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)columnCount));
-										cellResult.method_9(new long?((long)rowCount));
+										cellResult.SetColumns(new long?(columnCount));
+										cellResult.SetRows(new long?(rowCount));
 										result = cellResult;
 									}
 									else
@@ -401,10 +401,10 @@ namespace FormulaEvaluation
 										}
 										CellOutcomes.CellResult cellResult = new CellOutcomes.CellResult(displayText, elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)columnCount));
-										cellResult.method_9(new long?((long)rowCount));
+										cellResult.SetColumns(new long?(columnCount));
+										cellResult.SetRows(new long?(rowCount));
 										result = cellResult;
 									}
 								}
@@ -473,10 +473,10 @@ namespace FormulaEvaluation
 											last
 										}), elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)rank));
-										cellResult.method_9(new long?(perRank));
+										cellResult.SetColumns(new long?(rank));
+										cellResult.SetRows(new long?(perRank));
 										result = cellResult;
 									}
 									else

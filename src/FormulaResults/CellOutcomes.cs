@@ -10,24 +10,24 @@ namespace FormulaResults
 		/// </summary>
 		public sealed class CellResult
 		{
-			public string string_0;
+			public string Text;
 
-			public long? nullable_0;
+			public long? CacheKey;
 
-			private readonly bool flagged;
+			private readonly bool isErrorOrReference;
 
 			private readonly bool isSingleCell;
 
-			public CellResult(string text, TimeSpan elapsed, bool dataUpdated)
-				: this(text, elapsed, dataUpdated, false, null, null, false)
+			public CellResult(string text, TimeSpan elapsed, bool isErrorOrReference)
+				: this(text, elapsed, isErrorOrReference, false, null, null, false)
 			{
 			}
 
-			public CellResult(string text, TimeSpan elapsed, bool dataUpdated, bool isSingleCell, string address, string sheetPrefix, bool byTrigger)
+			public CellResult(string text, TimeSpan elapsed, bool isErrorOrReference, bool isSingleCell, string address, string sheetPrefix, bool byTrigger)
 			{
-				string_0 = text;
+				Text = text;
 				Elapsed = elapsed;
-				flagged = dataUpdated;
+				this.isErrorOrReference = isErrorOrReference;
 				this.isSingleCell = isSingleCell;
 				Address = address;
 				SheetPrefix = sheetPrefix;
@@ -46,17 +46,15 @@ namespace FormulaResults
 
 			public long? Rows { get; private set; }
 
-			public bool method_0() => flagged;
+			public bool IsErrorOrReference() => isErrorOrReference;
 
-			public bool method_2() => isSingleCell;
+			public bool IsSingleCell() => isSingleCell;
 
-			public bool method_6() => flagged;
+			public void SetColumns(long? columns) => Columns = columns;
 
-			public void method_8(long? columns) => Columns = columns;
+			public void SetRows(long? rows) => Rows = rows;
 
-			public void method_9(long? rows) => Rows = rows;
-
-			public override string ToString() => string_0;
+			public override string ToString() => Text;
 		}
 	}
 }

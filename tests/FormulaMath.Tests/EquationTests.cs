@@ -324,7 +324,7 @@ namespace FormulaMath.Tests
             Excel.Workbook book = (Excel.Workbook)sheet.Parent;
             book.Names.Add("factor", "=0.5");
             List<string> resolved = ExcelReferences.ExcelReferenceResolver.ResolveReference("Sheet1", book.Name + "!factor", new Dictionary<string, Excel.Worksheet> { { "sheet1", sheet } }, new Dictionary<string, Excel.Name>(), out bool isName, out long count, out FormulaResults.CellOutcomes.CellResult result);
-            Assert.Equal((book.Name + "!factor", true, "0.5"), (string.Join(",", resolved), isName, result.string_0));
+            Assert.Equal((book.Name + "!factor", true, "0.5"), (string.Join(",", resolved), isName, result.Text));
         }
 
         /// <summary>
