@@ -391,7 +391,7 @@ namespace FormulaEvaluation
 										long cacheKey = Utility.smethod_28();
 										this.ResultCache.Add(cacheKey, joined);
 										string displayText = string.Empty;
-										if (joined.ToString().Contains("..."))
+										if (joined.Contains("..."))
 										{
 											displayText = string.Format("[{0} items] {{{1}}}", values.LongLength, joined);
 										}
@@ -414,7 +414,7 @@ namespace FormulaEvaluation
 									int rank = items.Rank;
 									// For a one-dimensional array rank is 1, so perRank equals the
 									// item count; for example 10 items give 10.
-									long perRank = items.LongLength / (long)rank;
+									long perRank = items.LongLength / rank;
 									StringBuilder builder = new StringBuilder(1000);
 									builder.Append("{");
 									// Index 1 is used because arrays from Excel are 1-based; a
@@ -455,7 +455,7 @@ namespace FormulaEvaluation
 												itemText = "#VALUE!";
 											}
 											builder.Append(itemText);
-											if (index < (long)items.Length)
+											if (index < items.Length)
 											{
 												builder.Append(", ");
 											}
@@ -499,7 +499,7 @@ namespace FormulaEvaluation
 											index += 1L;
 										}
 										string displayText = string.Empty;
-										if (joined.ToString().Contains("..."))
+										if (joined.Contains("..."))
 										{
 											displayText = string.Format("[{0} items] {{{1}}}", items.LongLength, joined);
 										}
@@ -531,7 +531,7 @@ namespace FormulaEvaluation
 				}
 				finally
 				{
-					// Always paired with the imethod_32(true) call at the start, even when
+					// Always paired with the SetSuspended(true) call at the start, even when
 					// evaluation throws.
 					ServiceLocator.GetHost().SetSuspended(false);
 				}
@@ -566,7 +566,7 @@ namespace FormulaEvaluation
 				// Takes the first column after the used range. When that is past the sheet's last
 				// column, it uses column 1 and moves one row lower so the cell stays outside the
 				// used area.
-				long column = (long)(RangeExtensions.GetLastColumn(worksheet.UsedRange) + 1);
+				long column = RangeExtensions.GetLastColumn(worksheet.UsedRange) + 1;
 				if (column >= RangeExtensions.GetLongCount(worksheet.Columns))
 				{
 					column = 1L;
