@@ -393,7 +393,7 @@ namespace DocumentExport
             table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].Append("  [" + dataSetup.Address + "]").Color(Color.Gray);
             table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].FontSize(7d);
 
-            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetSourceSheet());
+            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetEquation());
 
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append(dataSetup.Ref);
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Italic();
@@ -407,10 +407,10 @@ namespace DocumentExport
             setTableStyle(table, table.Rows.Count - 1);
 
             AddRows(table, 2);
-            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetSourceRange());
+            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetValueEquation());
             // This text goes into Cells[5] before the merge on the next lines, so it lands in the
             // final column.
-            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append("= " + dataSetup.GetSourceFile() + " " + dataSetup.Unit);
+            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append("= " + dataSetup.GetValueText() + " " + dataSetup.Unit);
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Color(Color.Black);
 
             table.Rows[table.Rows.Count - 1].MergeCells(1, 4);

@@ -155,12 +155,12 @@ namespace DocumentExport
             builder.Append("<td class=\"line-left\">`" + WebUtility.HtmlEncode(GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.Name, "\\")) + "`</td>");
             if (Settings.Instance.WordWriter_ShowCellAddresses)
             {
-                builder.Append(string.Format("<td colspan=\"{0}\">`{1}`</td>", GetColumnCount() - 3, WebUtility.HtmlEncode(cell.GetSourceSheet())));
-                builder.Append("<td style=\"text-align:right;\"><a href=\"cell:" + WebUtility.HtmlEncode(cell.GetCellFormat()) + "\"><span class=\"smaller faded\" style=\"text-align:right; width:100%;\">" + WebUtility.HtmlEncode(cell.Address) + "</span></a></td>");
+                builder.Append(string.Format("<td colspan=\"{0}\">`{1}`</td>", GetColumnCount() - 3, WebUtility.HtmlEncode(cell.GetEquation())));
+                builder.Append("<td style=\"text-align:right;\"><a href=\"cell:" + WebUtility.HtmlEncode(cell.GetLink()) + "\"><span class=\"smaller faded\" style=\"text-align:right; width:100%;\">" + WebUtility.HtmlEncode(cell.Address) + "</span></a></td>");
             }
             else
             {
-                builder.Append(string.Format("<td colspan=\"{0}\">`{1}`</td>", GetColumnCount() - 2, WebUtility.HtmlEncode(cell.GetSourceSheet())));
+                builder.Append(string.Format("<td colspan=\"{0}\">`{1}`</td>", GetColumnCount() - 2, WebUtility.HtmlEncode(cell.GetEquation())));
             }
             builder.Append("<td class=\"faded line-left line-right\">&nbsp;" + WebUtility.HtmlEncode(cell.Ref) + "</td>");
             builder.Append("</tr>");
@@ -168,8 +168,8 @@ namespace DocumentExport
             {
                 builder.Append("<tr>");
                 builder.Append("<td class=\"line-left\"></td>");
-                builder.Append(string.Format("<td colspan=\"{0}\" class=\"faded value-function\">`{1}`</td>", GetColumnCount() - 2, WebUtility.HtmlEncode(cell.GetSourceRange())));
-                builder.Append("<td class=\"line-left line-right\">= `" + WebUtility.HtmlEncode(GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.GetSourceFile(), "\\")) + "&nbsp;" + WebUtility.HtmlEncode(GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.Unit, "\\")) + "`</td>");
+                builder.Append(string.Format("<td colspan=\"{0}\" class=\"faded value-function\">`{1}`</td>", GetColumnCount() - 2, WebUtility.HtmlEncode(cell.GetValueEquation())));
+                builder.Append("<td class=\"line-left line-right\">= `" + WebUtility.HtmlEncode(GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.GetValueText(), "\\")) + "&nbsp;" + WebUtility.HtmlEncode(GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(cell.Unit, "\\")) + "`</td>");
                 builder.Append("</tr>");
             }
             builder.Append("<tr class=\"blank-row\">");

@@ -7,10 +7,10 @@ namespace ExportModels
     /// </summary>
     internal sealed class ExcelCellInfo
     {
-        private string sourceSheet;
-        private string sourceRange;
-        private string sourceFile;
-        private string cellFormat;
+        private string equation;
+        private string valueEquation;
+        private string valueText;
+        private string link;
         private bool isLocked;
         private string valueType;
         private string displayFormat;
@@ -20,47 +20,47 @@ namespace ExportModels
         public string Name { get; set; }
         public string Comment { get; set; }
 
-        public string GetSourceSheet()
+        public string GetEquation()
         {
-            return sourceSheet;
+            return equation;
         }
 
-        public void SetSourceSheet(string value)
+        public void SetEquation(string value)
         {
-            sourceSheet = value;
+            equation = value;
         }
 
-        public string GetSourceRange()
+        public string GetValueEquation()
         {
-            return sourceRange;
+            return valueEquation;
         }
 
-        public void SetSourceRange(string value)
+        public void SetValueEquation(string value)
         {
-            sourceRange = value;
+            valueEquation = value;
         }
 
-        public string GetSourceFile()
+        public string GetValueText()
         {
-            return sourceFile;
+            return valueText;
         }
 
-        public void SetSourceFile(string value)
+        public void SetValueText(string value)
         {
-            sourceFile = value;
+            valueText = value;
         }
 
         public string Ref { get; set; }
         public string Address { get; set; }
 
-        public string GetCellFormat()
+        public string GetLink()
         {
-            return cellFormat;
+            return link;
         }
 
-        public void SetCellFormat(string value)
+        public void SetLink(string value)
         {
-            cellFormat = value;
+            link = value;
         }
 
         public string Unit { get; set; }

@@ -129,10 +129,10 @@ namespace FormulaMath.Forms
                 }
                 string formula = cell.FormulaLocal.ToString();
                 ExcelCellInfo info = new ExcelCellInfo { Name = EquationConverter.GetRangeText(cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, true, mode), Address = LocalAddress(cell, sheet), Unit = cell.Offset[0, 1].GetTextWithSubscripts(), Description = ColumnOffsets.GetOffsetColumnText(cell, scheme.Description), Comment = ColumnOffsets.GetOffsetColumnText(cell, scheme.Comment) };
-                info.SetSourceSheet(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, out _, false, rules, multiplication, out _));
-                info.SetSourceRange(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.Value, null, out _, false, rules, multiplication, out List<string> references));
-                info.SetSourceFile(ValueText(cell, rules));
-                info.SetCellFormat(cell.GetExternalAddress(false));
+                info.SetEquation(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, out _, false, rules, multiplication, out _));
+                info.SetValueEquation(EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, cell, SettingsEnums.MathViewRangeStyles.Value, null, out _, false, rules, multiplication, out List<string> references));
+                info.SetValueText(ValueText(cell, rules));
+                info.SetLink(cell.GetExternalAddress(false));
                 foreach (string reference in references)
                 {
                     foreach (Excel.Range input in ServiceLocator.GetHost().App.Range[reference].Cells)
