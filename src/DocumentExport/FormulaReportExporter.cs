@@ -102,17 +102,17 @@ namespace DocumentExport
         public void Dispose()
         {
             _disposed = true;
-            object missing1, missing2, currentFile, fileFileName;
+            object missing1, missing2, saveChanges, saveOnQuit;
 
             // close current doc
             if (Document != null)
             {
                 // Passing false as SaveChanges discards edits made since the last Document.Save,
                 // so the open document is closed without a prompt.
-                currentFile = false;
+                saveChanges = false;
                 missing1 = Type.Missing;
                 missing2 = Type.Missing;
-                Document.Close(ref currentFile, ref missing1, ref missing2);
+                Document.Close(ref saveChanges, ref missing1, ref missing2);
                 Document = null;
             }
 
@@ -123,11 +123,11 @@ namespace DocumentExport
                 // the temp file is left in place.
                 try
                 {
-                    fileFileName = false;
+                    saveOnQuit = false;
                     missing1 = Type.Missing;
                     missing2 = Type.Missing;
 
-                    Word.Quit(ref fileFileName, ref missing1, ref missing2);
+                    Word.Quit(ref saveOnQuit, ref missing1, ref missing2);
                     Word = null;
                 }
                 catch { }
@@ -370,11 +370,11 @@ namespace DocumentExport
         /// The description row appears only when description plus comment is not blank. Every
         /// formula then takes two blocks of rows, with spacer rows after each block.
         /// </summary>
-        internal static void AddFormulaRow(Table table, ExcelCellInfo dataSetup)
+        internal static void AddFormulaRow(Table table, ExcelCellInfo formulaCell)
         {
-            string description = !string.IsNullOrEmpty(dataSetup.Comment)
-                ? dataSetup.Description + " " + dataSetup.Comment
-                : dataSetup.Description;
+            string description = !string.IsNullOrEmpty(formulaCell.Comment)
+                ? formulaCell.Description + " " + formulaCell.Comment
+                : formulaCell.Description;
 
             if (!string.IsNullOrWhiteSpace(description))
             {
@@ -389,13 +389,13 @@ namespace DocumentExport
             AddRows(table, 2);
             // This writes into the last of the two rows just added, so the preceding row stays
             // empty as a spacer.
-            table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].AppendEquation(dataSetup.Name);
-            table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].Append("  [" + dataSetup.Address + "]").Color(Color.Gray);
+            table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].AppendEquation(formulaCell.Name);
+            table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].Append("  [" + formulaCell.Address + "]").Color(Color.Gray);
             table.Rows[table.Rows.Count - 1].Cells[0].Paragraphs[0].FontSize(7d);
 
-            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetEquation());
+            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(formulaCell.GetEquation());
 
-            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append(dataSetup.Ref);
+            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append(formulaCell.Ref);
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Italic();
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Alignment = Xceed.Words.NET.Alignment.left;
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Color(Color.Gray);
@@ -407,10 +407,10 @@ namespace DocumentExport
             setTableStyle(table, table.Rows.Count - 1);
 
             AddRows(table, 2);
-            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(dataSetup.GetValueEquation());
+            table.Rows[table.Rows.Count - 1].Cells[1].Paragraphs[0].AppendEquation(formulaCell.GetValueEquation());
             // This text goes into Cells[5] before the merge on the next lines, so it lands in the
             // final column.
-            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append("= " + dataSetup.GetValueText() + " " + dataSetup.Unit);
+            table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Append("= " + formulaCell.GetValueText() + " " + formulaCell.Unit);
             table.Rows[table.Rows.Count - 1].Cells[5].Paragraphs[0].Color(Color.Black);
 
             table.Rows[table.Rows.Count - 1].MergeCells(1, 4);
@@ -502,9 +502,9 @@ namespace DocumentExport
             Document.Save();
 
             // Exporting into XPS.
-            var xpfFileName = _tempFile.Substring(0, _tempFile.Length - 4) + ".xps";
-            Document.SaveAs2(xpfFileName, FileFormat: Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatXPS);
-            OutputLines = OfficeHelper.ConvertXpsToBitmaps(xpfFileName);
+            var xpsFileName = _tempFile.Substring(0, _tempFile.Length - 4) + ".xps";
+            Document.SaveAs2(xpsFileName, FileFormat: Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatXPS);
+            OutputLines = OfficeHelper.ConvertXpsToBitmaps(xpsFileName);
         }
 
         private void prepareWordDocument(Microsoft.Office.Interop.Word.Document doc)

@@ -26,8 +26,8 @@ namespace DocumentExport
 
         public HtmlReportWriter(bool showInputs, bool showOutputs)
         {
-            this.set_ShowInputs(showInputs);
-            this.set_ShowOutputs(showOutputs);
+            this.SetShowInputs(showInputs);
+            this.SetShowOutputs(showOutputs);
         }
 
         ~HtmlReportWriter()
@@ -35,12 +35,12 @@ namespace DocumentExport
             System.Diagnostics.Debug.WriteLine("Dispose wasn't called!");
         }
 
-        public void set_ShowInputs(bool value)
+        public void SetShowInputs(bool value)
         {
             this.showInputs = value;
         }
 
-        public void set_ShowOutputs(bool value)
+        public void SetShowOutputs(bool value)
         {
             this.showOutputs = value;
         }
@@ -53,19 +53,19 @@ namespace DocumentExport
 
         private int GetColumnCount()
         {
-            int num = 6;
+            int count = 6;
             if (!Settings.Instance.WordWriter_ShowCellAddresses)
             {
-                num--;
+                count--;
             }
-            return num;
+            return count;
         }
 
         public string BuildHtml(ExportSection section, bool showTitles)
         {
-            string str = "gray";
+            string lineColour = "gray";
             builder = new StringBuilder(10000);
-            builder.Append(string.Format("<!doctype html>\r\n\t\t\t\t\t\t<html lang=\"en\">\r\n\t\t\t\t\t\t\t<head>\r\n\t\t\t\t\t\t\t\t<meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\" />\r\n\t\t\t\t\t\t\t\t<title>Document</title>\r\n\t\t\t\t\t\t\t\t<style>\r\n\t\t\t\t\t\t\t\t\t* {{ font-family: Times New Roman;}}\r\n\t\t\t\t\t\t\t\t\ttable {{ border: 0;}}\r\n                                    .topic {{ font-weight: bold; background-color: lightgray; }}\r\n                                    .columnheading {{ font-weight: bold; }}\r\n\t\t\t\t\t\t\t\t\t.line {{ border-bottom: 1px solid {0}; }}\r\n\t\t\t\t\t\t\t\t\t.line-top {{ border-top: 1px solid {1}; }}\r\n\t\t\t\t\t\t\t\t\t.line-left {{ border-left: 1px solid {2}; }}\r\n\t\t\t\t\t\t\t\t\t.line-right {{ border-right: 1px solid {3}; }}\r\n\t\t\t\t\t\t\t\t\t.right {{ text-align: right; }}\r\n\t\t\t\t\t\t\t\t\t.faded {{ color: gray; }}\r\n\t\t\t\t\t\t\t\t\t.smaller {{ font-size: 12px; }}\r\n\t\t\t\t\t\t\t\t\t/*.equation {{ font-family: Cambria Math; }}*/\r\n\t\t\t\t\t\t\t\t\ttd {{ padding: 0 5px 0 5px; }}\r\n\t\t\t\t\t\t\t\t\t.value-function {{ padding-top: 15px; }}\r\n\t\t\t\t\t\t\t\t\t.blank-row {{ height: {4}px; }}\r\n\t\t\t\t\t\t\t\t\t\r\n\t\t\t\t\t\t\t\t</style>\r\n\t\t\t\t\t\t\t\t\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t<!-- MathJax -->\r\n\t\t\t\t\t\t\t\t<script>\r\n\r\n\t\t\t\t\t\t\t\t\twindow.MathJax = {{\r\n\t\t\t\t\t\t\t\t\t  loader: {{\r\n\t\t\t\t\t\t\t\t\t\tload: ['input/asciimath']\r\n\t\t\t\t\t\t\t\t\t  }},\r\n\t\t\t\t\t\t\t\t\t  asciimath: {{\r\n\t\t\t\t\t\t\t\t\t\tdelimiters: [['$','$'], ['`','`']]\r\n\t\t\t\t\t\t\t\t\t  }}\r\n\t\t\t\t\t\t\t\t\t}};\r\n\r\n\t\t\t\t\t\t\t\t</script>\r\n\r\n\t\t\t\t\t\t\t\t<script src=\"https://cdnjs.cloudflare.com/ajax/libs/mathjax/2.7.9/latest.js?config=AM_CHTML\"></script>\r\n\r\n\t\t\t\t\t\t\t\t<!-- MathJax -->\r\n<script>\r\n\r\n    function XXX()\r\n    {{\r\n        if (MathJax.Hub == null)\r\n        {{\r\n            setTimeout(XXX, 20);\r\n            return;\r\n        }}\r\n        MathJax.Hub.Queue(function () {{\r\n            window.external.OnMathJaxRenderComplete();\r\n        }});\r\n    }}\r\n\r\n</script>\r\n\t\t\t\t\t\t\t</head>\r\n\t\t\t\t\t\t <body>", str, str, str, str, blankRowHeight));
+            builder.Append(string.Format("<!doctype html>\r\n\t\t\t\t\t\t<html lang=\"en\">\r\n\t\t\t\t\t\t\t<head>\r\n\t\t\t\t\t\t\t\t<meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\" />\r\n\t\t\t\t\t\t\t\t<title>Document</title>\r\n\t\t\t\t\t\t\t\t<style>\r\n\t\t\t\t\t\t\t\t\t* {{ font-family: Times New Roman;}}\r\n\t\t\t\t\t\t\t\t\ttable {{ border: 0;}}\r\n                                    .topic {{ font-weight: bold; background-color: lightgray; }}\r\n                                    .columnheading {{ font-weight: bold; }}\r\n\t\t\t\t\t\t\t\t\t.line {{ border-bottom: 1px solid {0}; }}\r\n\t\t\t\t\t\t\t\t\t.line-top {{ border-top: 1px solid {1}; }}\r\n\t\t\t\t\t\t\t\t\t.line-left {{ border-left: 1px solid {2}; }}\r\n\t\t\t\t\t\t\t\t\t.line-right {{ border-right: 1px solid {3}; }}\r\n\t\t\t\t\t\t\t\t\t.right {{ text-align: right; }}\r\n\t\t\t\t\t\t\t\t\t.faded {{ color: gray; }}\r\n\t\t\t\t\t\t\t\t\t.smaller {{ font-size: 12px; }}\r\n\t\t\t\t\t\t\t\t\t/*.equation {{ font-family: Cambria Math; }}*/\r\n\t\t\t\t\t\t\t\t\ttd {{ padding: 0 5px 0 5px; }}\r\n\t\t\t\t\t\t\t\t\t.value-function {{ padding-top: 15px; }}\r\n\t\t\t\t\t\t\t\t\t.blank-row {{ height: {4}px; }}\r\n\t\t\t\t\t\t\t\t\t\r\n\t\t\t\t\t\t\t\t</style>\r\n\t\t\t\t\t\t\t\t\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t<!-- MathJax -->\r\n\t\t\t\t\t\t\t\t<script>\r\n\r\n\t\t\t\t\t\t\t\t\twindow.MathJax = {{\r\n\t\t\t\t\t\t\t\t\t  loader: {{\r\n\t\t\t\t\t\t\t\t\t\tload: ['input/asciimath']\r\n\t\t\t\t\t\t\t\t\t  }},\r\n\t\t\t\t\t\t\t\t\t  asciimath: {{\r\n\t\t\t\t\t\t\t\t\t\tdelimiters: [['$','$'], ['`','`']]\r\n\t\t\t\t\t\t\t\t\t  }}\r\n\t\t\t\t\t\t\t\t\t}};\r\n\r\n\t\t\t\t\t\t\t\t</script>\r\n\r\n\t\t\t\t\t\t\t\t<script src=\"https://cdnjs.cloudflare.com/ajax/libs/mathjax/2.7.9/latest.js?config=AM_CHTML\"></script>\r\n\r\n\t\t\t\t\t\t\t\t<!-- MathJax -->\r\n<script>\r\n\r\n    function XXX()\r\n    {{\r\n        if (MathJax.Hub == null)\r\n        {{\r\n            setTimeout(XXX, 20);\r\n            return;\r\n        }}\r\n        MathJax.Hub.Queue(function () {{\r\n            window.external.OnMathJaxRenderComplete();\r\n        }});\r\n    }}\r\n\r\n</script>\r\n\t\t\t\t\t\t\t</head>\r\n\t\t\t\t\t\t <body>", lineColour, lineColour, lineColour, lineColour, blankRowHeight));
             builder.Append("<table cellpadding=\"0\" cellspacing=\"0\" style=\"width:100%;\">");
             builder.Append(string.Format("<tr><td colspan=\"{0}\" class=\"line-left line-top\">&nbsp;</td><td class=\"line-left line-right line-top\"></td></tr>", GetColumnCount() - 1));
             int[] unlinedColumns = new int[] { GetColumnCount() - 1 };
@@ -210,12 +210,12 @@ namespace DocumentExport
             for (int i = 0; i < columnCount; i++)
             {
                 string text = string.Empty;
-                int num = this.GetColumnCount() - 1;
-                if (i == 0 || i == num)
+                int lastColumn = this.GetColumnCount() - 1;
+                if (i == 0 || i == lastColumn)
                 {
                     text += " line-left";
                 }
-                if (i == num)
+                if (i == lastColumn)
                 {
                     text += " line-right";
                 }

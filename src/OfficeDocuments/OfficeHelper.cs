@@ -29,14 +29,14 @@ namespace OfficeDocuments
 
         public static void AddContentControlsForMath(Microsoft.Office.Interop.Word.Document document, Dictionary<string, Microsoft.Office.Interop.Word.OMath> equations)
         {
-            foreach (string str in equations.Keys)
+            foreach (string key in equations.Keys)
             {
                 // ContentControls.Add wraps the current selection, so each equation is selected
                 // first. The key becomes both the Tag and the Title.
-                equations[str].Range.Select();
+                equations[key].Range.Select();
                 Microsoft.Office.Interop.Word.ContentControl contentControl = document.ContentControls.Add(Microsoft.Office.Interop.Word.WdContentControlType.wdContentControlGroup, Type.Missing);
-                contentControl.Tag = str;
-                contentControl.Title = str;
+                contentControl.Tag = key;
+                contentControl.Title = key;
             }
         }
 
@@ -62,8 +62,7 @@ namespace OfficeDocuments
 
         internal static List<string> ConvertXpsToBitmaps(string xpsPath)
         {
-            List<string> strs;
-            List<string> strs1 = new List<string>();
+            List<string> bitmapPaths = new List<string>();
             XpsDocument xpsDocument = new XpsDocument(xpsPath, FileAccess.Read);
             try
             {
@@ -85,15 +84,14 @@ namespace OfficeDocuments
                     jpegBitmapEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
                     // The file data is JPEG even though the name ends in ".bmp". Existing files
                     // are overwritten on each run.
-                    string str = Path.Combine(Path.GetTempPath(), "xpstobmp" + i.ToString() + ".bmp");
-                    strs1.Add(str);
-                    using (FileStream fileStream = new FileStream(str, FileMode.Create, FileAccess.Write))
+                    string bitmapPath = Path.Combine(Path.GetTempPath(), "xpstobmp" + i.ToString() + ".bmp");
+                    bitmapPaths.Add(bitmapPath);
+                    using (FileStream fileStream = new FileStream(bitmapPath, FileMode.Create, FileAccess.Write))
                     {
                         jpegBitmapEncoder.Save(fileStream);
                         fileStream.Close();
                     }
                 }
-                strs = strs1;
             }
             finally
             {
@@ -103,36 +101,36 @@ namespace OfficeDocuments
                 }
             }
 
-            return strs;
+            return bitmapPaths;
         }
 
         public static Image Base64ToImage(string base64)
         {
-            byte[] numArray = Convert.FromBase64String(base64);
+            byte[] bytes = Convert.FromBase64String(base64);
             // Image.FromStream requires its stream to stay open for the lifetime of the image, so
             // the MemoryStream is not disposed here.
-            return Image.FromStream(new MemoryStream(numArray));
+            return Image.FromStream(new MemoryStream(bytes));
         }
 
         public static string ImageToBase64(Image image)
         {
-            string empty;
+            string base64;
             try
             {
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     image.Save(memoryStream, ImageFormat.Bmp);
                     memoryStream.Position = 0;
-                    empty = Convert.ToBase64String(memoryStream.ToArray());
+                    base64 = Convert.ToBase64String(memoryStream.ToArray());
                 }
             }
             catch (Exception)
             {
                 // When encoding fails, this message text is returned in place of Base64 data, so
                 // callers cannot tell the two apart by type.
-                empty = "Error converting image to base64!";
+                base64 = "Error converting image to base64!";
             }
-            return empty;
+            return base64;
         }
     }
 }

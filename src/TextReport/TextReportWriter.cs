@@ -55,25 +55,25 @@ namespace TextReport
                 WriteLine("Table {0}. {1}", tableCount, table.Caption);
             }
             WriteLine();
-            int count = table.Columns.Count;
-            int[] array = new int[count];
+            int columnCount = table.Columns.Count;
+            int[] columnWidths = new int[columnCount];
             // Each column is as wide as its longest cell, and null text counts as zero. Every row
             // needs at least as many cells as there are columns.
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < columnCount; i++)
             {
-                array[i] = 0;
+                columnWidths[i] = 0;
                 foreach (TableRow row in table.Rows)
                 {
                     string text = row.Cells[i].Text;
-                    array[i] = Math.Max(array[i], (text != null) ? text.Length : 0);
+                    columnWidths[i] = Math.Max(columnWidths[i], (text != null) ? text.Length : 0);
                 }
             }
             foreach (TableRow row in table.Rows)
             {
-                for (int j = 0; j < count; j++)
+                for (int j = 0; j < columnCount; j++)
                 {
                     string cellText = row.Cells[j].Text;
-                    Write(FrameCell(j, count, AlignCell(cellText, table.Columns[j].Alignment, array[j])));
+                    Write(FrameCell(j, columnCount, AlignCell(cellText, table.Columns[j].Alignment, columnWidths[j])));
                 }
                 WriteLine();
             }
@@ -114,10 +114,10 @@ namespace TextReport
                     return text.PadLeft(width);
                 case Alignment.Center:
                     {
-                        // For example, "ab" at width 7 gives num 4, so "ab  " becomes "   ab  ".
+                        // For example, "ab" at width 7 gives rightEdge 4, so "ab  " becomes "   ab  ".
                         // Odd spare space goes left.
-                        int num = (text.Length + width) / 2;
-                        text = text.PadRight(num);
+                        int rightEdge = (text.Length + width) / 2;
+                        text = text.PadRight(rightEdge);
                         return text.PadLeft(width);
                     }
             }
