@@ -110,10 +110,10 @@ namespace MathViewInterop
             Workbook workbook = (Workbook)worksheet.Parent;
             try
             {
-                IDictionary<Worksheet, IList<Shape>> dictionary = workbook.GetShapes(shapeName);
-                if (dictionary.Keys.Count != 0)
+                IDictionary<Worksheet, IList<Shape>> shapesBySheet = workbook.GetShapes(shapeName);
+                if (shapesBySheet.Keys.Count != 0)
                 {
-                    foreach (Worksheet shapeSheet in dictionary.Keys)
+                    foreach (Worksheet shapeSheet in shapesBySheet.Keys)
                     {
                         if (RangeAddressHelper.GetSheetVisibility(shapeSheet) != XlSheetVisibility.xlSheetVisible)
                         {
@@ -121,7 +121,7 @@ namespace MathViewInterop
                         }
                         else
                         {
-                            IList<Shape> shapesOnSheet = dictionary[shapeSheet];
+                            IList<Shape> shapesOnSheet = shapesBySheet[shapeSheet];
                             Shapes shapes = shapeSheet.Shapes;
                             for (int i = 0; i < shapesOnSheet.Count; i++)
                             {
@@ -132,8 +132,8 @@ namespace MathViewInterop
                 }
                 else
                 {
-                    Shapes shapes2 = worksheet.Shapes;
-                    EquationConverter.InsertEquationShape(null, worksheet, worksheet, range, shapes2, shapeName, reservedFlag, equationText, workbook, reservedOption, insertLocation);
+                    Shapes shapes = worksheet.Shapes;
+                    EquationConverter.InsertEquationShape(null, worksheet, worksheet, range, shapes, shapeName, reservedFlag, equationText, workbook, reservedOption, insertLocation);
                 }
             }
             finally
@@ -155,10 +155,10 @@ namespace MathViewInterop
 
         private static void InsertEquationShape(Shape shape, Worksheet shapeSheet, Worksheet targetSheet, Range range, Shapes shapes, string shapeName, bool reservedFlag, string equationText, Workbook workbook, bool reservedOption = true, SettingsEnums.MathViewInsertLocations insertLocation = SettingsEnums.MathViewInsertLocations.CellToRight)
         {
-            bool flag;
+            bool isNewShape;
             // With no existing shape and no text there is nothing to create. An existing shape is
             // still processed with empty text.
-            if ((flag = (shape == null)) && string.IsNullOrWhiteSpace(equationText))
+            if ((isNewShape = (shape == null)) && string.IsNullOrWhiteSpace(equationText))
             {
                 return;
             }
@@ -167,7 +167,7 @@ namespace MathViewInterop
             Worksheet worksheet = shapeSheet;
             // Padding in points between the cell edge and the text box. It is also counted twice
             // in the row-height check below.
-            int num = 3;
+            int padding = 3;
             Range targetCell = null;
             if (shape != null)
             {
@@ -177,7 +177,7 @@ namespace MathViewInterop
                 targetSheet = worksheet;
                 worksheet.Select(Type.Missing);
             }
-            if (!flag)
+            if (!isNewShape)
             {
                 left = shape.Left;
                 top = shape.Top;
@@ -188,8 +188,8 @@ namespace MathViewInterop
                 if (insertLocation == SettingsEnums.MathViewInsertLocations.SameCell)
                 {
                     targetCell = range;
-                    top = (float)(double)range.Top + (float)num;
-                    left = (float)(double)range.Left + (float)num;
+                    top = (float)(double)range.Top + padding;
+                    left = (float)(double)range.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellToRight)
                 {
@@ -197,8 +197,8 @@ namespace MathViewInterop
                     // Left from the neighbouring cell.
                     Range rightCell = range.Offset[0, 1];
                     targetCell = rightCell;
-                    top = (float)(double)range.Top + (float)num;
-                    left = (float)(double)rightCell.Left + (float)num;
+                    top = (float)(double)range.Top + padding;
+                    left = (float)(double)rightCell.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellToLeft)
                 {
@@ -207,49 +207,49 @@ namespace MathViewInterop
                     // way.
                     Range leftCell = (range.Column > 1) ? range.Offset[0, -1] : range;
                     targetCell = leftCell;
-                    top = (float)(double)range.Top + (float)num;
-                    left = (float)(double)leftCell.Left + (float)num;
+                    top = (float)(double)range.Top + padding;
+                    left = (float)(double)leftCell.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellAbove)
                 {
                     Range aboveCell = (range.Row > 1) ? range.Offset[-1, 0] : range;
                     targetCell = aboveCell;
-                    top = (float)(double)aboveCell.Top + (float)num;
-                    left = (float)(double)range.Left + (float)num;
+                    top = (float)(double)aboveCell.Top + padding;
+                    left = (float)(double)range.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellAboveLeft)
                 {
                     Range aboveLeftCell = (range.Row > 1 && range.Column > 1) ? range.Offset[-1, -1] : range;
                     targetCell = aboveLeftCell;
-                    top = (float)(double)aboveLeftCell.Top + (float)num;
-                    left = (float)(double)aboveLeftCell.Left + (float)num;
+                    top = (float)(double)aboveLeftCell.Top + padding;
+                    left = (float)(double)aboveLeftCell.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellAboveRight)
                 {
                     Range aboveRightCell = (range.Row > 1) ? range.Offset[-1, 1] : range;
                     targetCell = aboveRightCell;
-                    top = (float)(double)aboveRightCell.Top + (float)num;
-                    left = (float)(double)aboveRightCell.Left + (float)num;
+                    top = (float)(double)aboveRightCell.Top + padding;
+                    left = (float)(double)aboveRightCell.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellBelow)
                 {
                     targetCell = range.Offset[1, 0];
-                    top = (float)(double)targetCell.Top + (float)num;
-                    left = (float)(double)range.Left + (float)num;
+                    top = (float)(double)targetCell.Top + padding;
+                    left = (float)(double)range.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellBelowLeft)
                 {
                     Range belowLeftCell = (range.Column > 1) ? range.Offset[1, -1] : range;
                     targetCell = belowLeftCell;
-                    top = (float)(double)belowLeftCell.Top + (float)num;
-                    left = (float)(double)belowLeftCell.Left + (float)num;
+                    top = (float)(double)belowLeftCell.Top + padding;
+                    left = (float)(double)belowLeftCell.Left + padding;
                 }
                 else if (insertLocation == SettingsEnums.MathViewInsertLocations.CellBelowRight)
                 {
                     Range belowRightCell = range.Offset[1, 1];
                     targetCell = belowRightCell;
-                    top = (float)(double)belowRightCell.Top + (float)num;
-                    left = (float)(double)belowRightCell.Left + (float)num;
+                    top = (float)(double)belowRightCell.Top + padding;
+                    left = (float)(double)belowRightCell.Left + padding;
                 }
                 else
                 {
@@ -263,11 +263,11 @@ namespace MathViewInterop
             left = shape.Left;
             top = shape.Top;
             shape.Name = shapeName;
-            string str = RangeExtensions.GetSheetName(range);
+            string sheetName = RangeExtensions.GetSheetName(range);
             // The alternative text records the source cell as Sheet!A1 without dollar signs, and
             // quotes the sheet name only when it contains a space. Example: sheet "Loads 2", range
             // $B$4 gives 'Loads 2'!B4.
-            shape.AlternativeText = string.Format("{0}!{1}", str.Contains(" ") ? ("'" + str + "'") : str, range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", ""));
+            shape.AlternativeText = string.Format("{0}!{1}", sheetName.Contains(" ") ? ("'" + sheetName + "'") : sheetName, range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", ""));
             line.Visible = Microsoft.Office.Core.MsoTriState.msoFalse;
             targetSheet.Select(Type.Missing);
             shape.Select(Type.Missing);
@@ -304,7 +304,7 @@ namespace MathViewInterop
                         // ribbon command acts on the selection made just before it. Removing these
                         // calls or reordering the selects can make a command hit the wrong object.
                         Application.DoEvents();
-                        if (flag)
+                        if (isNewShape)
                         {
                             ServiceLocator.GetHost().ExecuteMso(MsoNames.EquationInsertNew);
 
@@ -343,11 +343,11 @@ namespace MathViewInterop
                 // sides, rounded up. Example: a 20.4 pt shape needs ceil(26.4) = 27 pt. The row is
                 // only ever enlarged, never shrunk, and only for newly created shapes, because
                 // targetCell stays null when an existing shape is reused.
-                int num2 = (int)Math.Ceiling((double)((double)(shape.Height + (float)(num * 2))));
+                int requiredHeight = (int)Math.Ceiling(shape.Height + padding * 2);
                 float height = shape.Height;
-                if (targetCell != null && (double)targetCell.RowHeight < num2)
+                if (targetCell != null && (double)targetCell.RowHeight < requiredHeight)
                 {
-                    targetCell.RowHeight = num2;
+                    targetCell.RowHeight = requiredHeight;
                 }
                 // The height is captured before the row resize and written back after it, so
                 // growing the row does not stretch the text box.
@@ -377,7 +377,7 @@ namespace MathViewInterop
             {
                 throw new Exception("decimalPlaceRules is null");
             }
-            HashSet<string> hashSet = new HashSet<string>();
+            HashSet<string> labelAddresses = new HashSet<string>();
             // A cell in column 1 (left styles) or row 1 (above styles) has no label cell, so
             // nothing is added for it.
             if (rangeStyle != SettingsEnums.MathViewRangeStyles.CellToLeft && rangeStyle != SettingsEnums.MathViewRangeStyles.CellToLeftAllowFormulas)
@@ -386,25 +386,25 @@ namespace MathViewInterop
                 {
                     if (rangeStyle != SettingsEnums.MathViewRangeStyles.TableHeader)
                     {
-                        hashSet.Add(RangeExtensions.GetExternalAddress(range, false, false));
+                        labelAddresses.Add(RangeExtensions.GetExternalAddress(range, false, false));
                     }
                     else
                     {
                         Range headerCell = RangeExtensions.GetHeaderCell(range);
-                        string item = (headerCell == null) ? RangeExtensions.GetExternalAddress(range, false, false) : RangeExtensions.GetExternalAddress(headerCell, false, false);
-                        hashSet.Add(item);
+                        string labelAddress = (headerCell == null) ? RangeExtensions.GetExternalAddress(range, false, false) : RangeExtensions.GetExternalAddress(headerCell, false, false);
+                        labelAddresses.Add(labelAddress);
                     }
                 }
                 else if (range.Row > 1)
                 {
                     Range aboveCell = range.Offset[-1, 0];
-                    hashSet.Add(RangeExtensions.GetExternalAddress(aboveCell, false, false));
+                    labelAddresses.Add(RangeExtensions.GetExternalAddress(aboveCell, false, false));
                 }
             }
             else if (range.Column > 1)
             {
                 Range leftCell = range.Offset[0, -1];
-                hashSet.Add(RangeExtensions.GetExternalAddress(leftCell, false, false));
+                labelAddresses.Add(RangeExtensions.GetExternalAddress(leftCell, false, false));
             }
             int position = 0;
             string formulaText = formula;
@@ -456,12 +456,12 @@ namespace MathViewInterop
                         {
                             if (rangeStyle != SettingsEnums.MathViewRangeStyles.TableHeader)
                             {
-                                hashSet.Add(RangeExtensions.GetExternalAddress(partRange, false, false));
+                                labelAddresses.Add(RangeExtensions.GetExternalAddress(partRange, false, false));
                                 continue;
                             }
                             Range partHeaderCell = RangeExtensions.GetHeaderCell(partRange);
-                            string item3 = (partHeaderCell == null) ? RangeExtensions.GetExternalAddress(partRange, false, false) : RangeExtensions.GetExternalAddress(partHeaderCell, false, false);
-                            hashSet.Add(item3);
+                            string partLabelAddress = (partHeaderCell == null) ? RangeExtensions.GetExternalAddress(partRange, false, false) : RangeExtensions.GetExternalAddress(partHeaderCell, false, false);
+                            labelAddresses.Add(partLabelAddress);
                             continue;
                         }
                         else
@@ -471,7 +471,7 @@ namespace MathViewInterop
                                 continue;
                             }
                             Range partAboveCell = partRange.Offset[-1, 0];
-                            hashSet.Add(RangeExtensions.GetExternalAddress(partAboveCell, false, false));
+                            labelAddresses.Add(RangeExtensions.GetExternalAddress(partAboveCell, false, false));
                             continue;
                         }
                     }
@@ -482,10 +482,10 @@ namespace MathViewInterop
                             continue;
                         }
                         Range partLeftCell = partRange.Offset[0, -1];
-                        hashSet.Add(RangeExtensions.GetExternalAddress(partLeftCell, false, false));
+                        labelAddresses.Add(RangeExtensions.GetExternalAddress(partLeftCell, false, false));
                     }
                 }
-                referencedAddresses = hashSet.ToList<string>();
+                referencedAddresses = labelAddresses.ToList<string>();
                 label = EquationConverter.GetRangeText(range, rangeStyle, fallbackStyle, true, mode);
                 text = unicodeMathEquationProcessor.ConvertFormula(mode, rangeStyle, fallbackStyle, range, true, multiplySymbol);
             }
@@ -505,37 +505,37 @@ namespace MathViewInterop
         /// </summary>
         public static string GetRangeText(Range range, SettingsEnums.MathViewRangeStyles rangeStyle, SettingsEnums.MathViewRangeStyles? fallbackStyle, bool useSafeIds, UnicodeMathEquationProcessor.Modes mode)
         {
-            string str = string.Empty;
+            string text = string.Empty;
             if (rangeStyle == SettingsEnums.MathViewRangeStyles.AddressOnly || rangeStyle == SettingsEnums.MathViewRangeStyles.Address)
             {
-                str = ((!useSafeIds) ? range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "") : EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), ""));
+                text = ((!useSafeIds) ? range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "") : EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), ""));
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.Value)
             {
                 object value = range.get_Value(Type.Missing);
                 // An error value comes as its code and reads as Excel shows it, for example #DIV/0!.
-                str = ServiceLocator.GetHost().imethod_49(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
+                text = ServiceLocator.GetHost().imethod_49(value, out string errorText) ? errorText : ((value == null) ? null : value.ToString()) ?? "";
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.FormattedValue)
             {
-                str = range.Text.ToString();
+                text = range.Text.ToString();
             }
             else if (rangeStyle == SettingsEnums.MathViewRangeStyles.Name)
             {
-                string text;
-                if (RangeExtensions.TryGetName(range, out text))
+                string name;
+                if (RangeExtensions.TryGetName(range, out name))
                 {
-                    str = text;
+                    text = name;
                 }
                 else if (fallbackStyle == null || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.Name)
                 {
                     if (useSafeIds)
                     {
-                        str = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
+                        text = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
                     }
                     else
                     {
-                        str = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
+                        text = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
                     }
                 }
             }
@@ -544,36 +544,36 @@ namespace MathViewInterop
                 if (rangeStyle == SettingsEnums.MathViewRangeStyles.TableHeader)
                 {
                     ListObject listObject = RangeExtensions.GetListObject(range);
-                    bool flag = false;
+                    bool foundHeader = false;
                     if (listObject != null)
                     {
-                        long num = RangeExtensions.GetFirstRow(listObject.Range);
-                        long num2 = RangeExtensions.GetFirstRow(listObject.DataBodyRange);
+                        long tableFirstRow = RangeExtensions.GetFirstRow(listObject.Range);
+                        long dataFirstRow = RangeExtensions.GetFirstRow(listObject.DataBodyRange);
                         // A header row exists only when the table's full range starts above its
                         // data body. The header text is taken from that first row, in the range's
                         // column.
-                        if (num < num2)
+                        if (tableFirstRow < dataFirstRow)
                         {
-                            str = RangeExtensions.GetTextWithSubscripts(range.Worksheet.Cells[num, range.Column] as Range, false);
-                            flag = true;
+                            text = RangeExtensions.GetTextWithSubscripts(range.Worksheet.Cells[tableFirstRow, range.Column] as Range, false);
+                            foundHeader = true;
                         }
                     }
-                    if (!flag && (fallbackStyle == null || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.TableHeader))
+                    if (!foundHeader && (fallbackStyle == null || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.TableHeader))
                     {
                         if (useSafeIds)
                         {
-                            str = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
+                            text = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
                         }
                         else
                         {
-                            str = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
+                            text = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
                         }
                     }
                 }
             }
             else
             {
-                string text2 = "";
+                string labelText = "";
                 bool isLeftStyle = rangeStyle == SettingsEnums.MathViewRangeStyles.CellToLeft || rangeStyle == SettingsEnums.MathViewRangeStyles.CellToLeftAllowFormulas;
                 if ((isLeftStyle && range.Column > 1) || (!isLeftStyle && range.Row > 1))
                 {
@@ -587,30 +587,30 @@ namespace MathViewInterop
                         target = range.Offset[-1, 0];
                     }
                     bool bIncludeFormulas = rangeStyle == SettingsEnums.MathViewRangeStyles.CellToLeftAllowFormulas || rangeStyle == SettingsEnums.MathViewRangeStyles.CellAboveAllowFormulas;
-                    text2 = RangeExtensions.GetTextWithSubscripts(target, bIncludeFormulas);
+                    labelText = RangeExtensions.GetTextWithSubscripts(target, bIncludeFormulas);
                 }
-                if (!string.IsNullOrWhiteSpace(text2))
+                if (!string.IsNullOrWhiteSpace(labelText))
                 {
                     // Trailing spaces, '=' and ':' are stripped from a label cell. Example:
                     // "Length =" becomes "Length" and "Force:" becomes "Force". Other trailing
                     // characters stop the trim.
-                    text2 = text2.TrimEnd(new char[]
+                    labelText = labelText.TrimEnd(new char[]
                     {
                         ' ',
                         '=',
                         ':'
                     }).Trim();
-                    str = text2;
+                    text = labelText;
                 }
                 else if (fallbackStyle == null || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.CellToLeft || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.CellToLeftAllowFormulas || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.CellAbove || fallbackStyle.Value == SettingsEnums.MathViewRangeStyles.CellAboveAllowFormulas)
                 {
                     if (useSafeIds)
                     {
-                        str = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
+                        text = EquationConverter.FormatAddressWithPrefix(range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing), "");
                     }
                     else
                     {
-                        str = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
+                        text = range.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing).Replace("$", "");
                     }
                 }
             }
@@ -618,13 +618,13 @@ namespace MathViewInterop
             // GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded before use in LaTeX output.
             if (mode == UnicodeMathEquationProcessor.Modes.Latex)
             {
-                str = GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(str, "\\");
+                text = GroupingCharacterRules.ConvertToDoubleBackslashIfNeeded(text, "\\");
             }
-            if (string.IsNullOrWhiteSpace(str) && fallbackStyle != null)
+            if (string.IsNullOrWhiteSpace(text) && fallbackStyle != null)
             {
                 return EquationConverter.GetRangeText(range, fallbackStyle.Value, null, useSafeIds, mode).Trim();
             }
-            return str.Trim();
+            return text.Trim();
         }
 
         /// <summary>
@@ -671,16 +671,16 @@ namespace MathViewInterop
                 throw new Exception("Errors exist in the template.");
             }
             List<object> list = new List<object>();
-            bool flag = false;
+            bool inPlaceholder = false;
             int startIndex = int.MinValue;
             for (int i = 0; i < template.Length; i++)
             {
                 char c = template[i];
-                if (!flag)
+                if (!inPlaceholder)
                 {
                     if (c == '{')
                     {
-                        flag = true;
+                        inPlaceholder = true;
                         startIndex = i;
                         continue;
                     }
@@ -688,9 +688,9 @@ namespace MathViewInterop
                 }
                 // A '{' met inside an open placeholder is ignored, and a '}' outside one is kept
                 // as a literal character.
-                if (flag && c == '}')
+                if (inPlaceholder && c == '}')
                 {
-                    flag = false;
+                    inPlaceholder = false;
                     int length = i - startIndex;
                     string[] array = template.Substring(startIndex, length).Trim(new char[]
                     {
@@ -748,21 +748,21 @@ namespace MathViewInterop
         public static List<Point> FindPlaceholderPoints(string template)
         {
             List<Point> list = new List<Point>();
-            bool flag = false;
-            int num = int.MinValue;
+            bool inPlaceholder = false;
+            int startIndex = int.MinValue;
             for (int i = 0; i < template.Length; i++)
             {
                 char c = template[i];
-                if (!flag && c == '{')
+                if (!inPlaceholder && c == '{')
                 {
-                    flag = true;
-                    num = i;
+                    inPlaceholder = true;
+                    startIndex = i;
                 }
-                else if (flag && c == '}')
+                else if (inPlaceholder && c == '}')
                 {
-                    flag = false;
-                    int num2 = i - num;
-                    string[] array = template.Substring(num, num2).Trim(new char[]
+                    inPlaceholder = false;
+                    int length = i - startIndex;
+                    string[] array = template.Substring(startIndex, length).Trim(new char[]
                     {
                         '{',
                         '}'
@@ -772,30 +772,30 @@ namespace MathViewInterop
                     });
                     if (array.Length < 1 || array.Length > 2)
                     {
-                        list.Add(new Point(num, num2));
+                        list.Add(new Point(startIndex, length));
                     }
                     else
                     {
                         PartType partType;
                         if (array.Length == 1 && !Enum.TryParse<PartType>(array[0].Trim(), true, out partType))
                         {
-                            list.Add(new Point(num, num2));
+                            list.Add(new Point(startIndex, length));
                         }
                         else if (array.Length == 2)
                         {
                             SettingsEnums.MathViewRangeStyles mathViewRangeStyles;
                             if (!Enum.TryParse<PartType>(array[0].Trim(), true, out partType) || !Enum.TryParse<SettingsEnums.MathViewRangeStyles>(array[1].Trim(), true, out mathViewRangeStyles))
                             {
-                                list.Add(new Point(num, num2));
+                                list.Add(new Point(startIndex, length));
                             }
                         }
                     }
                 }
             }
-            if (flag)
+            if (inPlaceholder)
             {
-                int num3 = template.Length - num;
-                list.Add(new Point(num, num3));
+                int length = template.Length - startIndex;
+                list.Add(new Point(startIndex, length));
             }
             return list;
         }
@@ -858,16 +858,16 @@ namespace MathViewInterop
                                 // alone. They are shifted by the current output length so they
                                 // point into the combined text.
                                 int length = stringBuilder.Length;
-                                List<EquationPart> list;
+                                List<EquationPart> parts;
                                 List<string> referencedAddresses;
-                                string str = EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, range, partStyle.RangeStyle, new SettingsEnums.MathViewRangeStyles?(rangeStyle), out list, false, decimalRules, multiplySymbol, out referencedAddresses);
-                                stringBuilder.Append(str);
-                                foreach (EquationPart part in list)
+                                string equation = EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), formula, range, partStyle.RangeStyle, new SettingsEnums.MathViewRangeStyles?(rangeStyle), out parts, false, decimalRules, multiplySymbol, out referencedAddresses);
+                                stringBuilder.Append(equation);
+                                foreach (EquationPart part in parts)
                                 {
                                     part.EndIndex += length;
                                     part.StartIndex += length;
                                 }
-                                equationParts.AddRange(list);
+                                equationParts.AddRange(parts);
                             }
                         }
                     }
