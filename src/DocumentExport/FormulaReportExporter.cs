@@ -68,7 +68,7 @@ namespace DocumentExport
         readonly string _tempFolder = Path.Combine(Path.GetTempPath(), "FormulaMath");
         #region Props
 
-        public List<string> OutputLines = new List<string>();
+        public List<string> PageImageFiles = new List<string>();
         
         #endregion
 
@@ -151,7 +151,7 @@ namespace DocumentExport
             _wordFullyLoaded = true;
         }
 
-        void closeWord()
+        void closeDocument()
         {
             if (Document != null)
             {
@@ -434,7 +434,7 @@ namespace DocumentExport
 
             // Any document from an earlier report is closed without saving before the new one is
             // built.
-            closeWord();
+            closeDocument();
             
             createDocXDocument();
 
@@ -504,7 +504,7 @@ namespace DocumentExport
             // Exporting into XPS.
             var xpsFileName = _tempFile.Substring(0, _tempFile.Length - 4) + ".xps";
             Document.SaveAs2(xpsFileName, FileFormat: Microsoft.Office.Interop.Word.WdSaveFormat.wdFormatXPS);
-            OutputLines = OfficeHelper.ConvertXpsToBitmaps(xpsFileName);
+            PageImageFiles = OfficeHelper.ConvertXpsToBitmaps(xpsFileName);
         }
 
         private void prepareWordDocument(Microsoft.Office.Interop.Word.Document doc)
