@@ -6,7 +6,6 @@ using JalbeVex.CommonForExcelAddins.Models.Math.Enums;
 using FormulaEvaluation;
 using FormulaResults;
 using Microsoft.Office.Interop.Excel;
-using ns2;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,7 +45,7 @@ namespace ExcelReferences
 						cellCount = 1L;
 						// Only one cell is read here, so cellCount is fixed at 1 and the result is
 						// flagged as a single cell.
-						result = new CellOutcomes.CellResult(value, default(TimeSpan), dataUpdated: true, cellCount == 1, reference.Replace("$", ""), "", byTrigger: false);
+						result = new CellOutcomes.CellResult(value, default(TimeSpan), isErrorOrReference: true, cellCount == 1, reference.Replace("$", ""), "", byTrigger: false);
 					}
 				}
 				catch
@@ -63,7 +62,7 @@ namespace ExcelReferences
 				if (filePath.Contains(":") && File.Exists(filePath))
 				{
 					cellCount = 1L;
-					result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(reference).ToString(), default(TimeSpan), dataUpdated: true, cellCount == 1, reference, "", byTrigger: false);
+					result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(reference).ToString(), default(TimeSpan), isErrorOrReference: true, cellCount == 1, reference, "", byTrigger: false);
 					list.Add(reference);
 					return list;
 				}
@@ -113,7 +112,7 @@ namespace ExcelReferences
 							{
 							}
 							string resolvedReference = originalReference;
-							result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(originalReference).ToString(), default(TimeSpan), dataUpdated: true, cellCount == 1, resolvedReference, "", byTrigger: false);
+							result = new CellOutcomes.CellResult(ServiceLocator.GetHost().App.ExecuteExcel4Macro(originalReference).ToString(), default(TimeSpan), isErrorOrReference: true, cellCount == 1, resolvedReference, "", byTrigger: false);
 							list.Add(resolvedReference);
 							return list;
 						}

@@ -66,7 +66,7 @@ namespace FormulaEvaluation
 			if (error == ExcelError.InvalidReference)
 			{
 				CellOutcomes.CellResult cellResult = this.EvaluateInTempCell(targetCell, formula, worksheet, stopwatch, elapsed, sheetName, asArray, out usedTempCell);
-				if (cellResult.method_6())
+				if (cellResult.IsErrorOrReference())
 				{
 					result = new CellOutcomes.CellResult("#REF!", elapsed, true);
 					return true;
@@ -89,7 +89,7 @@ namespace FormulaEvaluation
 					return true;
 				}
 				CellOutcomes.CellResult cellResult = this.EvaluateInTempCell(targetCell, formula, worksheet, stopwatch, elapsed, sheetName, asArray, out usedTempCell);
-				if (cellResult.method_6())
+				if (cellResult.IsErrorOrReference())
 				{
 					result = new CellOutcomes.CellResult("#VALUE!", elapsed, true);
 					return true;
@@ -352,10 +352,10 @@ namespace FormulaEvaluation
 										}
 										CellOutcomes.CellResult cellResult = new CellOutcomes.CellResult(displayText, elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)columnCount));
-										cellResult.method_9(new long?((long)rowCount));
+										cellResult.SetColumns(new long?(columnCount));
+										cellResult.SetRows(new long?(rowCount));
 										result = cellResult;
 									}
 									else
@@ -391,7 +391,7 @@ namespace FormulaEvaluation
 										long cacheKey = Utility.NewKey();
 										this.ResultCache.Add(cacheKey, joined);
 										string displayText = string.Empty;
-										if (joined.ToString().Contains("..."))
+										if (joined.Contains("..."))
 										{
 											displayText = string.Format("[{0} items] {{{1}}}", values.LongLength, joined);
 										}
@@ -401,10 +401,10 @@ namespace FormulaEvaluation
 										}
 										CellOutcomes.CellResult cellResult = new CellOutcomes.CellResult(displayText, elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)columnCount));
-										cellResult.method_9(new long?((long)rowCount));
+										cellResult.SetColumns(new long?(columnCount));
+										cellResult.SetRows(new long?(rowCount));
 										result = cellResult;
 									}
 								}
@@ -414,7 +414,7 @@ namespace FormulaEvaluation
 									int rank = items.Rank;
 									// For a one-dimensional array rank is 1, so perRank equals the
 									// item count; for example 10 items give 10.
-									long perRank = items.LongLength / (long)rank;
+									long perRank = items.LongLength / rank;
 									StringBuilder builder = new StringBuilder(1000);
 									builder.Append("{");
 									// Index 1 is used because arrays from Excel are 1-based; a
@@ -455,7 +455,7 @@ namespace FormulaEvaluation
 												itemText = "#VALUE!";
 											}
 											builder.Append(itemText);
-											if (index < (long)items.Length)
+											if (index < items.Length)
 											{
 												builder.Append(", ");
 											}
@@ -473,10 +473,10 @@ namespace FormulaEvaluation
 											last
 										}), elapsed, false)
 										{
-											nullable_0 = new long?(cacheKey)
+											CacheKey = new long?(cacheKey)
 										};
-										cellResult.method_8(new long?((long)rank));
-										cellResult.method_9(new long?(perRank));
+										cellResult.SetColumns(new long?(rank));
+										cellResult.SetRows(new long?(perRank));
 										result = cellResult;
 									}
 									else
@@ -499,7 +499,7 @@ namespace FormulaEvaluation
 											index += 1L;
 										}
 										string displayText = string.Empty;
-										if (joined.ToString().Contains("..."))
+										if (joined.Contains("..."))
 										{
 											displayText = string.Format("[{0} items] {{{1}}}", items.LongLength, joined);
 										}
@@ -531,7 +531,7 @@ namespace FormulaEvaluation
 				}
 				finally
 				{
-					// Always paired with the imethod_32(true) call at the start, even when
+					// Always paired with the SetSuspended(true) call at the start, even when
 					// evaluation throws.
 					ServiceLocator.GetHost().SetSuspended(false);
 				}
@@ -566,7 +566,7 @@ namespace FormulaEvaluation
 				// Takes the first column after the used range. When that is past the sheet's last
 				// column, it uses column 1 and moves one row lower so the cell stays outside the
 				// used area.
-				long column = (long)(RangeExtensions.GetLastColumn(worksheet.UsedRange) + 1);
+				long column = RangeExtensions.GetLastColumn(worksheet.UsedRange) + 1;
 				if (column >= RangeExtensions.GetLongCount(worksheet.Columns))
 				{
 					column = 1L;
