@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using unvell.ReoGrid.Graphics;
 
-namespace ns63
+namespace App.Grid.Layout
 {
 	/// <summary>
 	/// An item drawn on the grid, at the bounds its layout gives it.

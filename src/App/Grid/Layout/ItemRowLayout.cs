@@ -1,5 +1,4 @@
 using System;
-using ns53;
 
 namespace App.Grid.Layout
 {
@@ -11,7 +10,7 @@ namespace App.Grid.Layout
 
 		public override void ArrangeItems()
 		{
-			ns63.ItemList<ns63.LayoutItem> items = Owner.ItemsByKind[ItemKind.Button];
+			ItemList<LayoutItem> items = Owner.ItemsByKind[ItemKind.Button];
 			
 			if (items != null)
 			{
@@ -20,10 +19,10 @@ namespace App.Grid.Layout
 				float size = ((Scale > 1f) ? 13f : (13f * scale));
 				for (int index = 0; index < items.Count; index++)
 				{
-					ns63.ItemNode<ns63.LayoutItem> item = items[index];
+					ItemNode<LayoutItem> item = items[index];
 					// At scale 0.5, index 2 gives left 16, placed at 17.
 					float left = 16 * index * scale;
-					float top = (float)Bounds.GetTop() + ((float)Bounds.Height - size) / 2f;
+					float top = Bounds.GetTop() + (Bounds.Height - size) / 2f;
 					item.SetBounds(new unvell.ReoGrid.Graphics.Rectangle(left + 1f, top, size, size));
 				}
 			}

@@ -1,8 +1,7 @@
 using System.Collections.Generic;
-using ns63;
 using unvell.ReoGrid.Graphics;
 
-namespace ns53
+namespace App.Grid.Layout
 {
 	internal enum ItemKind
 	{

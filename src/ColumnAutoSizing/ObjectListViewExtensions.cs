@@ -17,12 +17,12 @@ namespace ColumnAutoSizing
                 if (minWidth > int.MinValue)
                     width = Math.Max(minWidth, width);
                 column.AutoResize(ColumnHeaderAutoResizeStyle.HeaderSize);
-                int width1 = column.Width;
+                int headerWidth = column.Width;
                 column.AutoResize(ColumnHeaderAutoResizeStyle.ColumnContent);
-                int width2 = column.Width;
+                int contentWidth = column.Width;
                 // When the content is narrower than the header, the column goes back to header
                 // width.
-                if (width1 > width2)
+                if (headerWidth > contentWidth)
                     column.AutoResize(ColumnHeaderAutoResizeStyle.HeaderSize);
                 // The first column gains room for its small image plus 32 pixels. For example,
                 // 16-pixel images add 48.
@@ -32,10 +32,10 @@ namespace ColumnAutoSizing
                 {
                     // The last column keeps the larger of its earlier width (raised to minWidth)
                     // and its content width.
-                    if (width > width2)
+                    if (width > contentWidth)
                         column.Width = width;
                     else
-                        column.Width = width2;
+                        column.Width = contentWidth;
                 }
             }
         }
