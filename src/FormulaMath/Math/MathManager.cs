@@ -20,7 +20,6 @@ using FormulaMath.Forms;
 using FormulaMath.Services;
 using FormulaMath.UDF;
 using Microsoft.Office.Interop.Excel;
-using ns17;
 using ns2;
 using MathViewInterop;
 using Timer = System.Timers.Timer;
@@ -831,7 +830,7 @@ namespace FormulaMath.Math
 			if (GetPendingEntries().Count > 1)
 			{
 				statusPopup = new FormStatusPopup(ServiceLocator.GetHost().AppHwnd);
-				statusPopup.emptyEvent_0 += CancelUpdates;
+				statusPopup.CancelClicked += CancelUpdates;
 				statusPopup.Text = $"Updating JalbeVex equations...{0} of {num}";
 				statusPopup.Show();
 			}

@@ -460,7 +460,7 @@ namespace FormulaMath.Ribbon
 						// accept it, rather than inside the ribbon callback.
 						ExcelAsyncUtil.QueueAsMacro(delegate
 						{
-							new ns17.FormUpdateToast(updateInfo, 10, ServiceLocator.GetHost().GetAppCaption()).Show();
+							new FormUpdateToast(updateInfo, 10, ServiceLocator.GetHost().GetAppCaption()).Show();
 						});
 					}
 					else
@@ -886,7 +886,7 @@ namespace FormulaMath.Ribbon
 
 		public void OnButtonAbout_Click(IRibbonControl control)
 		{
-			ns17.FormAbout formAbout = new ns17.FormAbout(Global.License);
+			FormAbout formAbout = new FormAbout(Global.License);
 			// The feature flags are passed to the dialog as CSV and read back after it closes, so
 			// any edits made in the About box are saved to the settings.
 			formAbout.SetFeatureFlags(Settings.Instance.FeatureFlagsEnabledCSV);
@@ -907,7 +907,7 @@ namespace FormulaMath.Ribbon
 					// Events and screen updating stay off for the whole modal dialog, because
 					// ShowDialog blocks until it closes.
 					SuspendScreenAndEvents();
-					ns11.FormConvertCellText formConvertCellText = new ns11.FormConvertCellText();
+					FormConvertCellText formConvertCellText = new FormConvertCellText();
 					formConvertCellText.ShowDialog();
 				}
 			}

@@ -76,7 +76,7 @@ namespace JalbeVex.Common
 					{
 						try
 						{
-							new ns17.FormUpdateToast(info, 10, ServiceLocator.GetHost().GetAppCaption()).Show();
+							new FormulaMath.Forms.FormUpdateToast(info, 10, ServiceLocator.GetHost().GetAppCaption()).Show();
 						}
 						catch
 						{

@@ -6,7 +6,7 @@ using JalbeVex.Common;
 using JalbeVex.Common.Licensing;
 using Licensing;
 
-namespace ns17
+namespace FormulaMath.Forms
 {
 	/// <summary>
 	/// The add-in's name, version, build date and licence state, and the list of enabled feature flags.

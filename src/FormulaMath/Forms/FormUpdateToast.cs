@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using JalbeVex.Common;
 
-namespace ns17
+namespace FormulaMath.Forms
 {
 	/// <summary>
 	/// A small window at the bottom right of the screen saying a newer version is available; it
@@ -30,7 +30,7 @@ namespace ns17
 			};
 			labelMessage.Click += (sender, e) => Close();
 			Controls.Add(labelMessage);
-			closeTimer.Interval = Math.Max(1, seconds) * 1000;
+			closeTimer.Interval = System.Math.Max(1, seconds) * 1000;
 			closeTimer.Tick += (sender, e) => Close();
 		}
 

@@ -1,4 +1,4 @@
-namespace ns11;
+namespace FormulaMath.Forms;
 
 using System;
 using System.ComponentModel;
@@ -9,7 +9,7 @@ using FormulaMath.Services;
 
 internal sealed class FormConvertCellText : Form
 {
-	private IContainer icontainer_0;
+	private IContainer components;
 
 	private Button buttonOk;
 
@@ -107,9 +107,9 @@ internal sealed class FormConvertCellText : Form
 
 	protected override void Dispose(bool disposing)
 	{
-		if (disposing && this.icontainer_0 != null)
+		if (disposing && this.components != null)
 		{
-			this.icontainer_0.Dispose();
+			this.components.Dispose();
 		}
 		base.Dispose(disposing);
 	}

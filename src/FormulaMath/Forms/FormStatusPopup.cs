@@ -1,10 +1,9 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using FormulaMath;
 using JalbeVex.Common.Services.Events;
 
-namespace ns17
+namespace FormulaMath.Forms
 {
 	/// <summary>
 	/// Shows the progress of a long update over Excel's window, with a button that cancels it.
@@ -13,7 +12,7 @@ namespace ns17
 	{
 		private readonly Label labelStatus = new Label { Name = "labelStatus", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft };
 
-		public event ExcelInfoServiceEvents.EmptyEvent emptyEvent_0;
+		public event ExcelInfoServiceEvents.EmptyEvent CancelClicked;
 
 		public FormStatusPopup(int ownerHwnd)
 		{
@@ -23,7 +22,7 @@ namespace ns17
 			TopMost = true;
 			Size = new Size(360, 90);
 			Button buttonCancel = new Button { Name = "buttonCancel", Text = "Cancel", Dock = DockStyle.Right };
-			buttonCancel.Click += (sender, e) => emptyEvent_0?.Invoke();
+			buttonCancel.Click += (sender, e) => CancelClicked?.Invoke();
 			Controls.Add(labelStatus);
 			Controls.Add(buttonCancel);
 			TextChanged += (sender, e) => labelStatus.Text = Text;
