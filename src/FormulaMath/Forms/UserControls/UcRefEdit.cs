@@ -5,14 +5,14 @@ using Microsoft.Office.Interop.Excel;
 using FormulaEvaluation;
 using ExcelAddinHelpers;
 
-namespace ns27
+namespace FormulaMath.Forms.UserControls
 {
     /// <summary>
     /// Reference edit control
     /// This control wraps the windows edit control into a Excel RefEdit style control with a
     /// button that lets you pick a range of cells through Excel's input box.
     /// </summary>
-    internal sealed class UcRefEdit2 : UserControl
+    internal sealed class UcRefEdit : UserControl
     {
         /// <summary>
         /// Holds the last range picked through the input box; typing into the text box does not
@@ -50,10 +50,10 @@ namespace ns27
             this.txtAddress.Visible = !hidden;
         }
         /// <summary>
-        /// Initializes a new instance of the <see cref="UcRefEdit2" /> class.
+        /// Initializes a new instance of the <see cref="UcRefEdit" /> class.
         /// with default editor location.
         /// </summary>
-        public UcRefEdit2()
+        public UcRefEdit()
         {
             InitializeComponent();
             // Index 1 is the image keyed "RefEdit_maximised_16.bmp".
@@ -68,9 +68,7 @@ namespace ns27
             // With Type 8 the input box returns a Range, or the boolean False when cancelled. 2000
             // and 1000 are its left and top positions.
             object obj = ((global::Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).InputBox(Text, "Select cells", Address, 2000, 1000, Type.Missing, Type.Missing, 8);
-            bool flag = obj is bool;
-
-            if (flag)
+            if (obj is bool)
             {
                 // On cancel the host is told with a null address, and AddressChanged is not
                 // raised.
@@ -109,7 +107,7 @@ namespace ns27
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(UcRefEdit2));
+            System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(UcRefEdit));
             this.btnState = new System.Windows.Forms.Button();
             this.txtAddress = new System.Windows.Forms.TextBox();
             this.imageList1 = new System.Windows.Forms.ImageList(this.components);
