@@ -95,10 +95,10 @@ namespace FormulaMath.Models.Documentation
 
             // Every attribute is required. A missing one throws a NullReferenceException.
             ExtraColumnInfoId = ele.Attributes["ExtraColumnInfoId"].Value;
-            var AddressFull = ele.Attributes["AddressFull"].Value;
+            var addressFull = ele.Attributes["AddressFull"].Value;
             // Re-resolves the cell through the host application, so the workbook named in the full
             // address must be open.
-            var rng = ServiceLocator.GetHost().App.get_Range(AddressFull);
+            var rng = ServiceLocator.GetHost().App.get_Range(addressFull);
             if (rng == null)
                 throw new NotImplementedException();
             UnderlyingCell = rng;

@@ -5,19 +5,19 @@ namespace FormulaMath.Models.Documentation
 	/// </summary>
 	public class ExtraInfoColumnOffset
 	{
-		private string string_0;
+		private string name;
 
-		private int int_0;
+		private int columnOffset;
 
 		public string Name
 		{
 			get
 			{
-				return string_0;
+				return name;
 			}
 			set
 			{
-				string_0 = value;
+				name = value;
 			}
 		}
 
@@ -25,11 +25,11 @@ namespace FormulaMath.Models.Documentation
 		{
 			get
 			{
-				return int_0;
+				return columnOffset;
 			}
 			set
 			{
-				int_0 = value;
+				columnOffset = value;
 			}
 		}
 	}

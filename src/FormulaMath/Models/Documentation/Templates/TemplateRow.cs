@@ -10,19 +10,19 @@ namespace FormulaMath.Models.Documentation.Templates
 	/// </summary>
 	public class TemplateRow
 	{
-		private Type type_0;
+		private Type objectType;
 
-		private List<string> list_0 = new List<string>();
+		private List<string> boundProperties = new List<string>();
 
 		public Type ObjectType
 		{
 			get
 			{
-				return type_0;
+				return objectType;
 			}
 			set
 			{
-				type_0 = value;
+				objectType = value;
 			}
 		}
 
@@ -30,11 +30,11 @@ namespace FormulaMath.Models.Documentation.Templates
 		{
 			get
 			{
-				return list_0;
+				return boundProperties;
 			}
 			set
 			{
-				list_0 = value;
+				boundProperties = value;
 			}
 		}
 

@@ -299,15 +299,15 @@ namespace FormulaMath.Models.Documentation.Templates {
             var typesByIndexes = new Dictionary<int, Type>();
 
             foreach (var type in rowIndexesByType.Keys) {
-                foreach (var TitalIndex in rowIndexesByType[type]) {
-                    if (typesByIndexes.ContainsKey(TitalIndex)) {
-                        if (typesByIndexes[TitalIndex] != type) {
+                foreach (var rowIndex in rowIndexesByType[type]) {
+                    if (typesByIndexes.ContainsKey(rowIndex)) {
+                        if (typesByIndexes[rowIndex] != type) {
                             throw new Exception("Type clash.");
                         } else {
                             continue;
                         }
                     }
-                    typesByIndexes.Add(TitalIndex, type);
+                    typesByIndexes.Add(rowIndex, type);
                 }
             }
 
