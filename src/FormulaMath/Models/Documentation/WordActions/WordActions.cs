@@ -192,7 +192,7 @@ namespace FormulaMath.Models.Documentation.WordActions
             {
                 // The row offset is 0, so the cell read is always on the same row.
                 Excel.Range range = docCell.UnderlyingCell.Offset[0, columnOffset];
-                RunSequence style = new RunSequence();
+                RunSequence runs = new RunSequence();
                 // Undefined matches no real character style, so the first character always opens a
                 // new run and currentRun is never null at the append.
                 TextRun.ScriptStyle previousStyle = TextRun.ScriptStyle.Undefined;
@@ -217,7 +217,7 @@ namespace FormulaMath.Models.Documentation.WordActions
                         {
                             previousStyle = charStyle;
                             currentRun = new TextRun(characters.Text, charStyle);
-                            style.Runs().Add(currentRun);
+                            runs.Runs().Add(currentRun);
                         }
                         else
                         {
@@ -228,19 +228,19 @@ namespace FormulaMath.Models.Documentation.WordActions
                 else
                 {
                     currentRun = new TextRun(range.Value?.ToString(), TextRun.ScriptStyle.Normal);
-                    style.Runs().Add(currentRun);
+                    runs.Runs().Add(currentRun);
                 }
-                if (style.Runs().Count == 0)
+                if (runs.Runs().Count == 0)
                 {
-                    style.Runs().Add(new TextRun(" ", TextRun.ScriptStyle.Normal));
+                    runs.Runs().Add(new TextRun(" ", TextRun.ScriptStyle.Normal));
                 }
                 // An empty first run is replaced with a space, so the written range always has
                 // text that formatting can be applied to.
-                if (string.IsNullOrEmpty(style.Runs()[0].Text))
+                if (string.IsNullOrEmpty(runs.Runs()[0].Text))
                 {
-                    style.Runs()[0].Text = " ";
+                    runs.Runs()[0].Text = " ";
                 }
-                return style;
+                return runs;
             }
             return new RunSequence("", TextRun.ScriptStyle.Normal);
         }
@@ -260,19 +260,19 @@ namespace FormulaMath.Models.Documentation.WordActions
             // Spans are measured from the range start, which is only valid after the text has been
             // set.
             int position = range.Start;
-            foreach (TextRun item2 in runs.Runs())
+            foreach (TextRun run in runs.Runs())
             {
-                int runEnd = position + item2.Text.Length;
+                int runEnd = position + run.Text.Length;
                 Document document = range.Document;
-                object Start = position;
-                object End = runEnd;
-                Font font = document.Range(ref Start, ref End).Font;
+                object start = position;
+                object end = runEnd;
+                Font font = document.Range(ref start, ref end).Font;
                 position = runEnd;
-                if (item2.Style() == TextRun.ScriptStyle.Subscript)
+                if (run.Style() == TextRun.ScriptStyle.Subscript)
                 {
                     font.Subscript = 1;
                 }
-                else if (item2.Style() == TextRun.ScriptStyle.Superscript)
+                else if (run.Style() == TextRun.ScriptStyle.Superscript)
                 {
                     font.Superscript = 1;
                 }
@@ -298,11 +298,11 @@ namespace FormulaMath.Models.Documentation.WordActions
                     // The content control is created at the current selection. Its tag ties the
                     // control back to the cell id and option, and RefreshValueCells later reads
                     // that tag back.
-                    ContentControl contentControl2 = wordApplication.ActiveDocument.ContentControls.Add(WdContentControlType.wdContentControlRichText);
-                    contentControl2.Tag = $"{valueCell.Id}:{option}";
-                    contentControl2.Title = $"ValueCell_{option}";
-                    contentControl2.LockContents = false;
-                    WriteRuns(contentControl2.Range, BuildValueRuns(valueCell, option));
+                    ContentControl contentControl = wordApplication.ActiveDocument.ContentControls.Add(WdContentControlType.wdContentControlRichText);
+                    contentControl.Tag = $"{valueCell.Id}:{option}";
+                    contentControl.Title = $"ValueCell_{option}";
+                    contentControl.LockContents = false;
+                    WriteRuns(contentControl.Range, BuildValueRuns(valueCell, option));
                 }
                 else
                 {
@@ -394,33 +394,33 @@ namespace FormulaMath.Models.Documentation.WordActions
                 }
                 else
                 {
-                    Word.Range range2 = wordApplication.Selection.Range;
+                    Word.Range equationRange = wordApplication.Selection.Range;
                     RunSequence runs = BuildFormulaRuns(mode, formulaCell, option, rangeStyle, formulaText, decimalPlaceRules);
-                    WriteRuns(range2, runs);
-                    range2 = wordApplication.Selection.OMaths.Add(range2);
-                    range2.Select();
+                    WriteRuns(equationRange, runs);
+                    equationRange = wordApplication.Selection.OMaths.Add(equationRange);
+                    equationRange.Select();
                     // BuildUp converts the linear-format text into a rendered (professional)
                     // equation, so it must come after the math zone is created.
-                    range2.OMaths.BuildUp();
-                    int end = range2.End;
+                    equationRange.OMaths.BuildUp();
+                    int end = equationRange.End;
                     if (addContentControl)
                     {
-                        ContentControl contentControl2 = wordApplication.ActiveDocument.ContentControls.Add(WdContentControlType.wdContentControlGroup);
+                        ContentControl contentControl = wordApplication.ActiveDocument.ContentControls.Add(WdContentControlType.wdContentControlGroup);
                         // The tag is split on ':' when parsed, so colons inside the formula text
                         // are escaped as "<colon>" and restored by ParseTag.
-                        contentControl2.Tag = $"{formulaCell.Id}:{option}:EQ:{rangeStyle}:{formulaText.Replace(":", "<colon>")}";
-                        contentControl2.Title = $"FormulaCell_{option}";
-                        contentControl2.LockContentControl = false;
-                        end = System.Math.Max(end, contentControl2.Range.End);
+                        contentControl.Tag = $"{formulaCell.Id}:{option}:EQ:{rangeStyle}:{formulaText.Replace(":", "<colon>")}";
+                        contentControl.Title = $"FormulaCell_{option}";
+                        contentControl.LockContentControl = false;
+                        end = System.Math.Max(end, contentControl.Range.End);
                     }
                     wordApplication.Selection.Start = end + 1;
                     string text = $"{formulaCell.Id}_{option}_EQ_{rangeStyle}_{formulaText.Replace(":", "_colon_")}";
                     // This line overwrites the value built just above. The bookmark name is the
                     // cell id with ':' replaced by '_'.
                     text = formulaCell.Id.Replace(":", "_");
-                    object bookmarkRange = range2;
+                    object bookmarkRange = equationRange;
                     wordApplication.ActiveDocument.Bookmarks.Add(text, ref bookmarkRange);
-                    wordApplication.Selection.Start = range2.End + 1;
+                    wordApplication.Selection.Start = equationRange.End + 1;
                     wordApplication.Selection.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
                 }
                 return true;
@@ -451,11 +451,10 @@ namespace FormulaMath.Models.Documentation.WordActions
                 try
                 {
                     docChart.ToImage().Save(tempFileName);
-                    string FileName = tempFileName;
-                    object LinkToFile = false;
-                    object SaveWithDocument = true;
-                    object Missing = Type.Missing;
-                    contentControl.Range.InlineShapes.AddPicture(FileName, ref LinkToFile, ref SaveWithDocument, ref Missing);
+                    object linkToFile = false;
+                    object saveWithDocument = true;
+                    object missing = Type.Missing;
+                    contentControl.Range.InlineShapes.AddPicture(tempFileName, ref linkToFile, ref saveWithDocument, ref missing);
                     return true;
                 }
                 finally
@@ -493,11 +492,10 @@ namespace FormulaMath.Models.Documentation.WordActions
                 try
                 {
                     docPicture.ToImage().Save(tempFileName);
-                    string FileName = tempFileName;
-                    object LinkToFile = false;
-                    object SaveWithDocument = true;
-                    object Missing = Type.Missing;
-                    contentControl.Range.InlineShapes.AddPicture(FileName, ref LinkToFile, ref SaveWithDocument, ref Missing);
+                    object linkToFile = false;
+                    object saveWithDocument = true;
+                    object missing = Type.Missing;
+                    contentControl.Range.InlineShapes.AddPicture(tempFileName, ref linkToFile, ref saveWithDocument, ref missing);
                     return true;
                 }
                 finally
@@ -534,11 +532,10 @@ namespace FormulaMath.Models.Documentation.WordActions
                 try
                 {
                     docImageImported.Image.Save(tempFileName);
-                    string FileName = tempFileName;
-                    object LinkToFile = false;
-                    object SaveWithDocument = true;
-                    object Missing = Type.Missing;
-                    contentControl.Range.InlineShapes.AddPicture(FileName, ref LinkToFile, ref SaveWithDocument, ref Missing);
+                    object linkToFile = false;
+                    object saveWithDocument = true;
+                    object missing = Type.Missing;
+                    contentControl.Range.InlineShapes.AddPicture(tempFileName, ref linkToFile, ref saveWithDocument, ref missing);
                     return true;
                 }
                 finally
@@ -570,8 +567,7 @@ namespace FormulaMath.Models.Documentation.WordActions
             }
             if (option == FormulaCellOptions.Value)
             {
-                object value12 = Utility.FormatWithDecimalPlaces(formulaCell.UnderlyingCell.Value, decimalPlaceRules);
-                return CreateTextSequence(value12);
+                return CreateTextSequence(Utility.FormatWithDecimalPlaces(formulaCell.UnderlyingCell.Value, decimalPlaceRules));
             }
             if (option == FormulaCellOptions.Formula)
             {
@@ -657,14 +653,14 @@ namespace FormulaMath.Models.Documentation.WordActions
         {
             // Splits on every ':'. The formula text must therefore carry no raw colons, which is
             // why it is escaped at insert.
-            string[] array = contentControl.Tag.Split(':');
+            string[] parts = contentControl.Tag.Split(':');
             WordTagInfo tagInfo = new WordTagInfo();
-            tagInfo.SetOwnerId(array[0]);
-            tagInfo.Id = ((array.Length >= 2) ? array[1] : null);
-            tagInfo.Type = ((array.Length >= 3) ? array[2] : null);
-            tagInfo.SetDetail((array.Length >= 4) ? array[3] : null);
-            tagInfo.SetRangeStyle((array.Length >= 5) ? array[4] : null);
-            tagInfo.SetFormulaText((array.Length >= 6) ? array[5].Replace("<colon>", ":") : null);
+            tagInfo.SetOwnerId(parts[0]);
+            tagInfo.Id = ((parts.Length >= 2) ? parts[1] : null);
+            tagInfo.Type = ((parts.Length >= 3) ? parts[2] : null);
+            tagInfo.SetDetail((parts.Length >= 4) ? parts[3] : null);
+            tagInfo.SetRangeStyle((parts.Length >= 5) ? parts[4] : null);
+            tagInfo.SetFormulaText((parts.Length >= 6) ? parts[5].Replace("<colon>", ":") : null);
             return tagInfo;
         }
 
