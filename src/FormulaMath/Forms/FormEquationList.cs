@@ -45,22 +45,20 @@ namespace FormulaMath.Forms
 
             MathManager manager = Global.GetMathManager(WorkbookWindowIdentifier);
 
-            Excel.Range lastMathComRange = null;
+            Excel.Range liveUsedRange = null;
 
             if (manager.GetLiveSheet() != null)
             {
-                Excel.Range liveRange;
-                RangeAddressHelper.GetUsedRange(manager.GetLiveSheet(), out liveRange);
-                lastMathComRange = liveRange;
+                RangeAddressHelper.GetUsedRange(manager.GetLiveSheet(), out liveUsedRange);
             }
 
             var equations = ServiceLocator.GetHost().ActiveWorkbook.GetShapesStatesByWorksheet();
 
-            Populate(equations, lastMathComRange);
-            btn_ShowDetails();
+            Populate(equations, liveUsedRange);
+            ShowDetails();
         }
 
-        private void Populate(IDictionary<Excel.Worksheet, IList<Excel.Shape>> eqShapes, Excel.Range lastMathComRange)
+        private void Populate(IDictionary<Excel.Worksheet, IList<Excel.Shape>> eqShapes, Excel.Range liveUsedRange)
         {
             treeView1.BeginUpdate();
 
@@ -68,7 +66,7 @@ namespace FormulaMath.Forms
 
             // Without a live sheet there is no range to search for formula cells. The tree is then
             // left empty, but it is still cleared above.
-            if (lastMathComRange != null)
+            if (liveUsedRange != null)
             {
                 for (int i = 0; i < eqShapes.Keys.Count; i++)
                 {
@@ -104,26 +102,26 @@ namespace FormulaMath.Forms
                             // The formula cell is found by searching the used range of the live
                             // sheet for a formula that contains the shape name in quotes. Shapes
                             // with no such cell are left out of the list.
-                            Excel.Range eqSource = GetSourceRangeOfEqName(eq.Name, lastMathComRange);
+                            Excel.Range eqSource = GetSourceRangeOfEqName(eq.Name, liveUsedRange);
 
                             if (eqSource == null) continue;
 
-                            string source1 = eqSource.FormulaLocal.ToString();
+                            string sourceText = eqSource.FormulaLocal.ToString();
 
                             // The formula cell is parsed to get the address of the cell the
                             // equation shows. Formulas without a versioned ShowEquation call take
                             // the first argument, from after "(" up to the first list separator.
                             // For example, =F(Sheet1!B2;"EqFDs_1") gives "Sheet1!B2" when the
                             // separator is ";".
-                            if (!source1.Contains("ShowEquation_v2")
-                                && !source1.Contains("ShowEquation_v3")
-                                && !source1.Contains("ShowEquation_v4"))
+                            if (!sourceText.Contains("ShowEquation_v2")
+                                && !sourceText.Contains("ShowEquation_v3")
+                                && !sourceText.Contains("ShowEquation_v4"))
                             {
-                                source1 = source1.Substring(source1.IndexOf("(") + 1);
+                                sourceText = sourceText.Substring(sourceText.IndexOf("(") + 1);
                                 // FormulaLocal uses the locale's list separator, so a fixed comma
                                 // would not split the arguments on every locale.
                                 string sep = ServiceLocator.GetHost().ListSeparator.ToString();
-                                source1 = source1.Substring(0, source1.IndexOf(sep));
+                                sourceText = sourceText.Substring(0, sourceText.IndexOf(sep));
                             }
                             else
                             {
@@ -132,14 +130,14 @@ namespace FormulaMath.Forms
                                 // spaces and closing parentheses are trimmed. For example,
                                 // ..."EqFDl_1";Sheet1!B2) gives "Sheet1!B2".
                                 string sep = ServiceLocator.GetHost().ListSeparator.ToString();
-                                source1 = source1.Substring(source1.LastIndexOf($"\"{sep}") + 2);
-                                source1 = source1.Trim(' ', ')');
+                                sourceText = sourceText.Substring(sourceText.LastIndexOf($"\"{sep}") + 2);
+                                sourceText = sourceText.Trim(' ', ')');
                             }
 
-                            Excel.Range eqEqRange2 = ServiceLocator.GetHost().App.Range[source1];
+                            Excel.Range shownCell = ServiceLocator.GetHost().App.Range[sourceText];
 
 
-                            string addressLocal = eqEqRange2.AddressLocal[Excel.XlReferenceStyle.xlA1];
+                            string addressLocal = shownCell.AddressLocal[Excel.XlReferenceStyle.xlA1];
 
                             EqDisplayItem eqChildNode = new EqDisplayItem()
                             {
@@ -149,7 +147,7 @@ namespace FormulaMath.Forms
 
                             eqChildNode.SetIsLive(eq.Name.StartsWith("EqFDl_"));
 
-                            eqChildNode.SetCellRange(eqEqRange2);
+                            eqChildNode.SetCellRange(shownCell);
                             eqChildNode.SetFormulaCell(eqSource);
 
                             eqs.Add(eqChildNode);
@@ -177,17 +175,17 @@ namespace FormulaMath.Forms
                         if (workbookTreeNodeItems.Count == 1)
                         {
                             //This is equation on a cell
-                            var ws = workSheetNode.Nodes.Add(workbookTreeNodeItems[0].GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "") ?? "");
-                            ws.Tag = workbookTreeNodeItems[0];
+                            var cellNode = workSheetNode.Nodes.Add(workbookTreeNodeItems[0].GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "") ?? "");
+                            cellNode.Tag = workbookTreeNodeItems[0];
                         }
                         else
                         {
-                            var ws = workSheetNode.Nodes.Add(workbookTreeNodeGroup + " (multiple equations)");
-                            ws.Tag = workbookTreeNodeGroups[workbookTreeNodeGroup];
+                            var cellNode = workSheetNode.Nodes.Add(workbookTreeNodeGroup + " (multiple equations)");
+                            cellNode.Tag = workbookTreeNodeGroups[workbookTreeNodeGroup];
 
-                            foreach (var wbNode in workbookTreeNodeGroups[workbookTreeNodeGroup])
+                            foreach (var eqItem in workbookTreeNodeGroups[workbookTreeNodeGroup])
                             {
-                                ws.Nodes.Add($"[{ws.Nodes.Count + 1}]").Tag = wbNode;
+                                cellNode.Nodes.Add($"[{cellNode.Nodes.Count + 1}]").Tag = eqItem;
                             }
                         }
                     }
@@ -206,20 +204,20 @@ namespace FormulaMath.Forms
                 {
                     treeView1.Nodes[0].EnsureVisible();
                     treeView1.SelectedNode = treeView1.Nodes[0];
-                    btn_ShowDetails();
+                    ShowDetails();
                 }
             }
 
             treeView1.EndUpdate();
         }
 
-        private Excel.Range GetSourceRangeOfEqName(string name, Excel.Range lastMathComRange)
+        private Excel.Range GetSourceRangeOfEqName(string name, Excel.Range liveUsedRange)
         {
-            if (lastMathComRange == null) return null;
+            if (liveUsedRange == null) return null;
 
             // Returns the first non-constant cell whose formula contains the quoted name, or null
             // when none matches or the range is null.
-            foreach (Excel.Range cell in lastMathComRange)
+            foreach (Excel.Range cell in liveUsedRange)
             {
                 if (RangeExtensions.GetFormulaKind(cell) == RangeExtensions.FormulaKind.Constant)
                     continue;
@@ -271,7 +269,7 @@ namespace FormulaMath.Forms
                 
         }
 
-        private void btn_ShowDetails()
+        private void ShowDetails()
         {
             if (!checkBoxShowDetails.Checked)
             {
@@ -317,16 +315,16 @@ namespace FormulaMath.Forms
                 labelDetailsTitle.Text = "Equation Details";
                 labelSelectEquation.Text = "Go to equation";
                 buttonDelete.Text = "Delete equation";
-                var treeNode = tag as EqDisplayItem;
+                var eqItem = tag as EqDisplayItem;
 
 
-                labelCellAddress.Text = $"Go to: {treeNode.GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
+                labelCellAddress.Text = $"Go to: {eqItem.GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
 
                 if (checkBoxShowEquation.Checked)
                 {
                     // The shape is looked up by name in the active workbook. If none is found, the
                     // preview is hidden instead of showing a stale image.
-                    var shape = ServiceLocator.GetHost().ActiveWorkbook.GetShapes(treeNode.Name)?.Values?.FirstOrDefault()?.FirstOrDefault();
+                    var shape = ServiceLocator.GetHost().ActiveWorkbook.GetShapes(eqItem.Name)?.Values?.FirstOrDefault()?.FirstOrDefault();
 
                     if (shape == null)
                     {
@@ -373,11 +371,11 @@ namespace FormulaMath.Forms
                 labelSelectEquation.Text = "Go to equations";
                 buttonDelete.Text = "Delete all equations";
 
-                List<EqDisplayItem> treeNodes = tag as List<EqDisplayItem>;
+                List<EqDisplayItem> eqItems = tag as List<EqDisplayItem>;
 
                 // Every item in a group shares the same address, so the first item stands for the
                 // cell.
-                labelCellAddress.Text = $"Go to: {treeNodes.First().GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
+                labelCellAddress.Text = $"Go to: {eqItems.First().GetCellRange().AddressLocal[Excel.XlReferenceStyle.xlA1].Replace("$", "")}";
 
                 pictureBox1.Visible = false;
                 pictureBox1.Image?.Dispose();
@@ -437,14 +435,14 @@ namespace FormulaMath.Forms
                 EqDisplayItem eq = e.Node.Tag as EqDisplayItem;
                 
                 SelectItem(eq);
-                btn_ShowDetails();
+                ShowDetails();
 
               
                 return;
             }
             else if (e.Node.Tag is List<EqDisplayItem>)
             {
-                btn_ShowDetails();
+                ShowDetails();
 
                 Excel.Range rng = (e.Node.Tag as List<EqDisplayItem>).First().GetCellRange();
                 var ws = rng.Worksheet;
@@ -462,7 +460,7 @@ namespace FormulaMath.Forms
                 return;
             }
 
-            btn_ShowDetails();
+            ShowDetails();
         }
 
         private void treeView1_NodeMouseClick(object sender, TreeNodeMouseClickEventArgs e)
@@ -528,7 +526,7 @@ namespace FormulaMath.Forms
 
         private static void SelectEquaFromCell(List<EqDisplayItem> list)
         {
-            var ws1 = list.First().GetCellRange().Worksheet;
+            var ws = list.First().GetCellRange().Worksheet;
             List<string> selectedNodesNames = new List<string>();
 
             foreach (var item in list.Select(i => i.Name))
@@ -536,7 +534,7 @@ namespace FormulaMath.Forms
 
             // All shapes of the cell are selected together through one multi-name shape range.
             // This assumes they all sit on the first item's worksheet.
-            ws1.Shapes.Range(selectedNodesNames.ToArray()).Select();
+            ws.Shapes.Range(selectedNodesNames.ToArray()).Select();
         }
 
         private void deleteToolStripMenuItem1_Click(object sender, EventArgs e)
@@ -603,7 +601,7 @@ namespace FormulaMath.Forms
 
         private void checkBoxShowEquation_CheckedChanged(object sender, EventArgs e)
         {
-            btn_ShowDetails();
+            ShowDetails();
         }
 
         private void buttonDelete_Click(object sender, EventArgs e)
@@ -628,7 +626,7 @@ namespace FormulaMath.Forms
 
         private void checkBoxShowDetails_CheckedChanged(object sender, EventArgs e)
         {
-            btn_ShowDetails();
+            ShowDetails();
         }
 
         private void SelectActiveRange()
