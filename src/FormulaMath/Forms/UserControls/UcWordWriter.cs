@@ -413,7 +413,7 @@ namespace FormulaMath.Forms.UserControls
         private void Add(List<object> list)
         {
             BaseDocObject docParent = null;
-            var list2 = new List<BaseDocItem>();
+            var newItems = new List<BaseDocItem>();
             foreach (var item in list)
             {
                 if (item is Excel.Range)
@@ -427,37 +427,34 @@ namespace FormulaMath.Forms.UserControls
                         docObject = new DocFormulaCell(range, proxyId, docParent, this.documentationProject);
                     else
                         docObject = new DocValueCell(range, proxyId, docParent, this.documentationProject);
-                    list2.Add(docObject);
+                    newItems.Add(docObject);
                     continue;
                 }
 
                 if (item is Excel.Chart)
                 {
-                    long proxyId = 0;
                     var chart = item as Excel.Chart;
                     // Charts and pictures are created with id 0 and no parent.
-                    list2.Add(new DocChart(0, docParent, chart.Name, chart, documentationProject));
+                    newItems.Add(new DocChart(0, docParent, chart.Name, chart, documentationProject));
                     continue;
                 }
 
                 if (item is Excel.Picture)
                 {
-                    long proxyId = 0;
-                    var chart = item as Excel.Picture;
-                    list2.Add(new DocPicture(0, docParent, chart.Name, chart, documentationProject));
+                    var picture = item as Excel.Picture;
+                    newItems.Add(new DocPicture(0, docParent, picture.Name, picture, documentationProject));
                     continue;
                 }
 
                 if (item is DocImageImported)
                 {
-                    list2.Add(item as BaseDocItem);
+                    newItems.Add(item as BaseDocItem);
                     continue;
                 }
 
                 if (item is DocCustomTable)
                 {
-                    var chart = item as DocCustomTable;
-                    list2.Add(chart);
+                    newItems.Add(item as DocCustomTable);
                     continue;
                 }
 
@@ -470,13 +467,13 @@ namespace FormulaMath.Forms.UserControls
             // present, matching cells by full address, groups, charts and pictures by name, and
             // imported images by source name and type.
             if (docParent == null)
-                documentationProject.Model.Items.AddRange(list2);
+                documentationProject.Model.Items.AddRange(newItems);
             else if (docParent is DocGroup)
-                (docParent as DocGroup).Items.AddRange(list2);
+                (docParent as DocGroup).Items.AddRange(newItems);
             else if (docParent is DocCustomTable)
             {
                 var table = docParent as DocCustomTable;
-                foreach (var item in list2)
+                foreach (var item in newItems)
                 {
                     if (item is DocValueCell)
                     {
@@ -514,7 +511,7 @@ namespace FormulaMath.Forms.UserControls
             }
 
             Populate();
-            var firstNewItem = list2.First();
+            var firstNewItem = newItems.First();
         }
 
         private void newTableToolStripMenuItem_Click(object sender, EventArgs e)
@@ -672,8 +669,8 @@ namespace FormulaMath.Forms.UserControls
             var layoutPanelSingleProductValueActions = new TableLayoutPanel{AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = Color.White };
             
             string[] comboDropDownValues = null;
-            int actualCheckBoxWidth;
-            Label LabelValueCells;
+            int comboWidth;
+            Label labelCaption;
 
             if (contextType == typeof(DocValueCell))
                 comboDropDownValues = Enum.GetNames(typeof(WordActions.ValueCellOptions)).OrderBy(x => x).ToArray();
@@ -687,8 +684,8 @@ namespace FormulaMath.Forms.UserControls
                 comboDropDownValues = list.ToArray();
             }
 
-            actualCheckBoxWidth = 0;
-            LabelValueCells = new Label
+            comboWidth = 0;
+            labelCaption = new Label
             {
                 Text = contextType == typeof(DocValueCell) ? "Value cells:" : "Formula cells:",
                 TextAlign = ContentAlignment.MiddleLeft,
@@ -697,10 +694,10 @@ namespace FormulaMath.Forms.UserControls
             };
             // The caption sits in grid column 0, row 1. Each Word column gets a "Col n" header in
             // row 0 and its combo in row 1, at grid column n.
-            layoutPanelSingleProductValueActions.Controls.Add(LabelValueCells, 0, 1);
+            layoutPanelSingleProductValueActions.Controls.Add(labelCaption, 0, 1);
             // One combo is created per cell of the current Word row, so the combos line up with
             // that row's columns.
-            for (int myI = 0; myI < wordRow.Cells.Count; myI++)
+            for (int cellIndex = 0; cellIndex < wordRow.Cells.Count; cellIndex++)
             {
                 var comboBox = new ComboBox();
                 optionsCombo.Add(comboBox);
@@ -709,19 +706,19 @@ namespace FormulaMath.Forms.UserControls
                 comboBox.Items.Add(string.Empty);
                 comboBox.Items.AddRange(comboDropDownValues);
                 // The width is measured from the first combo only.
-                if (actualCheckBoxWidth == 0)
+                if (comboWidth == 0)
                 {
                     comboBox.AutoSize_Width(false);
-                    actualCheckBoxWidth = comboBox.Width;
+                    comboWidth = comboBox.Width;
                 }
                 var labNew = new Label
                 {
-                    Text = $"Col {myI + 1}",
+                    Text = $"Col {cellIndex + 1}",
                     TextAlign = ContentAlignment.BottomCenter,
                     AutoSize = false,
                     Dock = DockStyle.Fill,
                 };
-                var relativeCol0Index = myI + 1;
+                var relativeCol0Index = cellIndex + 1;
                 layoutPanelSingleProductValueActions.Controls.Add(labNew, relativeCol0Index, 0);
                 layoutPanelSingleProductValueActions.Controls.Add(comboBox, relativeCol0Index, 1);
             }
@@ -761,7 +758,7 @@ namespace FormulaMath.Forms.UserControls
                                 var cell = obj as DocFormulaCell;
                                 var editF = new UcEditorFormulaCell();
                                 editF.Init(cell, documentationProject);
-                                editF.OnClicked += foo;
+                                editF.OnClicked += InsertDocObject;
                                 editF.Dock = DockStyle.Fill;
                                 editF.OnColumnOffsetSchemeChanged += new ExcelInfoServiceEvents.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
                                 panelEditor.Controls.Add(editF);
@@ -771,7 +768,7 @@ namespace FormulaMath.Forms.UserControls
                                 var cell = obj as DocValueCell;
                                 var editF = new UcEditorFormulaCell();
                                 editF.Init(cell, documentationProject);
-                                editF.OnClicked += foo;
+                                editF.OnClicked += InsertDocObject;
                                 editF.Dock = DockStyle.Fill;
                                 editF.OnColumnOffsetSchemeChanged += new ExcelInfoServiceEvents.EmptyEvent(this.UcEditorFormulaCell_OnColumnOffsetSchemeChanged);
                                 panelEditor.Controls.Add(editF);
@@ -814,7 +811,7 @@ namespace FormulaMath.Forms.UserControls
             throw new NotImplementedException();
         }
 
-        private void foo(BaseDocObject docObject, object option, DisplayTemplate displayTemplate)
+        private void InsertDocObject(BaseDocObject docObject, object option, DisplayTemplate displayTemplate)
         {
             if (WordApp == null)
             {

@@ -76,12 +76,12 @@ namespace FormulaMath.Forms.UserControls.Editors
             
             // TopMost is dropped so the spreadsheet window can come in front of this panel's form.
             ParentForm.TopMost = false;
-            IntPtr useToken = new IntPtr(((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).Hwnd);
+            IntPtr mainWindowHandle = new IntPtr(((Microsoft.Office.Interop.Excel._Application)ServiceLocator.GetHost().App).Hwnd);
 
             // Only a minimized main window gets the ShowWindow call before it is brought forward.
-            if (NativeWindowMethods.IsIconic(useToken))
-                NativeWindowMethods.ShowWindow(useToken, 9);
-            NativeWindowMethods.BringWindowToTop(useToken, false);
+            if (NativeWindowMethods.IsIconic(mainWindowHandle))
+                NativeWindowMethods.ShowWindow(mainWindowHandle, 9);
+            NativeWindowMethods.BringWindowToTop(mainWindowHandle, false);
         }
 
         protected override void Dispose(bool disposing)
