@@ -26,7 +26,7 @@ namespace FormulaMath.Forms.UserControls
             wordApplication.WindowSelectionChange += WordSelection_Changed;
             wordApplication.WindowActivate += PollingWordActivated_Activated;
             wordApplication.WindowActivate += Poll_Activated;
-            wordApplication.DocumentBeforeClose += WordApp_DocumentOpen;
+            wordApplication.DocumentBeforeClose += WordApp_DocumentBeforeClose;
             wordApplication.DocumentOpen += WordDocument_Changed;
             wordApplication.NewDocument += WordDocument_Changed;
             CurrentWordOpenedDocumentsCount = wordApplication.Documents.Count;
@@ -52,7 +52,7 @@ namespace FormulaMath.Forms.UserControls
                 application.WindowSelectionChange -= WordSelection_Changed;
                 application.WindowActivate -= PollingWordActivated_Activated;
                 application.WindowActivate -= Poll_Activated;
-                application.DocumentBeforeClose -= WordApp_DocumentOpen;
+                application.DocumentBeforeClose -= WordApp_DocumentBeforeClose;
                 application.DocumentOpen -= WordDocument_Changed;
                 application.NewDocument -= WordDocument_Changed;
                 if (Marshal.IsComObject(application))

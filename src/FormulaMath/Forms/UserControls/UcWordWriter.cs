@@ -261,7 +261,7 @@ namespace FormulaMath.Forms.UserControls
             catch (Exception ex) { ServiceLocator.GetLogger()?.LogErrorSilent(ex); }
         }
 
-        private void WordApp_DocumentOpen(Word.Document doc, ref bool cancel)
+        private void WordApp_DocumentBeforeClose(Word.Document doc, ref bool cancel)
         {
             try
             {
@@ -320,7 +320,7 @@ namespace FormulaMath.Forms.UserControls
         {
             if (InvokeRequired)
             {
-                Invoke((MethodInvoker)UcTreeWordObjects_OnWordDocsRefreshed_Invoker);
+                Invoke((MethodInvoker)WordDocument_Closed_Invoker);
                 return;
             }
             UcTreeWordObjects_OnWordDocsRefreshed();
@@ -1321,7 +1321,7 @@ namespace FormulaMath.Forms.UserControls
             if (OnWordDocsRefreshed != null)
                 OnWordDocsRefreshed();
         }
-        private void UcTreeWordObjects_OnWordDocsRefreshed_Invoker()
+        private void WordDocument_Closed_Invoker()
         {
             WordDocument_Closed();
         }
