@@ -41,7 +41,7 @@ namespace FormulaMath
         {
             // Errors raised while Excel is closing are dropped, since logging may no longer work
             // at that point.
-            if ((ExcelDnaHelper.Instance).ExcelIsShuttingDown)
+            if (ExcelDnaHelper.Instance.ExcelIsShuttingDown)
             {
                 return;
             }
@@ -52,7 +52,7 @@ namespace FormulaMath
         [SecurityCritical]
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            if ((ExcelDnaHelper.Instance).ExcelIsShuttingDown)
+            if (ExcelDnaHelper.Instance.ExcelIsShuttingDown)
             {
                 return;
             }
@@ -65,8 +65,8 @@ namespace FormulaMath
                 return;
             }
             // This cast throws if a non-Exception object was thrown.
-            Exception e2 = (Exception)e.ExceptionObject;
-            ServiceLocator.GetLogger()?.LogError(e2);
+            Exception exception = (Exception)e.ExceptionObject;
+            ServiceLocator.GetLogger()?.LogError(exception);
         }
     }
 }

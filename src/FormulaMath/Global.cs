@@ -39,7 +39,7 @@ namespace FormulaMath
 		/// <summary>
 		/// Excel is shutting down.
 		/// </summary>
-		internal bool bool_1;
+		internal bool excelIsShuttingDown;
 
 		private Global()
 		{
@@ -57,7 +57,7 @@ namespace FormulaMath
 
 		public static string LicenseProductId { get; private set; }
 
-		public static bool ExcelIsShuttingDown => instance.bool_1;
+		public static bool ExcelIsShuttingDown => instance.excelIsShuttingDown;
 
 		public static Global GetInstance() => instance;
 
@@ -91,7 +91,7 @@ namespace FormulaMath
 
 		public static void Shutdown()
 		{
-			instance.bool_1 = true;
+			instance.excelIsShuttingDown = true;
 			ShortcutManager.KillResources();
 			foreach (MathManager manager in mathManagers.Values)
 				manager.Dispose();

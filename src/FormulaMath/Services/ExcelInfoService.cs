@@ -50,7 +50,7 @@ namespace FormulaMath.Services
 
         public ExcelInfoService()
         {
-            Initalize2Async();
+            InitializeAsync();
         }
 
         public override void DisposeManagedResources()
@@ -366,7 +366,7 @@ namespace FormulaMath.Services
             }
         }
 
-        private void Initalize2Async()
+        private void InitializeAsync()
         {
             // A plain background thread waits one second and then queues the setup with
             // QueueAsMacro. The setup therefore runs on Excel's main thread in a macro context,
@@ -654,7 +654,7 @@ namespace FormulaMath.Services
 
         public void SetGlobalShutdownFlag(bool value)
         {
-            Global.GetInstance().bool_1 = value;
+            Global.GetInstance().excelIsShuttingDown = value;
         }
 
         /// <summary>
@@ -724,16 +724,16 @@ namespace FormulaMath.Services
             if (ExcelIsShuttingDown)
                 return IntPtr.Zero;
 
-            var intPtr = ServiceLocator.GetHost().GetHwndSafe();
+            var appHwnd = ServiceLocator.GetHost().GetHwndSafe();
 
-            return FindXlDeskWindow(intPtr);
+            return FindXlDeskWindow(appHwnd);
         }
 
         /// <summary>
         /// XLDESK is the child of the application window that holds the workbook windows. An empty
         /// title matches a window with no title.
         /// </summary>
-        public IntPtr FindXlDeskWindow(IntPtr intPtr) => NativeWindowMethods.FindWindowEx(intPtr, IntPtr.Zero, "XLDESK", "");
+        public IntPtr FindXlDeskWindow(IntPtr appHwnd) => NativeWindowMethods.FindWindowEx(appHwnd, IntPtr.Zero, "XLDESK", "");
 
         public Range IntersectRanges(Range range1, Range range2) => ExcelDnaHelper.Instance.App.Intersect(range1, range2);
 
@@ -756,14 +756,14 @@ namespace FormulaMath.Services
             return errorText != null;
         }
 
-        public bool HasNameInSet(string str1, HashSet<string> hashSet)
+        public bool HasNameInSet(string name, HashSet<string> nameSet)
         {
-            return ReferenceValidator.IsContainedIn(str1, hashSet);
+            return ReferenceValidator.IsContainedIn(name, nameSet);
         }
 
-        public bool IsValidName(string str1)
+        public bool IsValidName(string name)
         {
-            return ReferenceValidator.IsValidReference(str1);
+            return ReferenceValidator.IsValidReference(name);
         }
 
         #region Names
