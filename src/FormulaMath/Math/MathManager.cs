@@ -237,13 +237,13 @@ namespace FormulaMath.Math
 					equationList = null;
 				}
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
 				try
 				{
 					if (!Global.ExcelIsShuttingDown)
 					{
-						ServiceLocator.GetLogger()?.LogError(value);
+						ServiceLocator.GetLogger()?.LogError(ex);
 					}
 				}
 				catch
@@ -310,9 +310,9 @@ namespace FormulaMath.Math
 			{
 				Dispose();
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
-				ServiceLocator.GetLogger()?.LogErrorSilent(value);
+				ServiceLocator.GetLogger()?.LogErrorSilent(ex);
 			}
 		}
 
@@ -329,9 +329,9 @@ namespace FormulaMath.Math
 					SubscribeWorkbookEvents();
 				}
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
-				ServiceLocator.GetLogger()?.LogErrorSilent(value);
+				ServiceLocator.GetLogger()?.LogErrorSilent(ex);
 			}
 		}
 
@@ -411,13 +411,12 @@ namespace FormulaMath.Math
 
 		private void Load()
 		{
-			Workbook b;
-			if (!Class165.smethod_0(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
+			Workbook workbook;
+			if (!Class165.smethod_0(ServiceLocator.GetHost().App.Workbooks, WorkbookWindowIdentifier.WorkbookId, out workbook))
 			{
 				throw new Exception("Workbook not accessible");
 			}
-			string text = b.smethod_6("FDM_EquationNames");
-			FromXml(this, text);
+			FromXml(this, workbook.smethod_6("FDM_EquationNames"));
 		}
 
 		public void RecalculateLiveSheet()
@@ -428,11 +427,11 @@ namespace FormulaMath.Math
 			{
 				return;
 			}
-			XlCalculation calculation = ((_Application)ServiceLocator.GetHost().App).Calculation;
-			((_Application)ServiceLocator.GetHost().App).Calculation = XlCalculation.xlCalculationManual;
+			XlCalculation calculation = ServiceLocator.GetHost().App.Calculation;
+			ServiceLocator.GetHost().App.Calculation = XlCalculation.xlCalculationManual;
 			isRecalculatingLiveSheet = true;
 			range.Calculate();
-			((_Application)ServiceLocator.GetHost().App).Calculation = calculation;
+			ServiceLocator.GetHost().App.Calculation = calculation;
 			isRecalculatingLiveSheet = false;
 		}
 
@@ -456,12 +455,12 @@ namespace FormulaMath.Math
 			xmlDocument.XmlResolver = null;
 			xmlDocument.LoadXml(xml);
 			XmlNode xmlNode = xmlDocument.SelectSingleNode("Es");
-			string text = xmlNode.Attributes["LastSaved"]?.Value;
-			if (text != null)
+			string lastSaved = xmlNode.Attributes["LastSaved"]?.Value;
+			if (lastSaved != null)
 			{
 				DateTime result;
-				bool flag = DateTime.TryParseExact(text.ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result) || DateTime.TryParse(text.ToString(), out result);
-				if (flag && System.Math.Abs(((DateTime)((Microsoft.Office.Core.DocumentProperties)((_Workbook)ServiceLocator.GetHost().ActiveWorkbook).BuiltinDocumentProperties)["Last Save Time"]
+				bool parsed = DateTime.TryParseExact(lastSaved, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result) || DateTime.TryParse(lastSaved, out result);
+				if (parsed && System.Math.Abs(((DateTime)((Microsoft.Office.Core.DocumentProperties)ServiceLocator.GetHost().ActiveWorkbook.BuiltinDocumentProperties)["Last Save Time"]
 					.Value).Subtract(result).TotalSeconds) < 60.0)
 				{
 					manager.SetAutoUpdateEnabled(false);
@@ -470,37 +469,37 @@ namespace FormulaMath.Math
 			manager.GetEquationNames().Clear();
 			foreach (XmlElement childNode in xmlNode.ChildNodes)
 			{
-				string text2 = childNode.Attributes["N"]?.Value;
-				manager.GetEquationNames().Add(text2);
+				string name = childNode.Attributes["N"]?.Value;
+				manager.GetEquationNames().Add(name);
 			}
 		}
 
 		public void Save()
 		{
-			Workbook b;
-			if (!Class165.smethod_0(((_Application)ServiceLocator.GetHost().App).Workbooks, WorkbookWindowIdentifier.WorkbookId, out b))
+			Workbook workbook;
+			if (!Class165.smethod_0(ServiceLocator.GetHost().App.Workbooks, WorkbookWindowIdentifier.WorkbookId, out workbook))
 			{
 				throw new Exception("Workbook not accessible");
 			}
-			bool saved = ((_Workbook)b).Saved;
-			b.smethod_5(new List<string> { "<Es" });
-			RemoveMissingNames(b);
-			b.smethod_4("FDM_EquationNames", ToXml(GetEquationNames()).OuterXml);
+			bool saved = workbook.Saved;
+			workbook.smethod_5(new List<string> { "<Es" });
+			RemoveMissingNames(workbook);
+			workbook.smethod_4("FDM_EquationNames", ToXml(GetEquationNames()).OuterXml);
 			if (saved)
 			{
-				((_Workbook)b).Saved = true;
+				workbook.Saved = true;
 			}
 		}
 
 		private void RemoveMissingNames(Workbook workbook)
 		{
-			IEnumerable<string> enumerable = workbook.GetShapesStatesByWorksheet()
+			IEnumerable<string> shapeNames = workbook.GetShapesStatesByWorksheet()
 				.SelectMany((KeyValuePair<Worksheet, IList<Shape>> ws) => ws.Value)
 				.Select((Shape shape) => shape.Name);
-			for (int num = GetEquationNames().Count - 1; num >= 0; num--)
+			for (int index = GetEquationNames().Count - 1; index >= 0; index--)
 			{
-				string item = GetEquationNames().ElementAt(num);
-				if (!enumerable.Contains(item))
+				string item = GetEquationNames().ElementAt(index);
+				if (!shapeNames.Contains(item))
 				{
 					GetEquationNames().Remove(item);
 				}
@@ -537,11 +536,11 @@ namespace FormulaMath.Math
 		{
 			try
 			{
-				Range range = ((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetAddress(), Type.Missing);
-				bool flag = ((object)range.Formula).ToString().Contains("ShowEquation_v2");
-				bool flag2 = ((object)range.Formula).ToString().Contains("ShowEquation_v3");
-				bool flag3 = ((object)range.Formula).ToString().Contains("ShowEquation_v4");
-				if (flag || flag2 || flag3)
+				Range range = ServiceLocator.GetHost().App.get_Range(entry.GetAddress(), Type.Missing);
+				bool isV2 = range.Formula.ToString().Contains("ShowEquation_v2");
+				bool isV3 = range.Formula.ToString().Contains("ShowEquation_v3");
+				bool isV4 = range.Formula.ToString().Contains("ShowEquation_v4");
+				if (isV2 || isV3 || isV4)
 				{
 					UpdateEquationWithReferences(entry);
 				}
@@ -551,58 +550,57 @@ namespace FormulaMath.Math
 				}
 				else
 				{
-					Range range2 = ((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetCellRefs()[0], Type.Missing);
-					string text = "";
+					Range referencedCell = ServiceLocator.GetHost().App.get_Range(entry.GetCellRefs()[0], Type.Missing);
+					string shapeName = "";
 					bool isNewName = string.IsNullOrWhiteSpace(entry.GetShapeName());
 					if (isNewName)
 					{
-						text = "EQN_" + RangeExtensions.GetExternalAddress(range, false, false);
-						text = new string((from char_0 in text
-							where char.IsLetterOrDigit(char_0) || char.IsWhiteSpace(char_0) || char_0 == '-'
-							select char_0).ToArray());
+						shapeName = "EQN_" + RangeExtensions.GetExternalAddress(range, false, false);
+						shapeName = new string((from c in shapeName
+							where char.IsLetterOrDigit(c) || char.IsWhiteSpace(c) || c == '-'
+							select c).ToArray());
 					}
 					else
 					{
-						text = entry.GetShapeName();
+						shapeName = entry.GetShapeName();
 					}
-					Worksheet worksheet = ((range2 != null) ? range2.Worksheet : null);
-					if (range2 != null && worksheet != null && !string.IsNullOrWhiteSpace(((object)range2.Formula).ToString()))
+					Worksheet worksheet = ((referencedCell != null) ? referencedCell.Worksheet : null);
+					if (referencedCell != null && worksheet != null && !string.IsNullOrWhiteSpace(referencedCell.Formula.ToString()))
 					{
-						if (GetEquationNames().Contains(text) && RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(text).Count == 0)
+						if (GetEquationNames().Contains(shapeName) && RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(shapeName).Count == 0)
 						{
-							DeleteEquation(range, text);
+							DeleteEquation(range, shapeName);
 						}
-						else if (!(isNewName && TryRenameExistingShape(entry, range, text, worksheet)))
+						else if (!(isNewName && TryRenameExistingShape(entry, range, shapeName, worksheet)))
 						{
-							List<EquationPart> list = new List<EquationPart>();
-							string contentJD = string.Empty;
-							contentJD = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list, new List<Range> { range2 }, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
-							if (RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(text).Count == 0)
+							List<EquationPart> parts = new List<EquationPart>();
+							string equationText = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref parts, new List<Range> { referencedCell }, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
+							if (RangeAddressHelper.GetParentWorkbook(worksheet).GetShapes(shapeName).Count == 0)
 							{
 								if (!entry.GetCanRecalculate())
 								{
-									DeleteEquation(range, text);
-									if (GetEquationNames().Contains(text))
+									DeleteEquation(range, shapeName);
+									if (GetEquationNames().Contains(shapeName))
 									{
-										GetEquationNames().Remove(text);
+										GetEquationNames().Remove(shapeName);
 									}
 									return;
 								}
-								EquationConverter.InsertEquationIntoRange("", range2, text, true, out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
+								EquationConverter.InsertEquationIntoRange("", referencedCell, shapeName, true, out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
 							}
-							EquationConverter.InsertEquationIntoRange(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
-							GetEquationNames().Add(text);
+							EquationConverter.InsertEquationIntoRange(equationText, referencedCell, shapeName, entry.GetInsertAsPicture(), out List<string> _, null, false, SettingsEnums.MathViewInsertLocations.CellToRight);
+							GetEquationNames().Add(shapeName);
 						}
 					}
 					else
 					{
-						DeleteEquation(range, text);
+						DeleteEquation(range, shapeName);
 					}
 				}
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
-				ServiceLocator.GetLogger()?.LogError(value);
+				ServiceLocator.GetLogger()?.LogError(ex);
 			}
 		}
 
@@ -610,54 +608,53 @@ namespace FormulaMath.Math
 		{
 			try
 			{
-				Range range = ((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetAddress(), Type.Missing);
-				string text = entry.GetShapeName();
-				if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.IsValidReference(cellRef) || string.IsNullOrWhiteSpace(((object)((_Application)ServiceLocator.GetHost().App).get_Range(cellRef, Type.Missing).Formula).ToString())))
+				Range range = ServiceLocator.GetHost().App.get_Range(entry.GetAddress(), Type.Missing);
+				string shapeName = entry.GetShapeName();
+				if (entry.GetCellRefs().Any((string cellRef) => !ReferenceValidator.IsValidReference(cellRef) || string.IsNullOrWhiteSpace(ServiceLocator.GetHost().App.get_Range(cellRef, Type.Missing).Formula.ToString())))
 				{
-					DeleteEquation(range, text);
+					DeleteEquation(range, shapeName);
 				}
 				else
 				{
 					if (entry.GetCellRefs().Count == 0)
 					{
-						DeleteEquation(range, text);
-						GetEquationNames().Remove(text);
+						DeleteEquation(range, shapeName);
+						GetEquationNames().Remove(shapeName);
 					}
 					else
 					{
-						Workbook workbook = RangeAddressHelper.GetParentWorkbook(((_Application)ServiceLocator.GetHost().App).get_Range(entry.GetCellRefs()[0], Type.Missing).Worksheet);
-						bool flag = workbook.GetShapes(text).Count > 0;
-						if (GetEquationNames().Contains(text) && !flag)
+						Workbook workbook = RangeAddressHelper.GetParentWorkbook(ServiceLocator.GetHost().App.get_Range(entry.GetCellRefs()[0], Type.Missing).Worksheet);
+						bool shapeExists = workbook.GetShapes(shapeName).Count > 0;
+						if (GetEquationNames().Contains(shapeName) && !shapeExists)
 						{
-							DeleteEquation(range, text);
-							GetEquationNames().Remove(text);
+							DeleteEquation(range, shapeName);
+							GetEquationNames().Remove(shapeName);
 						}
-						else if (!flag && !entry.GetCanRecalculate())
+						else if (!shapeExists && !entry.GetCanRecalculate())
 						{
-							DeleteEquation(range, text);
-							GetEquationNames().Remove(text);
+							DeleteEquation(range, shapeName);
+							GetEquationNames().Remove(shapeName);
 						}
 						else
 						{
-							List<Range> list = (from cellRef in entry.GetCellRefs()
-								select ((_Application)ServiceLocator.GetHost().App).get_Range(cellRef, Type.Missing)).ToList();
-							Range range2 = list[0];
-							List<EquationPart> list2 = new List<EquationPart>();
-							string contentJD = string.Empty;
-							contentJD = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref list2, list, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
-							if (!string.IsNullOrWhiteSpace(contentJD))
+							List<Range> ranges = (from cellRef in entry.GetCellRefs()
+								select ServiceLocator.GetHost().App.get_Range(cellRef, Type.Missing)).ToList();
+							Range firstRange = ranges[0];
+							List<EquationPart> parts = new List<EquationPart>();
+							string equationText = EquationConverter.BuildTextForRanges(UnicodeMathEquationProcessor.Modes.LinearFormat, entry.TemplateText, entry.GetRangeStyle(), ref parts, ranges, entry.GetLabel(), Settings.Instance.Math_DecimalPlaceRules);
+							if (!string.IsNullOrWhiteSpace(equationText))
 							{
-								EquationConverter.InsertEquationIntoRange(contentJD, range2, text, entry.GetInsertAsPicture(), out List<string> names, null, false, entry.GetInsertLocation());
+								EquationConverter.InsertEquationIntoRange(equationText, firstRange, shapeName, entry.GetInsertAsPicture(), out List<string> names, null, false, entry.GetInsertLocation());
 								insertedNames = names;
-								GetEquationNames().Add(text);
+								GetEquationNames().Add(shapeName);
 							}
 						}
 					}
 				}
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
-				ServiceLocator.GetLogger()?.LogError(value);
+				ServiceLocator.GetLogger()?.LogError(ex);
 			}
 		}
 
@@ -670,12 +667,12 @@ namespace FormulaMath.Math
 				Shape shape = wsToShapes[firstWorksheet].FirstOrDefault();
 				if (shape != null)
 				{
-					string text = GetNextShapeName(RangeAddressHelper.GetParentWorkbook(firstWorksheet), entry.GetInsertAsPicture());
-					shape.Name = text;
-					string text2 = (range.Formula as string).TrimEnd(')') + string.Format("{0} \"{1}\")",
-						ServiceLocator.GetHost().ListSeparator, text);
-					entry.SetResultFormula(text2);
-					range.Formula = text2;
+					string newName = GetNextShapeName(RangeAddressHelper.GetParentWorkbook(firstWorksheet), entry.GetInsertAsPicture());
+					shape.Name = newName;
+					string formula = (range.Formula as string).TrimEnd(')') + string.Format("{0} \"{1}\")",
+						ServiceLocator.GetHost().ListSeparator, newName);
+					entry.SetResultFormula(formula);
+					range.Formula = formula;
 					return true;
 				}
 			}
@@ -684,21 +681,21 @@ namespace FormulaMath.Math
 
 		private string GetNextShapeName(Workbook workbook, bool asPicture)
 		{
-			string text = (asPicture ? "EqFDl_" : "EqFDs_");
+			string prefix = (asPicture ? "EqFDl_" : "EqFDs_");
 			IDictionary<Worksheet, IList<Shape>> dictionary = workbook.GetShapesStatesByWorksheet();
-			int num = 0;
+			int highest = 0;
 			foreach (Worksheet key in dictionary.Keys)
 			{
 				foreach (Shape item in dictionary[key])
 				{
 					string name = item.Name;
-					if (name.StartsWith(text) && int.TryParse(name.Replace(text, ""), out var result))
+					if (name.StartsWith(prefix) && int.TryParse(name.Replace(prefix, ""), out var number))
 					{
-						num = System.Math.Max(num, result);
+						highest = System.Math.Max(highest, number);
 					}
 				}
 			}
-			return string.Format("{0}{1}", text, num + 1);
+			return string.Format("{0}{1}", prefix, highest + 1);
 		}
 
 		private void CancelUpdates()
@@ -714,9 +711,9 @@ namespace FormulaMath.Math
 				cancelRequested = false;
 				ExcelAsyncUtil.QueueAsMacro(ProcessPendingEntries);
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
-				ServiceLocator.GetLogger()?.LogErrorSilent(value);
+				ServiceLocator.GetLogger()?.LogErrorSilent(ex);
 			}
 		}
 
@@ -752,10 +749,10 @@ namespace FormulaMath.Math
 			ServiceLocator.GetHost().EnableEvents = false;
 			try
 			{
-				((_Worksheet)liveSheet).Visible = XlSheetVisibility.xlSheetVisible;
+				liveSheet.Visible = XlSheetVisibility.xlSheetVisible;
 				((_Workbook)RangeAddressHelper.GetParentWorkbook(liveSheet)).Activate();
 				((_Worksheet)liveSheet).Activate();
-				((_Worksheet)liveSheet).Delete();
+				liveSheet.Delete();
 				liveSheet = null;
 			}
 			finally
@@ -767,35 +764,35 @@ namespace FormulaMath.Math
 
 		public void FindOrCreateLiveSheet()
 		{
-			foreach (Worksheet worksheet in ((_Application)ExcelDnaHelper.Instance.App).Worksheets)
+			foreach (Worksheet worksheet in ExcelDnaHelper.Instance.App.Worksheets)
 			{
-				if (((_Worksheet)worksheet).Name == "JalbeVexLiveEquationWS")
+				if (worksheet.Name == "JalbeVexLiveEquationWS")
 				{
 					this.liveSheet = worksheet;
 					return;
 				}
 			}
-			this.liveSheet = (Worksheet)((_Application)ExcelDnaHelper.Instance.App).Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-			((_Worksheet)this.liveSheet).Visible = XlSheetVisibility.xlSheetVeryHidden;
-			((_Worksheet)this.liveSheet).Name = "JalbeVexLiveEquationWS";
+			this.liveSheet = (Worksheet)ExcelDnaHelper.Instance.App.Worksheets.Add(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+			this.liveSheet.Visible = XlSheetVisibility.xlSheetVeryHidden;
+			this.liveSheet.Name = "JalbeVexLiveEquationWS";
 		}
 
 		public Worksheet GetLiveSheet()
 		{
 			if (liveSheet == null)
 			{
-				foreach (Worksheet item in ((_Application)ExcelDnaHelper.Instance.App).Worksheets)
+				foreach (Worksheet item in ExcelDnaHelper.Instance.App.Worksheets)
 				{
-					if (((_Worksheet)item).Name == "JalbeVexLiveEquationWS")
+					if (item.Name == "JalbeVexLiveEquationWS")
 					{
 						liveSheet = item;
 						break;
 					}
 				}
 			}
-			if (liveSheet != null && ((_Worksheet)liveSheet).Visible != XlSheetVisibility.xlSheetVeryHidden)
+			if (liveSheet != null && liveSheet.Visible != XlSheetVisibility.xlSheetVeryHidden)
 			{
-				((_Worksheet)liveSheet).Visible = XlSheetVisibility.xlSheetVeryHidden;
+				liveSheet.Visible = XlSheetVisibility.xlSheetVeryHidden;
 			}
 			return liveSheet;
 		}
@@ -807,8 +804,8 @@ namespace FormulaMath.Math
 			{
 				FindOrCreateLiveSheet();
 			}
-			Range curEnd = RangeExtensions.GetLastCell(((_Worksheet)GetLiveSheet()).UsedRange);
-			range = ((curEnd.Row >= RangeAddressHelper.smethod_13(GetLiveSheet()) - 1) ? RangeExtensions.GetRangeByAddress((Range)((_Worksheet)GetLiveSheet()).Cells[1, curEnd.Column + 1]) : RangeExtensions.GetRangeByAddress(curEnd.get_Offset(1, 0)));
+			Range curEnd = RangeExtensions.GetLastCell(GetLiveSheet().UsedRange);
+			range = ((curEnd.Row >= RangeAddressHelper.smethod_13(GetLiveSheet()) - 1) ? RangeExtensions.GetRangeByAddress((Range)GetLiveSheet().Cells[1, curEnd.Column + 1]) : RangeExtensions.GetRangeByAddress(curEnd.get_Offset(1, 0)));
 			bool liveEquations_PauseAutoUpdates = Settings.Instance.LiveEquations_PauseAutoUpdates;
 			Settings.Instance.LiveEquations_PauseAutoUpdates = false;
 			EquationFunctions.IncrementCountOfCellsAllowToUpdateWhilePaused();
@@ -826,18 +823,18 @@ namespace FormulaMath.Math
 		{
 			ServiceLocator.GetHost().ScreenUpdating_And_NoSetCursor = false;
 			ServiceLocator.GetHost().EnableEvents = false;
-			int num = GetPendingEntries().Count;
+			int total = GetPendingEntries().Count;
 			FormStatusPopup statusPopup = null;
 			if (GetPendingEntries().Count > 1)
 			{
 				statusPopup = new FormStatusPopup(ServiceLocator.GetHost().AppHwnd);
 				statusPopup.emptyEvent_0 += CancelUpdates;
-				statusPopup.Text = $"Updating JalbeVex equations...{0} of {num}";
+				statusPopup.Text = $"Updating JalbeVex equations...{0} of {total}";
 				statusPopup.Show();
 			}
 			try
 			{
-				for (int num2 = GetPendingEntries().Count - 1; num2 >= 0; num2--)
+				for (int index = GetPendingEntries().Count - 1; index >= 0; index--)
 				{
 					Thread.Sleep(5);
 					if (cancelRequested)
@@ -848,18 +845,18 @@ namespace FormulaMath.Math
 					}
 					if (statusPopup != null)
 					{
-						statusPopup.Text = $"Updating JalbeVex equations...{num - num2} of {num}";
+						statusPopup.Text = $"Updating JalbeVex equations...{total - index} of {total}";
 					}
-					EquationEntry item = GetPendingEntries().ElementAt(num2);
+					EquationEntry item = GetPendingEntries().ElementAt(index);
 					GetPendingEntries().Remove(item);
 					UpdateEquation(item);
 					EquationFunctions.DecrementCountOfCellsAllowToUpdateWhilePaused();
 				}
 			}
-			catch (Exception value)
+			catch (Exception ex)
 			{
 				GetPendingEntries().Clear();
-				ServiceLocator.GetLogger()?.LogError(value);
+				ServiceLocator.GetLogger()?.LogError(ex);
 			}
 			finally
 			{
