@@ -271,7 +271,7 @@ namespace FormulaMath.Ribbon
 			// qualified ids, so the tab and the About group can be shared with other add-ins that
 			// use the same namespace. The Math group is placed before that About group with
 			// insertBeforeQ.
-			string text = "\r\n\t\t\t\t\t<customUI xmlns='http://schemas.microsoft.com/office/2009/07/customui' xmlns:x='FDnameSpace' loadImage='LoadImage' onLoad='RibbonLoaded'>\r\n\t\t\t\t\t  <ribbon>\r\n\t\t\t\t\t\t<tabs>\r\n\t\t\t\t\t\t  <tab idQ='x:JalbeVexTab' label='JalbeVex' keytip='FD'>\r\n\t\t\t\t\t\t\t <group id='GroupMath' label='Math' insertBeforeQ='x:JalbeVexAboutGroup'>\r\n"
+			return "\r\n\t\t\t\t\t<customUI xmlns='http://schemas.microsoft.com/office/2009/07/customui' xmlns:x='FDnameSpace' loadImage='LoadImage' onLoad='RibbonLoaded'>\r\n\t\t\t\t\t  <ribbon>\r\n\t\t\t\t\t\t<tabs>\r\n\t\t\t\t\t\t  <tab idQ='x:JalbeVexTab' label='JalbeVex' keytip='FD'>\r\n\t\t\t\t\t\t\t <group id='GroupMath' label='Math' insertBeforeQ='x:JalbeVexAboutGroup'>\r\n"
 				+ "\r\n\t\t\t\t\t\t\t\t<box id='BoxMath' boxStyle='vertical'>\r\n\t\t\t\t\t\t\t\t\t<toggleButton \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonShowMathViewer' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Math Viewer' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tsize='normal' \r\n\t\t\t\t\t\t\t\t\t\tgetPressed='OnToggleButtonMathML_GetPressed' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonMathML_Clicked' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Math equation viewer' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Show the formula as a math equation.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t<splitButton idQ='x:splitButtonLiveEquations' size='normal' >\r\n\t\t\t\t\t\t\t\t\t\t<button idQ='x:buttonLiveEquations' getImage='GetImage' label='Live Equations' />\r\n\r\n\t\t\t\t\t\t\t\t\t\t<menu id='menuLiveEquations'>\r\n\r\n\t\t\t\t\t\t\t\t\t\t\t<button \r\n\t\t\t\t\t\t\t\t\t\t\t\tid='ButtonShowEquationlist' \r\n\t\t\t\t\t\t\t\t\t\t\t\tlabel='Manage Live Equations...' \r\n\t\t\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\t\t\tonAction='OnButtonEquationList_Clicked' \r\n\t\t\t\t\t\t\t\t\t\t\t\tscreentip='View and manage all live equations in this workbook' \r\n\t\t\t\t\t\t\t\t\t\t\t\tsupertip='View and manage all live equations in this workbook.' \r\n\t\t\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t\t\t<menuSeparator id='menuLiveEquations_separator1' />\r\n\r\n\t\t\t\t\t\t\t\t\t\t\t<checkBox \r\n\t\t\t\t\t\t\t\t\t\t\t\tid='CheckboxLiveEquationsAutoUpdate' \r\n\t\t\t\t\t\t\t\t\t\t\t\tlabel='Auto-Update Live Equations?'  \r\n\t\t\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled'\r\n\t\t\t\t\t\t\t\t\t\t\t\tgetPressed ='CheckboxLiveEquationsAutoUpdate_GetPressed'\r\n\t\t\t\t\t\t\t\t\t\t\t\tonAction='CheckboxLiveEquationsAutoUpdate_Clicked'\r\n\t\t\t\t\t\t\t\t\t\t\t\tscreentip='Auto-update live equations whenever the underlying formulas change' \r\n\t\t\t\t\t\t\t\t\t\t\t\tsupertip='Auto-update live equations whenever the underlying formulas change'\r\n\t\t\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t\t\t<button\t \r\n\t\t\t\t\t\t\t\t\t\t\t\tid='ButtonLiveEquationsRefresh' \r\n\t\t\t\t\t\t\t\t\t\t\t\tlabel='Refresh All Live Equations' \r\n\t\t\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\t\t\tscreentip='Force a refresh of all live equations' \r\n\t\t\t\t\t\t\t\t\t\t\t\tsupertip='Force a refresh of all live equations'\r\n\t\t\t\t\t\t\t\t\t\t\t\tonAction='ButtonLiveEquationsRefresh_Click'\r\n\t\t\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t\t</menu>\r\n\r\n\t\t\t\t\t\t\t\t\t</splitButton>\r\n\r\n\t\t\t\t\t\t\t\t\t<button\r\n\t\t\t\t\t\t\t\t\t\tid='ButtonDocumentor' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Calculation Sheet' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonDocumentor_Click'\r\n\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t<toggleButton \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonShowBulkEquationWriter' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Bulk Equation Writer' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tsize='normal' \r\n\t\t\t\t\t\t\t\t\t\tgetPressed='OnToggleButtonBulkEquationWriter_GetPressed' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonBulkEquationWriter_Clicked' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Bulk equation writer' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Add multiple equations to the worksheet at once.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t<button \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonShowPlotViewer' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Plot' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tsize='normal' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonPlot_Clicked' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Plot viewer' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Plot the formula.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\r\n\t\t\t\t\t\t\t\t\t<button \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonConvertSubscriptText' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Transform Text' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tsize='normal' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonConvertSubscriptText_Click' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Convert cell text: Greek names, subscripts, superscripts' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Convert cell text: (Greek names to symbols and underscores to subscripts).' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\t\t\t\t\t\t\t\t\t<dynamicMenu \r\n\t\t\t\t\t\t\t\t\t\tid='DynamicNumberFormat' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Unit Formats' \r\n\t\t\t\t\t\t\t\t\t\tgetContent='GetNumberFormatMenuContent' \r\n\t\t\t\t\t\t\t\t\t\tinvalidateContentOnDrop='true' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Number formats' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Custom number formats.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n                                    <button \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonModeller' \r\n\t\t\t\t\t\t\t\t\t\tlabel='Word Writer' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tsize='normal' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonModeller_Click' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Create formula model' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Create formula model.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n"
 				+ "\r\n\t\t\t\t\t\t\t\t</box>\r\n\t\t\t\t\t\t\t\t<separator id='MySubscriptSeparator' />\r\n\t\t\t\t\t\t\t\t<box id='BoxSubscript' boxStyle='vertical'>\r\n\t\t\t\t\t\t\t\t\t<toggleButton \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonSuperScript' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonSuperScript_Click' \r\n\t\t\t\t\t\t\t\t\t\tgetPressed='OnToggleButtonSuperScript_GetPressed' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='OnToggleButtonSuperScript_GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Superscript (Ctrl+?)' \r\n\t\t\t\t\t\t\t\t\t\tsupertip='Type very small letters just above the line of text.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\t\t\t\t\t\t\t\t\t<toggleButton \r\n\t\t\t\t\t\t\t\t\t\tid='ButtonSubScript' \r\n\t\t\t\t\t\t\t\t\t\tgetImage='GetImage' \r\n\t\t\t\t\t\t\t\t\t\tonAction='OnButtonSubScript_Click' \r\n\t\t\t\t\t\t\t\t\t\tgetPressed='OnToggleButtonSubScript_GetPressed' \r\n\t\t\t\t\t\t\t\t\t\tgetEnabled='OnToggleButtonSubScript_GetEnabled' \r\n\t\t\t\t\t\t\t\t\t\tscreentip='Subscript (Ctrl+=)' supertip='Type very small letters just below the line of text.' \r\n\t\t\t\t\t\t\t\t\t/>\r\n\t\t\t\t\t\t\t\t</box>\r\n\t\t\t\t\t\t\t</group>\r\n\t\t\t\t\t\t\t<group idQ='x:JalbeVexAboutGroup' label='About'>\r\n\r\n\t\t\t\t\t\t\t\t<splitButton idQ='x:splitButtonShortcuts' size='normal' >\r\n\t\t\t\t\t\t\t\t\t<button idQ='x:buttonShortcuts' imageMso='CharacterBorder' label='Keyboard Shortcuts' />\r\n\t\t\t\t\t\t\t\t\t<menu idQ='x:menuShortcuts'>\r\n\t\t\t\t\t\t\t\t\t\t<button id='buttonShortcuts' label='"
 				+ UpdateHelper.GetAddinName()
@@ -280,7 +280,6 @@ namespace FormulaMath.Ribbon
 				+ "'>\r\n\t\t\t\t\t\t\t\t\t\t\t<button id='buttonUpdate' label='Check for Updates...' onAction='OnCheckForUpdates' imageMso='ViewOnlineConnection' />\r\n\t\t\t\t\t\t\t\t\t\t\t<button id='buttonLicenses' label='License...' onAction='OnButtonLicense_Click' imageMso='ShowCertificatesPage' />\r\n\t\t\t\t\t\t\t\t\t\t\t<button id='buttonAbout1' label='About...' onAction='OnButtonAbout_Click' imageMso='Info' />\r\n\t\t\t\t\t\t\t\t\t\t</menu>\r\n\t\t\t\t\t\t\t\t\t</menu>\r\n\t\t\t\t\t\t\t\t</splitButton>\r\n\r\n\t\t\t\t\t\t\t</group>\r\n\t\t\t\t\t\t</tab>\r\n\t\t\t\t\t</tabs>\r\n\t\t\t\t</ribbon>\r\n"
 				+ GetContextMenusXml()
 				+ "\r\n\t\t\t</customUI>";
-			return text;
 		}
 
 		private string GetContextMenusXml()
@@ -301,11 +300,11 @@ namespace FormulaMath.Ribbon
 		{
 			Assembly executingAssembly = Assembly.GetExecutingAssembly();
 			string[] manifestResourceNames = executingAssembly.GetManifestResourceNames();
-			string text = "FormulaMath.Resources.";
+			string resourceName = "FormulaMath.Resources.";
 			if (image == Images.Info_16)
 			{
-				text += "imgInfo_16";
-				return Image.FromStream(executingAssembly.GetManifestResourceStream(text));
+				resourceName += "imgInfo_16";
+				return Image.FromStream(executingAssembly.GetManifestResourceStream(resourceName));
 			}
 			throw new ArgumentOutOfRangeException(nameof(image), "Image resource name not handled yet: " + image.ToString());
 		}
@@ -317,7 +316,7 @@ namespace FormulaMath.Ribbon
 			{
 				// The buttons are hidden when the selection is not a cell range, for example a
 				// chart or a shape. Any COM failure while reading it also hides them.
-				result = ((Microsoft.Office.Interop.Excel.Application)ExcelDnaHelper.Instance.App).Selection is Microsoft.Office.Interop.Excel.Range;
+				result = ExcelDnaHelper.Instance.App.Selection is Microsoft.Office.Interop.Excel.Range;
 			}
 			catch
 			{
@@ -467,12 +466,12 @@ namespace FormulaMath.Ribbon
 					{
 						// The owner is Excel's main window, so the message box opens in front of
 						// Excel.
-						MessageBox.Show(NativeWindow.FromHandle((IntPtr)ExcelDnaHelper.Instance.AppHwndCached), "You have the latest version.", "No updates", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+						MessageBox.Show(NativeWindow.FromHandle(ExcelDnaHelper.Instance.AppHwndCached), "You have the latest version.", "No updates", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					}
 				}
 				else
 				{
-					MessageBox.Show(NativeWindow.FromHandle((IntPtr)ExcelDnaHelper.Instance.AppHwndCached), "Update check failed. Please check your internet connection.", "Failed", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+					MessageBox.Show(NativeWindow.FromHandle(ExcelDnaHelper.Instance.AppHwndCached), "Update check failed. Please check your internet connection.", "Failed", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				}
 			}
 			catch (Exception exception)
@@ -616,14 +615,14 @@ namespace FormulaMath.Ribbon
 			try
 			{
 				int excelVersionNumber = config.ExcelVersionNumber;
-				string text2 = "JalbeVex";
+				string label = "JalbeVex";
 				// Excel version 15 gets an uppercase tab label. If config is null or throws, the
 				// mixed-case default is used.
 				if (excelVersionNumber == 15)
 				{
-					text2 = "JALBEVEX";
+					label = "JALBEVEX";
 				}
-				result = text2;
+				result = label;
 			}
 			catch
 			{
@@ -1038,10 +1037,10 @@ namespace FormulaMath.Ribbon
 				stringBuilder.Append("<menu xmlns='http://schemas.microsoft.com/office/2009/07/customui'>");
 				stringBuilder.Append("<button id=\"buttonNumberFormat_Clear\" label=\"Clear\" onAction=\"OnButtonNumberFormatItem_Click\" />");
 				stringBuilder.Append("<menuSeparator id='MyNumberFormatSeparator1' />");
-				// num is the last valid index. With an empty list it is -1, so the loop is skipped
+				// lastIndex is the last valid index. With an empty list it is -1, so the loop is skipped
 				// and the menu shows only Clear, the separators and the Add/Edit entry.
-				int num = Settings.Instance.NumberFormats.Count - 1;
-				for (int i = 0; i <= num; i++)
+				int lastIndex = Settings.Instance.NumberFormats.Count - 1;
+				for (int i = 0; i <= lastIndex; i++)
 				{
 					Settings.NumberFormat numberFormat = Settings.Instance.NumberFormats[i];
 					// The item's position in the list becomes its id suffix. The items therefore
@@ -1081,22 +1080,22 @@ namespace FormulaMath.Ribbon
 		{
 			try
 			{
-				Microsoft.Office.Interop.Excel.Range range = ((Microsoft.Office.Interop.Excel.Application)ServiceLocator.GetHost().App).Selection as Microsoft.Office.Interop.Excel.Range;
+				Microsoft.Office.Interop.Excel.Range range = ServiceLocator.GetHost().App.Selection as Microsoft.Office.Interop.Excel.Range;
 				if (range != null)
 				{
 					// The ids come from GetNumberFormatMenuContent. For example,
 					// buttonNumberFormat_3 leaves "3", which indexes
 					// Settings.Instance.NumberFormats[3]. "Clear" is tested first because
 					// int.Parse would throw on it.
-					string text = control.Id.Replace("buttonNumberFormat_", "");
-					if (text == "Clear")
+					string suffix = control.Id.Replace("buttonNumberFormat_", "");
+					if (suffix == "Clear")
 					{
 						// General is Excel's default number format, so Clear removes any unit
 						// suffix.
 						range.NumberFormat = "General";
 						return;
 					}
-					int index = int.Parse(text);
+					int index = int.Parse(suffix);
 					string format = Settings.Instance.NumberFormats[index].Format;
 					// The chosen unit text is shown as a quoted literal after two decimals. For
 					// example, a format of kg gives the number format 0.00"kg", so 3.14159
@@ -1130,9 +1129,9 @@ namespace FormulaMath.Ribbon
 			try
 			{
 				// With no app or no active cell, the button shows as not pressed.
-				if (ServiceLocator.GetHost().App != null && ((Microsoft.Office.Interop.Excel.Application)ServiceLocator.GetHost().App).ActiveCell != null)
+				if (ServiceLocator.GetHost().App != null && ServiceLocator.GetHost().App.ActiveCell != null)
 				{
-					object superscript = ((Microsoft.Office.Interop.Excel.Application)ServiceLocator.GetHost().App).ActiveCell.Font.Superscript;
+					object superscript = ServiceLocator.GetHost().App.ActiveCell.Font.Superscript;
 					// Any value that is not a bool counts as not pressed, so only a definite true
 					// lights the button.
 					result = superscript is bool && (bool)superscript;
@@ -1167,9 +1166,9 @@ namespace FormulaMath.Ribbon
 			bool result;
 			try
 			{
-				if (ServiceLocator.GetHost().App != null && ((Microsoft.Office.Interop.Excel.Application)ServiceLocator.GetHost().App).ActiveCell != null)
+				if (ServiceLocator.GetHost().App != null && ServiceLocator.GetHost().App.ActiveCell != null)
 				{
-					object subscript = ((Microsoft.Office.Interop.Excel.Application)ServiceLocator.GetHost().App).ActiveCell.Font.Subscript;
+					object subscript = ServiceLocator.GetHost().App.ActiveCell.Font.Subscript;
 					// Any value that is not a bool counts as not pressed, as with the superscript
 					// button.
 					result = subscript is bool && (bool)subscript;

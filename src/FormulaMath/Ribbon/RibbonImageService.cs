@@ -21,9 +21,9 @@ namespace FormulaMath.Ribbon
                 {
                     _images = new Dictionary<ImageTypes, Bitmap>();
                     Assembly thisAssembly = Assembly.GetExecutingAssembly();
-                    foreach (var key in _primitiveImages.Keys)
+                    foreach (var key in _imageFileNames.Keys)
                     {
-                        string resourceFileName = _primitiveImages[key];
+                        string resourceFileName = _imageFileNames[key];
                         // Each enum value is added once, so a duplicate key in the name map would
                         // fail here when the dictionary is first built.
                         _images.Add(key, GetImage(thisAssembly, resourceFileName));
@@ -70,7 +70,7 @@ namespace FormulaMath.Ribbon
         /// Maps each icon to its file under Ribbon/Images. Every ImageTypes value needs an entry,
         /// or Images has no bitmap for it.
         /// </summary>
-        private static Dictionary<ImageTypes, string> _primitiveImages = new Dictionary<ImageTypes, string>
+        private static Dictionary<ImageTypes, string> _imageFileNames = new Dictionary<ImageTypes, string>
         {
             { ImageTypes.imgWarning_32, "warning_32.png" },
             { ImageTypes.imgLighthouse_32, "lighthouse_32.png" },
