@@ -74,9 +74,9 @@ namespace FormulaMath.UDF
 
         var callerReference = (ExcelReference) XlCall.Excel(XlCall.xlfCaller);
 
-        Excel.Worksheet WorksheetFromReference = GetWorksheetFromReference(callerReference);
-        Excel.Workbook Workbook = RangeAddressHelper.GetParentWorkbook(WorksheetFromReference);
-        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(Workbook.GetWorkbookId(), Workbook.GetConservedWindowId());
+        Excel.Worksheet worksheet = GetWorksheetFromReference(callerReference);
+        Excel.Workbook workbook = RangeAddressHelper.GetParentWorkbook(worksheet);
+        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(workbook.GetWorkbookId(), workbook.GetConservedWindowId());
         var mathManager = Global.GetMathManager(workbookWindowIdentifier);
         var equationEntry = new MathManager.EquationEntry();
         equationEntry.SetInsertAsPicture(isLive);
@@ -117,12 +117,12 @@ namespace FormulaMath.UDF
       {
         if (Services.Settings.Instance.LiveEquations_PauseAutoUpdates && _countOfCellsAllowToUpdateWhilePaused <= 0)
           return "ShowEquation(\"xxx\")";
-        MathViewRangeStyles res = MathViewRangeStyles.Address;
+        MathViewRangeStyles rangeStyle = MathViewRangeStyles.Address;
         if (!String.IsNullOrWhiteSpace(fallbackStyle))
-          Enum.TryParse(fallbackStyle, out res);
+          Enum.TryParse(fallbackStyle, out rangeStyle);
         if (string.IsNullOrEmpty(multiplicationChar))
           multiplicationChar = MathViewerSettings.CurrentMultiplcationChar;
-        var ref1 = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
+        var callerReference = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
 
         var rangesList = new List<string>();
         if (range1 is ExcelReference)
@@ -136,18 +136,18 @@ namespace FormulaMath.UDF
         if (range5 is ExcelReference)
           rangesList.Add(SheetReferenceFormatter.ToQualifiedAddress((ExcelReference)range5));
                 
-        Excel.Worksheet WorksheetFromReference = GetWorksheetFromReference(ref1);
-        Excel.Workbook Workbook = RangeAddressHelper.GetParentWorkbook(WorksheetFromReference);
-        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(Workbook.GetWorkbookId(), Workbook.GetConservedWindowId());
+        Excel.Worksheet worksheet = GetWorksheetFromReference(callerReference);
+        Excel.Workbook workbook = RangeAddressHelper.GetParentWorkbook(worksheet);
+        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(workbook.GetWorkbookId(), workbook.GetConservedWindowId());
         var mathManager = Global.GetMathManager(workbookWindowIdentifier);
         var equationEntry = new MathManager.EquationEntry();
         equationEntry.SetInsertAsPicture(isLive);
         equationEntry.TemplateText = templateText;
         equationEntry.SetLabel(multiplicationChar);
-        equationEntry.SetAddress(SheetReferenceFormatter.ToQualifiedAddress(ref1));
+        equationEntry.SetAddress(SheetReferenceFormatter.ToQualifiedAddress(callerReference));
         equationEntry.SetCellRefs(rangesList);
         equationEntry.SetShapeName(equationName);
-        equationEntry.SetRangeStyle(res);
+        equationEntry.SetRangeStyle(rangeStyle);
         mathManager.QueueEntry(equationEntry, true);
         return "ShowEquation(\"xxx\")";
       }
@@ -167,17 +167,17 @@ namespace FormulaMath.UDF
       {
         if (Services.Settings.Instance.LiveEquations_PauseAutoUpdates && _countOfCellsAllowToUpdateWhilePaused <= 0)
           return "ShowEquation(\"xxx\")";
-        MathViewRangeStyles res = MathViewRangeStyles.Address;
+        MathViewRangeStyles rangeStyle = MathViewRangeStyles.Address;
         if (!String.IsNullOrWhiteSpace(fallbackStyle))
-          Enum.TryParse(fallbackStyle, out res);
-        var insertRes = MathViewInsertLocations.CellToRight;
-        MathViewInsertLocations resLoc;
+          Enum.TryParse(fallbackStyle, out rangeStyle);
+        var location = MathViewInsertLocations.CellToRight;
+        MathViewInsertLocations parsedLocation;
         if (!String.IsNullOrWhiteSpace(insertLocation) &&
-            Enum.TryParse(insertLocation, out resLoc))
-          insertRes = resLoc;
+            Enum.TryParse(insertLocation, out parsedLocation))
+          location = parsedLocation;
         if (string.IsNullOrEmpty(multiplicationChar))
           multiplicationChar = MathViewerSettings.CurrentMultiplcationChar;
-        var ref1 = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
+        var callerReference = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
 
         var rangesList = new List<string>();
         if (range1 is ExcelReference)
@@ -191,19 +191,19 @@ namespace FormulaMath.UDF
         if (range5 is ExcelReference)
           rangesList.Add(SheetReferenceFormatter.ToQualifiedAddress((ExcelReference)range5));
 
-        Excel.Worksheet WorksheetFromReference = GetWorksheetFromReference(ref1);
-        Excel.Workbook Workbook = RangeAddressHelper.GetParentWorkbook(WorksheetFromReference);
-        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(Workbook.GetWorkbookId(), Workbook.GetConservedWindowId());
+        Excel.Worksheet worksheet = GetWorksheetFromReference(callerReference);
+        Excel.Workbook workbook = RangeAddressHelper.GetParentWorkbook(worksheet);
+        var workbookWindowIdentifier = new JalbeVex.Common.Services.WorkbookWindowIdentifier(workbook.GetWorkbookId(), workbook.GetConservedWindowId());
         var mathManager = Global.GetMathManager(workbookWindowIdentifier);
         var equationEntry = new MathManager.EquationEntry();
         equationEntry.SetInsertAsPicture(isLive);
         equationEntry.TemplateText = templateText;
         equationEntry.SetLabel(multiplicationChar);
-        equationEntry.SetAddress(SheetReferenceFormatter.ToQualifiedAddress(ref1));
+        equationEntry.SetAddress(SheetReferenceFormatter.ToQualifiedAddress(callerReference));
         equationEntry.SetCellRefs(rangesList);
         equationEntry.SetShapeName(equationName);
-        equationEntry.SetRangeStyle(res);
-        equationEntry.SetInsertLocation(insertRes);
+        equationEntry.SetRangeStyle(rangeStyle);
+        equationEntry.SetInsertLocation(location);
         mathManager.QueueEntry(equationEntry, true);
         return "ShowEquation(\"xxx\")";
       }

@@ -29,7 +29,7 @@ namespace FormulaMath.UDF
     {
       int count = VolatilityHelperFunctions.CalculationCounters.Count;
       VolatilityHelperFunctions.CalculationCounters.Clear();
-      return string.Format("{0} CalculationCounters cleared. {1}", (object) count, (object) DateTime.Now.ToLongTimeString());
+      return string.Format("{0} CalculationCounters cleared. {1}", count, DateTime.Now.ToLongTimeString());
     }
 
     [ExcelFunction(Name = "FD.Internal.WriteCalculationCountersToDisk", Description = "Private function used by JalbeVex. Not intended to be used by Excel users!", IsHidden = true, Category = "General")]
@@ -37,7 +37,7 @@ namespace FormulaMath.UDF
     {
       StringBuilder stringBuilder = new StringBuilder(1000);
       foreach (string key in VolatilityHelperFunctions.CalculationCounters.Keys)
-        stringBuilder.AppendLine(string.Format("{0}|{1}", (object) key, (object) VolatilityHelperFunctions.CalculationCounters[key]));
+        stringBuilder.AppendLine(string.Format("{0}|{1}", key, VolatilityHelperFunctions.CalculationCounters[key]));
       // Only the file name is taken: the counters are written into the temporary folder.
       File.WriteAllText(Path.Combine(Path.GetTempPath(), Path.GetFileName(path)), stringBuilder.ToString());
       return "";
@@ -49,7 +49,7 @@ namespace FormulaMath.UDF
       Stopwatch stopwatch = new Stopwatch();
       stopwatch.Start();
       stopwatch.Stop();
-      return (object) stopwatch.ElapsedTicks;
+      return stopwatch.ElapsedTicks;
     }
 
     [DebuggerStepThrough]
@@ -75,14 +75,14 @@ namespace FormulaMath.UDF
     public static object CheckIfCellChanged([ExcelArgument(AllowReference = true)] object val, object rangeAddress)
     {
       if (VolatilityHelperFunctions.BusySettingRangesToMonitorForChanges)
-        return (object) 0;
+        return 0;
       ExcelReference excelReference = val as ExcelReference;
-      if (excelReference == (ExcelReference) null)
-        return (object) 0;
+      if (excelReference == null)
+        return 0;
       string qualifiedAddress = SheetReferenceFormatter.ToQualifiedAddress(excelReference);
       if (VolatilityHelperFunctions.RangeValueChangedEvent != null)
         VolatilityHelperFunctions.RangeValueChangedEvent(qualifiedAddress);
-      return (object) 0;
+      return 0;
     }
 
     [ExcelFunction(Name = "FD.Internal.CountOfRecalculations", Description = "TODO", IsHidden = true, Category = "General")]
@@ -91,13 +91,13 @@ namespace FormulaMath.UDF
       try
       {
         ExcelReference excelReference = range as ExcelReference;
-        if (excelReference == (ExcelReference) null)
-          return (object) DateTime.Now.Second;
-        string key = string.Format("{0},{1},{2}", (object) sheetName, (object) excelReference.ColumnFirst, (object) excelReference.RowFirst);
+        if (excelReference == null)
+          return DateTime.Now.Second;
+        string key = string.Format("{0},{1},{2}", sheetName, excelReference.ColumnFirst, excelReference.RowFirst);
         if (!VolatilityHelperFunctions.CalculationCounters.ContainsKey(key))
           VolatilityHelperFunctions.CalculationCounters.Add(key, -1L);
         VolatilityHelperFunctions.CalculationCounters[key]++;
-        return (object) DateTime.Now.Second;
+        return DateTime.Now.Second;
       }
       catch (Exception)
       {
