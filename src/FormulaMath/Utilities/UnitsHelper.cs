@@ -16,7 +16,7 @@ using System.Collections.Generic;
 using System.Linq;
 using FormulaParser = JalbeVex.Common.Parsers.FormulaParser;
 using Modes = JalbeVex.CommonForExcelAddins.Parsers.UnicodeMathEquationProcessor.Modes;
-using SettingsEnums1 = JalbeVex.Common.Services.Enums.SettingsEnums;
+using SettingsEnums = JalbeVex.Common.Services.Enums.SettingsEnums;
 
 namespace FormulaMath.Utilities
 {
@@ -42,13 +42,13 @@ namespace FormulaMath.Utilities
                 {
                     continue;
                 }
-                bool flag = false;
+                bool hasUnit = false;
                 // Units are read from the cell one column to the right of each formula cell; a
                 // blank or whitespace-only unit cell counts as no unit.
                 object value = formulaLink.Cell.Offset[0, 1].Value;
                 string data = value == null ? null : value.ToString();
                 string cellVal = formulaLink.Cell.Value?.ToString();
-                flag = !string.IsNullOrWhiteSpace(data);
+                hasUnit = !string.IsNullOrWhiteSpace(data);
                 string str = formulaLink.Formula;
                 // Tokens are walked from last to first so that replacing one token's text does not
                 // shift the start offsets of the tokens still to be replaced; walking forward
@@ -66,9 +66,9 @@ namespace FormulaMath.Utilities
                         // splice below inserts nothing for it.
                         string itemVal = (itemValue == null ? string.Empty : itemValue.ToString());
                         // Becomes true once the formula cell or any referenced cell has a unit.
-                        if (!flag && !string.IsNullOrWhiteSpace(itemVal))
+                        if (!hasUnit && !string.IsNullOrWhiteSpace(itemVal))
                         {
-                            flag = true;
+                            hasUnit = true;
                         }
                         // Each reference is replaced by the referenced cell's value followed
                         // directly by its unit and a space. For example, with "=A1*B1" where A1
@@ -95,9 +95,9 @@ namespace FormulaMath.Utilities
             // external addresses; see the FormulaLink constructor.
             this.currentSheetName = RangeExtensions.GetSheetName(selection);
             List<Range> ranges = new List<Range>();
-            if (RangeExtensions.TryGetFormulaCells(selection, out var range1))
+            if (RangeExtensions.TryGetFormulaCells(selection, out var formulaCells))
             {
-                foreach (Range range in range1)
+                foreach (Range range in formulaCells)
                 {
                     ranges.Add(range);
                 }
@@ -110,9 +110,9 @@ namespace FormulaMath.Utilities
             }
 
             CollectSheetsAndNames(out var worksheets, out var names);
-            foreach (Range range2 in ranges)
+            foreach (Range formulaCell in ranges)
             {
-                AddLink(mode, worksheets, names, LinksByAddress, range2, this.currentSheetName, MathViewerSettings.CurrentMultiplcationChar);
+                AddLink(mode, worksheets, names, LinksByAddress, formulaCell, this.currentSheetName, MathViewerSettings.CurrentMultiplcationChar);
             }
             // Terminal links are cells that no other collected formula refers to, so they sit at
             // the ends of the dependency chains.
@@ -157,50 +157,50 @@ namespace FormulaMath.Utilities
         {
             // The dictionary key is always the full external address with "$" signs, which is not
             // the same string as FormulaLink.Address.
-            string str = RangeExtensions.GetExternalAddress(cell, true, false);
-            if (!links.ContainsKey(str))
+            string key = RangeExtensions.GetExternalAddress(cell, true, false);
+            if (!links.ContainsKey(key))
             {
                 // Each cell gets two renderings of its formula: one that names references by the
                 // label in the cell to their left, and one that shows their values.
-                links.Add(str, new FormulaLink(cell, "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.CellToLeft, null, out var list, false, GetDecimalPlaceRules(), multiplicationChar, out var list1), "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums1.MathViewRangeStyles.Value, null, out var list2, false, GetDecimalPlaceRules(), multiplicationChar, out var list3), sheetName, list));
+                links.Add(key, new FormulaLink(cell, "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums.MathViewRangeStyles.CellToLeft, null, out var referenceTokens, false, GetDecimalPlaceRules(), multiplicationChar, out _), "= " + EquationConverter.BuildEquationText(mode, ServiceLocator.GetHost(), cell.Formula as string, cell, SettingsEnums.MathViewRangeStyles.Value, null, out _, false, GetDecimalPlaceRules(), multiplicationChar, out _), sheetName, referenceTokens));
             }
-            FormulaLink formulaLink0 = links[str];
-            System.Collections.Generic.HashSet<string> date0 = ServiceLocator.GetHost().GetNameSet();
-            System.Collections.Generic.HashSet<string> date1 = ServiceLocator.GetHost().GetWorkbookNameSet();
-            int num = 0;
-            string str2 = (string)(object)cell.Formula;
-            GraphProcessor graphProcessor = new GraphProcessor(ServiceLocator.GetHost(), ref str2, ref num, ServiceLocator.GetHost().GetSheetNames(), cell, date0, date1, false, null);
+            FormulaLink formulaLink = links[key];
+            System.Collections.Generic.HashSet<string> nameSet = ServiceLocator.GetHost().GetNameSet();
+            System.Collections.Generic.HashSet<string> workbookNameSet = ServiceLocator.GetHost().GetWorkbookNameSet();
+            int position = 0;
+            string formula = (string)cell.Formula;
+            GraphProcessor graphProcessor = new GraphProcessor(ServiceLocator.GetHost(), ref formula, ref position, ServiceLocator.GetHost().GetSheetNames(), cell, nameSet, workbookNameSet, false, null);
             graphProcessor.Parse(false, true);
             List<EquationPart> generalTokens = graphProcessor.Parts;
-            formulaLink0.SetFunctionTokens(graphProcessor.list_1);
+            formulaLink.SetFunctionTokens(graphProcessor.list_1);
             foreach (EquationPart part in generalTokens)
             {
-                bool flag;
-                long num1;
+                bool isName;
+                long cellCount;
                 CellOutcomes.CellResult cellResult = null;
                 string formulaVal = part.Address;
                 // A single reference can resolve to several addresses, for example a range or a
                 // defined name; each one becomes a separate precedent.
-                foreach (string address in ExcelReferenceResolver.ResolveReference(RangeExtensions.GetSheetName(cell), formulaVal, worksheets, names, out flag, out num1, out cellResult))
+                foreach (string address in ExcelReferenceResolver.ResolveReference(RangeExtensions.GetSheetName(cell), formulaVal, worksheets, names, out isName, out cellCount, out cellResult))
                 {
                     // Recursion walks precedents depth-first, and the key check stops repeat
                     // visits. The cell is added to links before its references are walked, so a
                     // circular reference ends instead of looping forever.
                     if (!links.ContainsKey(address))
                     {
-                        Range range1 = ServiceLocator.GetHost().App.Range[address, Type.Missing];
-                        AddLink(mode, worksheets, names, links, range1, sheetName, multiplicationChar);
+                        Range precedentCell = ServiceLocator.GetHost().App.Range[address, Type.Missing];
+                        AddLink(mode, worksheets, names, links, precedentCell, sheetName, multiplicationChar);
                     }
                     FormulaLink item = links[address];
                     // Duplicate checks on both sides keep edges unique when the same cell appears
                     // more than once in a formula.
-                    if (!formulaLink0.GetPrecedents().Any<FormulaLink>((FormulaLink precedent) => precedent.Address == item.Address))
+                    if (!formulaLink.GetPrecedents().Any<FormulaLink>((FormulaLink precedent) => precedent.Address == item.Address))
                     {
-                        formulaLink0.GetPrecedents().Add(item);
+                        formulaLink.GetPrecedents().Add(item);
                     }
-                    if (!item.GetDependents().Any<FormulaLink>((FormulaLink dependent) => dependent.Address == formulaLink0.Address))
+                    if (!item.GetDependents().Any<FormulaLink>((FormulaLink dependent) => dependent.Address == formulaLink.Address))
                     {
-                        item.GetDependents().Add(formulaLink0);
+                        item.GetDependents().Add(formulaLink);
                     }
                 }
             }
