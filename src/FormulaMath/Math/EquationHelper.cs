@@ -20,7 +20,7 @@ namespace FormulaMath.Math
     public static class EquationHelper
     {
         public static Image GetFormulaAsEquationImage(string FormulaText, Microsoft.Office.Interop.Excel.Range ContextCell,
-            SettingsEnums.MathViewRangeStyles RangeStyle, string multiplicattionChar,
+            SettingsEnums.MathViewRangeStyles RangeStyle, string multiplicationChar,
             DecimalPlaceRules decimalPlaceRules)
         {
             Image img = null;
@@ -36,12 +36,12 @@ namespace FormulaMath.Math
 
                 string ConvertedText = MathViewInterop.EquationConverter.BuildEquationText(JalbeVex.CommonForExcelAddins.Parsers.UnicodeMathEquationProcessor.Modes.LinearFormat,
                     FormulaEvaluation.ServiceLocator.GetHost(), FormulaText, ContextCell, RangeStyle, null, out RangesToDispose,
-                    true, decimalPlaceRules, multiplicattionChar, out Warnings);
+                    true, decimalPlaceRules, multiplicationChar, out Warnings);
 
                 // The parts returned by the converter are disposed right away, because only the
                 // converted text is used after this point.
-                foreach (ns2.EquationPart OldRange in RangesToDispose)
-                    OldRange.Dispose();
+                foreach (ns2.EquationPart part in RangesToDispose)
+                    part.Dispose();
 
                 RangesToDispose.Clear();
 
@@ -50,29 +50,29 @@ namespace FormulaMath.Math
                 // The box starts at 1 by 1 points and grows through AutoSize; selecting it lets
                 // the later Selection cast and the equation commands act on it.
                 ContextCell.Worksheet.Shapes.AddTextbox(Microsoft.Office.Core.MsoTextOrientation.msoTextOrientationHorizontal, left, top, 1, 1).Select();
-                Microsoft.Office.Interop.Excel.TextBox actionCell = (Microsoft.Office.Interop.Excel.TextBox)ExcelDnaHelper.Instance.App.Selection;
+                Microsoft.Office.Interop.Excel.TextBox textBox = (Microsoft.Office.Interop.Excel.TextBox)ExcelDnaHelper.Instance.App.Selection;
 
-                actionCell.AutoSize = true;
-                ShapeRange CellShape = actionCell.ShapeRange;
-                CellShape.Fill.Visible = MsoTriState.msoTrue;
-                CellShape.Fill.ForeColor.RGB = ColorTranslator.ToOle(Color.Red);
+                textBox.AutoSize = true;
+                ShapeRange shapeRange = textBox.ShapeRange;
+                shapeRange.Fill.Visible = MsoTriState.msoTrue;
+                shapeRange.Fill.ForeColor.RGB = ColorTranslator.ToOle(Color.Red);
                 // Transparency 1 gives a fully clear fill, so the red color never shows in the
                 // picture.
-                CellShape.Fill.Transparency = 1;
-                CellShape.Fill.Solid();
-                actionCell.ShapeRange.TextFrame2.TextRange.Select();
+                shapeRange.Fill.Transparency = 1;
+                shapeRange.Fill.Solid();
+                textBox.ShapeRange.TextFrame2.TextRange.Select();
 
                 // The equation commands act on the selected text range, so the text has to be
                 // selected before the insert command runs and filled in before the professional
                 // layout is applied.
                 ExcelDnaHelper.Instance.ExecuteMso(JalbeVex.Common.Services.Enums.MsoNames.EquationInsertNew);
-                actionCell.ShapeRange.TextFrame2.TextRange.Text = ConvertedText;
+                textBox.ShapeRange.TextFrame2.TextRange.Text = ConvertedText;
                 ExcelDnaHelper.Instance.ExecuteMso(MsoNames.EquationProfessional);
 
-                actionCell.ShapeRange.TextFrame2.AutoSize = MsoAutoSize.msoAutoSizeShapeToFitText;
-                actionCell.Border.LineStyle = 0;
+                textBox.ShapeRange.TextFrame2.AutoSize = MsoAutoSize.msoAutoSizeShapeToFitText;
+                textBox.Border.LineStyle = 0;
                 if (Settings.Instance.MathViewerFontSize > 0)
-                    actionCell.Font.Size = Settings.Instance.MathViewerFontSize;
+                    textBox.Font.Size = Settings.Instance.MathViewerFontSize;
 
                 bool retry = true;
                 int retryLimit = 10;
@@ -85,12 +85,12 @@ namespace FormulaMath.Math
                     i++;
                     try
                     {
-                        actionCell.CopyPicture(Microsoft.Office.Interop.Excel.XlPictureAppearance.xlPrinter,
+                        textBox.CopyPicture(Microsoft.Office.Interop.Excel.XlPictureAppearance.xlPrinter,
                             Microsoft.Office.Interop.Excel.XlCopyPictureFormat.xlPicture);
-                        Metafile Image = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
+                        Metafile metafile = ExcelSupport.ClipboardHelper.GetClipboardMetafile(new IntPtr(ExcelDnaHelper.Instance.App.Hwnd));
                         ExcelSupport.ClipboardHelper.EmptyClipboard();
                         ExcelSupport.ClipboardHelper.CloseClipboard();
-                        img = Image;
+                        img = metafile;
                     }
                     catch
                     {
@@ -99,7 +99,7 @@ namespace FormulaMath.Math
                     }
                 }
 
-                actionCell.Delete();
+                textBox.Delete();
                 // The clipboard's metafile is released once the copy is made.
                 using (img)
                     return (Image)img?.Clone();

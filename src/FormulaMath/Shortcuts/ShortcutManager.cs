@@ -14,13 +14,13 @@ namespace FormulaMath.Shortcuts
       [EnumDescriptions.CommandDescription("Convert cell text.", "", "")] ConvertCellText,
     }
 
-    private static Dictionary<ShortcutManager.Command, string> _shortcuts = (Dictionary<ShortcutManager.Command, string>) null;
+    private static Dictionary<ShortcutManager.Command, string> _shortcuts = null;
     private static ShortcutUtility _shortcutUtility = new ShortcutUtility();
 
     public static void KillResources()
     {
       _shortcuts?.Clear();
-      _shortcuts = (Dictionary<ShortcutManager.Command, string>) null;
+      _shortcuts = null;
       _shortcutUtility?.Dispose();
     }
 
@@ -48,7 +48,7 @@ namespace FormulaMath.Shortcuts
 
     private static void OnShortcutChanged(ShortcutUtility.ShortcutCommand shortcutCommand)
     {
-      _shortcuts = (Dictionary<ShortcutManager.Command, string>) null;
+      _shortcuts = null;
     }
 
     public static void UpdateShortcut(ShortcutManager.Command command, string shortcut)
