@@ -49,31 +49,31 @@ namespace FormulaMath.Utilities
                 string data = value == null ? null : value.ToString();
                 string cellVal = formulaLink.Cell.Value?.ToString();
                 hasUnit = !string.IsNullOrWhiteSpace(data);
-                string str = formulaLink.Formula;
+                string formula = formulaLink.Formula;
                 // Tokens are walked from last to first so that replacing one token's text does not
                 // shift the start offsets of the tokens still to be replaced; walking forward
                 // would splice at stale positions.
                 for (int i = formulaLink.GetReferenceTokens().Count - 1; i >= 0; i--)
                 {
-                    EquationPart item = formulaLink.GetReferenceTokens()[i];
-                    if (item.token_0.class4_0.method_2() == FormulaTokenKind.Range)
+                    EquationPart part = formulaLink.GetReferenceTokens()[i];
+                    if (part.token_0.class4_0.method_2() == FormulaTokenKind.Range)
                     {
                         // The token value is evaluated on the formula cell's own sheet, so a
                         // reference that names another sheet is read from that sheet.
-                        Range item1 = (Range)formulaLink.Cell.Worksheet.Evaluate(item.token_0.class4_0.Value);
-                        object itemValue = item1.Offset[0, 1].Value;
+                        Range referencedCell = (Range)formulaLink.Cell.Worksheet.Evaluate(part.token_0.class4_0.Value);
+                        object unitValue = referencedCell.Offset[0, 1].Value;
                         // A precedent with no unit yields an empty string rather than null, so the
                         // splice below inserts nothing for it.
-                        string itemVal = (itemValue == null ? string.Empty : itemValue.ToString());
+                        string unit = (unitValue == null ? string.Empty : unitValue.ToString());
                         // Becomes true once the formula cell or any referenced cell has a unit.
-                        if (!hasUnit && !string.IsNullOrWhiteSpace(itemVal))
+                        if (!hasUnit && !string.IsNullOrWhiteSpace(unit))
                         {
                             hasUnit = true;
                         }
                         // Each reference is replaced by the referenced cell's value followed
                         // directly by its unit and a space. For example, with "=A1*B1" where A1
                         // holds 5 with unit "m", the A1 token becomes "5m ".
-                        str = string.Format("{0}{1}{2} {3}", new object[] { str.Substring(0, item.StartIndex), item1.Value ?? "", itemVal, str.Substring(item.EndIndex) });
+                        formula = string.Format("{0}{1}{2} {3}", new object[] { formula.Substring(0, part.StartIndex), referencedCell.Value ?? "", unit, formula.Substring(part.EndIndex) });
                     }
                 }
             }
