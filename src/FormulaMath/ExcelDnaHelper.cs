@@ -23,7 +23,7 @@ namespace FormulaMath
 
 		public static ExcelDnaHelper Instance => instance;
 
-		public ExcelSelectionInfo ExcelInfoService { get; } = new ExcelSelectionInfo();
+		public ExcelSelectionInfo SelectionInfo { get; } = new ExcelSelectionInfo();
 
 		public Application App => (Application)ExcelDnaUtil.Application;
 

@@ -85,7 +85,7 @@ namespace FormulaMath.Forms.UserControls
             try
             {
                 var selection = ExcelDnaHelper.Instance.App.Selection;
-                switch (ExcelDnaHelper.Instance.ExcelInfoService.ReferenceTypeName(selection))
+                switch (ExcelDnaHelper.Instance.SelectionInfo.ReferenceTypeName(selection))
                 {
                     case nameof(Excel.Range):
                         var range = (Excel.Range)selection;

@@ -969,7 +969,7 @@ namespace FormulaMath.Forms.UserControls
         private void addChartToolStripMenuItem_Click(object sender, EventArgs e)
         {
             var selected = ExcelDnaHelper.Instance.App.Selection;
-            var typeName = ExcelDnaHelper.Instance.ExcelInfoService.ReferenceTypeName(selected);
+            var typeName = ExcelDnaHelper.Instance.SelectionInfo.ReferenceTypeName(selected);
 
             if (typeName == nameof(Excel.Chart))
             {
