@@ -10,7 +10,6 @@ using Xceed.Words.NET;
 using DocXTable = Xceed.Words.NET.Table;
 using FormulaMath.Services;
 using JalbeVex.CommonForExcelAddins.Utilities;
-using DocumentStreams;
 using ExcelAddinHelpers;
 using ExportModels;
 using OfficeDocuments;
@@ -30,18 +29,18 @@ namespace DocumentExport
             // These statics are shared by every instance and every static row helper. InsideV,
             // InsideH and the outer edges use gridBorder, while section separators use
             // separatorBorder.
-            _timesNewRomanFontFamily = new FontSpec("Times New Roman");
-            gridBorder = new CellBorder(Xceed.Words.NET.BorderStyle.Tcbs_none, BorderUnit.one, 0, Color.Blue);
-            separatorBorder = new CellBorder(Xceed.Words.NET.BorderStyle.Tcbs_thick, BorderUnit.one, 0, Color.Black);
-            thinBorder = new CellBorder(Xceed.Words.NET.BorderStyle.Tcbs_single, BorderUnit.one, 0, Color.Black);
+            _timesNewRomanFontFamily = new FontFamily("Times New Roman");
+            gridBorder = new Border(Xceed.Words.NET.BorderStyle.Tcbs_none, BorderSize.one, 0, Color.Blue);
+            separatorBorder = new Border(Xceed.Words.NET.BorderStyle.Tcbs_thick, BorderSize.one, 0, Color.Black);
+            thinBorder = new Border(Xceed.Words.NET.BorderStyle.Tcbs_single, BorderSize.one, 0, Color.Black);
         }
 
         #region Statics
 
-        private static readonly FontSpec _timesNewRomanFontFamily;
-        internal static CellBorder gridBorder;
-        internal static CellBorder separatorBorder;
-        internal static CellBorder thinBorder;
+        private static readonly FontFamily _timesNewRomanFontFamily;
+        internal static Border gridBorder;
+        internal static Border separatorBorder;
+        internal static Border thinBorder;
 
         /// <summary>
         /// This flag is written through LeaveWordOpen but never read here, so Dispose always quits
@@ -169,7 +168,7 @@ namespace DocumentExport
         /// </summary>
         void createDocXDocument()
         {
-            reportDocument = DocX.Create("DocX.docx", DocXLoadMode.Document);
+            reportDocument = DocX.Create("DocX.docx", DocumentTypes.Document);
             reportDocument.MarginLeft = Word.CentimetersToPoints(0.5f);
             reportDocument.MarginRight = Word.CentimetersToPoints(0.5f);
             reportDocument.MarginTop = Word.CentimetersToPoints(0.5f);
@@ -199,7 +198,7 @@ namespace DocumentExport
 
             table.SetBorder(TableBorderType.InsideV, gridBorder);
             table.SetBorder(TableBorderType.InsideH, gridBorder);
-            table.AutoFit = TableAutofitMode.Window;
+            table.AutoFit = AutoFit.Window;
             table.SetWidthsPercentage(new float[] { 20, 23, 6, 24, 10, 17 }, null);
 
             // These borders are set on t, the table passed to InsertTable, rather than on the
@@ -330,15 +329,15 @@ namespace DocumentExport
                 table.Rows[table.Rows.Count - 1].Cells[2].Paragraphs[0].Append("-");
             else if (ScriptFormattingEnabled)
             {
-                var isSubscriptFormatting = new ScriptFormat { Script = Script.subscript };
-                var isSuperscriptFormatting = new ScriptFormat { Script = Script.superscript };
-                var isPlainFormatting = new ScriptFormat { Script = Script.none };
+                var isSubscriptFormatting = new Formatting { Script = Script.subscript };
+                var isSuperscriptFormatting = new Formatting { Script = Script.superscript };
+                var isPlainFormatting = new Formatting { Script = Script.none };
 
                 // Each parsed piece is appended with its own script run, so for example m and 2
                 // can come out as m². The grouping characters are read from Settings on every row.
                 foreach (var textTransformItem in TextTransformer.ParseLinearFormat(single.Unit, FormulaMath.Services.Settings.Instance.TextTransformGroupingCharacters))
                 {
-                    ScriptFormat currentFormatting;
+                    Formatting currentFormatting;
 
                     if (textTransformItem.GetFlags().GetSubscript())
                         currentFormatting = isSubscriptFormatting;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using DocumentStreams;
 using M = DocumentFormat.OpenXml.Math;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 
@@ -16,6 +15,32 @@ namespace Xceed.Words.NET
     public enum TableBorderType { Top, Bottom, Left, Right, InsideH, InsideV }
     public enum TableCellBorderType { Bottom, Left }
     public enum Alignment { left, right }
+    public enum DocumentTypes { Document }
+    public enum AutoFit { Window }
+
+    // Border widths in eighths of a point.
+    public enum BorderSize { one = 4 }
+
+    public sealed class Border
+    {
+        internal readonly BorderStyle Style;
+        internal readonly BorderSize Size;
+        internal readonly int Space;
+        internal readonly System.Drawing.Color Color;
+
+        public Border(BorderStyle style, BorderSize size, int space, System.Drawing.Color color)
+        {
+            Style = style;
+            Size = size;
+            Space = space;
+            Color = color;
+        }
+    }
+
+    public sealed class Formatting
+    {
+        public Script Script { get; set; }
+    }
 
     public sealed class DocX : IDisposable
     {
@@ -26,7 +51,7 @@ namespace Xceed.Words.NET
         DocX() { }
 
         // The document lives in memory until SaveAs; the name given here is not written to.
-        public static DocX Create(string filename, DocXLoadMode documentType) => new DocX();
+        public static DocX Create(string filename, DocumentTypes documentType) => new DocX();
 
         public float MarginLeft { get; set; } = 72f;
         public float MarginRight { get; set; } = 72f;
@@ -71,7 +96,7 @@ namespace Xceed.Words.NET
             return w;
         }
 
-        internal static TB Border<TB>(CellBorder b) where TB : W.BorderType, new() =>
+        internal static TB OpenXmlBorder<TB>(Border b) where TB : W.BorderType, new() =>
             new TB { Val = b.Style == BorderStyle.Tcbs_single ? W.BorderValues.Single : b.Style == BorderStyle.Tcbs_thick ? W.BorderValues.Thick : W.BorderValues.None, Size = (uint)b.Size, Space = (uint)b.Space, Color = $"{b.Color.R:X2}{b.Color.G:X2}{b.Color.B:X2}" };
     }
 
@@ -98,27 +123,27 @@ namespace Xceed.Words.NET
         {
             set
             {
-                var line = new CellBorder(BorderStyle.Tcbs_single, BorderUnit.one, 0, System.Drawing.Color.Black);
+                var line = new Border(BorderStyle.Tcbs_single, BorderSize.one, 0, System.Drawing.Color.Black);
                 foreach (TableBorderType t in Enum.GetValues(typeof(TableBorderType))) SetBorder(t, line);
             }
         }
 
-        public void SetBorder(TableBorderType borderType, CellBorder border)
+        public void SetBorder(TableBorderType borderType, Border border)
         {
             var b = Pr.TableBorders ??= new W.TableBorders();
             switch (borderType)
             {
-                case TableBorderType.Top: b.TopBorder = DocX.Border<W.TopBorder>(border); break;
-                case TableBorderType.Bottom: b.BottomBorder = DocX.Border<W.BottomBorder>(border); break;
-                case TableBorderType.Left: b.LeftBorder = DocX.Border<W.LeftBorder>(border); break;
-                case TableBorderType.Right: b.RightBorder = DocX.Border<W.RightBorder>(border); break;
-                case TableBorderType.InsideH: b.InsideHorizontalBorder = DocX.Border<W.InsideHorizontalBorder>(border); break;
-                case TableBorderType.InsideV: b.InsideVerticalBorder = DocX.Border<W.InsideVerticalBorder>(border); break;
+                case TableBorderType.Top: b.TopBorder = DocX.OpenXmlBorder<W.TopBorder>(border); break;
+                case TableBorderType.Bottom: b.BottomBorder = DocX.OpenXmlBorder<W.BottomBorder>(border); break;
+                case TableBorderType.Left: b.LeftBorder = DocX.OpenXmlBorder<W.LeftBorder>(border); break;
+                case TableBorderType.Right: b.RightBorder = DocX.OpenXmlBorder<W.RightBorder>(border); break;
+                case TableBorderType.InsideH: b.InsideHorizontalBorder = DocX.OpenXmlBorder<W.InsideHorizontalBorder>(border); break;
+                case TableBorderType.InsideV: b.InsideVerticalBorder = DocX.OpenXmlBorder<W.InsideVerticalBorder>(border); break;
             }
         }
 
         // Window: the table spans the width between the margins.
-        public TableAutofitMode AutoFit
+        public AutoFit AutoFit
         {
             set => Pr.TableWidth = new W.TableWidth { Width = "5000", Type = W.TableWidthUnitValues.Pct };
         }
@@ -219,11 +244,11 @@ namespace Xceed.Words.NET
 
         public List<Paragraph> Paragraphs => x.Elements<W.Paragraph>().Select(Paragraph.Of).ToList();
 
-        public void SetBorder(TableCellBorderType borderType, CellBorder border)
+        public void SetBorder(TableCellBorderType borderType, Border border)
         {
             var b = (x.TableCellProperties ??= new W.TableCellProperties()).TableCellBorders ??= new W.TableCellBorders();
-            if (borderType == TableCellBorderType.Bottom) b.BottomBorder = DocX.Border<W.BottomBorder>(border);
-            else b.LeftBorder = DocX.Border<W.LeftBorder>(border);
+            if (borderType == TableCellBorderType.Bottom) b.BottomBorder = DocX.OpenXmlBorder<W.BottomBorder>(border);
+            else b.LeftBorder = DocX.OpenXmlBorder<W.LeftBorder>(border);
         }
     }
 
@@ -232,13 +257,13 @@ namespace Xceed.Words.NET
     {
         readonly W.Paragraph x;
         List<W.Run> last = new List<W.Run>();
-        FontSpec font;
+        System.Drawing.FontFamily font;
         Paragraph(W.Paragraph x) { this.x = x; }
         internal static Paragraph Of(W.Paragraph p) => DocX.Wrap(p, () => new Paragraph(p));
 
         public Paragraph Append(string text) => Append(text, null);
 
-        public Paragraph Append(string text, ScriptFormat formatting)
+        public Paragraph Append(string text, Formatting formatting)
         {
             var r = new W.Run(new W.Text(text ?? "") { Space = SpaceProcessingModeValues.Preserve });
             if (font != null) Pr(r).RunFonts = Fonts();
@@ -262,7 +287,7 @@ namespace Xceed.Words.NET
         public Paragraph Italic() => Format(p => p.Italic = new W.Italic());
         public Paragraph FontSize(double fontSize) => Format(p => p.FontSize = new W.FontSize { Val = ((int)Math.Round(fontSize * 2)).ToString() });
 
-        public Paragraph Font(FontSpec fontFamily)
+        public Paragraph Font(System.Drawing.FontFamily fontFamily)
         {
             font = fontFamily;
             foreach (var r in x.Elements<W.Run>()) Pr(r).RunFonts = Fonts();
